@@ -7,16 +7,18 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.ApplicationModel.Resources;
-using CaptainsDeck.App.Extensions;
-using CaptainsDeck.App.Models;
-using CaptainsDeck.App.Pages;
-using CaptainsDeck.Core.Services;
 using CaptainsDeck.Plugins;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 using ContentDialog = Microsoft.UI.Xaml.Controls.ContentDialog;
 
 namespace CaptainsDeck.App.Controls
 {
+    /// <summary>How a connect form field is drawn and read.</summary>
+    public enum ConnectFieldType { Text, Password, Check, Choice, Section }
+
+    /// <summary>The tone of the status line under a connect form.</summary>
+    public enum ConnectStatus { Info, Ok, Error }
+
     /// <summary>
     /// One field in a connect form.
     /// </summary>
@@ -37,7 +39,7 @@ namespace CaptainsDeck.App.Controls
 
         public string Tooltip { get; init; }
 
-        /// <summary>Values for a <see cref="ConnectFieldType.Select"/> field.</summary>
+        /// <summary>Values for a <see cref="ConnectFieldType.Choice"/> field.</summary>
         public IReadOnlyList<string> Options { get; init; }
 
         /// <summary>

@@ -283,10 +283,10 @@ public sealed partial class DialogHost
     /// Shows the search box and waits for its criteria, and for whether the search should run
     /// in the other pane.
     /// </summary>
-    public async Task<(CaptainsDeck.Core.Search.SearchOptions? Criteria, bool ToOtherPane)> SearchAsync(
+    public async Task<(CaptainsDeck.Core.Search.SearchOptions? Criteria, bool ToOtherPane)> ShowSearchAsync(
         CaptainsDeck.Core.Search.SearchOptions? initial)
     {
-        var box = new SearchBox(this, initial, _theme);
+        var box = new SearchBox(this, initial ?? new CaptainsDeck.Core.Search.SearchOptions(), _theme);
         Push(box);
         // ToOtherPane is read only after the box completes, so it reflects the final choice.
         var criteria = await box.Completion.Task;

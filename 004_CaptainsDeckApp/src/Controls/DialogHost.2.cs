@@ -56,7 +56,7 @@ public sealed partial class DialogHost : Grid
         protected readonly StackPanel Body = new() { Spacing = 8 };
         private readonly Border _box = new();
         private readonly StackPanel _buttonsPanel = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Spacing = 10 };
-        protected readonly List<(Border Border, TextBlock Label, string Caption)> Buttons = new();
+        protected readonly List<(Border Border, TextBlock Face, string Text)> Buttons = new();
 
         /// <summary>The grid this dialog's box renders into.</summary>
         public Grid Root { get; } = new();
@@ -137,11 +137,12 @@ public sealed partial class DialogHost : Grid
         /// </summary>
         protected static Windows.UI.Color C(byte r, byte g, byte b) => ColorHelper.FromArgb(255, r, g, b);
 
-        protected TextBlock Text(string s, bool muted = false) => new()
+        protected TextBlock Text(string s, bool mute = false, bool wrap = true, bool bold = false) => new()
         {
             Text = s,
-            TextWrapping = TextWrapping.Wrap,
-            Foreground = muted ? Muted : Fg,
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = mute ? Muted : Fg,
             FontFamily = T.IsRetro ? T.Font : new FontFamily("Segoe UI Variable Text"),
             FontSize = T.IsRetro ? T.FontSize : 14,
         };
@@ -173,7 +174,7 @@ public sealed partial class DialogHost : Grid
 
         /// <summary>Renders <c>before[hot]after</c> with the hot letter underlined; plain text when
         /// <paramref name="hot"/> is outside the label.</summary>
-        protected static void SetLabel(TextBlock tb, string before, string label, int hot, string after)
+        protected static void SetLabel(TextBlock tb, string before, string label, int hot, string after = "")
         {
             // Cleared first so a relabel does not append to the old inlines.
             tb.Inlines.Clear();

@@ -164,7 +164,7 @@ public sealed partial class DialogHost : Grid
                 var line = Text("", mute: true);
                 Body.Children.Add(line);
                 var cancel = new CancellationTokenSource();
-                var dq = DispatcherQueue.GetForCurrentThread();
+                var dq = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
                 // Cancelling on completion stops the live source, and the queued setter below
                 // checks the token again. An update queued just before the box closed therefore
                 // never writes to a line that is already gone.

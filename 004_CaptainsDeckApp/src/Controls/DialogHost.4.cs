@@ -10,11 +10,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using CaptainsDeck.App.Input;
-using CaptainsDeck.App.Services;
 using CaptainsDeck.App.Theming;
 using CaptainsDeck.Core.Git;
-using CaptainsDeck.Core.Key;
-using CaptainsDeck.Core.State;
 
 namespace CaptainsDeck.App.Controls;
 

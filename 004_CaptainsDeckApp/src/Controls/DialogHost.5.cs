@@ -1,14 +1,7 @@
 using CaptainsDeck.App.Terminal;
 using CaptainsDeck.App.Theming;
-using CaptainsDeck.Core.Anchors;
-using CaptainsDeck.Core.ConfigOps;
-using CaptainsDeck.Core.Contracts;
 using CaptainsDeck.Core.Git;
-using CaptainsDeck.Core.Json;
-using CaptainsDeck.Core.Launching;
-using CaptainsDeck.Core.Paths;
 using CaptainsDeck.Core.Search;
-using CaptainsDeck.Core.Security;
 using CaptainsDeck.Core.Text;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -31,7 +24,7 @@ public sealed partial class DialogHost : Grid
 {
     // -- GIT PANEL ---------------------------------------------------------
 
-    public sealed class GitPanelBox : BoxBase
+    public sealed partial class GitPanelBox : BoxBase
     {
         public sealed record Actions(
             Func<GitChange, bool, Task<GitRepoStatus>> Stage,
@@ -46,7 +39,7 @@ public sealed partial class DialogHost : Grid
     
     // -- THE ONE PICKER ----------------------------------------------------
 
-    public sealed class PickerBox : BoxBase
+    public sealed partial class PickerBox : BoxBase
     {
         private readonly PickerSpec _spec;
         private readonly TextBox _input;
@@ -77,7 +70,7 @@ public sealed partial class DialogHost : Grid
         public TaskCompletionSource<PickerResult> Completion { get; } = new();
 
         public PickerBox(DialogHost host, PickerSpec spec, ThemeBrushes t)
-            : base(host, spec.Title, [], 0, false, t, spec.Width, scrollable: false)
+            : base(host, spec.Title, [], 0, false, t, spec.Width, letterKeys: false)
         {
             _spec = spec;
 
@@ -147,7 +140,7 @@ public sealed partial class DialogHost : Grid
             }
             Body.Children.Add(_rows);
 
-            _hint = Text(spec.Hint ?? "", muted: true);
+            _hint = Text(spec.Hint ?? "", mute: true);
             _hint.FontSize = t.IsRetro ? t.FontSize : 12;
             Body.Children.Add(_hint);
 
@@ -254,7 +247,7 @@ public sealed partial class DialogHost : Grid
             var cts = _queryCts = new CancellationTokenSource();
             // Captured here on the UI thread, because a thread-pool thread has no dispatcher queue
             // of its own.
-            var dq = DispatcherQueue.GetForCurrentThread();
+            var dq = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
             var source = _spec.Source;
             _ = Task.Run(() =>
             {

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using CaptainsDeck.App.Input;
 using CaptainsDeck.App.Theming;
-using CaptainsDeck.App.Views;
 using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Search;
 using Microsoft.UI;
@@ -147,7 +146,7 @@ public sealed partial class DialogHost : Grid
         private readonly TextBlock _status;
 
         public ReportBox(DialogHost host, ReportSpec spec, ThemeBrushes t, double width, double height)
-            : base(host, spec.Title, new[] { "Copy", "Save…", "Close" }, 2, createPromptFirst: false, t: t, width: width, surfaceTabs: true)
+            : base(host, spec.Title, new[] { "Copy", "Save…", "Close" }, 2, danger: false, t: t, width: width, letterKeys: true)
         {
             _spec = spec;
             if (spec.Note != null) Body.Children.Add(Text(spec.Note, wrap: true));
@@ -176,7 +175,7 @@ public sealed partial class DialogHost : Grid
         public override string Describe()
             => $"{_spec.Title} (report): {_spec.Text.Split('\n').Length} lines: {(_spec.Text.Length > 700 ? _spec.Text[..700] + "…" : _spec.Text).ReplaceLineEndings(" ⏎ ")}" +
                (_status.Visibility == Visibility.Visible ? " | " + _status.Text : "") +
-               " | buttons=[" + string.Join(", ", Buttons.Select(b => b.Label)) + "]";
+               " | buttons=[" + string.Join(", ", Buttons.Select(b => b.Text)) + "]";
 
         private void Say(string s) { _status.Text = s; _status.Visibility = Visibility.Visible; }
         protected override async void Activate(int index)
@@ -184,14 +183,24 @@ public sealed partial class DialogHost : Grid
             switch (index)
             {
                 case 0:
-                    Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(new Windows.ApplicationModel.DataTransfer.DataPackage { RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy }
+                    // A caller's own copy (a plugin report through the shell clipboard) wins over
+                    // the WinRT clipboard.
+                    if (_spec.Copy is { } copy) await copy(_spec.Text);
+                    else Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(new Windows.ApplicationModel.DataTransfer.DataPackage { RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy }
                         .With(p => p.SetText(_spec.Text)));
                     Say("Copied.");
                     break;
                 case 1:
                     try
                     {
-                        var dir = CaptainsDeck.Core.System.AppData.Root;
+                        // A caller's own save asks where; null from it means the picker was
+                        // cancelled and nothing is said.
+                        if (_spec.Save is { } save)
+                        {
+                            if (await save(_spec.Text) is { } chosen) Say("Saved to " + chosen);
+                            break;
+                        }
+                        var dir = Path.GetDirectoryName(CaptainsDeck.Core.Settings.SettingsStore.DefaultPath)!;
                         Directory.CreateDirectory(dir);
                         // The stamp is to the second. Two saves of the same title within one
                         // second write the same path, and WriteAllText overwrites it.
@@ -202,8 +211,10 @@ public sealed partial class DialogHost : Grid
                         var safe = string.Concat(_spec.Title.Select(c => char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : '-')).Trim('-');
                         var path = Path.Combine(dir, $"{(safe.Length > 0 ? safe : "report")}-{stamp}.txt");
                         File.WriteAllText(path, _spec.Text);
-                        Say("Saved to " + CaptainsDeck.Core.System.AppData.Tildified(path));
-                        CaptainsDeck.Core.System.System.ShowInFolder(path);
+                        // The profile folder is shown as ~ so the line stays short.
+                        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                        Say("Saved to " + (home.Length > 0 && path.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? "~" + path[home.Length..] : path));
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = false });
                     }
                     catch (Exception ex) { Say($"Could not save: {ex.Message}"); }
                     break;
@@ -247,8 +258,8 @@ public sealed partial class DialogHost : Grid
         private readonly TextBlock _problem;
 
         public SearchBox(DialogHost host, SearchOptions o, ThemeBrushes t)
-            : base(host, "Find files", new[] { "Search", "Cancel" }, 0, createPromptFirst: false, t: t,
-                   width: t.IsRetro ? 900 : 760, surfaceTabs: false)
+            : base(host, "Find files", new[] { "Search", "Cancel" }, 0, danger: false, t: t,
+                   width: t.IsRetro ? 900 : 760, letterKeys: false)
         {
             _root = Input(o.Root);
             _names = Input(o.Names);
@@ -350,7 +361,7 @@ public sealed partial class DialogHost : Grid
                 IncludeHidden = _hidden.IsChecked == true, RespectIgnoreFiles = _ignore.IsChecked == true, MinSize = min, MaxSize = max, ModifiedAfterUtc = modified };
         }
 
-        public TaskCompletionSource<SearchOptions> Completion { get; } = new();
+        public TaskCompletionSource<SearchOptions?> Completion { get; } = new();
         /// <summary>Ctrl+Enter asks for the results to open in the other pane.</summary>
         public bool ToOtherPane { get; private set; }
 

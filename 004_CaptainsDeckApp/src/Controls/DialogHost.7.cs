@@ -65,7 +65,7 @@ public sealed partial class DialogHost : Grid
                             // The boxes that narrow what the list shows ask the host of every
                             // word in the search, exactly as they do while a list is on screen.
                             inside = table.Placeholder != null ? table.Rows(query).Count
-                                : table.Rows("").Count(row => Match($"{row.Label} {row.Value}"));
+                                : table.Rows("").Count(row => Match(string.Join(" ", row.Cells.Take(2))));
                         }
                         catch (Exception e)
                         {

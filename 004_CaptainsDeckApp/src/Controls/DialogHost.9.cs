@@ -365,7 +365,7 @@ public sealed partial class DialogHost : Grid
         private sealed class ButtonsStop : Stop
         {
             public int Index;
-            public List<(Border Chrome, TextBlock Label, string Name, int Page, Func<Task>? Action, Func<bool>? Enabled, string Hotkey)> Items = new();
+            public List<(Border Row, TextBlock Label, string Name, int Hot, Func<Task> Run, Func<bool>? Enabled, string? Help)> Items = new();
         }
         private sealed class RowView { public required Border Chrome; public FontIcon? Check; public TextBlock? CheckText; public List<TextBlock> Cells = new(); }
         private sealed class TableStop : Stop
@@ -443,7 +443,7 @@ public sealed partial class DialogHost : Grid
             Body.Children.Add(_header); Body.Children.Add(_rowsPanel);
             Body.Children.Add(Text("Space tick / untick · a all shown · n none shown · 1 all · 2 → · 3 ← · 4 new · 5 newer · 6 need a look · Enter synchronize · Esc cancel", true));
             // Nothing to copy, but conflicts to look at: show them rather than a bare dialog.
-            _filter = _rows.Count == 0 && conflicts.Count > 0 ? Filter.NeedsLook : Filter.All;
+            _filter = _rows.Count == 0 && conflicts.Count > 0 ? Filter.Conflicts : Filter.All;
             Apply();
         }
     }

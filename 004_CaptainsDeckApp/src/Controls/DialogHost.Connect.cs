@@ -102,7 +102,7 @@ public sealed partial class DialogHost
             if (kind == ConnectStatus.Error && Stfp.ProblemField(text) is { } key)
             {
                 // At low priority, so the focus lands after the current pass has settled.
-                Root.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => FocusField(key));
+                Root.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => FocusField(key));
             }
         }
 

@@ -30,7 +30,7 @@ public sealed partial class DialogHost
         private readonly List<Row> _rows = [];
         // The collapsible sections the user has opened, kept here so they stay open across relayouts.
         private readonly HashSet<string> _openSections = [];
-        private List<(string Text, object Item)> _savedItems = [];
+        private List<(string Text, object Tag)> _savedItems = [];
 
         public TaskCompletionSource<bool> Completion { get; } = new();
 

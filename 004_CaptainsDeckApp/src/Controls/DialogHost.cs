@@ -117,7 +117,7 @@ public sealed partial class DialogHost : Grid
     public bool ShowSettingsPage(string which) =>
         _stack.Count > 0 && _stack[^1] is SettingsBox s && s.ShowPage(which);
 
-    public Task<PickerResult?> PickAsync(PickerSpec spec)
+    public Task<PickerResult> PickAsync(PickerSpec spec)
     {
         var box = new PickerBox(this, spec, _theme);
         Push(box);
@@ -192,13 +192,6 @@ public sealed partial class DialogHost : Grid
         var box = new ReportBox(this, spec, _theme, Math.Clamp(ActualWidth - 80, 420, 1000), wantH);
         Push(box);
         return box.Completion.Task;
-    }
-
-    public async Task<(SearchOptions Options, bool WantsClean)> ShowSearchAsync(SearchOptions initial)
-    {
-        var box = new SearchBox(this, initial, _theme);
-        Push(box);
-        return await box.Completion.Task;
     }
 
     public Task<bool> ShowSettingsAsync(SettingsSpec spec)

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using CaptainsDeck.App.Theming;
-using static CaptainsDeck.App.Controls.Ansi;
 
 namespace CaptainsDeck.App.Controls;
 

@@ -4,6 +4,9 @@ using System.Threading.Tasks;
 
 namespace CaptainsDeck.App.Controls;
 
+/// <summary>One entry of a settings page; the box draws each kind its own way.</summary>
+public abstract record SettingsElement;
+
 /// <summary>
 /// Value, IsOn, Options and Enabled are delegates rather than stored values, so each call can
 /// reflect the setting's current state.

@@ -1,16 +1,11 @@
 using System.Diagnostics;
-using CaptainsDeck.App.Activity;
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.App.Views;
-using CaptainsDeck.Core.Commands;
-using CaptainsDeck.Core.FileSystems;
 using CaptainsDeck.Core.IO;
 using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Operations;
 using CaptainsDeck.Providers.Admin;
 using CaptainsDeck.Providers.Remote;
-using CaptainsDeck.Providers.Zip;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

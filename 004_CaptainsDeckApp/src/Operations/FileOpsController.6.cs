@@ -1,8 +1,5 @@
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.App.Support;
-using CaptainsDeck.Core.FileSystem;
-using CaptainsDeck.Core.History;
 using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Operations;
 using CaptainsDeck.Core.Panes;

@@ -11,16 +11,9 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-using CaptainsDeck.Core.Archives;
-using CaptainsDeck.Core.Background;
-using CaptainsDeck.Core.Checksum;
 using CaptainsDeck.Core.Compare;
-using CaptainsDeck.Core.Filters;
-using CaptainsDeck.Core.FileList;
 using CaptainsDeck.Core.Models;
-using CaptainsDeck.Core.Names;
 using CaptainsDeck.Core.Operations;
-using CaptainsDeck.Core.Remote;
 using CaptainsDeck.Core.Rename;
 using CaptainsDeck.Providers.Local;
 using CaptainsDeck.Providers.Remote;
@@ -41,7 +34,6 @@ using Windows.UI;
 
 using WinRT.Interop;
 
-using Thumbnail = CaptainsDeck.Providers.Local.Thumbnails;
 namespace CaptainsDeck.App.Operations;
 
 /// <summary>

@@ -3,7 +3,6 @@ using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
 using CaptainsDeck.Core.Licensing;
 using CaptainsDeck.Core.Packing;
-using CaptainsDeck.Core.Providers;
 
 namespace CaptainsDeck.App.Operations;
 

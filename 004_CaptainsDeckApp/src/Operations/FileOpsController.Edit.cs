@@ -1,3 +1,4 @@
+using CaptainsDeck.App.Controls;
 using CaptainsDeck.Core.Compare;
 using CaptainsDeck.Core.Licensing;
 using CaptainsDeck.Core.Models;

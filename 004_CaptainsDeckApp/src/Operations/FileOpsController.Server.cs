@@ -1,7 +1,6 @@
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
 using CaptainsDeck.Core.Models;
-using CaptainsDeck.Core.Utils;
 using CaptainsDeck.Providers.Local;
 using CaptainsDeck.Providers.Remote;
 

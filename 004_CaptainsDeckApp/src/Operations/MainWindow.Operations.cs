@@ -2,12 +2,9 @@ using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.Core.Clipboard;
-using CaptainsDeck.Core.Commands;
 using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Search;
 using CaptainsDeck.Core.Settings;
-using CaptainsDeck.Core.Tabs;
 using CaptainsDeck.Providers;
 using CaptainsDeck.Providers.Local;
 

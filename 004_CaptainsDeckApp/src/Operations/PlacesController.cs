@@ -197,7 +197,7 @@ public sealed class PlacesController
         var path = result.Action switch
         {
             PickerAction.Pick => result.Item?.Tag as string,
-            PickerAction.Text => result.Text,
+            PickerAction.Free => result.Text,
             _ => null,
         };
         if (!string.IsNullOrWhiteSpace(path)) await GoAsync(path);
