@@ -95,7 +95,7 @@ public interface ILicenseStore
     /// A null return means no license is held.
     /// </summary>
     LicenseRecord? LoadLicense();
-    void SaveLicense(LicenseRecord record);
+    void SaveLicense(LicenseRecord? record);
     /// <summary>
     /// A null return means no trial is held.
     /// </summary>
@@ -122,7 +122,7 @@ public sealed class MemoryLicenseStore : ILicenseStore
     /// Replaces any earlier record outright: the last save wins, nothing is merged, and nothing
     /// outlives this object.
     /// </summary>
-    public void SaveLicense(LicenseRecord record) => License = record;
+    public void SaveLicense(LicenseRecord? record) => License = record;
     public TrialRecord? LoadTrial() => Trial;
     /// <summary>
     /// Same rule as licenses: the latest trial replaces the previous one.
@@ -139,7 +139,7 @@ public sealed record LicenseKeyInfo(
     string Status,
     int ActivationLimit,
     int ActivationUsage,
-    string ExpiresAt);
+    string? ExpiresAt);
 
 /// <summary>The store, product and variant a purchase was for.</summary>
 public sealed record LicenseMeta(
@@ -155,7 +155,7 @@ public sealed record LicenseMeta(
 public sealed record LicenseReply(
     bool Reached,
     bool Ok,
-    string Error,
+    string? Error,
     LicenseKeyInfo? Key,
     LicenseMeta? Meta,
     string? InstanceId)

@@ -4,17 +4,6 @@ namespace CaptainsDeck.Core.Licensing;
 public enum LicenseKind { Trial, TrialExpired, Licensed, Invalid }
 
 /// <summary>
-/// Loads return nullable records, so callers must handle a missing license or trial.
-/// </summary>
-public interface ILicenseStore
-{
-    LicenseRecord? LoadLicense();
-    void SaveLicense(LicenseRecord record);
-    TrialRecord? LoadTrial();
-    void SaveTrial(TrialRecord record);
-}
-
-/// <summary>
 /// The network calls, behind an interface so the license flow can be driven
 /// without the network.
 /// </summary>

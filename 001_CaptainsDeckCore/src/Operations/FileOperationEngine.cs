@@ -231,7 +231,7 @@ public sealed partial class FileOperationEngine : IOperationRunner
 				}))
 				{
 					result.TopLevelTargets.Add(target);
-					result.TopLevel.Add((source, target, move));
+					result.TopLevel.Add((source, target, true));
 					_doneFiles++;
 				}
 			}

@@ -47,7 +47,7 @@ public sealed class FileListModel
 
     private void Regroup() =>
         // Grouping runs only when the sort defines a group key.
-        Layout = Sort.Group == GroupKey.None || _items.Length == 0
+        Layout = Sort.Group == GroupBy.None || _items.Length == 0
             ? GroupLayout.None
             : new GroupLayout(new Grouper(Sort.Group, DateTime.Now).Build(_items));
     public bool ShowHidden { get; private set; }

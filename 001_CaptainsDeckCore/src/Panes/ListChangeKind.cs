@@ -1,7 +1,5 @@
 namespace CaptainsDeck.Core.Panes;
 
-using CaptainsDeck.Core.Models;
-
 /// <summary>
 /// Reset is the zero value, so default(ListChangeKind) means Reset.
 /// </summary>

@@ -41,7 +41,7 @@ public sealed class FileIndex
     {
         // Root always ends in a backslash, so slicing it off leaves no leading separator: root
         // "C:\src\" and "C:\src\a\b.cs" give "a\b.cs".
-        Root = root.EndsWith('\\') ? root : root + "\\";
+        Root = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
         IncludeHidden = includeHidden;
         Max = max;
     }
@@ -118,7 +118,7 @@ public sealed class FileIndex
             {
                 string full = x.ToFullPath();
                 string rel = full.Length > rootLen ? full[rootLen..] : x.FileName.ToString();
-                return x.IsDirectory ? rel + '\\' : rel;
+                return x.IsDirectory ? rel + Path.DirectorySeparatorChar : rel;
             },
             options)
         {
@@ -179,7 +179,7 @@ public sealed class FileIndex
         }
 
         bool hasPath = pattern.Contains('\\') || pattern.Contains('/');
-        string matchPattern = pattern.Replace('/', '\\');
+        string matchPattern = pattern.Replace('/', Path.DirectorySeparatorChar);
 
         // Cheap pre-filter: every query char must appear in order somewhere
         // in the entry before the fuzzy engine scores it. One ordered scan
@@ -201,8 +201,8 @@ public sealed class FileIndex
                 continue;
             }
 
-            string display = entry.TrimEnd('\\');
-            int lastSep = display.LastIndexOf('\\');
+            string display = entry.TrimEnd(Path.DirectorySeparatorChar);
+            int lastSep = display.LastIndexOf(Path.DirectorySeparatorChar);
             string baseName = lastSep >= 0 ? display[(lastSep + 1)..] : display;
 
             int score = hasPath
@@ -214,7 +214,7 @@ public sealed class FileIndex
                 continue;
             }
 
-            int depth = display.Count(c => c == '\\');
+            int depth = display.Count(c => c == Path.DirectorySeparatorChar);
             // The penalty is 8 points per separator, capped at 200: "a\b\c.cs" loses 16. The
             // positive check above runs first, so a deep entry can be kept at zero or below.
             score -= Math.Min(200, depth * 8);

@@ -284,12 +284,12 @@ public static class FileSearch
     /// <summary>
     /// Encoding for grep: detected by <see cref="TextSniffer.DetectEncoding"/> from the file's head, with
     /// the current ANSI code page as the fallback; null (the file is skipped) when the sniffer flags
-    /// the content as UTF-16LE.
+    /// the content as binary.
     /// </summary>
     public static Func<byte[], Encoding?> DefaultEncoding { get; set; } = b =>
     {
-        Encoding enc = TextSniffer.DetectEncoding(b, out bool forceUtf16le,
-            CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
-        return forceUtf16le ? null : enc;
+        Encoding enc = TextSniffer.DetectEncoding(b, out bool binary,
+            CultureInfo.CurrentCulture.TextInfo.ANSICodePage, Array.Empty<int>());
+        return binary ? null : enc;
     };
 }

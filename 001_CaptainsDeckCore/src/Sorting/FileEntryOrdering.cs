@@ -12,6 +12,6 @@ public enum FolderPlacement { First, Mixed, Last }
 public enum GroupBy { None, Kind, Date, Size }
 
 /// <summary>
-/// Numbering starts at 1, so default(FileKind) matches no named kind.
+/// Folder is the zero value: folders group first, ahead of every file kind.
 /// </summary>
-public enum FileKind { Image = 1, Video, Audio, Document, Archive, Code, Program, Other }
+public enum FileKind { Folder = 0, Image = 1, Video, Audio, Document, Archive, Code, Program, Other }

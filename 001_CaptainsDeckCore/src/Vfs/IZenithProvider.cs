@@ -11,7 +11,7 @@ public interface IZenithProvider
     string Id { get; }
     bool CanHandle(string path);
     IReadOnlyList<FileItem> List(string path, CancellationToken cancellationToken);
-    string GetParent(string path);
+    string? GetParent(string path);
     string GetDisplayName(string path);
     IReadOnlyList<(string Name, string Path)> GetBreadcrumbs(string path);
     /// <summary>The filesystem path to address the entry at <paramref name="path"/>:
@@ -20,7 +20,7 @@ public interface IZenithProvider
     /// that need a path real programs or the OS shell can handle — opening,
     /// extraction, temp-folder semantics — go through here, never through the
     /// display path, which may carry a scheme the OS doesn't know.</summary>
-    string GetLocalPath(string path);
+    string? GetLocalPath(string path);
 
     /// <summary>Watches <paramref name="path"/> for changes, invoking
     /// <paramref name="onChange"/> (possibly repeatedly, possibly on a background
