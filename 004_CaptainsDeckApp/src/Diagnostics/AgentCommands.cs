@@ -429,7 +429,7 @@ public sealed class AgentCommands
             case "renamefield":
                 return _window.Dialogs.SetRenameField(arg1, arg2) ? "ok" : "no rename dialog";
             case "activityclick":
-                _window.Ops.ReopenProgress();
+                _window.Ops.ShowFor();
                 return "ok";
             case "activity":
                 return _window.Activity.Describe();
@@ -487,12 +487,12 @@ public sealed class AgentCommands
             case "jobs":
                 if (arg1 == "cancel" && int.TryParse(arg2, out var cancelId))
                 {
-                    _window.Ops.CancelJob(cancelId);
+                    _window.Ops.CancelToken(cancelId);
                     // Lets the cancellation show up in the job list before the list is described.
                     await Task.Delay(300);
                 }
                 if (arg1 == "show" && int.TryParse(arg2, out var showId))
-                    _window.Ops.ReopenProgress(showId);
+                    _window.Ops.ShowFor(showId);
                 return _window.Ops.DescribeJobs();
             case "preview":
                 return _window.Preview.Describe();

@@ -22,13 +22,13 @@ public sealed partial class FileOpsController
     /// folders are asked about separately; an answer for all holds for the rest of the batch.
     /// Returns null if the existing names are unknown or the batch is cancelled.
     /// </summary>
-    private async Task<ServerTargets> PlanServerTransfersAsync(IRemoteSession session,
-        string? remoteInner, List<FileItem> items, SidePicker picker, string serverTitle)
+    private async Task<ServerTargets?> PlanServerTransfersAsync(IRemoteSession session,
+        string remoteInner, List<FileItem> items, string serverTitle)
     {
         var remote = serverTitle + " (" + remoteInner + ")";
         var plan = new ServerTargets();
         var there = await ExistingOnServerAsync(session, remoteInner, items);
-        if (there is null) return null!;
+        if (there is null) return null;
         var clashes = items.Where(i => there.Contains(i.Name)).ToList();
         // Ordinal, so names differing only in case count as different; TryAdd keeps the first
         // entry when the listing repeats a name.
@@ -37,7 +37,7 @@ public sealed partial class FileOpsController
         {
             try
             {
-                foreach (var e in await Task.Run(() => session.ListAsync(remoteInner!)))
+                foreach (var e in await Task.Run(() => session.ListAsync(remoteInner)))
                     listing.TryAdd(e.Name, e);
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException
@@ -91,11 +91,11 @@ public sealed partial class FileOpsController
                 }
                 switch (fd.Choice)
                 {
-                    case FolderChoice.Cancel: return null!;
+                    case FolderChoice.Cancel: return null;
                     // Counted as skipped by rule only when the answer came from an earlier
                     // apply-to-all or a policy, not from a question asked for this item.
                     case FolderChoice.Skip: if (!decided) plan.SkippedByRule++; continue;
-                    case FolderChoice.Replace: plan.Replace.Add(item); break;
+                    case FolderChoice.MergeReplace: plan.Replace.Add(item); break;
                     // Merge goes into the existing folder under the same name, so it needs neither
                     // a replace nor a new name.
                     case FolderChoice.Merge: break;
@@ -133,7 +133,7 @@ public sealed partial class FileOpsController
                 case ConflictChoice.Skip:
                     if (!d) plan.SkippedByRule++;
                     continue;
-                case ConflictChoice.SkipIfNewer:
+                case ConflictChoice.OverwriteIfNewer:
                     // Skips when the local copy is no newer than the server's. With no listing
                     // entry the remote date is unknown, so the file is replaced.
                     if (r is not null && item.ModifiedUtc <= r.ModifiedUtc) { if (!d) plan.SkippedByRule++; continue; }
@@ -146,7 +146,7 @@ public sealed partial class FileOpsController
                         ? nm : FreeName(item.Name, false, n => names.Contains(n));
                     break;
                 case ConflictChoice.Cancel:
-                    return null!;
+                    return null;
             }
             plan.Items.Add(item);
         }
@@ -159,10 +159,10 @@ public sealed partial class FileOpsController
     // carried out: the normal engine, or the admin client when admin mode is on. What differs
     // between a copy, a move, a delete, an extraction and a download (the operation, where to
     // and what to call it) comes in the delegate and the log kind.
-    private async Task<OperationResult> RunOperationAsync(string target, string title,
+    private async Task<OperationResult?> RunAsync(string title, string? target,
         Func<IOperationRunner, Task<OperationResult>> start,
         IReadOnlyList<string>? sources = null,
-        IOperationRunner? runner = null, string? logKind = null, Flow? flow = null)
+        string? logKind = null, IOperationRunner? runner = null, Flow? flow = null)
     {
         // The admin offer is one-shot: it is cleared on every call, so it applies only to this
         // operation, and only when no runner was given.
@@ -180,7 +180,7 @@ public sealed partial class FileOpsController
         var job = new Job { Id = ++_jobIds, Title = title, Target = target, OffersAdmin = adminOffer,
             Background = flow?.Background ?? false,
             Label = sources is { Count: > 0 } ? title + " " + OperationLog.Describe(sources) : title };
-        if (!await EnterAsync(job, takesTransfer: true, takesAdmin: runner is AdminClient)) return null!;
+        if (!await EnterAsync(job, slot: true, admin: runner is AdminClient)) return null;
         try
         {
             var engine = runner ?? new FileOperationEngine(_fs, new UiPrompt(this, job),
@@ -188,9 +188,11 @@ public sealed partial class FileOpsController
             // The admin client is shared, so its prompt is pointed at this job each time.
             if (runner is AdminClient admin) admin.Prompt = new UiPrompt(this, job);
             var clock = Stopwatch.StartNew();
-            long pausedAtStart = TransferControl.PausedSeconds;
-            job.UpdateBox = bx => bx.Status = Rate(clock, pausedAtStart);
-            job.Status = () => (0, Label(clock, pausedAtStart));
+            double pausedAtStart = TransferControl.PausedSeconds;
+            // The engine's snapshot drives both the box and the Activity line; paused time
+            // doesn't count as time taken.
+            job.UpdateBox = bx => UpdateProgress(bx, engine.Snapshot, target, Active(clock, pausedAtStart));
+            job.Status = () => (engine.Snapshot.Fraction, Label(engine.Snapshot, Active(clock, pausedAtStart)));
             Place(job);
             Cts = job.Cts;
             var task = start(engine);
@@ -220,7 +222,7 @@ public sealed partial class FileOpsController
             // A background job has no box, so its end is reported as a hint on the active pane.
             if (job.Background)
                 _window.ActivePane.ShowHint($"{job.Title}"
-                    + (r.Cancelled ? " cancelled" : " finished"), success: true);
+                    + (r.Cancelled ? " cancelled" : " finished"), persist: true);
             return r;
         }
         finally

@@ -10,10 +10,10 @@ public sealed partial class FileOpsController
 
     // Splits the cursor's file into parts the user sizes, written into the other pane's folder. Done on the
     // background executor with progress + cancel (an ISO can be multi-GB).
-    public async Task SplitFileAsync()
+    public async Task SplitAsync()
     {
         PaneView fromPane = _window.ActivePane;
-        PaneItem? item = fromPane.Model?.CursorItem;
+        FileItem? item = fromPane.Model?.CursorItem;
         string? sourcePath = fromPane.ActiveTab?.Provider.GetLocalPath(fromPane.ActiveTab.Path);
         if (item == null || item.IsDirectory || item.IsParentEntry || sourcePath == null)
         {
@@ -48,7 +48,7 @@ public sealed partial class FileOpsController
             if (again.Button != 0) return;
         }
 
-        List<string>? parts = await RunRemoteAsync("Splitting", (report, ct) => FileSplitter.Split(item.FullPath, target, partSize, report, ct));
+        List<string>? parts = await RunRemoteAsync("Splitting", (report, ct) => FileSplitter.Split(item.FullPath, partSize, target, b => report(item.Name, b), ct));
         if (parts == null) return; // cancelled
         OperationLog.Record("Split", $"Split '{item.Name}' into {parts.Count} parts", [item.FullPath], target, parts.Count, item.Size, 0, false);
 

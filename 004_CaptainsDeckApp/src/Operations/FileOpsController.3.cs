@@ -262,7 +262,7 @@ public sealed partial class FileOpsController
                 break;
             case "delete":
                 // Holding Shift when picking delete skips the Recycle Bin.
-                await WithSelection(names, () => DeleteAsync(bypassRecycleBin: pick.ShiftDown));
+                await WithSelection(names, () => DeleteAsync(permanently: pick.ShiftDown));
                 break;
             case "copy":
                 await WithSelection(names, () => CopyToClipboardAsync(cut: false));
@@ -315,7 +315,7 @@ public sealed partial class FileOpsController
             // folder.
             pick = await ShellContextMenu.ShowAsync(_hwnd,
                 isDrive ? path : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                [path], sx, sy, extras, []);
+                [path], sx, sy, extras, new HashSet<string>());
         }
         catch (Exception ex) when (ex is COMException or ArgumentException or FileNotFoundException)
         {
@@ -576,7 +576,7 @@ public sealed partial class FileOpsController
         return string.Join(" and ", parts);
     }
 
-    private async Task RefreshPaneShowing(string directory, string? focusPath)
+    private async Task RefreshPaneShowing(string directory, string? focusPath = null)
     {
         foreach (var p in new[] { _window.InactivePane, _window.ActivePane })
         {

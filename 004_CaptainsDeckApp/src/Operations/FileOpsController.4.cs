@@ -41,7 +41,7 @@ public sealed partial class FileOpsController
         }
         // One non-zip archive among the chosen ones puts the whole batch behind the licence check,
         // and a refusal ends it without a message from here.
-        if (archives.Any(a => Archives.ProviderFor(a) is not ZipProvider) && !_window.License.Require(Core.Licensing.ProFeature.NonZipActions)) return;
+        if (archives.Any(a => Archives.ProviderFor(a) is not ZipProvider) && !_window.License.Require(Core.Licensing.ProFeature.Archives)) return;
 
         var temp = NewTempDir("extract-here");
         try
@@ -130,7 +130,7 @@ public sealed partial class FileOpsController
     // ---- jobs: several file operations in flight, one box in front -------
 
     /// <summary>Bring a running job's progress back into view (from Jobs).</summary>
-    public void ReopenProgress(int id = 0)
+    public void ShowFor(int id = 0)
     {
         // Id 0 means the first background job that is actually running; queued ones are skipped.
         var job = id == 0 ? _jobs.FirstOrDefault(j => j.Background && !j.Queued) : _jobs.FirstOrDefault(j => j.Id == id);
@@ -140,7 +140,7 @@ public sealed partial class FileOpsController
     /// <summary>
     /// An unknown id does nothing.
     /// </summary>
-    public void CancelJob(int id) => _jobs.FirstOrDefault(j => j.Id == id)?.Cts.Cancel();
+    public void CancelToken(int id) => _jobs.FirstOrDefault(j => j.Id == id)?.Cts.Cancel();
     public int ActiveJobs => _jobs.Count;
 
     /// <summary>Ask every job to stop and wait up to five seconds for them to go.</summary>
@@ -207,10 +207,10 @@ public sealed partial class FileOpsController
     /// <summary>Wait for the job's slot(s); false if the job was cancelled first.</summary>
     private async Task<bool> EnterAsync(Job job, bool slot, bool admin)
     {
-        // A setting of 0 or less means no limit; otherwise it is capped by MenuRefresh. It is
+        // A setting of 0 or less means no limit; otherwise it is capped at MaxParallelTransfers. It is
         // recomputed on every entry, so a changed setting applies from the next job.
         _slots.Limit = _window.Settings.Current.MaxTransfers <= 0 ? int.MaxValue
-            : Math.Min(_window.Settings.Current.MaxTransfers, MenuRefresh);
+            : Math.Min(_window.Settings.Current.MaxTransfers, MaxParallelTransfers);
         // Added before waiting, so a queued job is listed and can be cancelled from the Activity
         // tab.
         _jobs.Add(job);
@@ -378,7 +378,7 @@ public sealed partial class FileOpsController
             // created link.
             Undo.Push(
                 new UndoEntry($"Make {what}" + (made.Count == 1 ? "" : "s"),
-                    made.Select(m => new UndoStep(UndoKind.DeleteCreated, "", m)).ToList()));
+                    made.Select(m => new UndoStep(UndoKind.Copy, "", m)).ToList()));
             pane.Model?.ClearMarks();
             await RefreshPaneShowing(targetDir, made[0]);
             // When the links went to the other pane, the source pane is refreshed too so its
@@ -477,7 +477,7 @@ public sealed partial class FileOpsController
             {
                 Menu("Move to other pane…", () => CopyOrExtractAsync(copy: true, move: true), "F6");
                 if (targets.Count == 1) Menu("Rename…", RenameAsync, "F2");
-                Menu("Delete…", DeleteAsync, "F8");
+                Menu("Delete…", () => DeleteAsync(false), "F8");
             }
             menu.Items.Add(new MenuFlyoutSeparator());
             Menu(targets.Count > 1 ? "Copy names" : "Copy name", () => CopyNamesAsync(pane, targets, full: false));
@@ -503,6 +503,20 @@ public sealed partial class FileOpsController
             foreach (var p in ours) Menu(p.Item.Title, () => _window.PluginsUi.RunMenuItemAsync(p));
         }
         return menu;
+
+        // One row: its key shown at the right, its work run when clicked; a failure is logged
+        // rather than lost in the click handler.
+        void Menu(string label, Func<Task> action, string? key = null)
+        {
+            var row = new MenuFlyoutItem { Text = label };
+            if (key is not null) row.KeyboardAcceleratorTextOverride = key;
+            row.Click += async (_, _) =>
+            {
+                try { await action(); }
+                catch (Exception ex) when (ex is not OutOfMemoryException) { AppLog.Crash("location menu", ex); }
+            };
+            menu.Items.Add(row);
+        }
     }
 
     /// <summary>Copy these lines (names or full paths) to the clipboard.</summary>

@@ -151,7 +151,7 @@ public sealed partial class FileOpsController
         // The undo step carries the created folder, so undoing can remove the folder as well as
         // move the items back.
         RememberTransfer("New folder '" + Path.GetFileName(made) + "' with", true, result,
-            [new UndoStep(UndoKind.Folder, "", made)]);
+            [new UndoStep(UndoKind.NewFolder, "", made)]);
         if (result.Succeeded) pane.Model?.ClearMarks();
         // The cursor goes to the first folder level under the source. For example, with source
         // C:\x and a new folder C:\x\a\b, this keeps "a".
@@ -200,7 +200,7 @@ public sealed partial class FileOpsController
         });
         if (name.Button != 0 || string.IsNullOrWhiteSpace(name.Input)) return;
         string newName = name.Input.Trim();
-        try { FileOperationEngine.ValidateName(newName); }
+        try { FileOperationEngine.ValidateName(newName, allowSeparators: false); }
         catch (ArgumentException ex) { await Error(ex.Message); return; }
 
         OperationResult? result = await RunAsync(move ? "Moving" : "Copying", targetDir,
@@ -261,7 +261,7 @@ public sealed partial class FileOpsController
                 string.Equals(RemoteEndpoint.SplitPath(src.ActiveTab!.Path).Item1,
                     RemoteEndpoint.SplitPath(dst.ActiveTab!.Path).Item1, StringComparison.OrdinalIgnoreCase))
             {
-                await MoveOnServerAsync(src, items, dst);
+                await MoveRemoteToInactivePaneAsync(src, dst, items);
                 return true;
             }
             if (IsRemote(src) && IsRemote(dst)) await ServerToServerAsync(src, items, dst, true);

@@ -16,7 +16,7 @@ public sealed partial class FileOpsController
     /// another; each download goes into its own numbered folder.</summary>
     private async Task RemoteEditAsync(PaneView pane, List<FileItem> files)
     {
-        if (files.Count > MenuRefresh) { await Error("Open up to 10 server files at a time for editing."); return; }
+        if (files.Count > MaxRemoteEdits) { await Error("Open up to 10 server files at a time for editing."); return; }
         // 50 MiB is 52,428,800 bytes. The dialog names only the first large file, and one answer
         // covers all of them.
         var huge = files.Where(f => f.Size > 50L * 1024 * 1024).ToList();
@@ -153,8 +153,8 @@ public sealed partial class FileOpsController
         {
             ConflictPolicy.Overwrite => new ConflictDecision(ConflictChoice.Overwrite, false, null),
             ConflictPolicy.Skip => new ConflictDecision(ConflictChoice.Skip, false, null),
-            ConflictPolicy.Rename => new ConflictDecision(ConflictChoice.Rename, false, null),
-            ConflictPolicy.OverwriteOlder => new ConflictDecision(ConflictChoice.OverwriteOlder, false, null),
+            ConflictPolicy.KeepBoth => new ConflictDecision(ConflictChoice.KeepBoth, false, null),
+            ConflictPolicy.OverwriteIfNewer => new ConflictDecision(ConflictChoice.OverwriteIfNewer, false, null),
             _ => null,
         };
 
@@ -163,9 +163,9 @@ public sealed partial class FileOpsController
         (FolderConflictPolicy)Math.Clamp(_window.Settings.Current.FolderConflictPolicy, 0, 4) switch
         {
             FolderConflictPolicy.Merge => new FolderDecision(FolderChoice.Merge, false, null),
-            FolderConflictPolicy.Replace => new FolderDecision(FolderChoice.Replace, false, null),
+            FolderConflictPolicy.Replace => new FolderDecision(FolderChoice.MergeReplace, false, null),
             FolderConflictPolicy.Skip => new FolderDecision(FolderChoice.Skip, false, null),
-            FolderConflictPolicy.Rename => new FolderDecision(FolderChoice.Rename, false, null),
+            FolderConflictPolicy.KeepBoth => new FolderDecision(FolderChoice.KeepBoth, false, null),
             _ => null,
         };
 

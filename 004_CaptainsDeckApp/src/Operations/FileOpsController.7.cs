@@ -68,8 +68,10 @@ public sealed partial class FileOpsController
     /// Only top-level entries are recorded; the rest are counted as not undoable.</summary>
     private void RememberTransfer(string verb, bool move, OperationResult r, IEnumerable<UndoStep>? first = null)
     {
-        // Only top-level entries get a step; nested ones travel with their parent.
-        List<(string Source, string Dest, bool TopLevel)> topMoved = r.TopLevel.Where(t => t.TopLevel).ToList();
+        // Only top-level entries get a step; nested ones travel with their parent. The engine flags
+        // an entry that landed where nothing was: one merged into a folder that was there is not
+        // taken back, so undo never removes what the user had before.
+        List<(string Source, string Dest, bool TopLevel)> topMoved = r.TopLevel.Where(t => t.Moved).ToList();
         List<UndoStep> steps = (first ?? []).Concat(topMoved.Select(t =>
             new UndoStep(move ? UndoKind.Move : UndoKind.Copy, t.Source, t.Dest))).ToList();
         // A supplied first list is pushed even when no top-level entry moved.
@@ -85,7 +87,7 @@ public sealed partial class FileOpsController
 
     //  Remember a new folder so undo can remove it again.
     private void RememberNewFolder(string made) => Undo.Push(new UndoEntry("New folder '" + Path.GetFileName(made.TrimEnd('\\')) + "'",
-        [new UndoStep(UndoKind.CreateDir, "", made)]));
+        [new UndoStep(UndoKind.NewFolder, "", made)]));
     //  Remember the deleted sources that are really gone, so undo can restore them
     //  from the Recycle Bin.
     private void RememberRecycled(IReadOnlyList<string> sources)
@@ -98,7 +100,7 @@ public sealed partial class FileOpsController
         if (gone.Count == 0) return;
         Undo.Push(new UndoEntry("Delete " + (gone.Count == 1
             ? $"'{Path.GetFileName(gone[0].TrimEnd('\\'))}'" : Items(gone.Count, "1 item")),
-            gone.Select(s => new UndoStep(UndoKind.Recycle, s, "")).ToList()));
+            gone.Select(s => new UndoStep(UndoKind.Delete, s, null)).ToList()));
     }
     /// <summary>UNDO RECYCLING: RESTORE THE ENTRY THE RECYCLE BIN ITSELF RECORDED FOR THIS PATH.</summary>
     private static string? PutBack(string path)
@@ -125,35 +127,48 @@ public sealed partial class FileOpsController
         // Each step's attempt goes through the error prompt, so Retry re-runs it. No job token
         // applies, so an undo can't be cancelled midway.
         string? err = await Undo.UndoAsync((step, ex) => AskOperationErrorAsync(
-            $"undoing '{Path.GetFileName(step.Path.TrimEnd('\\'))}'", CancellationToken.None,
+            $"undoing '{Path.GetFileName(Where(step).TrimEnd('\\'))}': {ex.Message}", CancellationToken.None,
             Attempt: _ => step.Kind switch
             {
-                UndoKind.Move => FileOperations.MoveAsync([(step.Path, step.Path2!)], CancellationToken.None),
-                UndoKind.CreateDir => Task.Run<string?>(() =>
+                // Path is where the item was before, Path2 where the operation put it: undo goes
+                // from Path2 back to Path.
+                UndoKind.Move => FileOperations.MoveAsync([(step.Path2!, step.Path)], CancellationToken.None),
+                UndoKind.NewFolder => Task.Run<string?>(() =>
                 {
                     // A non-zero result is reported as the folder not being empty, since whatever
                     // was put in it later is not part of this undo.
-                    return FileOpsNative.RecycleAll([step.Path], CancellationToken.None) == 0 ? null
+                    return FileOpsNative.RecycleAll([step.Path2!], CancellationToken.None) == 0 ? null
                         : "it is not empty -- what else is in it was created since and is not undone";
                 }),
-                UndoKind.Copy or UndoKind.Recycle => Task.FromResult(step.Path2 is null
-                    ? "restore it in the Recycle Bin's Undelete view (it is tagged, so it is found)"
-                    : FileOperations.ExistsAt(step.Path2) ? null : "is no longer where it was put")
+                // A copy or a link: gone already counts as done; otherwise it goes to the Recycle Bin.
+                UndoKind.Copy => Task.Run<string?>(() => !FileOperations.ExistsAt(step.Path2!) ? null
+                    : FileOpsNative.RecycleAll([step.Path2!], CancellationToken.None) == 0 ? null : "is still where it was put"),
+                // Deleted items come back through the Recycle Bin below, never through a step.
+                _ => Task.FromResult<string?>("restore it in the Recycle Bin's Undelete view (it is tagged, so it is found)")
             }));
         // The verb states what happens NOW even when it failed.
         if (err == null)
         {
-            if (last.Kind == UndoKind.CreateDir) Toast("Removed '" + Path.GetFileName(last.Path.TrimEnd('\\')) + "'");
-            else if (last.Kind == UndoKind.Recycle) { 
-                // The Recycle Bin restore runs only once the recorded steps succeeded. On failure
-                // err holds the reason, which the toast shows after the path.
-                err = PutBack(last.Path); Toast(err == null ? "Restored '" + Path.GetFileName(last.Path.TrimEnd('\\')) + "'" : last.Path + " " + err);
+            if (last.Kind == UndoKind.NewFolder) Toast("Removed '" + Path.GetFileName(Where(last).TrimEnd('\\')) + "'");
+            else if (last.Kind == UndoKind.Delete) { 
+                // The Recycle Bin restore runs only once the recorded steps succeeded, for every
+                // item the delete removed. On failure err holds the reason, which the toast shows
+                // after the path.
+                foreach (var step in u.Steps.Where(s => s.Kind == UndoKind.Delete))
+                    if (PutBack(step.Path) is { } why) { err ??= step.Path + " " + why; }
+                Toast(err ?? "Restored '" + Path.GetFileName(last.Path.TrimEnd('\\')) + "'" + (u.Steps.Count > 1 ? $" and {u.Steps.Count - 1:#,0} more" : ""));
             }
             else { 
-                Toast($"Undid '{Path.GetFileName(last.Path.TrimEnd('\\'))}'"); 
+                Toast($"Undid '{Path.GetFileName(Where(last).TrimEnd('\\'))}'"); 
             }
-        }else Toast("error Undo: " + last.Path +" "+ err);
+        }else Toast("error Undo: " + Where(last) +" "+ err);
+        // What came back shows in both panes.
+        await RefreshPane(_window.ActivePane);
+        await RefreshPane(_window.InactivePane);
     }
+
+    /// <summary>The path a step is about: where the operation put a copy or a new folder, else the item's own place.</summary>
+    private static string Where(UndoStep s) => s.Kind is UndoKind.Copy or UndoKind.NewFolder ? s.Path2 ?? "" : s.Path;
     /// <summary>
     /// These are the characters Windows forbids in a file name.
     /// </summary>
@@ -196,7 +211,7 @@ public sealed partial class FileOpsController
             (long tb, DateTime tm) = Fresh(c.TargetPath, c.TargetSize, c.TargetModifiedUtc);
             return owner.AskFileConflictAsync(Path.GetFileName(c.TargetPath), dir, sb, sm, tb, tm,
                 //  Evaluate the item predicate.
-                n => File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)), join: true);
+                n => File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)), localTarget: true);
         });
 
         //  The file's current size and time, or the reported ones when it can't be read.
@@ -217,7 +232,7 @@ public sealed partial class FileOpsController
             string dir = Path.GetDirectoryName(targetPath) ?? "";
             return owner.AskFolderConflictAsync(Path.GetFileName(targetPath), dir,
                 //  Evaluate the item predicate.
-                n => File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)), join: true);
+                n => File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)), localTarget: true);
         });
 
         /// <summary>Report an error with Retry, Skip, Skip all, and Cancel.</summary>

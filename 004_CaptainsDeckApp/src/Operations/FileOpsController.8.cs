@@ -87,7 +87,7 @@ public sealed partial class FileOpsController
 
     // FileZilla's "Combine files…": the cursor must be one of the numbered parts; every sibling that
     // shares its name up to the .001 is joined in order, against its manifest when there is one.
-    public async Task RunCombineAsync()
+    public async Task CombineAsync()
     {
         var pane = _window.ActivePane;
         var cursor = pane.Model?.CursorItem;
@@ -118,7 +118,7 @@ public sealed partial class FileOpsController
         CaptainsDeck.Core.Split.FileSplitter.CombineResult? result = null;
         var ok = await RunRemoteAsync("Combining", (_, t) =>
         {
-            result = CaptainsDeck.Core.Split.FileSplitter.CombineAt(cursor.FullPath, target, t);
+            result = CaptainsDeck.Core.Split.FileSplitter.Combine(cursor.FullPath, target, null, t);
             // The list is not used here; the outcome travels through result.
             return [];
         });

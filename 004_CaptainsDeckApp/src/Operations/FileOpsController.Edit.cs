@@ -403,7 +403,7 @@ public sealed partial class FileOpsController
         // own step, so Undo restores each old name in one Ctrl+Z.
         List<UndoStep> undo = [.. plan
             .Where(p => p.Changes && !errors.Any(e => string.Equals(e.path, p.Source.FullPath, StringComparison.OrdinalIgnoreCase)))
-            .Select(p => new UndoStep(UndoKind.Rename, p.Source.FullPath,
+            .Select(p => new UndoStep(UndoKind.Move, p.Source.FullPath,
                 Path.Combine(Path.GetDirectoryName(p.Source.FullPath) ?? dir, p.NewName)))];
         Undo.Push(new UndoEntry("Batch rename (" + Items(undo.Count, "1 item") + ")", undo));
         OperationLog.Record("Batch rename", $"Renamed {done} items",

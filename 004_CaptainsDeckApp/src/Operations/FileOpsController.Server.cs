@@ -37,7 +37,7 @@ public sealed partial class FileOpsController
         if (confirm.Button != 0) return;
 
         var to = RemoteProvider.SessionFor(remoteDir);
-        var plan = await PlanServerTargetsAsync(to, remoteInner, dst.ActiveTab.Title, items);
+        var plan = await PlanServerTransfersAsync(to, remoteInner, items, dst.ActiveTab.Title);
         if (plan is null) return;
         items = plan.Items;
         if (plan.SkippedByRule > 0) dst.ShowHint(
@@ -224,7 +224,7 @@ public sealed partial class FileOpsController
         { Buttons = [move ? "Move" : "Upload", "Cancel"], CancelButton = 1, Live = LiveTotals(localPaths, counted) });
         if (confirm.Button != 0) return;
 
-        var plan = await PlanServerTargetsAsync(session, RemoteEndpoint.SplitPath(remoteDir).Item2, dst.ActiveTab.Title, items);
+        var plan = await PlanServerTransfersAsync(session, RemoteEndpoint.SplitPath(remoteDir).Item2, items, dst.ActiveTab.Title);
         if (plan is null) return;
         items = plan.Items;
         if (plan.SkippedByRule > 0) dst.ShowHint(

@@ -68,7 +68,7 @@ public sealed partial class FileOpsController
             await EndAdminAsync("Administrator session ended"); return;
         }
 
-        if (!_window.License.Require(ProFeature.NetworkPanes)) return;
+        if (!_window.License.Require(ProFeature.AdminMode)) return;
         var pick = await _dialogs.ShowAsync(new DialogSpec(
             "Administrator mode",
             "Copy, move, delete, new folder and rename run with administrator rights, without asking again, until the time is up or you click ADMIN in the bottom bar. Windows asks once now (UAC). Every operation goes into the admin log in ProgramData.\n\nFor how long?")
@@ -379,7 +379,7 @@ public sealed partial class FileOpsController
             switch (r.Button)
             {
                 case 0: return new ConflictDecision(ConflictChoice.Overwrite, r.Checked, null);
-                case 1: return new ConflictDecision(ConflictChoice.NewerOnly, r.Checked, null);
+                case 1: return new ConflictDecision(ConflictChoice.OverwriteIfNewer, r.Checked, null);
                 case 2: return new ConflictDecision(ConflictChoice.Skip, r.Checked, null);
                 case 3: return new ConflictDecision(ConflictChoice.KeepBoth, r.Checked, null);
                 case 4:

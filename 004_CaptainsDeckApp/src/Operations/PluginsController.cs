@@ -275,6 +275,9 @@ public sealed class PluginsController
     public IReadOnlyList<PluginManager.MenuItem> MenuItems(IReadOnlyList<FileItem> targets)
         => Manager.MenuItemsFor(Plugins.PluginService.SelectionOf(targets));
 
+    /// <summary>Runs a plugin's menu item on the active pane's selection.</summary>
+    public Task RunMenuItemAsync(PluginManager.MenuItem item) => _w.Plugins.RunMenuItemAsync(item, Targets());
+
     private bool Approve(PluginManifest m)
     {
         _w.Plugins.Approve(m);

@@ -126,6 +126,65 @@ public sealed class ToolsController
         }
     }
 
+    /// <summary>
+    /// Runs a tool: its argument line expanded against the active pane (or against
+    /// <paramref name="paths"/>, the right-click menu's items, the first standing for the cursor), in
+    /// the pane's folder.
+    /// </summary>
+    public async Task RunAsync(ExternalTool tool, IReadOnlyList<string>? paths)
+    {
+        if (!Allowed()) return;
+        var pane = _ui.ActivePane;
+        var tab = pane.ActiveTab;
+        var folder = tab is null ? "" : tab.Provider.GetLocalPath(tab.Path) ?? "";
+        var other = _ui.InactivePane.ActiveTab is { } o ? o.Provider.GetLocalPath(o.Path) ?? "" : "";
+        string? cursor;
+        IReadOnlyList<string> marked;
+        if (paths is { Count: > 0 })
+        {
+            cursor = paths[0];
+            marked = paths;
+        }
+        else
+        {
+            // Only items with a place on this PC can be handed to a program.
+            cursor = pane.Model?.CursorItem is { IsParentEntry: false } item && tab is not null ? tab.Provider.GetLocalPath(item.FullPath) : null;
+            marked = tab is null || pane.Model is null ? []
+                : pane.Model.Marked.Select(i => tab.Provider.GetLocalPath(i.FullPath)).OfType<string>().ToList();
+        }
+        var arguments = ToolArguments.Expand(tool.Arguments, cursor, folder, marked, other);
+        if (ExternalApps.Start((tool.Program, arguments), Directory.Exists(folder) ? folder : null) is { } problem)
+            await _ui.Dialogs.ShowAsync(new DialogSpec(tool.Name, problem) { Buttons = ["OK"], Danger = true });
+    }
+
+    /// <summary>The sidebar's "Remove saved search".</summary>
+    public static void RemoveSearch(MainWindow window, string name)
+    {
+        if (window.Settings.Current.SavedSearches.RemoveAll(s => s.Name == name) > 0) window.Settings.NotifyPlacesChanged();
+    }
+
+    /// <summary>The sidebar's "Remove bookmark".</summary>
+    public static void RemoveBookmark(MainWindow window, string path)
+    {
+        if (window.Settings.Current.RemoveBookmark(path)) window.Settings.NotifyPlacesChanged();
+    }
+
+    /// <summary>The sidebar's menu on a saved connection: a new tab, or one of the connection's own actions.</summary>
+    public static Task ConnectionActions(MainWindow window, string action, string target)
+    {
+        switch (action)
+        {
+            case "newtab":
+                window.ActivePane.AddTab();
+                return window.ActivePane.NavigateAsync(target);
+            case "edit": return window.Servers.EditDetailsAsync(target);
+            case "rename": return window.Servers.RenameSavedAsync(target);
+            case "forget": window.Servers.ForgetPassword(target); return Task.CompletedTask;
+            case "remove": return window.Servers.RemoveSavedAsync(target);
+            default: return Task.CompletedTask;
+        }
+    }
+
     /// <summary>Tools that are flagged for the right-click menu and apply to the current selection.</summary>
     public IReadOnlyList<ExternalTool> ForContextMenu(IReadOnlyList<string> paths)
     {
