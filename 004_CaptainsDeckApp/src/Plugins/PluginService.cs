@@ -40,6 +40,41 @@ public sealed class PluginService : IPluginHost
 
     public PluginManager Manager { get; }
 
+    /// <summary>
+    /// Plugins live in "plugins" and keep their data in "plugin-data" beside the settings file
+    /// (the per-user app folder when none is given); that folder stays out of the plugins' reach.
+    /// </summary>
+    public PluginService(MainWindow window, ProviderRegistry providers, Func<nint> hwnd, string? settingsDir)
+    {
+        _window = window;
+        _providers = providers;
+        _hwnd = hwnd;
+        _dq = window.DispatcherQueue;
+        _secrets = new CredentialSecretStore();
+
+        _toastTitle = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
+        _toastText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.85 };
+        _toast = new Border
+        {
+            Child = new StackPanel { Spacing = 2, Children = { _toastTitle, _toastText } },
+            Padding = new Thickness(14, 10, 14, 10),
+            CornerRadius = new CornerRadius(6),
+            Margin = new Thickness(0, 0, 16, 48),
+            MaxWidth = 420,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Visibility = Visibility.Collapsed,
+        };
+        _toast.Tapped += OnToastTapped;
+        _toastTimer = _dq.CreateTimer();
+        _toastTimer.Interval = TimeSpan.FromSeconds(6);
+        _toastTimer.IsRepeating = false;
+        _toastTimer.Tick += OnToastTick;
+
+        var dir = settingsDir ?? Path.GetDirectoryName(SettingsStore.DefaultPath)!;
+        Manager = new PluginManager(this, Path.Combine(dir, "plugins"), Path.Combine(dir, "plugin-data"), [dir]);
+    }
+
     /// <summary>The status bar changed — an item appeared, moved or went away. Arrives on the UI thread.</summary>
     public event Action<string, string, string>? StatusItemChanged;
 
