@@ -462,7 +462,7 @@ public sealed partial class DialogHost : Grid
         }
 
         public void Update(string line1, string line2, double fileFraction, double totalFraction,
-                           string stats, bool showFileBar)
+                           string stats, bool showFileBar = false)
         {
             _line1.Text = line1;
             _line2.Text = line2;

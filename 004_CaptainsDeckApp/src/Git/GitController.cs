@@ -22,7 +22,7 @@ public sealed class GitController
 
     public async Task ShowAsync()
     {
-        if (!_w.License.Require(ProFeature.GitPanel)) return;
+        if (!_w.License.Require(ProFeature.Git)) return;
 
         var pane = _w.ActivePane;
         string? dir = pane.ActiveTab?.Provider.GetLocalPath(pane.ActiveTab!.Path);
@@ -56,7 +56,7 @@ public sealed class GitController
     /// </summary>
     public async Task CursorActionsAsync()
     {
-        if (!_w.License.Require(ProFeature.GitPanel)) return;
+        if (!_w.License.Require(ProFeature.Git)) return;
 
         var pane = _w.ActivePane;
         var item = pane.Model?.CursorItem;

@@ -50,7 +50,7 @@ public sealed class LicenseController
     public bool IsPro => !Enabled || _manager.Status.IsPro;
 
     /// <summary>True while the purchase page still makes sense (no active license).</summary>
-    public bool CanBuy => Enabled && _manager.Status.Kind != LicenseKind.Active;
+    public bool CanBuy => Enabled && _manager.Status.Kind != LicenseKind.Licensed;
 
     public event Action? Changed;
 
@@ -126,8 +126,8 @@ public sealed class LicenseController
             return _manager.Status.Kind switch
             {
                 LicenseKind.Trial => _manager.Status.TrialDaysLeft == 1 ? "Trial: last day" : $"Trial: {_manager.Status.TrialDaysLeft} days left",
-                LicenseKind.Expired => "Free version · Get Pro",
-                LicenseKind.Revoked => "License needs attention",
+                LicenseKind.TrialExpired => "Free version · Get Pro",
+                LicenseKind.Invalid => "License needs attention",
                 _ => null,
             };
         }
@@ -165,7 +165,7 @@ public sealed class LicenseController
             // trial.
             string why = status.Kind switch
             {
-                LicenseKind.Revoked => "The license on this PC isn't valid right now" + (_manager.LastError is { } err ? ":\n  " + err : "."),
+                LicenseKind.Invalid => "The license on this PC isn't valid right now" + (_manager.LastError is { } err ? ":\n  " + err : "."),
                 _ => "The 14-day trial is over. Everything else keeps working as the free version.",
             };
             var result = await _window.Dialogs.ShowAsync(new DialogSpec("Captain's Deck Pro",
@@ -248,7 +248,7 @@ public sealed class LicenseController
     {
         // Cheap checks come before touching the clipboard. While the checkout is open, its own
         // ActivateKey path handles keys.
-        if (!Enabled || !_watchClipboard || _manager.Status.Kind == LicenseKind.Active || _prompting || _window.Dialogs.IsOpen || _checkout is not null) return;
+        if (!Enabled || !_watchClipboard || _manager.Status.Kind == LicenseKind.Licensed || _prompting || _window.Dialogs.IsOpen || _checkout is not null) return;
         string? key = await ClipboardKeyAsync();
         // Dialog state is checked again because a dialog may have opened during the clipboard
         // await. A key equal to _offeredKey has already been asked about.
@@ -295,7 +295,7 @@ public sealed class LicenseController
             return;
         }
         var status = _manager.Status;
-        if (status.Kind == LicenseKind.Active)
+        if (status.Kind == LicenseKind.Licensed)
         {
             // The timestamp is stored in UTC and shown in local time; null means no validation has
             // happened yet.
@@ -314,7 +314,7 @@ public sealed class LicenseController
         string why = status.Kind switch
         {
             LicenseKind.Trial => status.Describe() + ". Everything is unlocked during the trial; afterwards the free version stays.",
-            LicenseKind.Revoked => "The license on this PC isn't valid right now" + (_manager.LastError is { } err ? ":\n  " + err : "."),
+            LicenseKind.Invalid => "The license on this PC isn't valid right now" + (_manager.LastError is { } err ? ":\n  " + err : "."),
             _ => "Free version: the 14-day trial is over. Pro adds servers (SFTP, FTP, WebDAV, S3), the terminal, Git, plugins, 7z / RAR / TAR, folder sync, the retro themes and more.",
         };
         // The remove option appears only when a license is stored on this PC.
@@ -355,9 +355,8 @@ public sealed class LicenseController
         // Both the typed and clipboard paths set this, so the clipboard offer never repeats a key
         // already tried.
         _offeredKey = key;                                           // don't re-offer this exact key (doc.14)
-        var progress = _window.Dialogs.ShowProgress("Activating",
-            cancelText: "Cancel", showBar: false);
-        progress.Update("Asking the license server", detail: "", percent: 0, total: 0, file: "", indeterminate: false);
+        var progress = _window.Dialogs.ShowProgress("Activating", cancelLabel: "Cancel");
+        progress.Update("Asking the license server", line2: "", fileFraction: 0, totalFraction: 0, stats: "", showFileBar: false);
         string? error;
         try
         {

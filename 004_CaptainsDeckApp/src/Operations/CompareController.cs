@@ -33,17 +33,17 @@ public sealed partial class CompareController(MainWindow window)
             return;
         }
 
-        // InactivePaneFor(left: false) is the left pane, as SynchronizeAsync also uses it. This
+        // InactivePaneFor(right: false) is the left pane, as SynchronizeAsync also uses it. This
         // orders l and r by side rather than by focus, so OnlyLeft and LeftNewer land on the left
         // pane.
-        var (l, r) = left == window.InactivePaneFor(left: false) ? (left, right) : (right, left);
+        var (l, r) = left == window.InactivePaneFor(right: false) ? (left, right) : (right, left);
         var entries = FolderCompare.Compare(l.Model!.ItemsArray, r.Model!.ItemsArray);
 
-        // DifferentSize is marked in both panes, since neither side is newer. Names match ignoring
+        // SizeDiffers is marked in both panes, since neither side is newer. Names match ignoring
         // case.
-        var markL = entries.Where(e => e.State is CompareState.OnlyLeft or CompareState.LeftNewer or CompareState.DifferentSize)
+        var markL = entries.Where(e => e.State is CompareState.OnlyLeft or CompareState.LeftNewer or CompareState.SizeDiffers)
             .Select(e => e.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var markR = entries.Where(e => e.State is CompareState.OnlyRight or CompareState.RightNewer or CompareState.DifferentSize)
+        var markR = entries.Where(e => e.State is CompareState.OnlyRight or CompareState.RightNewer or CompareState.SizeDiffers)
             .Select(e => e.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         l.Model!.MarkWhere(i => markL.Contains(i.Name));
@@ -53,7 +53,7 @@ public sealed partial class CompareController(MainWindow window)
         var newerR = entries.Count(e => e.State == CompareState.RightNewer);
         var onlyL = entries.Count(e => e.State == CompareState.OnlyLeft);
         var onlyR = entries.Count(e => e.State == CompareState.OnlyRight);
-        var sameTime = entries.Count(e => e.State == CompareState.DifferentSize);
+        var sameTime = entries.Count(e => e.State == CompareState.SizeDiffers);
         var parts = $"Marked: {onlyL} only left, {onlyR} only right, {newerL} newer left, {newerR} newer right" +
             (sameTime > 0 ? $", {sameTime} same time / different size" : "");
         if (markL.Count + markR.Count == 0)
@@ -66,13 +66,13 @@ public sealed partial class CompareController(MainWindow window)
 
     public async Task SynchronizeAsync()
     {
-        if (!window.License.Require(ProFeature.SyncDirectories))
+        if (!window.License.Require(ProFeature.FolderSync))
         {
             return;
         }
 
-        var left = window.InactivePaneFor(left: false);
-        var right = window.InactivePaneFor(left: true);
+        var left = window.InactivePaneFor(right: false);
+        var right = window.InactivePaneFor(right: true);
         var leftPath = Local(left);
         var rightPath = Local(right);
         if (leftPath is null || rightPath is null)
@@ -115,7 +115,7 @@ public sealed partial class CompareController(MainWindow window)
 
     public async Task SyncletsAsync()
     {
-        if (!window.License.Require(ProFeature.SyncDirectories))
+        if (!window.License.Require(ProFeature.FolderSync))
         {
             return;
         }
@@ -171,8 +171,8 @@ public sealed partial class CompareController(MainWindow window)
             return;
         }
 
-        await window.InactivePaneFor(left: false).NavigateAsync(chosen.Left);
-        await window.InactivePaneFor(left: true).NavigateAsync(chosen.Right);
+        await window.InactivePaneFor(right: false).NavigateAsync(chosen.Left);
+        await window.InactivePaneFor(right: true).NavigateAsync(chosen.Right);
         await RunSyncAsync(chosen.Left, chosen.Right, chosen.Direction);
     }
 
@@ -516,6 +516,50 @@ public sealed partial class CompareController(MainWindow window)
         var total = sizes.Values.Sum();
         pane.ShowHint($"{sizes.Count} folder{(sizes.Count == 1 ? "" : "s")}: {Formatting.FormatSize(total)} (sort by size: Ctrl+F6)", persist: true);
         Diagnostics.AppLog.Info($"server folder sizes ({how}): {sizes.Count} folders, {total} bytes, {sw.ElapsedMilliseconds} ms");
+    }
+
+    /// <summary>
+    /// Plans a synchronization of two local folders (<paramref name="direction"/> is a
+    /// <see cref="SyncDirection"/>), shows the plan for review, and runs what was kept.
+    /// </summary>
+    private async Task RunSyncAsync(string left, string right, int direction)
+    {
+        if (!Directory.Exists(left) || !Directory.Exists(right))
+        {
+            await Error($"'{(Directory.Exists(left) ? right : left)}' isn't there any more.");
+            return;
+        }
+        var progress = window.Dialogs.ShowProgress("Comparing folders", "Cancel");
+        using var cts = new CancellationTokenSource();
+        progress.CancelRequested += cts.Cancel;
+        progress.Update(left, right, 0, 0, "Looking for missing and newer files in every subfolder…");
+        List<SyncAction> actions = [];
+        List<string> conflicts = [];
+        string? problem = null;
+        try
+        {
+            (actions, conflicts) = await Task.Run(() => FolderCompare.PlanSync(left, right, (SyncDirection)Math.Clamp(direction, 0, 2), cts.Token), cts.Token);
+        }
+        catch (OperationCanceledException) { return; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { problem = e.Message; }
+        finally { progress.Close(); }
+        if (problem is not null)
+        {
+            await Error("Couldn't compare the folders:\n" + problem);
+            return;
+        }
+
+        if (actions.Count == 0 && conflicts.Count == 0)
+        {
+            window.ActivePane.ShowHint("The folders are in sync", persist: true);
+            return;
+        }
+        var chosen = await window.Dialogs.ShowSyncPreviewAsync(left, right, actions, conflicts);
+        if (chosen is not { Count: > 0 }) return;
+        await window.Ops.RunSyncAsync(chosen, chosen.Sum(a => a.Size));
+        // Both panes show what arrived.
+        foreach (var pane in new[] { window.InactivePaneFor(right: false), window.InactivePaneFor(right: true) })
+            if (pane.ActiveTab is { } tab) await tab.RefreshAsync(pane.Model?.CursorItem?.Name, pane.Model?.CursorIndex ?? 0);
     }
 
     private Task Error(string message) => window.Dialogs.ShowAsync(new DialogSpec("Captain's Deck", message) { Buttons = ["OK"], Danger = true });

@@ -299,8 +299,8 @@ public sealed class SettingsController
                     // theme leaves the Id unchanged, so there is no reopen.
                     if (_window.Themes.Current.Def.Id != old) _h.Reopen();
                 },
-                help: "Your own themes are JSON files in " + ThemeManager.ThemesDirectory + " (theme files from the Mac version work too).",
-                values: () => [.. themes.Select(t => t.Name)]),
+                Help: "Your own themes are JSON files in " + ThemeManager.ThemesDirectory + " (theme files from the Mac version work too).",
+                Options: () => [.. themes.Select(t => t.Name)]),
             new SettingsButtons(
                 new SettingsButton("Edit…", async () => { await _window.ThemeEditor.EditCurrentAsync(); _h.Reopen(); },
                     mine ? "Change this theme's colors, font size and row height; every change shows at once."
@@ -340,12 +340,12 @@ public sealed class SettingsController
                     S.Current.ActiveBorderColor = s_borderColors[i].Hex;
                     _window.ApplyActiveBorder();
                 },
-                edit: () => EditText("Active pane marker color", "A color as hex, e.g. #FF8800. Leave empty for the theme's accent color.",
+                Edit: () => EditText("Active pane marker color", "A color as hex, e.g. #FF8800. Leave empty for the theme's accent color.",
                     S.Current.ActiveBorderColor,
                     v => { S.Current.ActiveBorderColor = ThemeBrushes.IsHex(v) ? v.Trim().TrimStart('#').ToUpperInvariant() : ""; _window.ApplyActiveBorder(); }),
-                help: "The arrows pick a color; Enter types one as hex.",
-                values: () => [.. s_borderColors.Select(c => c.Name)],
-                editLabel: "Other…"),
+                Help: "The arrows pick a color; Enter types one as hex.",
+                Options: () => [.. s_borderColors.Select(c => c.Name)],
+                EditLabel: "Other…"),
 
             new SettingsSection("Lists"),
             Text("Font", () => S.Current.ListFont.Length != 0 ? S.Current.ListFont : "the theme's own (" + _window.Themes.Current.FontName + ")",
@@ -367,9 +367,9 @@ public sealed class SettingsController
                        // This item is built directly, not through Toggle, Choice or Step, so it
                        // must save on its own.
                        _window.RefreshTerminal(); },
-                help: "Background, text and the 16 terminal colors together. Light ones: Gruvbox Light, One Half Light, Solarized Light, Tango Light. "
+                Help: "Background, text and the 16 terminal colors together. Light ones: Gruvbox Light, One Half Light, Solarized Light, Tango Light. "
                     + "Open terminals change at once.",
-                values: () => TerminalSchemes.Names),
+                Options: () => TerminalSchemes.Names),
 
             new SettingsButtons(
                 new SettingsButton("Import from Windows Terminal…", async () => { await ImportTerminalSchemesAsync(); _h.Rebuild(); },
@@ -471,18 +471,18 @@ public sealed class SettingsController
 
     /// <summary>A setting that switches between On and Off; enter flips it.</summary>
     private SettingItem Toggle(string label, Func<bool> get, Action<bool> set, string? help = null, Func<bool>? enabled = null)
-        => new(label, () => get() ? "On" : "Off", _ => { set(!get()); S.SaveSoon(); }, help: help, toggle: get, enabled: enabled);
+        => new(label, () => get() ? "On" : "Off", _ => { set(!get()); S.SaveSoon(); }, Help: help, IsOn: get, Enabled: enabled);
 
     /// <summary>A setting whose value is one of several words.</summary>
     private SettingItem Choice(string label, string[] options, Func<int> get, Action<int> set, string? help = null)
         => new(label, () => options[Math.Clamp(get(), 0, options.Length - 1)],
-               d => { set(((Math.Clamp(get(), 0, options.Length - 1) + d) % options.Length + options.Length) % options.Length); S.SaveSoon(); }, help: help,
-               values: () => options);
+               d => { set(((Math.Clamp(get(), 0, options.Length - 1) + d) % options.Length + options.Length) % options.Length); S.SaveSoon(); }, Help: help,
+               Options: () => options);
 
     /// <summary>A setting stepped a little at a time (sizes, spacing); the caller clamps and applies.</summary>
     private SettingItem Step(string label, Func<string> value, Action<int> change, string? help = null,
                              Func<bool>? enabled = null)
-        => new(label, value, d => { change(d); S.SaveSoon(); }, help: help, enabled: enabled);
+        => new(label, value, d => { change(d); S.SaveSoon(); }, Help: help, Enabled: enabled);
 
     /// <summary>
     /// A setting edited in a dialog: Enter opens the editor; the arrows don't
@@ -490,7 +490,7 @@ public sealed class SettingsController
     /// </summary>
     private static SettingItem Text(string label, Func<string> value, Func<Task> edit, string? help = null,
                                     string? editLabel = null)
-        => new(label, value, edit: edit, help: help, editLabel: editLabel);
+        => new(label, value, Edit: edit, Help: help, EditLabel: editLabel);
 
     /// <summary>
     /// One speed limit, stepped through the progress box's own list
@@ -499,7 +499,7 @@ public sealed class SettingsController
     private SettingItem Limit(string label, Func<long> get, Action<long> set, string help)
         => new(label, () => get() <= 0 ? "none" : Formatting.FormatSize(get()) + "/s",
                d => { var list = DProgressBox.Limits; int i = Array.IndexOf(list, get());
-                      set(list[((i < 0 ? 0 : i) + d + list.Length) % list.Length]); S.SaveSoon(); }, help: help);
+                      set(list[((i < 0 ? 0 : i) + d + list.Length) % list.Length]); S.SaveSoon(); }, Help: help);
 
     /// <summary>A start folder as shown: the fallback when none is set.</summary>
     private static string StartLabel(string v, string fallback) => v.Length == 0 ? fallback : v;
@@ -660,7 +660,7 @@ public sealed class SettingsController
             new SettingsNote("Plugins add commands, menu items and locations. A plugin folder holds manifest.json "
                            + "and main.js; plugins made for the Mac version work too. Before a plugin is turned on "
                            + "you are shown what it asks to do."),
-            new SettingsTable([new SettingsColumn("Plugin", MinWidth: 0, Weight: 1.2), new SettingsColumn("Version", 70), new SettingsColumn("Status", 76), new SettingsColumn("Permissions", MinWidth: 0, Weight: 1.6)],
+            new SettingsTable([new SettingsColumn("Plugin", Width: 0, Star: 1.2), new SettingsColumn("Version", 70), new SettingsColumn("Status", 76), new SettingsColumn("Permissions", Width: 0, Star: 1.6)],
                 _ => PluginRows())
             {
                 MinRows = 5, Fill = true, Toggle = r => ui.ToggleAsync((PluginInfo)r.Tag!), Activate = r => ui.ToggleAsync((PluginInfo)r.Tag!),
@@ -720,19 +720,19 @@ public sealed class SettingsController
                 i => { S.Current.Keymap = presets[i].Id; _window.Keys.Preset = presets[i].Id; },
                 PresetHelp()),
 
-            new SettingsTable([new SettingsColumn("Command", MinWidth: 0, Weight: 1.5),
+            new SettingsTable([new SettingsColumn("Command", Width: 0, Star: 1.5),
                                new SettingsColumn("Category", 104),
-                               new SettingsColumn("Keys", MinWidth: 0, Weight: 1.0)],
+                               new SettingsColumn("Keys", Width: 0, Star: 1.0)],
                               ShortcutRows)
             { Placeholder = "Search by command, category or key (\"copy\", \"tabs\", \"F5\")", Fill = true, MinRows = 4,
-              Activate = r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replacing: true)),
+              Activate = r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replace: true)),
               Delete = r => Do(() => _window.Shortcuts.RemoveAsync(TitleOf(r))),
               Help = "Enter records new keys for the command (they replace the ones it has). Changed commands are marked with ●.",
               EmptyText = "No commands",
               Buttons = [
-                new SettingsTableButton("Record", r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replacing: true)), true,
+                new SettingsTableButton("Record", r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replace: true)), true,
                     Help: "Replace the command's keys with the ones you press."),
-                new SettingsTableButton("Add", r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replacing: false)), true,
+                new SettingsTableButton("Add", r => Do(() => _window.Shortcuts.RecordAsync(TitleOf(r), replace: false)), true,
                     Help: "One more key combination for the command; the ones it has stay."),
                 new SettingsTableButton("Remove…", r => Do(() => _window.Shortcuts.RemoveAsync(TitleOf(r))), true,
                     Help: "Take one of the command's keys away (built-in keys too). Shift+Del does the same."),
@@ -802,8 +802,8 @@ public sealed class SettingsController
         return [
             new SettingsNote("Programs of your own for the files in the panes. They run from the command list (F1, \"Tool: name\"), "
                            + "can get keys of their own under Keyboard Shortcuts, and show in the right-click menu when ticked."),
-            new SettingsTable([new SettingsColumn("Name"), new SettingsColumn("Program and arguments", MinWidth: 0, Weight: 1.7),
-                               new SettingsColumn("File types", MinWidth: 0, Weight: 0.8), new SettingsColumn("Menu", 52)],
+            new SettingsTable([new SettingsColumn("Name"), new SettingsColumn("Program and arguments", Width: 0, Star: 1.7),
+                               new SettingsColumn("File types", Width: 0, Star: 0.8), new SettingsColumn("Menu", 52)],
                 _ => S.Current.ExternalTools.Select(t => new SettingsTableRow(
                          [t.Name, (t.Program + " " + t.Arguments).Trim(), t.Extensions.Trim().Length == 0 ? "all" : t.Extensions, t.InContextMenu ? "yes" : ""],
                          t, null, false,
@@ -834,22 +834,22 @@ public sealed class SettingsController
                      S.Current.EditorsByExtension, v => S.Current.EditorsByExtension = v)),
             new SettingItem("Terminal", () => ExternalApps.NameOf(ExternalApps.Terminals, S.Current.ExternalTerminal),
                 d => { S.Current.ExternalTerminal = ExternalApps.Step(ExternalApps.Terminals, S.Current.ExternalTerminal, d); S.SaveSoon(); },
-                edit: () => EditText("External terminal", "A command line of your own, with {folder} where the folder goes, e.g.\n  wt -p \"Ubuntu\" -d {folder}\n"
+                Edit: () => EditText("External terminal", "A command line of your own, with {folder} where the folder goes, e.g.\n  wt -p \"Ubuntu\" -d {folder}\n"
                                                         + "Leave empty for automatic (Windows Terminal if installed, else PowerShell).",
                     ExternalApps.Terminals.Any(t => t.Item1 == S.Current.ExternalTerminal) ? "" : S.Current.ExternalTerminal,
                     v => S.Current.ExternalTerminal = v.Trim()),
-                help: "The terminal that \"Open in external terminal\" (Ctrl+Shift+`) starts in the current folder. Enter: a command line of your own.",
-                values: () => [.. ExternalApps.Terminals.Select(t => t.Item2)],
-                editLabel: "Command of your own…"),
+                Help: "The terminal that \"Open in external terminal\" (Ctrl+Shift+`) starts in the current folder. Enter: a command line of your own.",
+                Options: () => [.. ExternalApps.Terminals.Select(t => t.Item2)],
+                EditLabel: "Command of your own…"),
             new SettingItem("Compare tool", () => ExternalApps.NameOf(ExternalApps.CompareTools, S.Current.CompareTool),
                 d => { S.Current.CompareTool = ExternalApps.Step(ExternalApps.CompareTools, S.Current.CompareTool, d); S.SaveSoon(); },
-                edit: () => EditText("Compare tool", "A command line of your own, with {left} and {right} where the two files go, e.g.\n  \"C:\\Tools\\merge.exe\" {left} {right}\n"
+                Edit: () => EditText("Compare tool", "A command line of your own, with {left} and {right} where the two files go, e.g.\n  \"C:\\Tools\\merge.exe\" {left} {right}\n"
                                                    + "Leave empty for the built-in view.",
                     ExternalApps.CompareTools.Any(t => t.Item1 == S.Current.CompareTool) ? "" : S.Current.CompareTool,
                     v => S.Current.CompareTool = v.Trim()),
-                help: "What \"Compare two files\" (Ctrl+Alt+C) opens. Enter: a command line of your own.",
-                values: () => [.. ExternalApps.CompareTools.Select(t => t.Item2)],
-                editLabel: "Command of your own…"),
+                Help: "What \"Compare two files\" (Ctrl+Alt+C) opens. Enter: a command line of your own.",
+                Options: () => [.. ExternalApps.CompareTools.Select(t => t.Item2)],
+                EditLabel: "Command of your own…"),
         ];
     }
 
