@@ -107,7 +107,7 @@ public sealed class AgentCommands
 {
     private readonly MainWindow _window;
     private readonly string _dir;
-    private readonly DispatcherQueueTimer _timer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _timer;
     /// <summary>
     /// Set while a batch runs. The timer keeps ticking during every await inside a batch, and each
     /// tick calls PollAsync on the same dispatcher thread. Without this flag a second batch could

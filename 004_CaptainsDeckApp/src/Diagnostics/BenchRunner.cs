@@ -98,7 +98,7 @@ public sealed class BenchRunner(MainWindow window, AppOptions options)
         await Frames(3);
         SortSpec spec;
         // Type is listed twice so the second Toggle hits the column that is already active.
-        foreach (var col in new[] { SortColumn.Name, SortColumn.Size, SortColumn.Modified, SortColumn.Type, SortColumn.Type })
+        foreach (var col in new[] { SortColumn.Name, SortColumn.Size, SortColumn.Modified, SortColumn.Kind, SortColumn.Kind })
         {
           spec = tab.Model.Sort.Toggle(col); await TimedSort(tab.Model, spec);
         }

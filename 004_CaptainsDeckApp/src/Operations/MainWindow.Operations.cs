@@ -24,7 +24,11 @@ public sealed class ProcessViewer
 
     public async Task ShowAsync()
     {
+        // Shift+Del ends a process and comes back to the list; Enter and Esc leave it.
+        while (true)
+        {
         var result = await _window.Dialogs.PickAsync(new PickerSpec("Processes") {
+            AllowDelete = true,
             Placeholder = "Type to find a program by name or number",
             DynamicHint = () => $"{Process.GetProcesses().Length} processes · largest memory first · Enter go to the program's folder · Shift+Del end the process",
             Rows = 18,
@@ -43,10 +47,36 @@ public sealed class ProcessViewer
                         text, i => i.Label + " " + i.Detail, 300).ToList();
             },
         });
+        if (result.Action == PickerAction.Delete && result.Item?.Tag is Proc victim)
+        {
+            await EndAsync(victim);
+            continue;
+        }
         // Enter: open the program's folder in this pane with the program selected (SPEC 9.1).
         if (result.Action == PickerAction.Pick &&
             result.Item?.Tag is Proc { Path: { } path })
             await _window.Places.ShowFileAsync(path);
+        return;
+        }
+    }
+
+    /// <summary>Ends a process once confirmed; work not saved in it is lost.</summary>
+    private async Task EndAsync(Proc p)
+    {
+        var answer = await _window.Dialogs.ShowAsync(new DialogSpec("End process",
+            $"End {p.Name} ({p.Pid})? Whatever it hasn't saved is lost.")
+        { Buttons = ["End it", "Cancel"], CancelButton = 1, DefaultButton = 1, Danger = true });
+        if (answer.Button != 0) return;
+        try
+        {
+            using var process = Process.GetProcessById(p.Pid);
+            process.Kill(entireProcessTree: false);
+            Diagnostics.AppLog.Info($"ended process {p.Pid} {p.Name}");
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+        {
+            await _window.Dialogs.ShowAsync(new DialogSpec("End process", $"{p.Name} couldn't be ended:\n{ex.Message}") { Buttons = ["OK"], Danger = true });
+        }
     }
 
     /// <summary>
@@ -220,7 +250,8 @@ public sealed class RecycleBinController
         var result = await _window.Dialogs.PickAsync(new PickerSpec("Recycle Bin") {
             Items = items,
             Placeholder = "Type to find a deleted item by its name",
-            Hint = "Enter put back · Del that one forever",
+            Hint = "Enter put back · Shift+Del that one forever",
+            AllowDelete = true,
             Rows = 16,
             Width = 900,
         });

@@ -303,6 +303,19 @@ public sealed class PlacesController
         return list;
     }
 
+    /// <summary>Opens the file's folder in the active pane with the cursor on the file.</summary>
+    public async Task ShowFileAsync(string path)
+    {
+        var pane = _window.ActivePane;
+        if (Path.GetDirectoryName(path) is not { } dir || !Directory.Exists(dir))
+        {
+            pane.ShowHint("Not found: " + path, persist: true);
+            return;
+        }
+        if (pane.ActiveTab is { } tab) await tab.NavigateAsync(dir, Path.GetFileName(path));
+        else await pane.NavigateAsync(dir);
+    }
+
     public async Task GoAsync(string text)
     {
         var tab = _window.ActivePane;
