@@ -227,11 +227,11 @@ public abstract class ArchiveProviderBase : IZenithProvider
             // Strip drops the selection's parent folder, so the selection lands directly in
             // targetDir. For "docs/a", Strip is 5, and "docs/a/b.txt" is written as "a\b.txt".
             roots.Add((inner, parent.Length == 0 ? 0 : parent.Length + 1));
-            dests.Add(Path.Combine(targetDir, inner[(parent.Length == 0 ? 0 : parent.Length + 1)..].Replace('/', '\\')));
+            dests.Add(Path.Combine(targetDir, inner[(parent.Length == 0 ? 0 : parent.Length + 1)..].Replace('/', Path.DirectorySeparatorChar)));
         }
         // The trailing backslash makes the prefix test match whole folder names, so "C:\out" does
         // not accept "C:\outer\x".
-        var safeRoot = Path.GetFullPath(targetDir).TrimEnd('\\') + '\\'; // zip-slip guard
+        var safeRoot = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // zip-slip guard
         var written = 0;
         ExtractEntries(archive, name =>
         {
@@ -244,7 +244,7 @@ public abstract class ArchiveProviderBase : IZenithProvider
                 // GetFullPath collapses any ".." in the entry name before the prefix test. An
                 // entry resolving outside the target folder gets null, is skipped, and is not
                 // counted.
-                var dest = Path.GetFullPath(Path.Combine(targetDir, name[strip..].Replace('/', '\\')));
+                var dest = Path.GetFullPath(Path.Combine(targetDir, name[strip..].Replace('/', Path.DirectorySeparatorChar)));
                 if (!dest.StartsWith(safeRoot, StringComparison.OrdinalIgnoreCase)) return null;
                 written++;
                 return dest;
@@ -255,7 +255,7 @@ public abstract class ArchiveProviderBase : IZenithProvider
         // A selected directory with no explicit entry still exists (created empty)
         for (var r = 0; r < roots.Count; r++)
         {
-            var dest = Path.Combine(targetDir, roots[r].Full[roots[r].Strip..].Replace('/', '\\'));
+            var dest = Path.Combine(targetDir, roots[r].Full[roots[r].Strip..].Replace('/', Path.DirectorySeparatorChar));
             // Selections already written as files are left alone. Any other selection is created
             // as a directory.
             if (File.Exists(dest)) continue;

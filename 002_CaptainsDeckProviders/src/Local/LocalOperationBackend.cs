@@ -52,9 +52,9 @@ public sealed class LocalOperationBackend : IOperationBackend
         i.FullName,
         i.Name,
         IsDirectory: (i.Attributes & FileAttributes.Directory) != 0,
-        IsReparse: (i.Attributes & FileAttributes.ReparsePoint) != 0,
+        IsLink: (i.Attributes & FileAttributes.ReparsePoint) != 0,
         Size: (i.Attributes & FileAttributes.Directory) == 0 && i is FileInfo f ? f.Length : 0,
-        LastWriteUtc: i.LastWriteTimeUtc);
+        ModifiedUtc: i.LastWriteTimeUtc);
 
     // GetPathRoot, not "same first letter": \\a and \\b are different volumes.
     public bool IsSameVolume(string pathA, string pathB) =>

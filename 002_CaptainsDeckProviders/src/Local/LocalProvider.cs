@@ -20,7 +20,9 @@ public sealed class LocalProvider : IZenithProvider
     public bool CanHandle(string path) =>
         path == DrivesPath ||
         (path.Length >= 2 && path[1] == ':') ||
-        path.StartsWith(@"\\", StringComparison.Ordinal);
+        path.StartsWith(@"\\", StringComparison.Ordinal) ||
+        // Off Windows a local path is rooted at "/" instead of a drive letter.
+        (Path.DirectorySeparatorChar == '/' && path.StartsWith('/'));
 
     public IReadOnlyList<FileItem> List(string path, CancellationToken cancellationToken)
     {
@@ -144,9 +146,9 @@ public sealed class LocalProvider : IZenithProvider
         return string.IsNullOrEmpty(name) ? path : name;
     }
 
-    public IReadOnlyList<(string DisplayName, string Path)> GetBreadcrumbs(string path)
+    public IReadOnlyList<(string Name, string Path)> GetBreadcrumbs(string path)
     {
-        List<(string DisplayName, string Path)> crumbs = new()
+        List<(string Name, string Path)> crumbs = new()
         {
             ("This PC", DrivesPath)
         };

@@ -291,7 +291,7 @@ public sealed class SwiftSession : IRemoteSession
                 // The listing prefix is stripped from the subdir, and so is its trailing slash:
                 // "docs/a/" under "docs/" gives "a".
                 var rel = full[Math.Min(prefix.Length, full.Length)..].TrimEnd('/');
-                if (rel.Length > 0 && !rel.Contains('/')) into.Add(new RemoteEntry(rel, true, 0, DateTime.MinValue));
+                if (rel.Length > 0 && !rel.Contains('/')) into.Add(new RemoteEntry(rel, true, 0, DateTime.MinValue, false));
                 continue;
             }
             var name = e.GetProperty("name").GetString() ?? "";
@@ -302,7 +302,7 @@ public sealed class SwiftSession : IRemoteSession
             if (containers)
             {
                 into.Add(new RemoteEntry(name, true,
-                    e.TryGetProperty("bytes", out var b) ? b.GetInt64() : 0, Time(e)));
+                    e.TryGetProperty("bytes", out var b) ? b.GetInt64() : 0, Time(e), false));
                 continue;
             }
             // An object named exactly the prefix is the folder's own marker, not an entry inside
@@ -314,7 +314,7 @@ public sealed class SwiftSession : IRemoteSession
                          (e.TryGetProperty("content_type", out var ct) && ct.GetString() is "application/directory" or "application/x-directory");
             rest = rest.TrimEnd('/');
             if (rest.Length == 0 || rest.Contains('/')) continue; // nested bit of a name, not our level
-            into.Add(new RemoteEntry(rest, isDir, isDir ? 0 : (e.TryGetProperty("bytes", out var sz) ? sz.GetInt64() : 0), Time(e)));
+            into.Add(new RemoteEntry(rest, isDir, isDir ? 0 : (e.TryGetProperty("bytes", out var sz) ? sz.GetInt64() : 0), Time(e), false));
         }
         return last;
     }

@@ -85,7 +85,7 @@ public static class RemoteSearch
                         string scratch = RemoteNames.LocalChild(temp, entry.Name);
                         try
                         {
-                            session.Download(child, scratch, overwrite: null, ct);
+                            session.Download(child, scratch, progress: null, ct);
                             var local = new FileItem(entry.Name, scratch, false, entry.Size,
                                 entry.ModifiedUtc, FileAttributes.Normal, false);
                             var hit = FileSearch.SearchContent(local, lineOk, MaxTextBytes,

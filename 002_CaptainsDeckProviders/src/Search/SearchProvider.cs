@@ -46,7 +46,7 @@ public sealed class SearchProvider : IZenithProvider
     {
         var job = JobFor(path) ?? throw new DirectoryNotFoundException("This search is no longer available. Search again with Alt+F7.");
         // Show hits relative to the search root (exports report full archive paths, so localize first).
-        var root = job.Options.Root.Contains("://") ? job.Options.Root.TrimEnd('/') + "/" : job.Options.Root.TrimEnd('\\') + "\\";
+        var root = job.Options.Root.Contains("://") ? job.Options.Root.TrimEnd('/') + "/" : job.Options.Root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return job.Hits.Select(h =>
         {
             var f = h.Item;

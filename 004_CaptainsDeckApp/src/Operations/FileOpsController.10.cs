@@ -10,7 +10,6 @@ using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Operations;
 using CaptainsDeck.Providers.Admin;
 using CaptainsDeck.Providers.Remote;
-using CaptainsDeck.Providers.Zip;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

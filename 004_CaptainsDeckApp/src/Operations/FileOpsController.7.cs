@@ -41,7 +41,6 @@ using Windows.UI;
 
 using WinRT.Interop;
 
-using Thumbnail = CaptainsDeck.Providers.Local.Thumbnails;
 namespace CaptainsDeck.App.Operations;
 
 /// <summary>
