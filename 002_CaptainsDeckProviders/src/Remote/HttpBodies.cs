@@ -42,7 +42,9 @@ internal static class HttpBodies
                 // A file that shrank under the upload would otherwise leave the server waiting.
                 if (n == 0) throw new IOException($"'{Path.GetFileName(file)}' changed while it was being sent.");
                 stream.Write(buf, 0, n);
-                progress?.Invoke(done += n);
+                // Counted apart from the call: with no progress, "?." would skip the count too.
+                done += n;
+                progress?.Invoke(done);
             }
         }
 
