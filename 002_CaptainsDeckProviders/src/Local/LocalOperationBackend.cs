@@ -324,6 +324,12 @@ public sealed class LocalOperationBackend : IOperationBackend
     /// </summary>
     public bool CanRecycle(string path)
     {
+        // Recycle works only through the Windows shell, so elsewhere nothing can be recycled and
+        // callers delete instead.
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
         try
         {
             string? root = Path.GetPathRoot(Path.GetFullPath(path));
