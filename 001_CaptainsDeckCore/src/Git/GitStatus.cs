@@ -27,9 +27,10 @@ public sealed class GitRepoStatus
     public int Behind { get; private set; }
     public List<GitChange> Changes { get; } = new();
     /// <summary>
-    /// This counts distinct paths in the lookup, not entries in Changes.
+    /// This counts distinct paths in the lookup, not entries in Changes. Ignored paths are marked
+    /// there but are no change.
     /// </summary>
-    public int ChangedCount => _files.Count;
+    public int ChangedCount => _files.Count(f => f.Value != GitMark.Ignored);
     public DateTime ReadAt { get; } = DateTime.UtcNow;
 
     // Forward-slash paths as git prints them; a folder entry keeps its trailing slash.

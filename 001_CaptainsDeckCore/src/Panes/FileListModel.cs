@@ -219,7 +219,7 @@ public sealed class FileListModel
                 // The parent entry is never replaced. An identical instance is skipped, so it is
                 // neither counted nor remapped.
                 if (it.IsParentEntry || !byName.TryGetValue(it.Name, out var fresh) || ReferenceEquals(it, fresh)) continue;
-                if (_marked.Remove(it)) { _marked.Add(fresh); MarkedBytes += fresh.Size - it.Size; }
+                if (_marked.Remove(it)) { _marked.Add(fresh); if (!it.IsDirectory) MarkedBytes += fresh.Size - it.Size; }
                 if (_visualBase != null && _visualBase.Remove(it)) _visualBase.Add(fresh);
                 arr[i] = fresh;
                 // Only the source array is counted, so an entry present in both arrays counts
@@ -262,7 +262,7 @@ public sealed class FileListModel
         Changed?.Invoke(new ListChange(ListChangeKind.Reset));
     }
 
-    public void ResetFilter() { Filter = ""; _filterRegex = null; }
+    public void ResetFilter() => SetFilter("");
 
     private FileItem[] ApplyFilter(FileItem[] all)
     {
