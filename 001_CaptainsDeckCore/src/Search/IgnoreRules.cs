@@ -47,7 +47,7 @@ public sealed class IgnoreRules
         foreach (var r in rules)
         {
             var relative = Path.GetRelativePath(r._dir, fullPath).Replace(Path.DirectorySeparatorChar, '/');
-            if (relative.StartsWith("..", StringComparison.Ordinal)) continue;
+            if (relative == ".." || relative.StartsWith("../", StringComparison.Ordinal)) continue;
             foreach (var (match, negated, directoryOnly) in r._patterns)
                 if ((isDirectory || !directoryOnly) && match.IsMatch(relative))
                     ignored = !negated;
@@ -85,7 +85,7 @@ public sealed class IgnoreRules
             else if (c == '[' && p.IndexOf(']', i + 1) is var end and > 0)
             {
                 var set = p[(i + 1)..end];
-                rx.Append('[').Append(set.StartsWith('!') ? "^" + Regex.Escape(set[1..]) : Regex.Escape(set)).Append(']');
+                rx.Append('[').Append(set.Length > 0 && set[0] is '!' or '^' ? "^" + Regex.Escape(set[1..]) : Regex.Escape(set)).Append(']');
                 i = end;
             }
             else if (c == '\\' && i + 1 < p.Length) rx.Append(Regex.Escape(p[++i].ToString()));
