@@ -52,12 +52,12 @@ public static class RemoteNames
     {
         if (!IsSafe(name)) throw new IOException("The server sent a file name that can't be used safely here: " + Printable(name));
         // The trailing separator stops "C:\dl" from prefix-matching "C:\dl2\x".
-        string parent = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        string parent = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // GetFullPath resolves any ".." before the containment test below.
         string full = Path.GetFullPath(Path.Combine(parent, name));
         // The result must sit exactly one level under dir: inside parent, with no further
         // separator.
-        if (!full.StartsWith(parent, StringComparison.OrdinalIgnoreCase) || full.IndexOf('\\', parent.Length) >= 0)
+        if (!full.StartsWith(parent, StringComparison.OrdinalIgnoreCase) || full.IndexOf(Path.DirectorySeparatorChar, parent.Length) >= 0)
             throw new IOException("The server sent a file name that can't be used safely here: " + Printable(name));
         return full;
     }

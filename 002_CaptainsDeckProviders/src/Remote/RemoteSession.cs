@@ -37,6 +37,33 @@ public interface IRemoteSession : IDisposable
 	/// copy past a listing needs one of its own.
 	/// </summary>
 	IRemoteSession? Fork() => null;
+
+	// The app's calls, off its UI thread. A path may come as a full address too, as a pane's
+	// item holds it; the session works on the part after the authority.
+
+	Task<IReadOnlyList<RemoteEntry>> ListAsync(string path) => Task.Run(() => List(OnServer(path), CancellationToken.None));
+
+	/// <summary>
+	/// Whether a listing already held here answers for the path without a round trip, or null
+	/// when none does. No session keeps listings, so the server is asked.
+	/// </summary>
+	bool? ExistsKnown(string path) => null;
+
+	Task<bool> ExistsAsync(string path) => Task.Run(() => Exists(OnServer(path)));
+
+	/// <summary>Returns the path the item has now.</summary>
+	Task<string> RenameAsync(string from, string to) => Task.Run(() =>
+	{
+		var target = OnServer(to);
+		Rename(OnServer(from), target);
+		return target;
+	});
+
+	/// <summary>Drops a held listing of the folder; with none held there is nothing to drop.</summary>
+	void InvalidateListing(string folder) { }
+
+	private static string OnServer(string path)
+		=> path.Contains("://", StringComparison.Ordinal) ? RemoteEndpoint.SplitPath(path).Path : path;
 }
 
 /// <summary>
@@ -172,11 +199,12 @@ public static class RemoteSessions
 		// Any scheme not named here opens as FTP.
 		IRemoteSession s = e.Scheme switch
 		{
-			"sftp"                 => new SftpSession(e, password),
+			// Null is "no password": the sessions read it as the empty one.
+			"sftp"                 => new SftpSession(e, password ?? ""),
 			"webdav" or "webdavs"  => new WebDavSession(e, password),
 			"s3+http" or "s3"      => new S3Session(e, password),
-			"swift" or "swift+http" or "rackspace" => new SwiftSession(e, password),
-			_                      => new FtpSession(e, password),
+			"swift" or "swift+http" or "rackspace" => new SwiftSession(e, password ?? ""),
+			_                      => new FtpSession(e, password ?? ""),
 		};
 
 		// Connected outside the lock, so a slow host holds up no other lookup. On failure nothing
