@@ -243,7 +243,7 @@ public sealed class AgentCommands
                 return $"theme {_window.Themes.Current.Def.Id} font {_window.Themes.Current.FontName}";
             case "list":
                 _window.SetListImpl(arg1.Equals("listview", StringComparison.OrdinalIgnoreCase)
-                    ? ListImpl.ListView : ListImpl.Windows);
+                    ? ListImpl.ListView : ListImpl.Deck);
                 return $"list {_window.CurrentListImpl}";
             case "overlay":
                 _window.ToggleOverlay();
@@ -366,7 +366,7 @@ public sealed class AgentCommands
                 var at = model?.ItemsArray.ToList().FindIndex(
                     i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase)) ?? -1;
                 if (at < 0) return "not found";
-                model!.SetCursor(at, selecting: false);
+                model!.SetCursor(at, mark: false);
                 return $"cursor {at}";
             }
             case "admincopy":

@@ -61,7 +61,7 @@ public sealed partial class CompareController(MainWindow window)
             parts = "Folders match (top level)";
         }
 
-        left.ShowHint(parts, persist: true);
+        left.ShowHint(parts, important: true);
     }
 
     public async Task SynchronizeAsync()
@@ -77,7 +77,7 @@ public sealed partial class CompareController(MainWindow window)
         var rightPath = Local(right);
         if (leftPath is null || rightPath is null)
         {
-            window.ActivePane.ShowHint("Synchronize works between two local folders", persist: false);
+            window.ActivePane.ShowHint("Synchronize works between two local folders", important: false);
             return;
         }
 
@@ -85,7 +85,7 @@ public sealed partial class CompareController(MainWindow window)
         // as the same folder.
         if (string.Equals(leftPath.TrimEnd('\\'), rightPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
         {
-            window.ActivePane.ShowHint("Both panes show the same folder", persist: false);
+            window.ActivePane.ShowHint("Both panes show the same folder", important: false);
             return;
         }
 
@@ -130,7 +130,7 @@ public sealed partial class CompareController(MainWindow window)
             // This is also reached right after the last synclet was removed.
             if (items.Count == 0)
             {
-                window.ActivePane.ShowHint("No synclets yet: Ctrl+Shift+Y → Save as synclet", persist: false);
+                window.ActivePane.ShowHint("No synclets yet: Ctrl+Shift+Y → Save as synclet", important: false);
                 return;
             }
 
@@ -217,7 +217,7 @@ public sealed partial class CompareController(MainWindow window)
         s.Synclets.RemoveAll(x => string.Equals(x.Name, name.Input.Trim(), StringComparison.OrdinalIgnoreCase));
         s.Synclets.Insert(0, new Synclet(name.Input.Trim(), left, right, dir.Button));
         window.Settings.SaveSoon();
-        window.ActivePane.ShowHint($"Synclet \"{name.Input.Trim()}\" saved (Ctrl+Alt+Shift+Y)", persist: true);
+        window.ActivePane.ShowHint($"Synclet \"{name.Input.Trim()}\" saved (Ctrl+Alt+Shift+Y)", important: true);
     }
 
     public async Task DiskUsageAsync()
@@ -238,7 +238,7 @@ public sealed partial class CompareController(MainWindow window)
         items.AddRange(await Task.Run(DriveItems));
         if (items.Count == 0)
         {
-            pane.ShowHint("Disk usage works on local folders and drives", persist: false);
+            pane.ShowHint("Disk usage works on local folders and drives", important: false);
             return;
         }
 
@@ -294,7 +294,7 @@ public sealed partial class CompareController(MainWindow window)
         var dirs = scope.Where(i => i.IsDirectory && !i.IsParentEntry).ToList();
         if (dirs.Count == 0)
         {
-            pane.ShowHint("No folders here to size", persist: false);
+            pane.ShowHint("No folders here to size", important: false);
             return;
         }
 
@@ -306,7 +306,7 @@ public sealed partial class CompareController(MainWindow window)
                 return;
             }
 
-            pane.ShowHint("Folder sizes work on this PC's folders and on servers", persist: false);
+            pane.ShowHint("Folder sizes work on this PC's folders and on servers", important: false);
             return;
         }
 
@@ -344,7 +344,7 @@ public sealed partial class CompareController(MainWindow window)
         tab.SetFolderSizes(sizes);
         await tab.RefreshAsync(pane.Model!.CursorItem?.Name, pane.Model.CursorIndex);
         var total = sizes.Values.Sum();
-        pane.ShowHint($"{sizes.Count} folder{(sizes.Count == 1 ? "" : "s")}: {Formatting.FormatSize(total)} (sort by size: Ctrl+F6)", persist: true);
+        pane.ShowHint($"{sizes.Count} folder{(sizes.Count == 1 ? "" : "s")}: {Formatting.FormatSize(total)} (sort by size: Ctrl+F6)", important: true);
         Diagnostics.AppLog.Info($"folder sizes: {sizes.Count} folders, {total} bytes");
     }
 
@@ -410,7 +410,7 @@ public sealed partial class CompareController(MainWindow window)
         }
         catch (IOException e)
         {
-            pane.ShowHint(e.Message, persist: false);
+            pane.ShowHint(e.Message, important: false);
             return;
         }
 
@@ -514,7 +514,7 @@ public sealed partial class CompareController(MainWindow window)
         tab.SetFolderSizes(sizes);
         await tab.RefreshAsync(pane.Model?.CursorItem?.Name, pane.Model?.CursorIndex ?? 0);
         var total = sizes.Values.Sum();
-        pane.ShowHint($"{sizes.Count} folder{(sizes.Count == 1 ? "" : "s")}: {Formatting.FormatSize(total)} (sort by size: Ctrl+F6)", persist: true);
+        pane.ShowHint($"{sizes.Count} folder{(sizes.Count == 1 ? "" : "s")}: {Formatting.FormatSize(total)} (sort by size: Ctrl+F6)", important: true);
         Diagnostics.AppLog.Info($"server folder sizes ({how}): {sizes.Count} folders, {total} bytes, {sw.ElapsedMilliseconds} ms");
     }
 
@@ -551,7 +551,7 @@ public sealed partial class CompareController(MainWindow window)
 
         if (actions.Count == 0 && conflicts.Count == 0)
         {
-            window.ActivePane.ShowHint("The folders are in sync", persist: true);
+            window.ActivePane.ShowHint("The folders are in sync", important: true);
             return;
         }
         var chosen = await window.Dialogs.ShowSyncPreviewAsync(left, right, actions, conflicts);

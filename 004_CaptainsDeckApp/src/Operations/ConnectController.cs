@@ -82,7 +82,7 @@ public sealed class ConnectController(MainWindow window)
         try
         {
             _secrets.Remove(SecretName(ep));
-            _window.ActivePane.ShowHint("Forgot the saved password for " + ep.Host, persist: true);
+            _window.ActivePane.ShowHint("Forgot the saved password for " + ep.Host, important: true);
         }
         catch (IOException e) { _ = Error(e.Message); }
     }
@@ -93,7 +93,7 @@ public sealed class ConnectController(MainWindow window)
     /// when given; <paramref name="problem"/>, why it opens, is shown over the pane.</summary>
     public async Task ShowAsync(string? address = null, string? problem = null)
     {
-        if (problem is not null) _window.ActivePane.ShowHint("Couldn't connect: " + problem, persist: true);
+        if (problem is not null) _window.ActivePane.ShowHint("Couldn't connect: " + problem, important: true);
         object? initial = address is null ? null : (object?)Find(address) ?? address;
         var spec = new ConnectFormSpec
         {
@@ -309,7 +309,7 @@ public sealed class ConnectController(MainWindow window)
         var pane = _window.ActivePane;
         var saved = Saved.FirstOrDefault(c => RemoteEndpoint.TryParse(c.Address, out var s, out _) && s.Authority == ep.Authority);
         if (saved is not null) ApplySftpOptions(ep, saved.KeyFile ?? "", saved.Jump ?? "", saved.JumpKey ?? "");
-        pane.ShowHint("Connecting to " + ep.Host + "…", persist: true);
+        pane.ShowHint("Connecting to " + ep.Host + "…", important: true);
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -319,7 +319,7 @@ public sealed class ConnectController(MainWindow window)
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             AppLog.Info($"reconnect {ep.Authority}: {e.GetType().Name} {e.Message}");
-            if (quiet) { pane.ShowHint($"Couldn't connect to {ep.Host}: {e.Message}", persist: true); return; }
+            if (quiet) { pane.ShowHint($"Couldn't connect to {ep.Host}: {e.Message}", important: true); return; }
             await ShowAsync(saved?.Address ?? ep.PathFor(folder), e.Message);
             return;
         }
@@ -437,12 +437,12 @@ public sealed class ConnectController(MainWindow window)
         var c = Saved.FirstOrDefault(s => RemoteEndpoint.TryParse(s.Address, out var sep, out _) && sep.Authority == ep.Authority && !string.IsNullOrEmpty(s.BaseUrl));
         if (c is null)
         {
-            pane.ShowHint("Give the saved connection a web address first (sidebar: Edit details…)", persist: true);
+            pane.ShowHint("Give the saved connection a web address first (sidebar: Edit details…)", important: true);
             return null;
         }
         RemoteEndpoint.TryParse(c.Address, out _, out var start);
         var url = ConnectionUrl.Build(c.BaseUrl, start, RemoteEndpoint.SplitPath(item).Path);
-        if (url is null) pane.ShowHint("That item is outside the folder the web address is for", persist: true);
+        if (url is null) pane.ShowHint("That item is outside the folder the web address is for", important: true);
         return url;
     }
 
@@ -450,7 +450,7 @@ public sealed class ConnectController(MainWindow window)
     {
         if (UrlOfCursor() is not { } url) return;
         ShellClipboard.SetText(WinRT.Interop.WindowNative.GetWindowHandle(_window), url);
-        _window.ActivePane.ShowHint("Copied " + url, persist: true);
+        _window.ActivePane.ShowHint("Copied " + url, important: true);
     }
 
     public void OpenUrl()
@@ -499,7 +499,7 @@ public sealed class ConnectController(MainWindow window)
             keys.Token ?? "", S3Signer.RegionFor(ep.Host), DateTime.UtcNow, seconds);
         ShellClipboard.SetText(WinRT.Interop.WindowNative.GetWindowHandle(_window), url);
         var valid = pick.Button switch { 0 => "1 hour", 1 => "1 day", _ => "7 days" };
-        pane.ShowHint($"Copied a link to '{item.Name}' ({valid})", persist: true);
+        pane.ShowHint($"Copied a link to '{item.Name}' ({valid})", important: true);
     }
 
     /// <summary>FTP: the file-name encoding of this server (old servers send names in a code page),

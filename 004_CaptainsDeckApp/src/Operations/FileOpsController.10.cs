@@ -222,7 +222,7 @@ public sealed partial class FileOpsController
             // A background job has no box, so its end is reported as a hint on the active pane.
             if (job.Background)
                 _window.ActivePane.ShowHint($"{job.Title}"
-                    + (r.Cancelled ? " cancelled" : " finished"), persist: true);
+                    + (r.Cancelled ? " cancelled" : " finished"), important: true);
             return r;
         }
         finally

@@ -224,7 +224,7 @@ public sealed partial class FileOpsController
             job.Queued = true;
             job.Background = true;
             var running = _jobs.Count(j => !j.Queued);
-            _window.ActivePane.ShowHint($"{job.Title}: waits its turn ({running} running)", persist: true);
+            _window.ActivePane.ShowHint($"{job.Title}: waits its turn ({running} running)", important: true);
             AppLog.Info($"job #{job.Id} {job.Title}: waiting ({DescribeJobs()})");
             RefreshActivity();
         }
@@ -234,7 +234,7 @@ public sealed partial class FileOpsController
         // Cancelled while it was still waiting — it never ran.
         AppLog.Info($"job #{job.Id} {job.Title}: cancelled while waiting");
         EndJob(job);
-        _window.ActivePane.ShowHint($"{job.Title} cancelled before it started", persist: true);
+        _window.ActivePane.ShowHint($"{job.Title} cancelled before it started", important: true);
         return false;
     }
 
@@ -385,7 +385,7 @@ public sealed partial class FileOpsController
             // cleared marks show.
             if (!same) await RefreshPane(pane, null, pane.Model?.CursorIndex ?? 0);
             _window.ActivePane.ShowHint(made.Count == 1 ? "Made " + Path.GetFileName(made[0])
-                : $"Made {made.Count} {what}s", persist: true);
+                : $"Made {made.Count} {what}s", important: true);
         }
 
         if (privilege)
@@ -524,7 +524,7 @@ public sealed partial class FileOpsController
     {
         // Lines are joined with CRLF.
         Interop.ShellClipboard.SetText(_hwnd, string.Join("\r\n", lines));
-        pane.ShowHint(lines.Count == 1 ? $"Copied {what}" : $"Copied {lines.Count} {what}s", persist: true);
+        pane.ShowHint(lines.Count == 1 ? $"Copied {what}" : $"Copied {lines.Count} {what}s", important: true);
         return Task.CompletedTask;
     }
 }

@@ -74,12 +74,12 @@ public sealed partial class FileOpsController
             }
             result = await task;
             AppLog.Info($"{label}: done, {Interlocked.Read(ref bytes)} bytes in {clock.Elapsed.TotalSeconds:0.0} s");
-            if (job.Background) _window.ActivePane.ShowHint(job.Label + " finished", persist: true);
+            if (job.Background) _window.ActivePane.ShowHint(job.Label + " finished", important: true);
         }
         catch (OperationCanceledException)
         {
             AppLog.Info($"{label}: cancelled");
-            _window.ActivePane.ShowHint(job.Label + " cancelled", persist: true);
+            _window.ActivePane.ShowHint(job.Label + " cancelled", important: true);
         }
         // A cancel that surfaces as another exception (a closed connection) is still a cancel.
         catch (Exception e) when (e is not OutOfMemoryException && job.Cts.IsCancellationRequested)
@@ -144,7 +144,7 @@ public sealed partial class FileOpsController
     }
 
     /// <summary>A short message over the active pane.</summary>
-    private void Toast(string message) => _window.ActivePane.ShowHint(message, persist: true);
+    private void Toast(string message) => _window.ActivePane.ShowHint(message, important: true);
 
     /// <summary>
     /// After <paramref name="what"/> failed: Retry runs <paramref name="Attempt"/> (with the attempt's
@@ -332,7 +332,7 @@ public sealed partial class FileOpsController
         OperationLog.Record("Permissions", $"Set {text} ({Symbolic(mode)}) on {what}", done, tab.Path, done.Count);
         pane.Model?.ClearMarks();
         await RefreshPane(pane);
-        pane.ShowHint($"{what}: {Symbolic(mode)}", persist: true);
+        pane.ShowHint($"{what}: {Symbolic(mode)}", important: true);
     }
 
     // ---- archives and plugin locations, server edits ----------------------------------
@@ -406,7 +406,7 @@ public sealed partial class FileOpsController
             var folder = w.RemotePath[..w.RemotePath.LastIndexOf('/')];
             UiSafe.SafeEnqueue(_dq, () =>
             {
-                _window.ActivePane.ShowHint($"Saved '{name}' to the server", persist: true);
+                _window.ActivePane.ShowHint($"Saved '{name}' to the server", important: true);
                 foreach (var p in new[] { _window.ActivePane, _window.InactivePane })
                     if (p.ActiveTab is not null && string.Equals(p.ActiveTab.Path.TrimEnd('/'), folder, StringComparison.Ordinal))
                         _ = RefreshPane(p);

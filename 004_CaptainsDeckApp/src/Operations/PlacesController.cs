@@ -32,14 +32,14 @@ public sealed class PlacesController
         if (settings.IsBookmarked(path))
         {
             settings.RemoveBookmark(path);
-            pane.ShowHint("Bookmark removed", persist: false);
+            pane.ShowHint("Bookmark removed", important: false);
         }
         else
         {
             // n is the zero-based position, and only positions 0–8 get a Ctrl+1…Ctrl+9 shortcut.
             // For example, n = 0 shows "Ctrl+1".
             var n = settings.AddBookmark(path);
-            pane.ShowHint(n < 9 ? $"Bookmarked as {n + 1} (Ctrl+{n + 1})" : "Bookmarked", persist: false);
+            pane.ShowHint(n < 9 ? $"Bookmarked as {n + 1} (Ctrl+{n + 1})" : "Bookmarked", important: false);
         }
         // Raised after either an add or a remove, so listeners of places refresh in both cases.
         _settings.NotifyPlacesChanged();
@@ -49,7 +49,7 @@ public sealed class PlacesController
     {
         var bookmarks = _settings.Current.Bookmarks;
         // number is 1-based. The hint stays up so a mistyped shortcut is noticed.
-        if (number < 1 || number > bookmarks.Count) { _window.ActivePane.ShowHint($"No bookmark {number}", persist: true); return; }
+        if (number < 1 || number > bookmarks.Count) { _window.ActivePane.ShowHint($"No bookmark {number}", important: true); return; }
         await GoAsync(bookmarks[number - 1].Path);
     }
 
@@ -309,7 +309,7 @@ public sealed class PlacesController
         var pane = _window.ActivePane;
         if (Path.GetDirectoryName(path) is not { } dir || !Directory.Exists(dir))
         {
-            pane.ShowHint("Not found: " + path, persist: true);
+            pane.ShowHint("Not found: " + path, important: true);
             return;
         }
         if (pane.ActiveTab is { } tab) await tab.NavigateAsync(dir, Path.GetFileName(path));
@@ -346,6 +346,6 @@ public sealed class PlacesController
         // text as typed, not the expanded form.
         if (Directory.Exists(path) || path.Contains("://") || path.StartsWith("::"))
             await tab.NavigateAsync(path);
-        else tab.ShowHint("Not found: " + text, persist: true);
+        else tab.ShowHint("Not found: " + text, important: true);
     }
 }
