@@ -279,8 +279,9 @@ public sealed partial class FileOpsController
         { Buttons = ["Delete", "Cancel"], CancelButton = 1, DefaultButton = permanently ? 0 : 1, Danger = true });
         if (answer.Button != 0) return true;
         var index = pane.Model.CursorIndex;
-        await RemoveRemoteAsync(session, items, "Deleting on the server");
-        OperationLog.Record("Delete permanently", "Deleted " + what + " on the server", items.Select(i => i.FullPath), tab.Path, items.Count);
+        // Cancelled part way, some items are gone and some aren't: the listing shows which.
+        var done = await RemoveRemoteAsync(session, items, "Deleting on the server");
+        OperationLog.Record("Delete permanently", "Deleted " + what + " on the server", items.Select(i => i.FullPath), tab.Path, items.Count, 0, 0, !done);
         pane.Model?.ClearMarks();
         await RefreshPane(pane, null, index);
         return true;

@@ -134,9 +134,9 @@ public sealed partial class FileOpsController
 
     /// <summary>Removes server items as part of the current operation, with
     /// the same progress and button as the transfer that preceded it.</summary>
-    private async Task RemoveRemoteAsync(IRemoteSession session, List<FileItem> items, string title, Flow? flow = null)
+    private async Task<bool> RemoveRemoteAsync(IRemoteSession session, List<FileItem> items, string title, Flow? flow = null)
     {
-        await RunRemoteAsync(title, (report, ct) =>
+        return await RunRemoteAsync(title, (report, ct) =>
         {
             foreach (var item in items)
             {
@@ -149,7 +149,7 @@ public sealed partial class FileOpsController
                 else session.DeleteFile(path);
             }
             return [];
-        }, flow: flow);
+        }, flow: flow) is not null;
     }
 
     /// <summary>Says which server items were left out because Windows can't
