@@ -7,7 +7,7 @@ namespace CaptainsDeck.Plugins;
 
 /// <summary>
 /// A pane filesystem served by a plugin's JavaScript, over a scheme of the plugin's choice
-/// (<c>ftp</c>, <c>ssh</c>, <c>box</c>, ...).
+/// (<c>ssh</c>, <c>box</c>, ...).
 ///
 /// Kept deliberately narrow: the pane only ever lists a directory and copies a file's bytes
 /// out, so that is all a plugin has to provide - no writing, renaming or deleting, and nothing
@@ -89,9 +89,10 @@ public sealed class JsProvider : IZenithProvider
             var size = entry.TryGetProperty("size", out var s) && s.ValueKind == JsonValueKind.Number
                 ? (long)s.GetDouble()
                 : 0L;
-            // The date is in milliseconds since the Unix epoch, UTC, so 0 is 1970-01-01. A value
-            // outside what DateTimeOffset can hold throws. A missing date is DateTime.MinValue.
+            // The date is in milliseconds since the Unix epoch, UTC, so 0 is 1970-01-01. A missing
+            // date, or one outside what DateTimeOffset can hold, is DateTime.MinValue.
             var date = entry.TryGetProperty("modificationDate", out var m) && m.ValueKind == JsonValueKind.Number
+                       && m.GetDouble() is >= -62135596800000 and <= 253402300799999
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)m.GetDouble()).UtcDateTime
                 : DateTime.MinValue;
 
@@ -319,14 +320,14 @@ public sealed class JsProvider : IZenithProvider
                  && name.All(c => c >= ' ' && c is not ('<' or '>' or ':' or '"' or '/' or '\\' or '|' or '?' or '*'));
 
         // The resolved position has to be inside the folder named, and stay a direct child of it.
-        var root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        var root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // The root always ends in exactly one backslash, so "C:\dl" becomes "C:\dl\". The name is
         // combined only once it has passed the check above.
         var local = ok ? Path.GetFullPath(Path.Combine(root, name)) : "";
         // Besides starting under the root, the result must have no further backslash after it, so
         // it stays one level down. Control characters are shown as '?' in the message.
         if (!ok || !local.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                || local.IndexOf('\\', root.Length) >= 0)
+                || local.IndexOf(Path.DirectorySeparatorChar, root.Length) >= 0)
             throw new IOException("A name here can't be used on Windows: " + new string(name.Select(c => c < ' ' ? '?' : c).ToArray()));
 
         return local;
@@ -423,10 +424,11 @@ public sealed class PathGuard
         if (path.StartsWith('~'))
             path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + path[1..];
         // Because of this, "C:/x" passes the shape check below.
-        path = path.Replace('/', '\\');
+        path = path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
         // This refuses relative paths, drive-relative ones such as "C:x", and UNC paths.
-        if (path.Length < 3 || !char.IsAsciiLetter(path[0]) || path[1] != ':' || path[2] != '\\')
+        if (OperatingSystem.IsWindows() ? path.Length < 3 || !char.IsAsciiLetter(path[0]) || path[1] != ':' || path[2] != '\\'
+                                        : !Path.IsPathRooted(path))
             throw new PluginException("Use a full path like C:\\folder\\file: " + path);
 
         // The search starts after the drive colon, so a second colon, as in "file:stream", is
@@ -441,14 +443,13 @@ public sealed class PathGuard
 
         // The drive segment is skipped. "." and ".." are exempt because GetFullPath resolves them,
         // and empty segments from doubled backslashes are ignored.
-        if (path.Split('\\', StringSplitOptions.None).Skip(1)
+        if (path.Split(Path.DirectorySeparatorChar, StringSplitOptions.None).Skip(1)
                 .Any(seg => seg.Length > 0 && seg != "." && seg != ".." && (seg.EndsWith('.') || seg.EndsWith(' '))))
             throw new PluginException("Names ending with a dot or a space aren't allowed");
 
-        // GetFullPath collapses "..", so "C:\a\..\Windows" is checked as "C:\Windows". A drive
-        // root trimmed to "C:" gets its backslash back.
-        var full = Path.GetFullPath(path).TrimEnd('\\');
-        if (full.Length == 2) full += "\\";
+        // GetFullPath collapses "..", so "C:\a\..\Windows" is checked as "C:\Windows". A trailing
+        // separator is dropped, except a drive root's.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
 
         // Checked twice: as written, and as resolved through any links on the way, so a junction out of
         // an allowed folder can't reach a blocked one.
@@ -561,7 +562,7 @@ public sealed class PathGuard
         {
             // The trailing backslash stops "C:\Users\a" from matching a blocked path under
             // "C:\Users\ab". A blocked path is reported only when it exists.
-            var prefix = p.TrimEnd('\\') + @"\";
+            var prefix = p.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var b in _blocked)
                 if (b.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && (File.Exists(b) || Directory.Exists(b)))
                     return b;
@@ -578,11 +579,11 @@ public sealed class PathGuard
     public bool IsBlocked(string full)
     {
         foreach (var a in _allowed)
-            if (full.Equals(a, StringComparison.OrdinalIgnoreCase) || full.StartsWith(a + "\\", StringComparison.OrdinalIgnoreCase))
+            if (full.Equals(a, StringComparison.OrdinalIgnoreCase) || full.StartsWith(a + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return false;
 
         foreach (var b in _blocked)
-            if (full.Equals(b, StringComparison.OrdinalIgnoreCase) || full.StartsWith(b + "\\", StringComparison.OrdinalIgnoreCase))
+            if (full.Equals(b, StringComparison.OrdinalIgnoreCase) || full.StartsWith(b + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return true;
 
         return false;
