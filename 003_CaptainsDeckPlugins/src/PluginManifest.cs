@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace CaptainsDeck.Plugins;
@@ -10,27 +11,27 @@ namespace CaptainsDeck.Plugins;
 public sealed partial class PluginManifest
 {
     /// <summary>Also the plugin's folder name once installed, so it is kept to a plain file name.</summary>
-    public string Id { get; init; } = "";
+    [JsonInclude] public string Id { get; internal set; } = "";
 
-    public string Name { get => _name ?? Id; init => _name = value; }
-    private readonly string? _name;
+    [JsonInclude] public string Name { get => _name ?? Id; internal set => _name = value; }
+    private string? _name;
 
-    public string Version { get; init; } = "0.0.0";
-    public string? Description { get; init; }
-    public string? Author { get; init; }
+    [JsonInclude] public string Version { get; internal set; } = "0.0.0";
+    [JsonInclude] public string? Description { get; internal set; }
+    [JsonInclude] public string? Author { get; internal set; }
 
     /// <summary>The entry file, relative to the plugin's folder.</summary>
-    public string Main { get; init; } = "main.js";
+    [JsonInclude] public string Main { get; internal set; } = "main.js";
 
     /// <summary><see cref="Permission"/> names; unknown ones are kept, and shown as unknown.</summary>
-    public IReadOnlyList<string> Permissions { get; init; } = [];
+    [JsonInclude] public IReadOnlyList<string> Permissions { get; internal set; } = [];
 
     /// <summary>
     /// Which app events reach the plugin: <c>*</c>, <c>onFileOpen[:glob]</c>, <c>onDirectoryOpen[:glob]</c>.
     /// </summary>
-    public IReadOnlyList<string> ActivationEvents { get; init; } = [];
+    [JsonInclude] public IReadOnlyList<string> ActivationEvents { get; internal set; } = [];
 
-    public PluginContributions? Contributes { get; init; }
+    [JsonInclude] public PluginContributions? Contributes { get; internal set; }
 
     public bool Has(string permission) => Permissions.Contains(permission);
 
