@@ -105,15 +105,18 @@ public sealed class PluginRuntime : IDisposable
         _active = true;
     });
 
-    /// <summary>Calls the script's <c>deactivate()</c>, if any, then releases everything.</summary>
+    /// <summary>
+    /// Calls the script's <c>deactivate()</c>, if any, then releases everything. A call still running,
+    /// say one waiting on a dialog, holds that up for <see cref="BusyLimit"/> at most.
+    /// </summary>
     public async Task DeactivateAsync()
     {
         if (_active)
         {
             try
             {
-                await Task.Run(() => Enter(engine => Invoke(engine, Export(engine, "deactivate")),
-                    CancellationToken.None, null));
+                using var limit = new CancellationTokenSource(BusyLimit);
+                await Task.Run(() => Enter(engine => Invoke(engine, Export(engine, "deactivate")), limit.Token, null));
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
