@@ -122,6 +122,8 @@ public sealed class AppSettings
     public int TerminalFontSize { get; set; } = 13;
     public string TerminalCursor { get; set; } = "Block";
     public List<Bookmark> Bookmarks { get; set; } = [];
+    public List<FtpBookmark> FtpBookmarks { get; set; } = [];
+    public List<NetworkDrive> NetworkDrives { get; set; } = [];
     public List<string> RecentFolders { get; set; } = [];
     public List<string> RecentServers { get; set; } = [];
     public List<SavedConnection> SavedConnections { get; set; } = [];

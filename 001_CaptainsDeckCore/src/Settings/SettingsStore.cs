@@ -39,6 +39,37 @@ public sealed class SettingsStore(string path)
     public static string ToJson(AppSettings settings)
         => JsonSerializer.Serialize(settings, SettingsJsonContext.Default.AppSettings);
 
+    /// <summary>
+    /// Reads the settings file; defaults when there is none. A file that isn't valid settings JSON is
+    /// set aside beside it (settings.json.damaged-<i>time</i>), so the next save can't overwrite what the
+    /// user may still want back, and <see cref="LoadProblem"/> says what was wrong.
+    /// </summary>
+    public AppSettings Load()
+    {
+        LoadProblem = null;
+        if (!File.Exists(FilePath)) return new AppSettings();
+        try
+        {
+            return JsonSerializer.Deserialize(File.ReadAllText(FilePath), SettingsJsonContext.Default.AppSettings)
+                ?? throw new JsonException("The file holds no settings.");
+        }
+        catch (JsonException ex)
+        {
+            string aside = FilePath + ".damaged-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            LoadProblem = ex.Message;
+            try
+            {
+                File.Move(FilePath, aside, overwrite: true);
+                LoadProblem += " Kept as " + Path.GetFileName(aside) + ".";
+            }
+            catch (Exception move) when (move is IOException or UnauthorizedAccessException)
+            {
+                LoadProblem += " It couldn't be set aside: " + move.Message;
+            }
+            return new AppSettings();
+        }
+    }
+
     public void Save(AppSettings settings)
     {
         // On first save the CaptainsDeck folder may not exist yet; CreateDirectory does nothing
