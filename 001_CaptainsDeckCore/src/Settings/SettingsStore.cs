@@ -55,7 +55,7 @@ public sealed class SettingsStore(string path)
         }
         catch (JsonException ex)
         {
-            string aside = FilePath + ".damaged-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            string aside = FilePath + ".damaged-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
             LoadProblem = ex.Message;
             try
             {

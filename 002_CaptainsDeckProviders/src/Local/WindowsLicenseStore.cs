@@ -65,7 +65,10 @@ public sealed class WindowsLicenseStore : ILicenseStore
         }
     }
 
-    /// <summary>Null removes the licence (deactivation).</summary>
+    /// <summary>
+    /// Null removes the licence (deactivation). A failed write throws: unlike a lost read, it must not
+    /// pass for a stored licence or trial.
+    /// </summary>
     public void SaveLicense(LicenseRecord? record)
     {
         if (record is null) { File.Delete(_path); return; }
