@@ -122,15 +122,11 @@ public sealed partial class FileOperationEngine
 		}
 	}
 
-	/// <summary>
-	/// Records a top-level item that landed. The flag says it landed where nothing stood before, so undo
-	/// can take it back whole; a merge or an overwrite can't be undone that way.
-	/// </summary>
+	/// <summary>Records an item that landed; see <see cref="OperationResult.TopLevel"/>.</summary>
 	static void Landed(PlanItem item, string target, bool existed, OperationResult result)
 	{
-		if (item.Depth != 0) return;
-		result.TopLevelTargets.Add(target);
-		result.TopLevel.Add((item.Source, target, !existed));
+		result.TopLevel.Add((item.Source, target, item.Depth == 0 && !existed));
+		if (item.Depth == 0) result.TopLevelTargets.Add(target);
 	}
 
 	/// <summary>A colliding file's fate: the configured policy, an earlier 'apply to all', or the prompt.</summary>

@@ -19,10 +19,11 @@ public sealed class OperationResult
     public List<(string Path, string Message)> Errors { get; } = new();
 
     /// <summary>
-    /// Each top-level item that landed: where it came from, where it went, and whether it was moved
-    /// (false for a copy). Undo reads it to take a copy back or move an item home.
+    /// Each item that landed: where it came from and where it went. The flag marks a top-level item
+    /// that landed where nothing stood before, which undo can take back whole; items inside a folder
+    /// travel with it, and a merge or an overwrite can't be undone that way.
     /// </summary>
-    public List<(string Source, string Dest, bool Moved)> TopLevel { get; } = new();
+    public List<(string Source, string Dest, bool TopLevel)> TopLevel { get; } = new();
 
     /// <summary>The top-level targets, for selecting them in the pane afterwards.</summary>
     public List<string> TopLevelTargets { get; } = new();
