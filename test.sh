@@ -31,7 +31,8 @@ if [ ${#PKGS[@]} -gt 0 ]; then
     echo "installing: ${PKGS[*]}"
     apt-get update -qq && apt-get install -y -qq "${PKGS[@]}" >/dev/null || { echo "apt-get install failed"; exit 1; }
 fi
-command -v moto_server >/dev/null || pip install -q 'moto[server]' || { echo "moto[server] could not be installed"; exit 1; }
+# moto_server comes with the machine's Python; it is started below through that Python.
+python3 -c 'import moto.server, boto3' 2>/dev/null || pip install -q 'moto[server]' || { echo "moto[server] could not be installed"; exit 1; }
 command -v dotnet >/dev/null || { echo "dotnet is not installed"; exit 1; }
 
 # --- servers ---
@@ -103,7 +104,13 @@ FTPServer(("127.0.0.1", int(port)), TLS_FTPHandler).serve_forever()' \
     $CD_TEST_FTPS_PORT "$T/ftp" $CD_TEST_FTP_USER $CD_TEST_FTP_PASS "$T/ftps.pem" "$T/ftps.key"
 
 # S3: moto checks signatures once its first three calls (the IAM user, policy and key) are done.
-INITIAL_NO_AUTH_ACTION_COUNT=3 start s3 $CD_TEST_S3_PORT moto_server -H 127.0.0.1 -p $CD_TEST_S3_PORT
+# It checks them against werkzeug's request.url, which has %2F and the like decoded, so any
+# listing by prefix would fail; it is handed the address as the client sent it instead.
+INITIAL_NO_AUTH_ACTION_COUNT=3 start s3 $CD_TEST_S3_PORT python3 -c '
+import sys, werkzeug.wrappers
+from moto.server import main
+werkzeug.wrappers.Request.url = property(lambda r: r.host_url[:-1] + r.environ["RAW_URI"])
+main(sys.argv[1:])' -H 127.0.0.1 -p $CD_TEST_S3_PORT
 
 export CD_TEST_WEBDAV_USER=deck CD_TEST_WEBDAV_PASS=dav-$RANDOM$RANDOM
 start webdav $CD_TEST_WEBDAV_PORT rclone serve webdav "$T/dav" --config /dev/null \
