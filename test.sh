@@ -48,6 +48,8 @@ trap 'exit 130' INT TERM
 
 start() {   # start NAME PORT COMMAND...: runs it in the background, logging to $T/NAME.log
     local name=$1 port=$2; shift 2
+    # A server still up from another run would answer in place of this one, with other passwords.
+    if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then echo "port $port is taken: is another test.sh running?"; exit 1; fi
     "$@" >"$T/$name.log" 2>&1 </dev/null &
     PIDS+=($!)
     WAIT+=("$name:$port")
@@ -148,10 +150,10 @@ dotnet build CaptainsDeck.sln -nologo -v q -clp:ErrorsOnly || { echo "the build 
 dotnet test CaptainsDeck.sln --no-build -nologo -v q --logger "console;verbosity=normal" "$@" 2>&1 | tee "$T/test.log"
 rc=${PIPESTATUS[0]}
 
-# The summary lines look like "Failed!  - Failed: 1, Passed: 12, Skipped: 0, Total: 13, ..." (one per test project).
-passed=0 failed=0 skipped=0
-while read -r f p s; do passed=$((passed + p)) failed=$((failed + f)) skipped=$((skipped + s)); done < <(
-    sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\), Skipped: *\([0-9]*\),.*/\1 \2 \3/p' "$T/test.log")
+# The console logger ends each test project with "Total tests: N" and then "Passed: N",
+# "Failed: N" and "Skipped: N" lines, each only when N is not 0.
+read -r passed failed skipped < <(awk '/^ *Passed: *[0-9]+ *$/ {p += $2} /^ *Failed: *[0-9]+ *$/ {f += $2}
+    /^ *Skipped: *[0-9]+ *$/ {s += $2} END {print p + 0, f + 0, s + 0}' "$T/test.log")
 [ "$rc" -ne 0 ] && [ "$failed" -eq 0 ] && failed=1
 echo "$passed passed, $failed failed$([ "$skipped" -gt 0 ] && echo ", $skipped skipped")"
 exit $rc
