@@ -15,8 +15,7 @@
 #   CD_TEST_LICENSE_URL   stubs/licence_server.py, which refuses every key
 #   SSL_CERT_FILE         the system bundle plus the FTPS server's self-signed certificate
 set -u
-cd "$(dirname "$0")"
-ROOT=$PWD
+cd "$(dirname "$0")" || exit 1
 export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 # --- install what is missing (one apt-get update, only when something is) ---
@@ -57,8 +56,9 @@ start() {   # start NAME PORT COMMAND...: runs it in the background, logging to 
 WAIT=()
 
 export CD_TEST_SSH_PORT=2222 CD_TEST_FTP_PORT=2121 CD_TEST_FTPS_PORT=2122 CD_TEST_S3_PORT=9000
-export CD_TEST_WEBDAV_PORT=8081 CD_TEST_SWIFT_PORT=8082 CD_TEST_LICENSE_PORT=8083
-export CD_TEST_LICENSE_URL="http://127.0.0.1:$CD_TEST_LICENSE_PORT/v1/licenses/"
+export CD_TEST_WEBDAV_PORT=8081 CD_TEST_SWIFT_PORT=8082
+LICENSE_PORT=8083
+export CD_TEST_LICENSE_URL="http://127.0.0.1:$LICENSE_PORT/v1/licenses/"
 
 # sshd: root logs in with a key made now; sshd is picky about key modes, so 600 everywhere.
 mkdir -p /run/sshd "$T/ssh" "$T/ftp" "$T/dav"
@@ -120,7 +120,7 @@ start webdav $CD_TEST_WEBDAV_PORT rclone serve webdav "$T/dav" --config /dev/nul
 
 export CD_TEST_SWIFT_USER=deck:tester CD_TEST_SWIFT_KEY=swift-$RANDOM$RANDOM
 start swift $CD_TEST_SWIFT_PORT python3 stubs/swift_server.py $CD_TEST_SWIFT_PORT $CD_TEST_SWIFT_USER $CD_TEST_SWIFT_KEY
-start licence $CD_TEST_LICENSE_PORT python3 stubs/licence_server.py $CD_TEST_LICENSE_PORT
+start licence $LICENSE_PORT python3 stubs/licence_server.py $LICENSE_PORT
 
 for w in "${WAIT[@]}"; do
     name=${w%%:*} port=${w#*:}
