@@ -15,8 +15,7 @@
 #   CD_TEST_LICENSE_URL   stubs/licence_server.py, which refuses every key
 #   SSL_CERT_FILE         the system bundle plus the FTPS server's self-signed certificate
 set -u
-cd "$(dirname "$0")"
-ROOT=$PWD
+cd "$(dirname "$0")" || exit 1
 export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 # --- install what is missing (one apt-get update, only when something is) ---
@@ -31,7 +30,8 @@ if [ ${#PKGS[@]} -gt 0 ]; then
     echo "installing: ${PKGS[*]}"
     apt-get update -qq && apt-get install -y -qq "${PKGS[@]}" >/dev/null || { echo "apt-get install failed"; exit 1; }
 fi
-command -v moto_server >/dev/null || pip install -q 'moto[server]' || { echo "moto[server] could not be installed"; exit 1; }
+# moto_server comes with the machine's Python; it is started below through that Python.
+python3 -c 'import moto.server, boto3' 2>/dev/null || pip install -q 'moto[server]' || { echo "moto[server] could not be installed"; exit 1; }
 command -v dotnet >/dev/null || { echo "dotnet is not installed"; exit 1; }
 
 # --- servers ---
@@ -47,6 +47,8 @@ trap 'exit 130' INT TERM
 
 start() {   # start NAME PORT COMMAND...: runs it in the background, logging to $T/NAME.log
     local name=$1 port=$2; shift 2
+    # A server still up from another run would answer in place of this one, with other passwords.
+    if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then echo "port $port is taken: is another test.sh running?"; exit 1; fi
     "$@" >"$T/$name.log" 2>&1 </dev/null &
     PIDS+=($!)
     WAIT+=("$name:$port")
@@ -54,8 +56,9 @@ start() {   # start NAME PORT COMMAND...: runs it in the background, logging to 
 WAIT=()
 
 export CD_TEST_SSH_PORT=2222 CD_TEST_FTP_PORT=2121 CD_TEST_FTPS_PORT=2122 CD_TEST_S3_PORT=9000
-export CD_TEST_WEBDAV_PORT=8081 CD_TEST_SWIFT_PORT=8082 CD_TEST_LICENSE_PORT=8083
-export CD_TEST_LICENSE_URL="http://127.0.0.1:$CD_TEST_LICENSE_PORT/v1/licenses/"
+export CD_TEST_WEBDAV_PORT=8081 CD_TEST_SWIFT_PORT=8082
+LICENSE_PORT=8083
+export CD_TEST_LICENSE_URL="http://127.0.0.1:$LICENSE_PORT/v1/licenses/"
 
 # sshd: root logs in with a key made now; sshd is picky about key modes, so 600 everywhere.
 mkdir -p /run/sshd "$T/ssh" "$T/ftp" "$T/dav"
@@ -103,7 +106,13 @@ FTPServer(("127.0.0.1", int(port)), TLS_FTPHandler).serve_forever()' \
     $CD_TEST_FTPS_PORT "$T/ftp" $CD_TEST_FTP_USER $CD_TEST_FTP_PASS "$T/ftps.pem" "$T/ftps.key"
 
 # S3: moto checks signatures once its first three calls (the IAM user, policy and key) are done.
-INITIAL_NO_AUTH_ACTION_COUNT=3 start s3 $CD_TEST_S3_PORT moto_server -H 127.0.0.1 -p $CD_TEST_S3_PORT
+# It checks them against werkzeug's request.url, which has %2F and the like decoded, so any
+# listing by prefix would fail; it is handed the address as the client sent it instead.
+INITIAL_NO_AUTH_ACTION_COUNT=3 start s3 $CD_TEST_S3_PORT python3 -c '
+import sys, werkzeug.wrappers
+from moto.server import main
+werkzeug.wrappers.Request.url = property(lambda r: r.host_url[:-1] + r.environ["RAW_URI"])
+main(sys.argv[1:])' -H 127.0.0.1 -p $CD_TEST_S3_PORT
 
 export CD_TEST_WEBDAV_USER=deck CD_TEST_WEBDAV_PASS=dav-$RANDOM$RANDOM
 start webdav $CD_TEST_WEBDAV_PORT rclone serve webdav "$T/dav" --config /dev/null \
@@ -111,7 +120,7 @@ start webdav $CD_TEST_WEBDAV_PORT rclone serve webdav "$T/dav" --config /dev/nul
 
 export CD_TEST_SWIFT_USER=deck:tester CD_TEST_SWIFT_KEY=swift-$RANDOM$RANDOM
 start swift $CD_TEST_SWIFT_PORT python3 stubs/swift_server.py $CD_TEST_SWIFT_PORT $CD_TEST_SWIFT_USER $CD_TEST_SWIFT_KEY
-start licence $CD_TEST_LICENSE_PORT python3 stubs/licence_server.py $CD_TEST_LICENSE_PORT
+start licence $LICENSE_PORT python3 stubs/licence_server.py $LICENSE_PORT
 
 for w in "${WAIT[@]}"; do
     name=${w%%:*} port=${w#*:}
@@ -141,10 +150,10 @@ dotnet build CaptainsDeck.sln -nologo -v q -clp:ErrorsOnly || { echo "the build 
 dotnet test CaptainsDeck.sln --no-build -nologo -v q --logger "console;verbosity=normal" "$@" 2>&1 | tee "$T/test.log"
 rc=${PIPESTATUS[0]}
 
-# The summary lines look like "Failed!  - Failed: 1, Passed: 12, Skipped: 0, Total: 13, ..." (one per test project).
-passed=0 failed=0 skipped=0
-while read -r f p s; do passed=$((passed + p)) failed=$((failed + f)) skipped=$((skipped + s)); done < <(
-    sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\), Skipped: *\([0-9]*\),.*/\1 \2 \3/p' "$T/test.log")
+# The console logger ends each test project with "Total tests: N" and then "Passed: N",
+# "Failed: N" and "Skipped: N" lines, each only when N is not 0.
+read -r passed failed skipped < <(awk '/^ *Passed: *[0-9]+ *$/ {p += $2} /^ *Failed: *[0-9]+ *$/ {f += $2}
+    /^ *Skipped: *[0-9]+ *$/ {s += $2} END {print p + 0, f + 0, s + 0}' "$T/test.log")
 [ "$rc" -ne 0 ] && [ "$failed" -eq 0 ] && failed=1
 echo "$passed passed, $failed failed$([ "$skipped" -gt 0 ] && echo ", $skipped skipped")"
 exit $rc
