@@ -68,10 +68,8 @@ public sealed partial class FileOpsController
     /// Only top-level entries are recorded; the rest are counted as not undoable.</summary>
     private void RememberTransfer(string verb, bool move, OperationResult r, IEnumerable<UndoStep>? first = null)
     {
-        // Only top-level entries get a step; nested ones travel with their parent. The engine flags
-        // an entry that landed where nothing was: one merged into a folder that was there is not
-        // taken back, so undo never removes what the user had before.
-        List<(string Source, string Dest, bool TopLevel)> topMoved = r.TopLevel.Where(t => t.Moved).ToList();
+        // Only top-level entries get a step; nested ones travel with their parent.
+        List<(string Source, string Dest, bool TopLevel)> topMoved = r.TopLevel.Where(t => t.TopLevel).ToList();
         List<UndoStep> steps = (first ?? []).Concat(topMoved.Select(t =>
             new UndoStep(move ? UndoKind.Move : UndoKind.Copy, t.Source, t.Dest))).ToList();
         // A supplied first list is pushed even when no top-level entry moved.
