@@ -133,14 +133,14 @@ public sealed partial class FileOpsController
                 UndoKind.Move => FileOperations.MoveAsync([(step.Path2!, step.Path)], CancellationToken.None),
                 UndoKind.NewFolder => Task.Run<string?>(() =>
                 {
-                    // A non-zero result is reported as the folder not being empty, since whatever
-                    // was put in it later is not part of this undo.
-                    return FileOpsNative.RecycleAll([step.Path2!], CancellationToken.None) == 0 ? null
+                    // A failure is reported as the folder not being empty, since whatever was
+                    // put in it later is not part of this undo.
+                    return RecycleQuietly(step.Path2!) ? null
                         : "it is not empty -- what else is in it was created since and is not undone";
                 }),
                 // A copy or a link: gone already counts as done; otherwise it goes to the Recycle Bin.
-                UndoKind.Copy => Task.Run<string?>(() => !FileOperations.ExistsAt(step.Path2!) ? null
-                    : FileOpsNative.RecycleAll([step.Path2!], CancellationToken.None) == 0 ? null : "is still where it was put"),
+                UndoKind.Copy => Task.Run<string?>(() => !FileOperations.ExistsAt(step.Path2!) || RecycleQuietly(step.Path2!)
+                    ? null : "is still where it was put"),
                 // Deleted items come back through the Recycle Bin below, never through a step.
                 _ => Task.FromResult<string?>("restore it in the Recycle Bin's Undelete view (it is tagged, so it is found)")
             }));
@@ -163,6 +163,17 @@ public sealed partial class FileOpsController
         // What came back shows in both panes.
         await RefreshPane(_window.ActivePane);
         await RefreshPane(_window.InactivePane);
+    }
+
+    /// <summary>Sends one item to the Recycle Bin; false (and a log line) when Windows wouldn't.</summary>
+    private bool RecycleQuietly(string path)
+    {
+        try { _fs.Recycle([path]); return true; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
+        {
+            CaptainsDeck.App.Diagnostics.AppLog.Info($"undo: recycling {path} failed: {e.Message}");
+            return false;
+        }
     }
 
     /// <summary>The path a step is about: where the operation put a copy or a new folder, else the item's own place.</summary>
