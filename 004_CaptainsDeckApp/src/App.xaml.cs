@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.Core.Windowing;
 
 namespace CaptainsDeck.App
 {

@@ -45,16 +45,16 @@ public sealed partial class MainWindow : Window
     readonly ThemeManager _themes = new();
     readonly PerfMonitor _perf = new();
     readonly AppOptions _options;
-    readonly ListImpl _listImpl;
-    protected Grid _panes = new();
-    protected SidebarView _sidebar = new();
-    protected ViewerView _viewer = new();
-    protected PreviewPane _preview = new();
-    protected ActivityPanel _activity = new();
-    protected DiffView _diff = new();
-    protected FunctionKeyBar _fkeys = new();
+    ListImpl _listImpl;
+    Grid _panes = new();
+    SidebarView _sidebar = new();
+    ViewerView _viewer = new();
+    PreviewPane _preview = new();
+    ActivityPanel _activity = new();
+    DiffView _diff = new();
+    FunctionKeyBar _fkeys = new();
     // The small Update badge, hidden until needed.
-    protected Button _updateBadge = new()
+    Button _updateBadge = new()
     {
         IsTabStop = false, AllowFocusOnInteraction = false,
         Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center,
@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
         MinHeight = 0, MinWidth = 0, FontSize = 12,
     };
     // The small license badge, hidden until needed.
-    protected Button _licenseBadge = new()
+    Button _licenseBadge = new()
     {
         IsTabStop = false, AllowFocusOnInteraction = false,
         Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center,
@@ -70,17 +70,17 @@ public sealed partial class MainWindow : Window
         MinHeight = 0, MinWidth = 0, FontSize = 12,
     };
     // Title bar pieces (built in BuildTitleBar).
-    protected Border _dragRegion = new() { Background = new SolidColorBrush(Colors.Transparent) };
-    protected TextBlock _titleText = new();
-    protected ColumnDefinition _captionInset = new() { Width = new GridLength(138) };
-    protected SplitterBar _splitter = new(false);
-    protected Border _terminalHost = new();
-    protected Border _overlay = new();
-    protected TextBlock _overlayText = new();
+    Border _dragRegion = new() { Background = new SolidColorBrush(Colors.Transparent) };
+    TextBlock _titleText = new();
+    ColumnDefinition _captionInset = new() { Width = new GridLength(138) };
+    SplitterBar _splitter = new(false);
+    Border _terminalHost = new();
+    Border _overlay = new();
+    TextBlock _overlayText = new();
     readonly UpdateService _updates = new();
     InfoBar _updateBar = new();
-    protected DialogHost _dialogs = new();
-    protected SettingsService _settings = new(null);
+    DialogHost _dialogs = new();
+    SettingsService _settings = new(null);
     // One terminal per pane tab, keyed by reference.
     readonly Dictionary<PaneTab, TerminalView> _tabTerminals = new(ReferenceEqualityComparer.Instance);
     KeyRouter _keys;
@@ -106,9 +106,9 @@ public sealed partial class MainWindow : Window
         // The runtime icon is what the title bar shows (the .exe carries the same one).
         AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
         PlaceWindow();
-        // Any value other than "listview" (any case), including null, selects CustomList.
+        // Any value other than "listview" (any case), including null, selects the DeckList.
         _listImpl = string.Equals(options.ListImpl, "listview", StringComparison.OrdinalIgnoreCase)
-            ? ListImpl.ListView : ListImpl.CustomList;
+            ? ListImpl.ListView : ListImpl.Deck;
         _left = new PaneView(_providers, _listImpl);
         _right = new PaneView(_providers, _listImpl);
         // The left pane always starts as the active one.

@@ -1,14 +1,10 @@
 using System.Runtime.InteropServices;
-using CaptainsDeck.App.Components;
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.App.Find;
 using CaptainsDeck.App.Operations;
-using CaptainsDeck.App.Preview;
 using CaptainsDeck.App.Terminal;
 using CaptainsDeck.App.Theming;
 using CaptainsDeck.Core;
-using CaptainsDeck.Core.Filesystem;
 using CaptainsDeck.Core.Panes;
 using CaptainsDeck.Core.Settings;
 using CaptainsDeck.Core.Sorting;

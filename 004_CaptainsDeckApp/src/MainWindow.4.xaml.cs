@@ -66,8 +66,9 @@ public sealed partial class MainWindow : Window
             if (openNewTab) pane.AddTab();
             await pane.NavigateAsync(target);
         };
+        // Drive roots and the Recycle Bin get the shell's own menu, with the pane actions added.
         _sidebar.ShellMenuRequested += (anchor, pos, path) =>
-            new IconModeMenu(this, _settings, path).Show(anchor, pos);
+            _ = _ops.ShowPlaceMenuAsync(anchor, pos, path);
 
         _sidebar.KeyboardDone += () => FinishKeyboardInput();
         _sidebar.RemoveBookmarkRequested += (loc) => ToolsController.RemoveBookmark(this, loc);
@@ -155,7 +156,7 @@ public sealed partial class MainWindow : Window
         _updateBar.IsOpen = false; _updateBar.HorizontalAlignment = HorizontalAlignment.Stretch; _updateBar.Margin = new Thickness(0);
         _updateBar.CornerRadius = new CornerRadius(0);
         var restart = new Button { Content = "Restart to update" };
-        restart.Click += (_, _) => Updates.RestartAndUpdate();
+        restart.Click += (_, _) => RestartToUpdate();
         _updateBar.ActionButton = restart;
         // This is row 1 of OuterGrid, not of RootGrid, where row 1 holds the terminal splitter.
         Grid.SetRow(_updateBar, 1);
@@ -169,7 +170,7 @@ public sealed partial class MainWindow : Window
         // visible; dialogs and the CRT layers span all four rows.
         Grid.SetRowSpan(_diff, 3);
         RootGrid.Children.Add(_diff);
-        _diff.Saved += () => Toast("저장했습니다");
+        _diff.Saved += () => Toast("Saved");
         _diff.CloseRequested += () => { _diff.Visibility = Visibility.Collapsed; FocusList(); };
         Grid.SetRowSpan(_viewer, 3);
         RootGrid.Children.Add(_viewer);
@@ -187,7 +188,7 @@ public sealed partial class MainWindow : Window
         RootGrid.Children.Add(_crtFlicker);
 
         // The CRT lines track the window size; rebuild only when RootGrid's size changes.
-        RootGrid.SizeChanged += (_, _) => { if (_theme.Current is { IsRetro: true } t) ApplyCrt(t); };
+        RootGrid.SizeChanged += (_, _) => { if (_themes.Current is { IsRetro: true } t) ApplyCrt(t); };
     }
 
     private void ApplyCrt(ThemeBrushes t)

@@ -13,16 +13,11 @@ using CaptainsDeck.App.Git;
 using CaptainsDeck.App.Input;
 using CaptainsDeck.App.Terminal;
 using CaptainsDeck.App.Theming;
-using CaptainsDeck.Core.Batches;
-using CaptainsDeck.Core.History;
 using CaptainsDeck.Core.Licensing;
 using CaptainsDeck.Core.Panes;
-using CaptainsDeck.Core.Plugins;
 using CaptainsDeck.Core.Settings;
-using CaptainsDeck.Core.Updates;
 using CaptainsDeck.Providers;
 using CaptainsDeck.Providers.Remote;
-using CaptainsDeck.Plugins.Hosting;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
@@ -126,7 +121,7 @@ public sealed partial class MainWindow : Window
         AppLog.Info($"list impl {impl}");
     }
 
-    public void ToggleListImpl() => SetListImpl(_listImpl == ListImpl.Classic ? ListImpl.WinUI : ListImpl.Classic);
+    public void ToggleListImpl() => SetListImpl(_listImpl == ListImpl.Deck ? ListImpl.ListView : ListImpl.Deck);
 
     private void ApplyTheme(ThemeBrushes t)
     {

@@ -37,18 +37,8 @@ public sealed partial class MainWindow : Window
     private DateTime _f1Pressed;
     private bool _badgesShown;
 
-    private readonly AppOptions _options = App.Options;
-    private readonly ProviderRegistry _providers = new();
-    private readonly ThemeManager _themes = new();
-    private readonly PerfMonitor _perf = new();
     private readonly PaneView _left = new();
     private readonly PaneView _right = new();
-    private readonly Grid _panes;
-    private readonly SidebarView _sidebar = new();
-    private readonly ViewerView _viewer = new();
-    private readonly PreviewPane _preview = new();
-    private readonly ActivityPanel _activity = new();
-    private readonly DiffView _diff = new();
     private bool _quitAnyway;
     private bool _quitAsking;
     public bool FocusBadgesShown => _badgesShown;
@@ -265,55 +255,34 @@ public sealed partial class MainWindow : Window
     /// </summary>
     public TerminalView? CurrentTerminal => IsTerminalVisible ? _terminal : null;
 
-    private readonly KeyRouter _keys = new();
-    private readonly UpdateService _updates = new();
-    private readonly InfoBar _updateBar;
-    private readonly DialogHost _dialogs;
-    private readonly FileOpsController _ops;
-    private readonly CaptainsDeck.App.Controls.FunctionKeyBar _fkeys;
-    private readonly LicenseController _license;
-    private readonly TextBlock _titleText;
-    private readonly ColumnDefinition _captionInset;
-    private readonly Button _updateBadge;
-    private readonly Button _licenseBadge;
     private readonly AppMenuBar _menu;
-    private readonly Border _dragRegion;
-    private readonly SettingsService _settings = new();
-    private readonly PlacesController _places;
-    private readonly PluginService _plugins;
 
-    private readonly SplitterBar _splitter;
-    private readonly Border _terminalHost;
-    private readonly Border _overlay;
-    private readonly TextBlock _overlayText;
-    private readonly DispatcherQueueTimer _overlayTimer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _overlayTimer;
     private TerminalView _terminal;
     private TerminalView _sharedTerminal;
-    private readonly Dictionary<PaneTab, TerminalView> _tabTerminals = new();
     /// <summary>
     /// Includes every per-tab terminal plus the shared one, but only if it exists.
     /// </summary>
     private IEnumerable<TerminalView> AllTerminals =>
         _tabTerminals.Values.Concat(_sharedTerminal == null ? [] : [_sharedTerminal]);
     private PaneView _active;
-    private ListImpl _listImpl;
-    private double _terminalHeight;
     private bool _overlayOn;
-    private AgentCommands _agent;
-    private FindController _find;
     private PluginsController _pluginsUi;
     private static volatile bool s_restoring;
-    private readonly UISettings _uiSettings = new();
-    private bool _matchingSystem;
     private string _previewUpdate;
     public const string PrivacyUrl = "https://www.product-home.example/privacy.html";
     public const string TermsUrl = "https://www.product-home.example/terms.html";
-    private readonly Microsoft.UI.Xaml.Shapes.Path _crt;
-    private readonly Border _crtGlow;
-    private readonly Border _crtFlicker;
+    // The CRT layers sit over the whole window and never take clicks; ApplyCrt fills and shows them.
+    private readonly Microsoft.UI.Xaml.Shapes.Path _crt = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+    private readonly Border _crtGlow = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+    private readonly Border _crtFlicker = new()
+    {
+        IsHitTestVisible = false, Visibility = Visibility.Collapsed, Opacity = 0,
+        Background = new SolidColorBrush(Microsoft.UI.Colors.Black),
+    };
     private DispatcherTimer _flickerTimer;
     private readonly Random _flickerRandom = new();
-    private DispatcherQueueTimer _previewHideTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer _previewHideTimer;
     private ThemeEditor _themeEditor;
     private TourController _tour;
     private TipsController _tips;

@@ -1,5 +1,4 @@
 using System.IO.Enumeration;
-using CaptainsDeck.App.Shell;
 using CaptainsDeck.App.Theming;
 using CaptainsDeck.Core.Models;
 using CaptainsDeck.Core.Panes;

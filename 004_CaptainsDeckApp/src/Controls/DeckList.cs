@@ -476,7 +476,7 @@ public sealed class DeckList : UserControl, IFileListView
         // The scope must be set before the specs are built, since their widths come from that
         // scope's table.
         _header.Scope = Compact ? "" : WidthScope;
-        _allCols = ColumnSpec.For(theme, hasGit: _gitLookup is not null, scope: _header.Scope);
+        _allCols = ColumnSpec.For(theme, git: _gitLookup is not null, scope: _header.Scope);
         if (Compact)
         {
             _allCols = [.. _allCols.Where(c => c.Kind is ColumnKind.Icon or ColumnKind.Name or ColumnKind.BaseName

@@ -859,6 +859,27 @@ public static class ShellContextMenu
             [MarshalAs(UnmanagedType.LPWStr)] string name, uint flags, out nint ppidlOut);
     }
 
+    /// <summary>
+    /// Lets Win32 popup menus (this shell menu among them) follow Windows' dark mode. uxtheme
+    /// exports the two calls only by ordinal: 135 SetPreferredAppMode (1 = allow dark) and 136
+    /// FlushMenuThemes. A Windows without them keeps light menus.
+    /// </summary>
+    public static void AllowDarkMenus()
+    {
+        var uxtheme = LoadLibraryW("uxtheme.dll");
+        if (uxtheme == 0) return;
+        var setMode = GetProcAddress(uxtheme, 135);
+        if (setMode != 0) Marshal.GetDelegateForFunctionPointer<SetPreferredAppMode>(setMode)(1);
+        var flush = GetProcAddress(uxtheme, 136);
+        if (flush != 0) Marshal.GetDelegateForFunctionPointer<FlushMenuThemes>(flush)();
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int SetPreferredAppMode(int mode);
+
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate void FlushMenuThemes();
+
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern nint LoadLibraryW(string name);
 

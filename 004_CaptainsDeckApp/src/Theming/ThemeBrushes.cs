@@ -239,6 +239,9 @@ public sealed class ThemeBrushes
     /// pick. Framed (retro) themes keep their own face.</summary>
     public static string ListFontOverride { get; set; } = "";
 
+    /// <summary>Whether the list splits names and extensions into two columns.</summary>
+    public bool SplitNameAndExtensionFallback() => Def.SplitNameAndExtension;
+
     /// <summary>Width of the active pane's border.</summary>
     public static int ActiveBorderWidth { get; set; } = 2;
 
