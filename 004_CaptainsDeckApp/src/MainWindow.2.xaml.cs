@@ -122,10 +122,10 @@ public sealed partial class MainWindow : Window
         _themes.IsAllowed = t => ThemeAllowed(t);
         // A theme with pane frame lines is reported as the DirectionalFrames feature, not as
         // Themes.
-        _themes.Denied = t => _license.Require(t.PaneFrameLineCount > 0 ? ProFeature.DirectionalFrames : ProFeature.Themes);
+        _themes.Denied = t => _license.Require(t.PaneFrameLineCount > 0 ? ProFeature.RetroThemes : ProFeature.CustomThemes);
         // While restoring, or with fewer than two tabs in the pane, no license check is made. From
         // two tabs on, the check goes through Require.
-        PaneView.TabGate = pane => s_restoring || pane.TabCount < 2 || _license.Require(ProFeature.Tabs);
+        PaneView.TabGate = pane => s_restoring || pane.TabCount < 2 || _license.Require(ProFeature.UnlimitedTabs);
         // Zip archives open freely; other archive formats need the license.
         PaneView.ArchiveGate = path =>
         {
@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
             // A path with no archive provider, or a zip, always passes without a license check.
             if (flat == null || flat is ZipProvider)
                 return true;
-            return _license.Require(ProFeature.AllArchives);
+            return _license.Require(ProFeature.Archives);
         };
         PaneView.GitMarksEnabled = _license.IsPro;
         _license.Changed += OnLicenseChanged;

@@ -329,12 +329,12 @@ public sealed partial class MainWindow : Window, IComponentConnector
     /// </summary>
     private static string SortName(SortSpec s) => s.Column switch
     {
-        SortColumn.Date => "date", SortColumn.DateCreated => "date created",
-        SortColumn.DateOpened => "date last opened", var c => c.ToString().ToLowerInvariant()
+        SortColumn.Modified => "date", SortColumn.Created => "date created",
+        SortColumn.Accessed => "date last opened", var c => c.ToString().ToLowerInvariant()
     } + (s.Descending ? ", descending" : "")
       + (s.Group == CaptainsDeck.Core.Sorting.GroupBy.None ? "" : ", grouped by " + GroupName(s.Group));
     private static string GroupName(GroupBy g) => g switch
-    { CaptainsDeck.Core.Sorting.GroupBy.Kind => "kind", CaptainsDeck.Core.Sorting.GroupBy.DateModified => "date modified",
+    { CaptainsDeck.Core.Sorting.GroupBy.Kind => "kind", CaptainsDeck.Core.Sorting.GroupBy.Date => "date modified",
       CaptainsDeck.Core.Sorting.GroupBy.Size => "size", _ => "nothing" };
 
     public void GroupBy(GroupBy group)

@@ -72,7 +72,7 @@ public sealed partial class MainWindow
     // ——— Compare ———
     public async Task CompareFilesAsync()
     {
-        if (!_license.Require(ProFeature.Compare)) return;
+        if (!_license.Require(ProFeature.CompareFiles)) return;
         var model = _active.Model;
         if (model is null) return;
 
@@ -165,14 +165,14 @@ public sealed partial class MainWindow
 
     private void RequireThemeLicense(ThemeDefinition t)
     {
-        this._license.Require((t.PaneFrameLineCount > 0) ? ProFeature.CustomThemes : ProFeature.SkinPack);
+        this._license.Require((t.PaneFrameLineCount > 0) ? ProFeature.RetroThemes : ProFeature.CustomThemes);
     }
 
     private bool AllowPaneTabs(PaneView pane)
     {
         // While restoring a session, tabs are always allowed. Otherwise the license is only asked
         // once a pane already has two or more tabs.
-        return MainWindow.s_restoring || pane.TabCount < 2 || this._license.Require(ProFeature.PaneTabs);
+        return MainWindow.s_restoring || pane.TabCount < 2 || this._license.Require(ProFeature.UnlimitedTabs);
     }
 
     private bool AllowArchive(string path)
@@ -360,7 +360,7 @@ public sealed partial class MainWindow
         {
             // 112 is VirtualKey.F1, so k = 1 gives F1 and k = 12 gives F12 (123), sent with no
             // modifiers.
-            this.DispatchKey((Windows.System.VirtualKey)(112 + k - 1), new KeyMods(control: false, shift: false, alt: false), true);
+            this.DispatchKey((Windows.System.VirtualKey)(112 + k - 1), new KeyMods(Ctrl: false, Shift: false, Alt: false), true);
         }
     }
 
@@ -427,7 +427,7 @@ public sealed partial class MainWindow
         // mode stops following the system. _matchingSystem keeps automatic matches from tripping
         // this, and the Theme comparison ignores re-applying the same theme.
         bool followSystemTheme = !this._matchingSystem && t.Def.Id != this._settings.Current.Theme && this._settings.Current.FollowSystemTheme && t.Def.Id is "modern" or "modern-light";
-        if (followSystemTheme && t.Def.Id != MainWindow.SystemModernTheme())
+        if (followSystemTheme && t.Def.Id != SystemModernTheme())
         {
             this._settings.Current.FollowSystemTheme = false;
             AppLog.Info("theme: " + t.Def.Id + " chosen against Windows' mode, no longer following it");

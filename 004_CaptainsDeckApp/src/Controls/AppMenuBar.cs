@@ -149,9 +149,9 @@ public sealed class AppMenuBar : UserControl
                 R("Date created", "Sort by date created", () =>
                     pane.Model?.Sort.Column == SortColumn.Created),
                 R("Date last opened", "Sort by date last opened", () =>
-                    pane.Model?.Sort.Column == SortColumn.LastAccessed),
+                    pane.Model?.Sort.Column == SortColumn.Accessed),
                 R("Kind", "Sort by kind", () =>
-                    pane.Model?.Sort.Column == SortColumn.Type),
+                    pane.Model?.Sort.Column == SortColumn.Kind),
                 R("Attributes", "Sort by attributes", () =>
                     pane.Model?.Sort.Column == SortColumn.Attributes),
                 sep,

@@ -148,7 +148,7 @@ public sealed class BriefFileList : UserControl, IFileListView
     private void OnChanged(ListChange c)
     {
         // A reload starts again at the first column before the cursor is brought into view.
-        if (c.Kind == ListChangeKind.Reloaded)
+        if (c.Kind == ListChangeKind.Reset)
         {
             _firstColumn = 0;
         }

@@ -362,7 +362,7 @@ public sealed class DeckList : UserControl, IFileListView
     private void Announce(string text)
     {
         // Only a focused list speaks.
-        if (FocusState == FocusState.Unfocused || !AutomationPeer.ListenerExists(AutomationEvents.AutoCompleteShown))
+        if (FocusState == FocusState.Unfocused || !AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
         {
             return;
         }
@@ -434,7 +434,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 Announce($"{AccessibleName}, {_model.Count} items. {DescribeCursor()}");
                 break;
-            case ListChangeKind.CursorMoved:
+            case ListChangeKind.Cursor:
                 MarkCursorRowsDirty(c.OldCursor, c.NewCursor);
                 if (!EnsureVisible(_model.CursorIndex))
                 {
@@ -442,7 +442,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 Announce(DescribeCursor());
                 break;
-            case ListChangeKind.ItemsChanged:
+            case ListChangeKind.Items:
                 foreach (Row r in _pool)
                 {
                     // Items may be new objects at the same indices, so cached texts are dropped as
@@ -452,7 +452,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 UpdateRows();
                 break;
-            case ListChangeKind.MarksChanged:
+            case ListChangeKind.Selection:
                 // Any visible row may have changed mark, so all re-bind.
                 foreach (Row r in _pool)
                 {

@@ -107,24 +107,22 @@ public sealed class ListViewFileList : UserControl, IFileListView
         if (_model is null) return;
         switch (c.Kind)
         {
+            case ListChangeKind.Reset:
             case ListChangeKind.Items:
                 Reload();
                 break;
-            case ListChangeKind.Marks:
-                RefreshRealized();
-                break;
             case ListChangeKind.Cursor:
-            case ListChangeKind.CursorRows:
+            case ListChangeKind.Selection:
                 _suppress = true;
                 if (_list.SelectedIndex != _model.CursorIndex)
                     _list.SelectedIndex = _model.CursorIndex;
                 _suppress = false;
                 if (_model.CursorItem is not null) _list.ScrollIntoView(_model.CursorItem);
-                if (c.Kind == ListChangeKind.CursorRows)
+                if (c.Kind == ListChangeKind.Selection)
                     RefreshRealized();
                 else
                 {
-                    // Only the rows that lost and gained the cursor need recolouring; CursorRows
+                    // Only the rows that lost and gained the cursor need recolouring; Selection
                     // recolours every realized row.
                     Refresh(c.OldCursor);
                     Refresh(c.NewCursor);

@@ -128,7 +128,7 @@ public sealed class CommandPalette
             new("Sort by date",                "Ctrl+F5",         "View"),
             new("Sort by size",                "Ctrl+F6",         "View"),
             new("Sort by date created",                          null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Created); return Task.CompletedTask; }),
-            new("Sort by date last opened",                      null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Opened);  return Task.CompletedTask; }),
+            new("Sort by date last opened",                      null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Accessed);  return Task.CompletedTask; }),
             new("Sort by kind (images, documents, music…)",       null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Kind);    return Task.CompletedTask; }),
             new("Sort by attributes",                            null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Attributes); return Task.CompletedTask; }),
             new("Sort ascending",                                null, "View", () => { aox.SortDirection(false); return Task.CompletedTask; }),

@@ -24,7 +24,7 @@ public sealed class ShortcutsController
     public ShortcutMap Map() => new(_w.Palette.ShortcutCommands(), _w.Settings.Current.CustomKeys,
         _w.Settings.Current.RemovedKeys);
 
-    private bool Allowed() => _w.License.Require(ProFeature.ShortcutCustomization);
+    private bool Allowed() => _w.License.Require(ProFeature.CustomShortcuts);
 
     private static bool Same(string? a, string? b) =>
         string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

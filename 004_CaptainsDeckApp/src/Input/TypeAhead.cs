@@ -44,7 +44,7 @@ public sealed class TypeAhead
         }
 
         int index = model.FindTypeAhead(_buffer, from);
-        if (index >= 0) model.SetCursor(index, fromUser: false);
+        if (index >= 0) model.SetCursor(index, mark: false);
         pane.ShowSearchHint(_buffer, index >= 0);
     }
 
@@ -61,7 +61,7 @@ public sealed class TypeAhead
         var model = pane.Model;
         // Searches from the top, so the shorter text lands on the first match.
         int index = model?.FindTypeAhead(_buffer, 0) ?? -1;
-        if (index >= 0) model!.SetCursor(index, fromUser: false);
+        if (index >= 0) model!.SetCursor(index, mark: false);
         pane.ShowSearchHint(_buffer, index >= 0);
     }
 }

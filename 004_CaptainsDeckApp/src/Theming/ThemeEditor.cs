@@ -28,7 +28,7 @@ public sealed partial class ThemeEditor
     /// edit, Shift+Delete to delete. "New theme" copies the current one.</summary>
     public async Task ShowAsync()
     {
-        if (!win.License.Require(ProFeature.ThemeEditor)) return;
+        if (!win.License.Require(ProFeature.CustomThemes)) return;
         var themes = win.Themes;
         var deletedAny = false;
         while (true)
@@ -71,10 +71,10 @@ public sealed partial class ThemeEditor
     }
 
     /// <summary>Edit the current theme.</summary>
-    public Task EditCurrentAsync() { if (!win.License.Require(ProFeature.ThemeEditor)) return Task.CompletedTask; return EditAsync(copyCurrent: false); }
+    public Task EditCurrentAsync() { if (!win.License.Require(ProFeature.CustomThemes)) return Task.CompletedTask; return EditAsync(copyCurrent: false); }
 
     /// <summary>Start a new theme as a copy of the current one.</summary>
-    public Task NewFromCurrentAsync() { if (!win.License.Require(ProFeature.ThemeEditor)) return Task.CompletedTask; return EditAsync(copyCurrent: true); }
+    public Task NewFromCurrentAsync() { if (!win.License.Require(ProFeature.CustomThemes)) return Task.CompletedTask; return EditAsync(copyCurrent: true); }
 
     /// <summary>Delete the current theme — only your own ones can be deleted. Returns true if it was deleted.</summary>
     public async Task<bool> DeleteCurrentAsync()
