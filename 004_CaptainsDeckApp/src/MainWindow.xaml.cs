@@ -37,8 +37,8 @@ public sealed partial class MainWindow : Window
     private DateTime _f1Pressed;
     private bool _badgesShown;
 
-    private readonly PaneView _left = new();
-    private readonly PaneView _right = new();
+    private readonly PaneView _left;
+    private readonly PaneView _right;
     private bool _quitAnyway;
     private bool _quitAsking;
     public bool FocusBadgesShown => _badgesShown;
