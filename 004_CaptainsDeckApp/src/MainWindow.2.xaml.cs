@@ -27,6 +27,7 @@ using CaptainsDeck.Core.Panes;
 using CaptainsDeck.Core.Search;
 using CaptainsDeck.Core.Sorting;
 using CaptainsDeck.Core.Text;
+using CaptainsDeck.Core.Vfs;
 using CaptainsDeck.Core.Themes;
 using CaptainsDeck.Providers;
 using CaptainsDeck.Providers.Archives;

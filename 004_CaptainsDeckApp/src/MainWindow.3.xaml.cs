@@ -25,7 +25,7 @@ using WinRT.Interop;
 
 namespace CaptainsDeck.App;
 
-public sealed partial class MainWindow : Window, IComponentConnector
+public sealed partial class MainWindow : Window
 {
     /// <summary>ribbon: switch the active pane's view mode</summary>
     public void SetViewMode(int mode)

@@ -548,7 +548,7 @@ public sealed class AppMenuBar : UserControl
         // The action is queued at low priority, so it runs after the current input and close
         // handling has finished. Run takes precedence over Cmd, and a failure is logged instead of
         // thrown.
-        UiSafe.SafeEnqueue(_window.DispatcherQueue, DispatcherQueuePriority.Low, async () =>
+        UiSafe.SafeEnqueue(_window.DispatcherQueue, Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, async () =>
         {
             try
             {

@@ -174,8 +174,8 @@ public sealed class CommandPalette
         list.Add(new AppCommand("Synclets: run a saved synchronization", "Ctrl+Alt+Shift+Y", "Tools"));
         list.Add(new AppCommand("Calculate folder sizes", "Alt+Shift+Enter", "Tools"));
         list.Add(new AppCommand("Disk usage: largest first, with each item's share", "Ctrl+Alt+D", "Tools", () => aox.Compare.DiskUsageAsync()));
-        list.Add(new AppCommand("Recycle Bin: put back or delete for good", "", "Tools", () => aox.RecycleBin.ShowAsync()));
-        list.Add(new AppCommand("Guided tour", "", "App", () => { aox.Tour.Start(); return Task.CompletedTask; }));
+        list.Add(new AppCommand("Recycle Bin: put back or delete for good", null, "Tools", () => aox.RecycleBin.ShowAsync()));
+        list.Add(new AppCommand("Guided tour", null, "App", () => { aox.Tour.Start(); return Task.CompletedTask; }));
         list.Add(new AppCommand("Sync browsing on / off", "Ctrl+Alt+Y", "Navigate"));
         list.Add(new AppCommand("Flat view: all files below this folder", "Ctrl+Alt+F", "View"));
         list.Add(new AppCommand("Workspaces: save / open sets of tabs", "Ctrl+Alt+W", "Tabs"));
@@ -189,7 +189,7 @@ public sealed class CommandPalette
         list.Add(new AppCommand("Tips and tricks",                       null, "App", () => aox.Tips.ShowAllAsync()));
         list.Add(new AppCommand("Theme editor… (your own colors, live)", null, "View", () => aox.ThemeEditor.ShowAsync()));
         list.Add(new AppCommand("Diagnostic report (for support, personal details removed)…", null, "App", () => CaptainsDeck.App.Diagnostics.DiagnosticsReport.CreateAsync(aox)));
-        list.Add(new AppCommand("Privacy policy (web page)",             null, "App",  () => { aox.OpenWebPage("https://www.vendor.example/privacy.html"); return Task.CompletedTask; }));
+        list.Add(new AppCommand("Privacy policy (web page)",             null, "App",  () => { aox.OpenWebPage(MainWindow.PrivacyUrl); return Task.CompletedTask; }));
         // One entry per saved external tool. The list is rebuilt on every call, so a newly added
         // tool appears the next time the palette opens.
         foreach (var tool in aox.Settings.Current.ExternalTools)

@@ -641,7 +641,7 @@ public sealed class SettingsController
         await _window.ActivePane.NavigateAsync(dir);
     }
 
-    private async Task AboutAsync() =>
+    internal async Task AboutAsync() =>
         await _window.Dialogs.ShowAsync(new DialogSpec("About Captain's Deck",
             "Captain's Deck for Windows " + _window.Updates.CurrentVersion + "\n"
             + "A dual-pane file manager by Example Works.\n\nIncludes: PxPlus IBM VGA8 font by R. Sample (fonts.example), CC BY-SA 4.0 · VT323 and JetBrains Mono (SIL OFL) · xterm.js (MIT) · Velopack (MIT).")
