@@ -545,7 +545,7 @@ public sealed partial class MainWindow : Window
                 _chordPrefix = combo;
                 _chordTimer ??= CreateChordTimer();
                 _chordTimer.Start();
-                _active.ShowHint(combo + " … (next key)", persist: true);
+                _active.ShowHint(combo + " … (next key)", important: true);
                 return true;
             }
             if (keys.TryGetValue(combo, out var cmdId) && Palette.Find(cmdId) is { } cmd)
