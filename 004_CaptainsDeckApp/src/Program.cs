@@ -1,5 +1,6 @@
 using System.Threading;
 using Microsoft.UI.Dispatching;
+using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using Microsoft.UI.Xaml;
 using WinRT;
 using CaptainsDeck.Providers.Admin;
@@ -20,6 +21,14 @@ public static class Program
             // runs in this mode.
             Environment.Exit(AdminServer.MainAsync(args).GetAwaiter().GetResult());
             return;
+        }
+
+        // Finds the installed Windows App SDK runtime; without it nothing below can run. A missing
+        // runtime offers its download and ends here with the failure's code.
+        if (!Bootstrap.TryInitialize(Microsoft.WindowsAppSDK.Release.MajorMinor, Microsoft.WindowsAppSDK.Release.VersionTag,
+                new PackageVersion(Microsoft.WindowsAppSDK.Runtime.Version.UInt64), Bootstrap.InitializeOptions.OnNoMatch_ShowUI, out int hr))
+        {
+            Environment.Exit(hr);
         }
 
         // Velopack must init early so install/update/uninstall hooks run.
