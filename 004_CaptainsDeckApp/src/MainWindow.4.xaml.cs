@@ -171,7 +171,14 @@ public sealed partial class MainWindow : Window
         Grid.SetRowSpan(_diff, 3);
         RootGrid.Children.Add(_diff);
         _diff.Saved += () => Toast("Saved");
-        _diff.CloseRequested += () => { _diff.Visibility = Visibility.Collapsed; FocusList(); };
+        _diff.CloseRequested += () =>
+        {
+            _diff.Visibility = Visibility.Collapsed;
+            FocusList();
+            // What asked for the diff (the Git panel) takes over again, once, as after the viewer.
+            var after = AfterViewerClosed; AfterViewerClosed = null;
+            after?.Invoke();
+        };
         Grid.SetRowSpan(_viewer, 3);
         RootGrid.Children.Add(_viewer);
         _viewer.CloseRequested += CloseViewer;
