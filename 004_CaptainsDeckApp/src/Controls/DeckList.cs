@@ -140,6 +140,68 @@ public sealed class DeckList : UserControl, IFileListView
     private readonly Rectangle _dropMark = new() { StrokeThickness = 2, IsHitTestVisible = false };
     private string _accessibleName = "";
 
+    /// <summary>
+    /// Builds the header, the clipped row canvas with its scroll transform, the column rules and the
+    /// scrollbar, and wires the pointer, wheel, drag-and-drop and size handlers below.
+    /// </summary>
+    public DeckList()
+    {
+        _header = new ListHeader();
+        _header.SortRequested += OnSortRequested;
+        _header.ResizeLive += ResizeColumnLive;
+        _header.FitRequested += FitColumn;
+        _header.Root.SizeChanged += OnHeaderSizeChanged;
+
+        _tx = new TranslateTransform();
+        _rows = new Canvas { RenderTransform = _tx };
+        _clip = new RectangleGeometry();
+        // A background makes the empty part of the body hit-testable; ApplyTheme sets the theme's.
+        _body = new Canvas { Clip = _clip, AllowDrop = true, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
+        _body.Children.Add(_rows);
+        _body.SizeChanged += OnBodySizeChanged;
+        _body.PointerPressed += OnPointerPressed;
+        _body.PointerMoved += OnPointerMoved;
+        _body.PointerReleased += OnPointerReleased;
+        _body.PointerCaptureLost += OnPointerCaptureLost;
+        _body.PointerWheelChanged += OnWheel;
+        _body.DoubleTapped += OnDoubleTapped;
+        _body.RightTapped += OnRightTapped;
+        _body.DragEnter += OnDragEnter;
+        _body.DragOver += OnDragOver;
+        _body.DragLeave += OnDragLeave;
+        _body.Drop += OnDrop;
+
+        _separators = new Canvas { IsHitTestVisible = false };
+        _vbar = new ScrollBar { Orientation = Orientation.Vertical, IndicatorMode = ScrollingIndicatorMode.MouseIndicator };
+        _vbar.ValueChanged += OnScrollBarValueChanged;
+
+        _root = new Grid();
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        _root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        _root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        _root.Children.Add(_header.Root);
+        Grid.SetRow(_body, 1);
+        _root.Children.Add(_body);
+        // The rules run through the header and the rows alike.
+        Grid.SetRowSpan(_separators, 2);
+        _root.Children.Add(_separators);
+        Grid.SetRow(_vbar, 1);
+        Grid.SetColumn(_vbar, 1);
+        _root.Children.Add(_vbar);
+        _root.SizeChanged += OnRootSizeChanged;
+        LayoutUpdated += OnLayoutUpdated;
+
+        // How long a right button held still on a row waits before the menu shows.
+        _holdTimer = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _holdTimer.Interval = TimeSpan.FromMilliseconds(550);
+        _holdTimer.IsRepeating = false;
+        _holdTimer.Tick += OnHoldTimerTick;
+
+        IsTabStop = true;
+        Content = _root;
+    }
+
     /// <summary>Per-item Git status lookup supplied by the pane; null hides the column.</summary>
     private System.Func<FileItem, GitMark>? _gitLookup;
 
