@@ -86,11 +86,11 @@ public sealed partial class MainWindow : Window
         await RestoreTabsAsync(_left, _options.LeftPath,
             restore ? st.LeftTabs : new(),
             restore ? st.LeftActiveTab : 0,
-            st.LeftStartFolder ?? profile);
+            ResolveStartDir(st.LeftStartFolder ?? "", profile));
         await RestoreTabsAsync(_right, _options.RightPath,
             restore ? st.RightTabs : new(),
             restore ? st.RightActiveTab : 0,
-            st.RightStartFolder ?? "C:\\");
+            ResolveStartDir(st.RightStartFolder ?? "", "C:\\"));
 
         // the column/multi-column view choice carries over too
         if (restore)
