@@ -27,6 +27,7 @@ using CaptainsDeck.Core.Panes;
 using CaptainsDeck.Core.Search;
 using CaptainsDeck.Core.Sorting;
 using CaptainsDeck.Core.Text;
+using CaptainsDeck.Core.Vfs;
 using CaptainsDeck.Core.Themes;
 using CaptainsDeck.Providers;
 using CaptainsDeck.Providers.Archives;
@@ -45,16 +46,16 @@ public sealed partial class MainWindow : Window
     readonly ThemeManager _themes = new();
     readonly PerfMonitor _perf = new();
     readonly AppOptions _options;
-    readonly ListImpl _listImpl;
-    protected Grid _panes = new();
-    protected SidebarView _sidebar = new();
-    protected ViewerView _viewer = new();
-    protected PreviewPane _preview = new();
-    protected ActivityPanel _activity = new();
-    protected DiffView _diff = new();
-    protected FunctionKeyBar _fkeys = new();
+    ListImpl _listImpl;
+    Grid _panes = new();
+    SidebarView _sidebar = new();
+    ViewerView _viewer = new();
+    PreviewPane _preview = new();
+    ActivityPanel _activity = new();
+    DiffView _diff = new();
+    FunctionKeyBar _fkeys = new();
     // The small Update badge, hidden until needed.
-    protected Button _updateBadge = new()
+    Button _updateBadge = new()
     {
         IsTabStop = false, AllowFocusOnInteraction = false,
         Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center,
@@ -62,7 +63,7 @@ public sealed partial class MainWindow : Window
         MinHeight = 0, MinWidth = 0, FontSize = 12,
     };
     // The small license badge, hidden until needed.
-    protected Button _licenseBadge = new()
+    Button _licenseBadge = new()
     {
         IsTabStop = false, AllowFocusOnInteraction = false,
         Visibility = Visibility.Collapsed, VerticalAlignment = VerticalAlignment.Center,
@@ -70,17 +71,17 @@ public sealed partial class MainWindow : Window
         MinHeight = 0, MinWidth = 0, FontSize = 12,
     };
     // Title bar pieces (built in BuildTitleBar).
-    protected Border _dragRegion = new() { Background = new SolidColorBrush(Colors.Transparent) };
-    protected TextBlock _titleText = new();
-    protected ColumnDefinition _captionInset = new() { Width = new GridLength(138) };
-    protected SplitterBar _splitter = new(false);
-    protected Border _terminalHost = new();
-    protected Border _overlay = new();
-    protected TextBlock _overlayText = new();
+    Border _dragRegion = new() { Background = new SolidColorBrush(Colors.Transparent) };
+    TextBlock _titleText = new();
+    ColumnDefinition _captionInset = new() { Width = new GridLength(138) };
+    SplitterBar _splitter = new(false);
+    Border _terminalHost = new();
+    Border _overlay = new();
+    TextBlock _overlayText = new();
     readonly UpdateService _updates = new();
     InfoBar _updateBar = new();
-    protected DialogHost _dialogs = new();
-    protected SettingsService _settings = new(null);
+    DialogHost _dialogs = new();
+    SettingsService _settings = new(null);
     // One terminal per pane tab, keyed by reference.
     readonly Dictionary<PaneTab, TerminalView> _tabTerminals = new(ReferenceEqualityComparer.Instance);
     KeyRouter _keys;
@@ -106,9 +107,9 @@ public sealed partial class MainWindow : Window
         // The runtime icon is what the title bar shows (the .exe carries the same one).
         AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
         PlaceWindow();
-        // Any value other than "listview" (any case), including null, selects CustomList.
+        // Any value other than "listview" (any case), including null, selects the DeckList.
         _listImpl = string.Equals(options.ListImpl, "listview", StringComparison.OrdinalIgnoreCase)
-            ? ListImpl.ListView : ListImpl.CustomList;
+            ? ListImpl.ListView : ListImpl.Deck;
         _left = new PaneView(_providers, _listImpl);
         _right = new PaneView(_providers, _listImpl);
         // The left pane always starts as the active one.
@@ -122,10 +123,10 @@ public sealed partial class MainWindow : Window
         _themes.IsAllowed = t => ThemeAllowed(t);
         // A theme with pane frame lines is reported as the DirectionalFrames feature, not as
         // Themes.
-        _themes.Denied = t => _license.Require(t.PaneFrameLineCount > 0 ? ProFeature.DirectionalFrames : ProFeature.Themes);
+        _themes.Denied = t => _license.Require(t.PaneFrameLineCount > 0 ? ProFeature.RetroThemes : ProFeature.CustomThemes);
         // While restoring, or with fewer than two tabs in the pane, no license check is made. From
         // two tabs on, the check goes through Require.
-        PaneView.TabGate = pane => s_restoring || pane.TabCount < 2 || _license.Require(ProFeature.Tabs);
+        PaneView.TabGate = pane => s_restoring || pane.TabCount < 2 || _license.Require(ProFeature.UnlimitedTabs);
         // Zip archives open freely; other archive formats need the license.
         PaneView.ArchiveGate = path =>
         {
@@ -133,7 +134,7 @@ public sealed partial class MainWindow : Window
             // A path with no archive provider, or a zip, always passes without a license check.
             if (flat == null || flat is ZipProvider)
                 return true;
-            return _license.Require(ProFeature.AllArchives);
+            return _license.Require(ProFeature.Archives);
         };
         PaneView.GitMarksEnabled = _license.IsPro;
         _license.Changed += OnLicenseChanged;

@@ -1,14 +1,10 @@
 using System.Runtime.InteropServices;
-using CaptainsDeck.App.Components;
 using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
-using CaptainsDeck.App.Find;
 using CaptainsDeck.App.Operations;
-using CaptainsDeck.App.Preview;
 using CaptainsDeck.App.Terminal;
 using CaptainsDeck.App.Theming;
 using CaptainsDeck.Core;
-using CaptainsDeck.Core.Filesystem;
 using CaptainsDeck.Core.Panes;
 using CaptainsDeck.Core.Settings;
 using CaptainsDeck.Core.Sorting;
@@ -29,7 +25,7 @@ using WinRT.Interop;
 
 namespace CaptainsDeck.App;
 
-public sealed partial class MainWindow : Window, IComponentConnector
+public sealed partial class MainWindow : Window
 {
     /// <summary>ribbon: switch the active pane's view mode</summary>
     public void SetViewMode(int mode)
@@ -90,11 +86,11 @@ public sealed partial class MainWindow : Window, IComponentConnector
         await RestoreTabsAsync(_left, _options.LeftPath,
             restore ? st.LeftTabs : new(),
             restore ? st.LeftActiveTab : 0,
-            st.LeftStartFolder ?? profile);
+            ResolveStartDir(st.LeftStartFolder ?? "", profile));
         await RestoreTabsAsync(_right, _options.RightPath,
             restore ? st.RightTabs : new(),
             restore ? st.RightActiveTab : 0,
-            st.RightStartFolder ?? "C:\\");
+            ResolveStartDir(st.RightStartFolder ?? "", "C:\\"));
 
         // the column/multi-column view choice carries over too
         if (restore)
@@ -333,12 +329,12 @@ public sealed partial class MainWindow : Window, IComponentConnector
     /// </summary>
     private static string SortName(SortSpec s) => s.Column switch
     {
-        SortColumn.Date => "date", SortColumn.DateCreated => "date created",
-        SortColumn.DateOpened => "date last opened", var c => c.ToString().ToLowerInvariant()
+        SortColumn.Modified => "date", SortColumn.Created => "date created",
+        SortColumn.Accessed => "date last opened", var c => c.ToString().ToLowerInvariant()
     } + (s.Descending ? ", descending" : "")
       + (s.Group == CaptainsDeck.Core.Sorting.GroupBy.None ? "" : ", grouped by " + GroupName(s.Group));
     private static string GroupName(GroupBy g) => g switch
-    { CaptainsDeck.Core.Sorting.GroupBy.Kind => "kind", CaptainsDeck.Core.Sorting.GroupBy.DateModified => "date modified",
+    { CaptainsDeck.Core.Sorting.GroupBy.Kind => "kind", CaptainsDeck.Core.Sorting.GroupBy.Date => "date modified",
       CaptainsDeck.Core.Sorting.GroupBy.Size => "size", _ => "nothing" };
 
     public void GroupBy(GroupBy group)

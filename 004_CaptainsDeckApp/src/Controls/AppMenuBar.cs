@@ -149,9 +149,9 @@ public sealed class AppMenuBar : UserControl
                 R("Date created", "Sort by date created", () =>
                     pane.Model?.Sort.Column == SortColumn.Created),
                 R("Date last opened", "Sort by date last opened", () =>
-                    pane.Model?.Sort.Column == SortColumn.LastAccessed),
+                    pane.Model?.Sort.Column == SortColumn.Accessed),
                 R("Kind", "Sort by kind", () =>
-                    pane.Model?.Sort.Column == SortColumn.Type),
+                    pane.Model?.Sort.Column == SortColumn.Kind),
                 R("Attributes", "Sort by attributes", () =>
                     pane.Model?.Sort.Column == SortColumn.Attributes),
                 sep,
@@ -548,7 +548,7 @@ public sealed class AppMenuBar : UserControl
         // The action is queued at low priority, so it runs after the current input and close
         // handling has finished. Run takes precedence over Cmd, and a failure is logged instead of
         // thrown.
-        UiSafe.SafeEnqueue(_window.DispatcherQueue, DispatcherQueuePriority.Low, async () =>
+        UiSafe.SafeEnqueue(_window.DispatcherQueue, Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, async () =>
         {
             try
             {

@@ -140,6 +140,68 @@ public sealed class DeckList : UserControl, IFileListView
     private readonly Rectangle _dropMark = new() { StrokeThickness = 2, IsHitTestVisible = false };
     private string _accessibleName = "";
 
+    /// <summary>
+    /// Builds the header, the clipped row canvas with its scroll transform, the column rules and the
+    /// scrollbar, and wires the pointer, wheel, drag-and-drop and size handlers below.
+    /// </summary>
+    public DeckList()
+    {
+        _header = new ListHeader();
+        _header.SortRequested += OnSortRequested;
+        _header.ResizeLive += ResizeColumnLive;
+        _header.FitRequested += FitColumn;
+        _header.Root.SizeChanged += OnHeaderSizeChanged;
+
+        _tx = new TranslateTransform();
+        _rows = new Canvas { RenderTransform = _tx };
+        _clip = new RectangleGeometry();
+        // A background makes the empty part of the body hit-testable; ApplyTheme sets the theme's.
+        _body = new Canvas { Clip = _clip, AllowDrop = true, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
+        _body.Children.Add(_rows);
+        _body.SizeChanged += OnBodySizeChanged;
+        _body.PointerPressed += OnPointerPressed;
+        _body.PointerMoved += OnPointerMoved;
+        _body.PointerReleased += OnPointerReleased;
+        _body.PointerCaptureLost += OnPointerCaptureLost;
+        _body.PointerWheelChanged += OnWheel;
+        _body.DoubleTapped += OnDoubleTapped;
+        _body.RightTapped += OnRightTapped;
+        _body.DragEnter += OnDragEnter;
+        _body.DragOver += OnDragOver;
+        _body.DragLeave += OnDragLeave;
+        _body.Drop += OnDrop;
+
+        _separators = new Canvas { IsHitTestVisible = false };
+        _vbar = new ScrollBar { Orientation = Orientation.Vertical, IndicatorMode = ScrollingIndicatorMode.MouseIndicator };
+        _vbar.ValueChanged += OnScrollBarValueChanged;
+
+        _root = new Grid();
+        _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        _root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        _root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        _root.Children.Add(_header.Root);
+        Grid.SetRow(_body, 1);
+        _root.Children.Add(_body);
+        // The rules run through the header and the rows alike.
+        Grid.SetRowSpan(_separators, 2);
+        _root.Children.Add(_separators);
+        Grid.SetRow(_vbar, 1);
+        Grid.SetColumn(_vbar, 1);
+        _root.Children.Add(_vbar);
+        _root.SizeChanged += OnRootSizeChanged;
+        LayoutUpdated += OnLayoutUpdated;
+
+        // How long a right button held still on a row waits before the menu shows.
+        _holdTimer = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _holdTimer.Interval = TimeSpan.FromMilliseconds(550);
+        _holdTimer.IsRepeating = false;
+        _holdTimer.Tick += OnHoldTimerTick;
+
+        IsTabStop = true;
+        Content = _root;
+    }
+
     /// <summary>Per-item Git status lookup supplied by the pane; null hides the column.</summary>
     private System.Func<FileItem, GitMark>? _gitLookup;
 
@@ -362,7 +424,7 @@ public sealed class DeckList : UserControl, IFileListView
     private void Announce(string text)
     {
         // Only a focused list speaks.
-        if (FocusState == FocusState.Unfocused || !AutomationPeer.ListenerExists(AutomationEvents.AutoCompleteShown))
+        if (FocusState == FocusState.Unfocused || !AutomationPeer.ListenerExists(AutomationEvents.LiveRegionChanged))
         {
             return;
         }
@@ -434,7 +496,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 Announce($"{AccessibleName}, {_model.Count} items. {DescribeCursor()}");
                 break;
-            case ListChangeKind.CursorMoved:
+            case ListChangeKind.Cursor:
                 MarkCursorRowsDirty(c.OldCursor, c.NewCursor);
                 if (!EnsureVisible(_model.CursorIndex))
                 {
@@ -442,7 +504,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 Announce(DescribeCursor());
                 break;
-            case ListChangeKind.ItemsChanged:
+            case ListChangeKind.Items:
                 foreach (Row r in _pool)
                 {
                     // Items may be new objects at the same indices, so cached texts are dropped as
@@ -452,7 +514,7 @@ public sealed class DeckList : UserControl, IFileListView
                 }
                 UpdateRows();
                 break;
-            case ListChangeKind.MarksChanged:
+            case ListChangeKind.Selection:
                 // Any visible row may have changed mark, so all re-bind.
                 foreach (Row r in _pool)
                 {
@@ -476,7 +538,7 @@ public sealed class DeckList : UserControl, IFileListView
         // The scope must be set before the specs are built, since their widths come from that
         // scope's table.
         _header.Scope = Compact ? "" : WidthScope;
-        _allCols = ColumnSpec.For(theme, hasGit: _gitLookup is not null, scope: _header.Scope);
+        _allCols = ColumnSpec.For(theme, git: _gitLookup is not null, scope: _header.Scope);
         if (Compact)
         {
             _allCols = [.. _allCols.Where(c => c.Kind is ColumnKind.Icon or ColumnKind.Name or ColumnKind.BaseName
