@@ -115,4 +115,26 @@ public class AdminHelperTests
         await server;
         Assert.Contains(File.ReadAllLines(log), l => l.Contains("\tCOPY\t") && l.Contains(", cancelled\t"));
     }
+
+    /// <summary>The helper as the app starts it: the built app's own program in --admin-helper mode, as a child process.</summary>
+    [Fact]
+    public async Task TheBuiltAppStartsTheHelperAndServesACopy()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "CaptainsDeck.sln"))) root = Path.GetDirectoryName(root)!;
+        var app = Directory.GetFiles(Path.Combine(root, "004_CaptainsDeckApp", "bin"), "CaptainsDeck.App.dll", SearchOption.AllDirectories).Single();
+        using var tmp = new TempDir();
+        var src = tmp.File("src/a.txt", "hello");
+        var log = Path.Combine(tmp.Path, "audit.log");
+
+        var client = await AdminClient.StartElevatedAsync(app, CancellationToken.None, elevate: false, log);
+        using var helper = System.Diagnostics.Process.GetProcessById(client.ServerProcessId);
+        await client.PingAsync();
+        var copied = await client.CopyAsync([src], Directory.CreateDirectory(Path.Combine(tmp.Path, "dst")).FullName);
+        await client.DisposeAsync();
+
+        Assert.True(copied.Succeeded);
+        Assert.True(helper.WaitForExit(10_000));
+        Assert.Equal(0, AdminAudit.Verify(log));
+    }
 }
