@@ -546,7 +546,7 @@ public sealed partial class MainWindow : Window
         _sidebar.FocusKeyboard();
     }
 
-    private async Task OpenConnectionInNewTabAsync(string address)
+    internal async Task OpenConnectionInNewTabAsync(string address)
     {
         // A remote active tab isn't copied; the new tab starts in the user profile.
         var src = _active.ActiveTab?.Path;

@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
             return _settings.Current.FtpBookmarks.Any(b => string.Equals(
                 ConnectController.HostOf(ConnectController.SchemeOf(b.Url)), host, StringComparison.OrdinalIgnoreCase));
         };
-        _sidebar.ConnectionAction += (action, target) => ToolsController.ConnectionActions(this, action, target);
+        _sidebar.ConnectionAction += (target, action) => ToolsController.ConnectionActions(this, action, target);
         _sidebar.WidthChanged += (w) =>
         {
             _settings.Current.SidebarWidth = w;

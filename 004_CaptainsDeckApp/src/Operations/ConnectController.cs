@@ -324,9 +324,10 @@ public sealed class ConnectController(MainWindow window)
             return;
         }
         pane.ShowHint("Connected to " + ep.Host);
+        // Every tab on this server, in either pane, lists again now that it can.
+        await _window.RefreshTabsOnAsync(ep.Authority);
         var path = ep.PathFor(folder);
-        if (pane.ActiveTab is { } tab && string.Equals(tab.Path, path, StringComparison.Ordinal)) await tab.RefreshAsync();
-        else await pane.NavigateAsync(path);
+        if (pane.ActiveTab is not { } tab || !string.Equals(tab.Path, path, StringComparison.Ordinal)) await pane.NavigateAsync(path);
     }
 
     /// <summary>Opens a server address (a saved connection's, one typed, a share or an NFS export) in

@@ -174,9 +174,7 @@ public sealed class ToolsController
     {
         switch (action)
         {
-            case "newtab":
-                window.ActivePane.AddTab();
-                return window.ActivePane.NavigateAsync(target);
+            case "newtab": return window.OpenConnectionInNewTabAsync(target);
             case "edit": return window.Servers.EditDetailsAsync(target);
             case "rename": return window.Servers.RenameSavedAsync(target);
             case "forget": window.Servers.ForgetPassword(target); return Task.CompletedTask;

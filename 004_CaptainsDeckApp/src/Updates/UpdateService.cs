@@ -10,20 +10,15 @@ namespace CaptainsDeck.App.Updates;
 /// </summary>
 public sealed class UpdateService
 {
-    /// <summary>The release feed; CD_UPDATE_FEED points it elsewhere (e.g. a feed on this machine).</summary>
+    /// <summary>The release feed, on the product's home site.</summary>
     private const string DefaultFeed = "https://www.product-home.example/releases/windows";
 
     private readonly UpdateManager _manager;
     private UpdateInfo? _ready;
 
-    public UpdateService()
-    {
-        var env = Environment.GetEnvironmentVariable("CD_UPDATE_FEED");
-        Feed = string.IsNullOrWhiteSpace(env) ? DefaultFeed : env;
-        _manager = new UpdateManager(Feed);
-    }
+    public UpdateService() => _manager = new UpdateManager(Feed);
 
-    public string Feed { get; }
+    public string Feed => DefaultFeed;
 
     public bool IsInstalled => _manager.IsInstalled;
 
