@@ -14,10 +14,33 @@ namespace CaptainsDeck.App.Operations;
 /// connections of the sidebar with their passwords (kept in the Windows Credential Manager, never in
 /// the settings file), and the web addresses of files on a server.
 /// </summary>
-public sealed class ConnectController(MainWindow window)
+public sealed class ConnectController
 {
-    private readonly MainWindow _window = window;
+    private readonly MainWindow _window;
     private readonly ISecretStore _secrets = new CredentialSecretStore();
+
+    public ConnectController(MainWindow window)
+    {
+        _window = window;
+        // Every connection opens through this class, on a worker thread; what the server asks on
+        // the way (a key not seen before, a one-time code) is asked in the window.
+        RemoteSessions.HostKeyPrompt = (ep, fingerprint, known) => AskFromWorker(async () =>
+        {
+            var r = await _window.Dialogs.ShowAsync(known is null
+                ? new DialogSpec("New server", $"{ep.Host} hasn't been seen before. Its key is\n  {fingerprint}\nConnect, and remember the key?")
+                    { Buttons = ["Connect", "Cancel"], CancelButton = 1 }
+                : new DialogSpec("Server key changed", $"{ep.Host}'s key isn't the one it had:\n  now {fingerprint}\n  was {known}\n"
+                    + "The server may have been set up again, or something may stand in between. Connect, and remember the new key?")
+                    { Buttons = ["Connect", "Cancel"], DefaultButton = 1, CancelButton = 1, Danger = true });
+            return r.Button == 0;
+        }, false);
+        RemoteSessions.InteractivePrompt = (host, instruction, prompt, echo) => AskFromWorker(async () =>
+        {
+            var r = await _window.Dialogs.ShowAsync(new DialogSpec(host, (instruction.Length > 0 ? instruction + "\n" : "") + prompt)
+            { Input = "", Password = !echo, Buttons = ["OK", "Cancel"], CancelButton = 1 });
+            return r.Button == 0 ? r.Input ?? "" : "";
+        }, "");
+    }
 
     private List<SavedConnection> Saved => _window.Settings.Current.SavedConnections;
 
@@ -534,6 +557,24 @@ public sealed class ConnectController(MainWindow window)
         _window.Settings.SaveSoon();
         RemoteSessions.Disconnect(ep.Authority);
         await ConnectAndOpenAsync(ep, folder, quiet: false);
+    }
+
+    /// <summary>A question from a connection's worker thread, answered on the UI thread while the
+    /// worker waits; <paramref name="none"/> when asked on the UI thread itself (waiting there would
+    /// never end) or when the window takes no more work.</summary>
+    private T AskFromWorker<T>(Func<Task<T>> ask, T none)
+    {
+        var dq = _window.DispatcherQueue;
+        if (dq.HasThreadAccess) return none;
+        var answer = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (!UiSafe.SafeEnqueue(dq, async () =>
+        {
+            var result = none;
+            try { result = await ask(); }
+            finally { answer.TrySetResult(result); }
+        }))
+            return none;
+        return answer.Task.GetAwaiter().GetResult();
     }
 
     private Task Error(string message) =>
