@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         _sidebar.ShellMenuRequested += (anchor, pos, path) =>
             _ = _ops.ShowPlaceMenuAsync(anchor, pos, path);
 
-        _sidebar.KeyboardDone += () => FinishKeyboardInput();
+        _sidebar.KeyboardDone += () => FocusActiveList();
         _sidebar.RemoveBookmarkRequested += (loc) => ToolsController.RemoveBookmark(this, loc);
         _sidebar.HasSavedPassword = (target) =>
         {
@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
         _diff.CloseRequested += () =>
         {
             _diff.Visibility = Visibility.Collapsed;
-            FocusList();
+            FocusActiveList();
             // What asked for the diff (the Git panel) takes over again, once, as after the viewer.
             var after = AfterViewerClosed; AfterViewerClosed = null;
             after?.Invoke();

@@ -161,11 +161,6 @@ public sealed partial class MainWindow
     /// <summary>A short message for the user, in the active pane's status line.</summary>
     public void Toast(string text) => _active.ShowHint(text);
 
-    public void FocusList() => _active.List.FocusList();
-
-    /// <summary>The sidebar gave up the keyboard: it goes back to the active list.</summary>
-    private void FinishKeyboardInput() => _active.List.FocusList();
-
     /// <summary>Where the keyboard is, for the logs and the agent: the focused XAML element and
     /// the native window Windows says has focus.</summary>
     public string DescribeFocus()
