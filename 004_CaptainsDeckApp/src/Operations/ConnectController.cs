@@ -3,6 +3,7 @@ using CaptainsDeck.App.Controls;
 using CaptainsDeck.App.Diagnostics;
 using CaptainsDeck.App.Interop;
 using CaptainsDeck.App.Plugins;
+using CaptainsDeck.Core.Licensing;
 using CaptainsDeck.Core.Settings;
 using CaptainsDeck.Providers.Remote;
 using Form = CaptainsDeck.Providers.Remote.ConnectionForm;
@@ -248,6 +249,12 @@ public sealed class ConnectController
             status("That address can't be used.", ConnectStatus.Error);
             return false;
         }
+        // Shares and NFS exports above are this PC's folders; a server connection is Pro.
+        if (!_window.License.Require(ProFeature.Servers))
+        {
+            status(ProFeatures.Name(ProFeature.Servers) + ": part of Captain's Deck Pro.", ConnectStatus.Error);
+            return false;
+        }
         var typed = values.GetValueOrDefault("password", "");
         var password = typed.Length > 0 ? typed : SavedPassword(ep);
         ApplySftpOptions(ep, values.GetValueOrDefault("keyfile", ""), values.GetValueOrDefault("jump", ""), values.GetValueOrDefault("jumpkey", ""));
@@ -329,6 +336,7 @@ public sealed class ConnectController
     /// address, unless <paramref name="quiet"/>, which only says so.</summary>
     public async Task ConnectAndOpenAsync(RemoteEndpoint ep, string folder, bool quiet)
     {
+        if (!_window.License.Require(ProFeature.Servers)) return;
         var pane = _window.ActivePane;
         var saved = Saved.FirstOrDefault(c => RemoteEndpoint.TryParse(c.Address, out var s, out _) && s.Authority == ep.Authority);
         if (saved is not null) ApplySftpOptions(ep, saved.KeyFile ?? "", saved.Jump ?? "", saved.JumpKey ?? "");
