@@ -87,6 +87,8 @@ public sealed class LocalJobsTests : IDisposable
         Assert.Equal("a", File.ReadAllText(P("dst/tree/a (2).txt")));
         Assert.Equal("b", File.ReadAllText(P("dst/tree/deep/b.txt")));
         Assert.True(File.Exists(P("src/tree/deep/b.txt")));
+        // Undo may take back only what landed anew at the top: the kept-both file, not the merged tree.
+        Assert.Equal([P("dst/f (2).txt")], r.TopLevel.Where(t => t.TopLevel).Select(t => t.Dest));
     }
 
     [Fact]
