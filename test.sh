@@ -23,7 +23,7 @@ PKGS=()
 [ -x /usr/sbin/sshd ] || PKGS+=(openssh-server)
 /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null || PKGS+=(python3-pyftpdlib)
 /usr/bin/python3 -c 'import OpenSSL' 2>/dev/null || PKGS+=(python3-openssl)
-for t in rclone:rclone git:git 7z:p7zip-full zip:zip unzip:unzip openssl:openssl; do
+for t in rclone:rclone git:git openssl:openssl; do
     command -v "${t%%:*}" >/dev/null || PKGS+=("${t#*:}")
 done
 if [ ${#PKGS[@]} -gt 0 ]; then

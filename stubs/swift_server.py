@@ -77,8 +77,7 @@ class Handler(BaseHTTPRequestHandler):
             o = objs.get(obj)
             if o is None:
                 return self.reply(404)
-            data = o["data"] if q.get("multipart-manifest") == "get" else self.read(o)
-            self.reply(200, data, {"ETag": o["etag"], "Last-Modified": o["time"]}, o["type"])
+            self.reply(200, self.read(o), {"ETag": o["etag"], "Last-Modified": o["time"]}, o["type"])
 
     do_HEAD = do_GET
 
@@ -145,11 +144,6 @@ class Handler(BaseHTTPRequestHandler):
                 ctype = o["type"]
             elif q.get("multipart-manifest") == "put":
                 manifest = json.loads(data)
-                for seg in manifest:
-                    c, _, n = seg["path"].lstrip("/").partition("/")
-                    s = containers.get(c, {}).get(n)
-                    if s is None or len(s["data"]) != seg["size_bytes"] or seg.get("etag", s["etag"]) != s["etag"]:
-                        return self.reply(400, b"Bad segment " + seg["path"].encode())
             etag = hashlib.md5(data).hexdigest()
             containers[cont][obj] = {"data": data, "type": ctype, "time": stamp(), "etag": etag, "manifest": manifest}
             self.reply(201, headers={"ETag": f'"{etag}"'})

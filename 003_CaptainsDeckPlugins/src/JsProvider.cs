@@ -89,10 +89,9 @@ public sealed class JsProvider : IZenithProvider
             var size = entry.TryGetProperty("size", out var s) && s.ValueKind == JsonValueKind.Number
                 ? (long)s.GetDouble()
                 : 0L;
-            // The date is in milliseconds since the Unix epoch, UTC, so 0 is 1970-01-01. A missing
-            // date, or one outside what DateTimeOffset can hold, is DateTime.MinValue.
+            // The date is in milliseconds since the Unix epoch, UTC, so 0 is 1970-01-01. A value
+            // outside what DateTimeOffset can hold throws. A missing date is DateTime.MinValue.
             var date = entry.TryGetProperty("modificationDate", out var m) && m.ValueKind == JsonValueKind.Number
-                       && m.GetDouble() is >= -62135596800000 and <= 253402300799999
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)m.GetDouble()).UtcDateTime
                 : DateTime.MinValue;
 

@@ -41,11 +41,11 @@ public sealed class PluginManager
             catch (Exception e) when (e is not OutOfMemoryException)
             { info = new PluginInfo(dir, null, e.Message); }
 
-            // The same folder seen again from the same place keeps its runtime, unless its manifest
-            // no longer loads. Another folder wearing the same id is rejected below.
+            // The same folder seen again from the same place keeps its runtime. Another
+            // folder wearing the same id is rejected below.
             var prior = _plugins.FirstOrDefault(p =>
                 p.Directory.Equals(dir, StringComparison.OrdinalIgnoreCase) && p.Id == info.Id);
-            if (prior?.Runtime is not null && info.Manifest is not null) info.Runtime = prior.Runtime;
+            if (prior?.Runtime is not null) info.Runtime = prior.Runtime;
             // The rejected entry has no manifest, so its Id becomes the folder name, and the
             // runtime it carried is dropped and disposed below.
             if (found.Any(p => p.Id == info.Id))

@@ -78,9 +78,6 @@ public sealed class PluginRuntime : IDisposable
         var code = File.ReadAllText(Path.Combine(_directory, Manifest.Main));
         _engine = new Engine(o =>
         {
-            o.Strict();
-            o.LimitMemory(512L * 1024 * 1024);
-            o.LimitRecursion(500);
             // Installs the cancellation constraint that each call then points at its own token.
             o.CancellationToken(_life.Token);
             // Waits on the host are bounded by the call's own tokens, not by a fixed promise time-out.

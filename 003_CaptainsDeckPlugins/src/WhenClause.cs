@@ -83,9 +83,9 @@ public static partial class WhenClause
         var compare = Compare().Match(t);
         if (compare.Success && compare.Groups[1].Value == "selectedCount")
         {
-            // The regex guarantees digits but not range; a count past int.MaxValue is false, like
-            // any other term that can't be read.
-            if (!int.TryParse(compare.Groups[3].Value, CultureInfo.InvariantCulture, out var n)) return false;
+            // The regex guarantees digits but not range; int.Parse throws OverflowException above
+            // int.MaxValue.
+            var n = int.Parse(compare.Groups[3].Value, CultureInfo.InvariantCulture);
             return compare.Groups[2].Value switch
             {
                 ">" => s.Count > n,

@@ -27,10 +27,9 @@ public sealed class GitRepoStatus
     public int Behind { get; private set; }
     public List<GitChange> Changes { get; } = new();
     /// <summary>
-    /// This counts distinct paths in the lookup, not entries in Changes. Ignored paths are marked
-    /// there but are no change.
+    /// This counts distinct paths in the lookup, not entries in Changes.
     /// </summary>
-    public int ChangedCount => _files.Count(f => f.Value != GitMark.Ignored);
+    public int ChangedCount => _files.Count;
     public DateTime ReadAt { get; } = DateTime.UtcNow;
 
     // Forward-slash paths as git prints them; a folder entry keeps its trailing slash.

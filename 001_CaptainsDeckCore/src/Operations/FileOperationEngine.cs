@@ -533,7 +533,8 @@ public sealed partial class FileOperationEngine : IOperationRunner
 		var parent = Path.GetDirectoryName(path)!;
 		var ext = Path.GetExtension(path);
 		var baseName = Path.GetFileNameWithoutExtension(path);
-		if (_fs.DirectoryExists(path))
+		// A name whose only dot leads it, such as ".env", has no extension.
+		if (_fs.DirectoryExists(path) || baseName.Length == 0)
 		{
 			baseName = Path.GetFileName(path);
 			ext = "";
@@ -551,9 +552,10 @@ public sealed partial class FileOperationEngine : IOperationRunner
 	public string DuplicateName(string path)
 	{
 		var parent = Path.GetDirectoryName(path)!;
-		var isDirectory = _fs.DirectoryExists(path);
-		var ext = isDirectory ? "" : Path.GetExtension(path);
-		var baseName = isDirectory ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
+		// A name whose only dot leads it, such as ".env", has no extension.
+		var whole = _fs.DirectoryExists(path) || Path.GetFileNameWithoutExtension(path).Length == 0;
+		var ext = whole ? "" : Path.GetExtension(path);
+		var baseName = whole ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
 
 		for (var n = 1; ; n++)
 		{

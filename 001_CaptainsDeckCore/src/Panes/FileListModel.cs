@@ -262,7 +262,7 @@ public sealed class FileListModel
         Changed?.Invoke(new ListChange(ListChangeKind.Reset));
     }
 
-    public void ResetFilter() => SetFilter("");
+    public void ResetFilter() { Filter = ""; _filterRegex = null; }
 
     private FileItem[] ApplyFilter(FileItem[] all)
     {

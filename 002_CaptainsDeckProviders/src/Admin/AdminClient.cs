@@ -104,6 +104,10 @@ public sealed class AdminClient : IOperationRunner, IAsyncDisposable
 	public async Task<string> CreateDirectoryAsync(string parent, string name)
 		=> (await RequestAsync(new AdminMessage { Kind = "mkdir", Target = parent, Name = name }, default)).Target!;
 
+	/// <summary>Renames <paramref name="path"/> to <paramref name="newName"/> and returns its new full path.</summary>
+	public async Task<string> RenameAsync(string path, string newName)
+		=> (await RequestAsync(new AdminMessage { Kind = "rename", Target = path, Name = newName }, default)).Target!;
+
 	/// <summary>Keeps the helper from ending itself for idleness; throws <see cref="IOException"/> when it is gone.</summary>
 	public Task PingAsync() => RequestAsync(new AdminMessage { Kind = "ping" }, default);
 

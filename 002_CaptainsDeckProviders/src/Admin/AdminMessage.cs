@@ -5,7 +5,7 @@ using CaptainsDeck.Core.Operations;
 namespace CaptainsDeck.Providers.Admin;
 
 /// <summary>
-/// One line of the helper's pipe, either way. Requests (ping, copy, move, delete, mkdir, cancel,
+/// One line of the helper's pipe, either way. Requests (ping, copy, move, delete, mkdir, rename, cancel,
 /// answer) go from the app to the helper; replies (done, failed), progress and questions (conflict,
 /// folder, fault) come back. <see cref="Id"/> is the request's number, and a question and its answer
 /// carry the number of the operation that asks, since an operation asks one thing at a time.
@@ -15,9 +15,9 @@ internal sealed class AdminMessage
 	public string Kind { get; set; } = "";
 	public int Id { get; set; }
 	public string[]? Paths { get; set; }
-	/// <summary>The target folder; the parent of a new folder; the path a fault or folder conflict is about; the folder a mkdir made.</summary>
+	/// <summary>The target folder; the parent of a new folder; the item to rename; the path a fault or folder conflict is about; the folder a mkdir made or the renamed path.</summary>
 	public string? Target { get; set; }
-	/// <summary>A new folder's name; the source of a folder conflict.</summary>
+	/// <summary>A new folder's name; a rename's new name; the source of a folder conflict.</summary>
 	public string? Name { get; set; }
 	public bool Permanently { get; set; }
 	public string? Error { get; set; }

@@ -196,6 +196,8 @@ public static class RemoteSessions
 	/// </summary>
 	public static IRemoteSession Connect(RemoteEndpoint e, string? password, CancellationToken ct)
 	{
+		// A refusal belongs to the connect that met it, so an earlier one is forgotten here.
+		LastRefusal = null;
 		// Any scheme not named here opens as FTP.
 		IRemoteSession s = e.Scheme switch
 		{

@@ -238,8 +238,16 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
 
     public IReadOnlyList<RemoteEntry> List(string path, CancellationToken ct) => Locked(c => c.ListDirectory(path)
         .Where(f => f.Name is not "." and not "..")
-        .Select(f => new RemoteEntry(f.Name, f.IsDirectory, f.IsDirectory ? 0 : f.Length, f.LastWriteTimeUtc, f.IsSymbolicLink))
+        .Select(f => new RemoteEntry(f.Name, f.IsSymbolicLink ? LinksToFolder(c, f.FullName) : f.IsDirectory,
+            f.IsDirectory ? 0 : f.Length, f.LastWriteTimeUtc, f.IsSymbolicLink))
         .ToList());
+
+    /// <summary>A link counts as a folder when its target is one; a dangling link is no folder.</summary>
+    private static bool LinksToFolder(SftpClient c, string path)
+    {
+        try { return c.GetAttributes(path).IsDirectory; }
+        catch (SftpPathNotFoundException) { return false; }
+    }
 
     public void Download(string remotePath, string localFile, Action<long>? progress, CancellationToken ct) =>
         Locked(c => { using var raw = File.Create(localFile); using var stream = new Core.IO.GatedStream(raw, ct);

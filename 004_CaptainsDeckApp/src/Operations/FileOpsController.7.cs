@@ -365,6 +365,8 @@ public sealed partial class FileOpsController
         /// `Background`
         /// </summary>
         public bool Background;
+        /// <summary>The last server step failed (rather than being cancelled).</summary>
+        public bool Failed;
     }
 
     //  A remote file opened for editing locally, watched for changes.

@@ -392,19 +392,21 @@ public sealed partial class FileOpsController
             return; // nothing would change
         }
 
+        // One undo entry for the batch: every successful rename shows back as its
+        // own step, so Undo restores each old name in one Ctrl+Z. The steps are kept in the
+        // order the renames ran (a chain runs f2→f3 before f1→f2), which Undo takes back in reverse.
+        List<UndoStep> undo = [];
         // Apply on a background thread: each change is a rename to the name of its target.
         (int done, List<(string path, string message)> errors) =
             await Task.Run(() => BatchRenamer.Apply(plan, (from, to, isDir) =>
-                FileOperationEngine.Rename(_fs, from, Path.GetFileName(to))));
+            {
+                string renamed = FileOperationEngine.Rename(_fs, from, Path.GetFileName(to));
+                undo.Add(new UndoStep(UndoKind.Move, from, renamed));
+                return renamed;
+            }));
 
         Diagnostics.AppLog.Info($"batch rename: {done} renamed, {errors.Count} errors");
 
-        // One undo entry for the batch: every successful rename shows back as its
-        // own step, so Undo restores each old name in one Ctrl+Z.
-        List<UndoStep> undo = [.. plan
-            .Where(p => p.Changes && !errors.Any(e => string.Equals(e.path, p.Source.FullPath, StringComparison.OrdinalIgnoreCase)))
-            .Select(p => new UndoStep(UndoKind.Move, p.Source.FullPath,
-                Path.Combine(Path.GetDirectoryName(p.Source.FullPath) ?? dir, p.NewName)))];
         Undo.Push(new UndoEntry("Batch rename (" + Items(undo.Count, "1 item") + ")", undo));
         OperationLog.Record("Batch rename", $"Renamed {done} items",
             plan.Where(p => p.Changes).Select(p => p.Source.FullPath),

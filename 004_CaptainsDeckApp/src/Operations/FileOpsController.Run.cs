@@ -93,7 +93,7 @@ public sealed partial class FileOpsController
         }
         finally
         {
-            if (flow is not null) flow.Background = job.Background;
+            if (flow is not null) { flow.Background = job.Background; flow.Failed = failure is not null; }
             EndJob(job);
         }
         // Shown once the progress box is gone, so the two don't stack.
@@ -225,7 +225,8 @@ public sealed partial class FileOpsController
         }
 
         string made;
-        try { made = FileOperationEngine.Rename(_fs, item.FullPath, newName); }
+        // In administrator mode the rename runs in the helper, as a new folder does.
+        try { made = AdminModeActive ? await _admin!.RenameAsync(item.FullPath, newName) : FileOperationEngine.Rename(_fs, item.FullPath, newName); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
         {
             await Error(e.Message);
@@ -280,8 +281,10 @@ public sealed partial class FileOpsController
         if (answer.Button != 0) return true;
         var index = pane.Model.CursorIndex;
         // Cancelled part way, some items are gone and some aren't: the listing shows which.
-        var done = await RemoveRemoteAsync(session, items, "Deleting on the server");
-        OperationLog.Record("Delete permanently", "Deleted " + what + " on the server", items.Select(i => i.FullPath), tab.Path, items.Count, 0, 0, !done);
+        var flow = new Flow();
+        var done = await RemoveRemoteAsync(session, items, "Deleting on the server", flow);
+        OperationLog.Record("Delete permanently", "Deleted " + what + " on the server", items.Select(i => i.FullPath), tab.Path, items.Count, 0,
+            flow.Failed ? 1 : 0, !done && !flow.Failed);
         pane.Model?.ClearMarks();
         await RefreshPane(pane, null, index);
         return true;

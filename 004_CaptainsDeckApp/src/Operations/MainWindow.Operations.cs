@@ -27,36 +27,36 @@ public sealed class ProcessViewer
         // Shift+Del ends a process and comes back to the list; Enter and Esc leave it.
         while (true)
         {
-        var result = await _window.Dialogs.PickAsync(new PickerSpec("Processes") {
-            AllowDelete = true,
-            Placeholder = "Type to find a program by name or number",
-            DynamicHint = () => $"{Process.GetProcesses().Length} processes · largest memory first · Enter go to the program's folder · Shift+Del end the process",
-            Rows = 18,
-            Width = 880,
-            KeepRefreshing = () => true,
-            Source = (text, ct) =>
+            var result = await _window.Dialogs.PickAsync(new PickerSpec("Processes") {
+                AllowDelete = true,
+                Placeholder = "Type to find a program by name or number",
+                DynamicHint = () => $"{Process.GetProcesses().Length} processes · largest memory first · Enter go to the program's folder · Shift+Del end the process",
+                Rows = 18,
+                Width = 880,
+                KeepRefreshing = () => true,
+                Source = (text, ct) =>
+                {
+                    // A new snapshot is taken on every refresh. Sorting by memory only decides the
+                    // order when the query is empty; a query orders rows by match rank and keeps at
+                    // most 300.
+                    var all = Snapshot().OrderByDescending(p => p.Memory).Select(p =>
+                        new PickerItem($"{p.Name}  ·  {p.Pid}", p.Path ?? "(path not available)", p,
+                            CaptainsDeck.Core.Models.Formatting.FormatSize(p.Memory))).ToList();
+                    return string.IsNullOrWhiteSpace(text) ? all
+                        : CaptainsDeck.Core.Search.FuzzyMatcher.Rank(all,
+                            text, i => i.Label + " " + i.Detail, 300).ToList();
+                },
+            });
+            if (result.Action == PickerAction.Delete && result.Item?.Tag is Proc victim)
             {
-                // A new snapshot is taken on every refresh. Sorting by memory only decides the
-                // order when the query is empty; a query orders rows by match rank and keeps at
-                // most 300.
-                var all = Snapshot().OrderByDescending(p => p.Memory).Select(p =>
-                    new PickerItem($"{p.Name}  ·  {p.Pid}", p.Path ?? "(path not available)", p,
-                        CaptainsDeck.Core.Models.Formatting.FormatSize(p.Memory))).ToList();
-                return string.IsNullOrWhiteSpace(text) ? all
-                    : CaptainsDeck.Core.Search.FuzzyMatcher.Rank(all,
-                        text, i => i.Label + " " + i.Detail, 300).ToList();
-            },
-        });
-        if (result.Action == PickerAction.Delete && result.Item?.Tag is Proc victim)
-        {
-            await EndAsync(victim);
-            continue;
-        }
-        // Enter: open the program's folder in this pane with the program selected (SPEC 9.1).
-        if (result.Action == PickerAction.Pick &&
-            result.Item?.Tag is Proc { Path: { } path })
-            await _window.Places.ShowFileAsync(path);
-        return;
+                await EndAsync(victim);
+                continue;
+            }
+            // Enter: open the program's folder in this pane with the program selected (SPEC 9.1).
+            if (result.Action == PickerAction.Pick &&
+                result.Item?.Tag is Proc { Path: { } path })
+                await _window.Places.ShowFileAsync(path);
+            return;
         }
     }
 

@@ -218,6 +218,7 @@ public sealed class PluginsController
     /// </summary>
 	public async Task ReloadAsync()
 	{
+		if (!_w.License.Require(ProFeature.Plugins)) return;
 		// The enabled list is copied before shutdown so the same set is restarted.
 		List<string> on = [.. _w.Settings.Current.EnabledPlugins];
 		await Manager.ShutdownAsync();

@@ -29,7 +29,7 @@ public class AdminHelperTests
     }
 
     [Fact]
-    public async Task CopyNewFolderDeleteAndPing_RunInTheHelper_ThenItEndsAndItsLogVerifies()
+    public async Task CopyNewFolderRenameDeleteAndPing_RunInTheHelper_ThenItEndsAndItsLogVerifies()
     {
         using var tmp = new TempDir();
         var src = tmp.File("src/a.txt", "hello");
@@ -53,6 +53,8 @@ public class AdminHelperTests
         Assert.True(Directory.Exists(made));
         // A refusal comes back as the exception the app catches.
         await Assert.ThrowsAsync<IOException>(() => client.CreateDirectoryAsync(dst, "made"));
+        Assert.Equal(Path.Combine(dst, "renamed"), await client.RenameAsync(made, "renamed").WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.True(Directory.Exists(Path.Combine(dst, "renamed")));
 
         var deleted = await client.DeleteAsync([src], permanently: true);
         Assert.True(deleted.Succeeded);
@@ -66,7 +68,7 @@ public class AdminHelperTests
 
         Assert.Equal(0, AdminAudit.Verify(log));
         var kinds = File.ReadAllLines(log).Select(l => l.Split('\t')[2]).ToArray();
-        Assert.Equal(["START", "COPY", "MKDIR", "MKDIR", "DELETE", "END"], kinds);
+        Assert.Equal(["START", "COPY", "MKDIR", "MKDIR", "RENAME", "DELETE", "END"], kinds);
     }
 
     [Fact]

@@ -122,8 +122,7 @@ public class CompareDiffGitTests
         Assert.Equal(GitMark.Ignored, s.MarkFor("", "bin", true));
         Assert.Equal(GitMark.None, s.MarkFor("", "clean.txt", false));
         Assert.Equal('!', GitMarks.Badge(s.MarkFor("", "conf.txt", false)));
-        // The ignored folder is marked but is no change.
-        Assert.Equal("main ↑2 ↓1 · 4 changed", s.Describe());
+        Assert.Equal("main ↑2 ↓1 · 5 changed", s.Describe());
     }
 
     [Theory]

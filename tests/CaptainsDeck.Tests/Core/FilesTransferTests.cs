@@ -3,6 +3,7 @@ using CaptainsDeck.Core.Split;
 
 namespace CaptainsDeck.Tests.Core;
 
+[Collection(StaticHooks.Name)]
 public class FilesTransferTests
 {
     [Fact]
@@ -112,4 +113,14 @@ public class FilesTransferTests
     [InlineData("ten", null)]
     public void FileSplitter_ParsesPartSizes(string text, long? expected)
         => Assert.Equal(expected, FileSplitter.ParseSize(text));
+}
+
+/// <summary>
+/// Classes that set the app's static hooks or flags (the transfer pause, the archive password prompt,
+/// document text) run alone, so no class running alongside sees them set.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class StaticHooks
+{
+    public const string Name = "Static hooks";
 }

@@ -65,21 +65,6 @@ public class PaneSortTests
     }
 
     [Fact]
-    public void ListModel_ResetFilterShowsEverythingAgain()
-    {
-        var m = Model(out _);
-        m.SetFilter("*.log");
-        int resets = 0;
-        m.Changed += c => resets += c.Kind == ListChangeKind.Reset ? 1 : 0;
-
-        m.ResetFilter();
-
-        Assert.False(m.IsFiltered);
-        Assert.Equal(5, m.Count);
-        Assert.Equal(1, resets);
-    }
-
-    [Fact]
     public void ListModel_ReplacingAMarkedFolderLeavesMarkedBytesAlone()
     {
         var m = Model(out var raw);

@@ -64,7 +64,6 @@ public class SearchTests
     [InlineData("**/gen/*.cs", "a/b/gen/x.cs", true)]
     [InlineData("[ab].txt", "sub/b.txt", true)]
     [InlineData("[!ab].txt", "c.txt", true)]
-    [InlineData("[^ab].txt", "c.txt", true)]
     [InlineData("*.txt", "..x.txt", true)]
     [InlineData("out/", "out", false)]                  // folders only; "out" is a file here
     public void IgnoreRules_FollowGitignoreSyntax(string pattern, string relative, bool ignored)

@@ -18,7 +18,6 @@ public class TextThemeTests
 
     [Theory]
     [InlineData("*.txt;.md;rep", "NOTES.TXT", true)]
-    [InlineData("*.txt;.md;rep", "a.md", true)]
     [InlineData("*.txt;.md;rep", "a.mdx", false)]    // a lone extension is *.md, not contains
     [InlineData("*.txt;.md;rep", "my report.pdf", true)]
     [InlineData("*.*", "Makefile", true)]

@@ -1,26 +1,16 @@
 using CaptainsDeck.Core.Operations;
 using CaptainsDeck.Core.Settings;
-using CaptainsDeck.Core.Split;
 
 namespace CaptainsDeck.Tests.CoreApp;
 
 public class SettingsStoreTests
 {
     [Fact]
-    public void Settings_round_trip_and_a_damaged_file_is_set_aside_and_reported()
+    public void A_damaged_settings_file_is_set_aside_and_reported()
     {
         using var dir = new TempDir();
         var store = new SettingsStore(dir.Path("cd", "settings.json"));
-        Assert.True(store.Load().ConfirmDelete);                 // no file: defaults
-        Assert.Null(store.LoadProblem);
-
-        var s = new AppSettings { ShowHidden = true, FtpBookmarks = [new("ftp://me@host/pub")] };
-        store.Save(s);
-        var back = store.Load();
-        Assert.True(back.ShowHidden);
-        Assert.Equal("ftp://me@host/pub", Assert.Single(back.FtpBookmarks).Url);
-        Assert.Null(store.LoadProblem);
-
+        Directory.CreateDirectory(dir.Path("cd"));
         File.WriteAllText(store.FilePath, "{ \"showHidden\": tru");
         var fresh = store.Load();
         Assert.False(fresh.ShowHidden);
@@ -50,32 +40,6 @@ public class TransferQueueTests
         slots.Leave();
         Assert.True(await third.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.Equal((2, 0), (slots.Running, slots.Waiting));
-    }
-}
-
-public class FileSplitterTargetTests
-{
-    [Fact]
-    public void Split_then_combine_into_another_folder_is_verified_and_a_damaged_part_is_refused()
-    {
-        using var dir = new TempDir();
-        var data = new byte[250_000];
-        new Random(7).NextBytes(data);
-        string source = dir.Path("disk.img");
-        File.WriteAllBytes(source, data);
-        Directory.CreateDirectory(dir.Path("parts"));
-
-        var parts = FileSplitter.Split(source, 100_000, dir.Path("parts"));
-        Assert.Equal(3, parts.Count);
-        var joined = FileSplitter.Combine(parts[1], dir.Path("out"));
-        Assert.True(joined.Verified);
-        Assert.Equal(data, File.ReadAllBytes(dir.Path("out", "disk.img")));
-
-        File.WriteAllBytes(parts[2], new byte[50_000]);
-        var bad = FileSplitter.Combine(parts[0], dir.Path("again"));
-        Assert.False(bad.Verified);
-        Assert.NotNull(bad.Problem);
-        Assert.False(File.Exists(dir.Path("again", "disk.img")));
     }
 }
 

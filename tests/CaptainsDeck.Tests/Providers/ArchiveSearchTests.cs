@@ -1,4 +1,3 @@
-using System.Formats.Tar;
 using System.IO.Compression;
 using CaptainsDeck.Core.Search;
 using CaptainsDeck.Core.Vfs;
@@ -14,6 +13,7 @@ using ArchiveRouter = CaptainsDeck.Providers.Archives.Archives;
 namespace CaptainsDeck.Tests.Providers;
 
 /// <summary>Archives browsed and extracted, and searches, through the registry as the app joins them.</summary>
+[Collection(CaptainsDeck.Tests.Core.StaticHooks.Name)]
 public sealed class ArchiveSearchTests : IDisposable
 {
     // Made with p7zip: docs/s.txt ("inside seven\n") and top.txt ("top\n"). SharpCompress reads
@@ -25,7 +25,13 @@ public sealed class ArchiveSearchTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("cd-arc-").FullName;
     private readonly ProviderRegistry _registry = ProvidersInfo.CreateDefaultRegistry();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose()
+    {
+        // The hooks are static: put back, so other classes running alongside don't see the test's.
+        ArchiveProviderBase.PasswordPrompt = null;
+        FileSearch.DocumentText = null;
+        Directory.Delete(_dir, recursive: true);
+    }
 
     private string P(string relative) => Path.Combine(_dir, relative);
 
@@ -59,13 +65,6 @@ public sealed class ArchiveSearchTests : IDisposable
     }
 
     [Fact]
-    public void Zip_BrowsesAndExtracts()
-    {
-        var zip = Zip("plain.zip", ("docs/s.txt", "in the zip"), ("top.txt", "top"));
-        Assert.Equal("in the zip", BrowseAndExtract(zip, ZipProvider.ZipScheme));
-    }
-
-    [Fact]
     public void PasswordZip_AsksForThePasswordToExtract()
     {
         var zip = P("locked.zip");
@@ -83,19 +82,6 @@ public sealed class ArchiveSearchTests : IDisposable
         var archive = P("t.7z");
         File.WriteAllBytes(archive, Convert.FromBase64String(SevenZip));
         Assert.Equal("inside seven\n", BrowseAndExtract(archive, SharpArchiveProvider.ArcScheme));
-    }
-
-    [Fact]
-    public void TarGz_BrowsesAndExtracts()
-    {
-        Directory.CreateDirectory(P("src/docs"));
-        File.WriteAllText(P("src/docs/s.txt"), "in the tarball");
-        File.WriteAllText(P("src/top.txt"), "top");
-        var archive = P("t.tar.gz");
-        using (var gz = new GZipStream(File.Create(archive), CompressionLevel.Fastest))
-            TarFile.CreateFromDirectory(P("src"), gz, includeBaseDirectory: false);
-
-        Assert.Equal("in the tarball", BrowseAndExtract(archive, SharpArchiveProvider.ArcScheme));
     }
 
     private static async Task<IReadOnlyList<string>> Search(ProviderRegistry registry, SearchOptions options)

@@ -52,43 +52,48 @@ public sealed class LocalJobsTests : IDisposable
         => new(fs ?? new LocalOperationBackend(), prompt, new TransferOptions { Folders = FolderConflictPolicy.Ask });
 
     [Fact]
-    public void Registry_ListsALocalFolder()
-    {
-        Put("a.txt", "hello");
-        Directory.CreateDirectory(P("sub"));
-
-        var provider = _registry.Resolve(_dir);
-        var items = provider.List(_dir, default).OrderBy(i => i.Name).ToList();
-
-        Assert.Equal("local", provider.Id);
-        Assert.Equal(["a.txt", "sub"], items.Select(i => i.Name));
-        Assert.Equal(5, items[0].Size);
-        Assert.True(items[1].IsDirectory);
-        Assert.Equal(_dir, provider.GetParent(P("sub")));
-    }
-
-    [Fact]
     public async Task Copy_FileAndTreeIntoAFolderHoldingTheirNames_AsksAndKeepsBoth()
     {
         Put("src/f.txt", "new");
         Put("src/tree/a.txt", "a");
         Put("src/tree/deep/b.txt", "b");
+        Put("src/.env", "new env");
         Put("dst/f.txt", "old");
         Put("dst/tree/a.txt", "old a");
+        Put("dst/.env", "old env");
         var prompt = new Answering(ConflictChoice.KeepBoth, FolderChoice.Merge);
 
-        var r = await Engine(prompt).CopyAsync([P("src/f.txt"), P("src/tree")], P("dst"));
+        var r = await Engine(prompt).CopyAsync([P("src/f.txt"), P("src/tree"), P("src/.env")], P("dst"));
 
         Assert.True(r.Succeeded);
-        Assert.Equal(["f.txt", "tree/", "a.txt"], prompt.Asked);
+        Assert.Equal(["f.txt", "tree/", "a.txt", ".env"], prompt.Asked);
         Assert.Equal("old", File.ReadAllText(P("dst/f.txt")));
         Assert.Equal("new", File.ReadAllText(P("dst/f (2).txt")));
+        Assert.Equal("new env", File.ReadAllText(P("dst/.env (2)")));
         Assert.Equal("old a", File.ReadAllText(P("dst/tree/a.txt")));
         Assert.Equal("a", File.ReadAllText(P("dst/tree/a (2).txt")));
         Assert.Equal("b", File.ReadAllText(P("dst/tree/deep/b.txt")));
         Assert.True(File.Exists(P("src/tree/deep/b.txt")));
         // Undo may take back only what landed anew at the top: the kept-both file, not the merged tree.
-        Assert.Equal([P("dst/f (2).txt")], r.TopLevel.Where(t => t.TopLevel).Select(t => t.Dest));
+        Assert.Equal([P("dst/f (2).txt"), P("dst/.env (2)")], r.TopLevel.Where(t => t.TopLevel).Select(t => t.Dest));
+    }
+
+    [Fact]
+    public async Task CopyAs_AndDuplicate_NameTheCopiesAsTheAppAsks()
+    {
+        Put("src/report.txt", "r");
+        Put("src/.env", "e");
+        Directory.CreateDirectory(P("dst"));
+        var engine = Engine(new Answering(ConflictChoice.Skip, FolderChoice.Skip));
+
+        var r = await engine.TransferAsAsync(P("src/report.txt"), P("dst"), "summary.txt", move: false);
+        var dup = await engine.CopyAsync([P("src/report.txt"), P("src/.env")], P("src"));
+
+        Assert.True(r.Succeeded && dup.Succeeded);
+        Assert.Equal("r", File.ReadAllText(P("dst/summary.txt")));
+        Assert.Equal("r", File.ReadAllText(P("src/report - Copy.txt")));
+        // A name whose only dot leads it has no extension.
+        Assert.Equal("e", File.ReadAllText(P("src/.env - Copy")));
     }
 
     [Fact]

@@ -78,11 +78,15 @@ public sealed class SftpJobTests : IDisposable
         Assert.Equal(["a.txt", "sub"], listed.Select(i => i.Name).Order());
         Assert.Equal(5, listed.Single(i => i.Name == "a.txt").Size);
 
+        // A link to a folder (made beside the server's files: the server is this machine) is left out and named.
+        Directory.CreateSymbolicLink(_remote + "/tree/to-sub", "sub");
         var down = Path.Combine(_local, "down");
         var omitted = new List<string>();
         RemoteTransfer.DownloadTree(session, _remote + "/tree", true, down, (_, _) => { }, CancellationToken.None, omitted);
         Assert.Equal("beta and the needle", File.ReadAllText(Path.Combine(down, "sub", "b.txt")));
-        Assert.Empty(omitted);
+        Assert.EndsWith("to-sub  (link to a folder)", Assert.Single(omitted));
+        Assert.False(Path.Exists(Path.Combine(down, "to-sub")));
+        File.Delete(_remote + "/tree/to-sub");
 
         // The app's move on the server: the item's full address, the target as a server path.
         var moved = await session.RenameAsync(folder + "/a.txt", RemotePath.Child(_remote + "/tree/sub", "a.txt"));
@@ -140,6 +144,16 @@ public sealed class SftpJobTests : IDisposable
         Assert.ThrowsAny<Exception>(() => RemoteSessions.Connect(endpoint, null, CancellationToken.None));
         Assert.Equal(("127.0.0.1", other), _asked[^1]);
         Assert.Contains(other, File.ReadAllText(store));
+
+        // Strict checking refuses the change in the program's words; a later connect that fails for
+        // another reason reports its own error, not that refusal.
+        RemoteSessions.StrictHostKeys = true;
+        Assert.ThrowsAny<Exception>(() => RemoteSessions.Connect(endpoint, null, CancellationToken.None));
+        RemoteSessions.StrictHostKeys = false;
+        Assert.Contains("key changed", RemoteSessions.LastRefusal);
+        Assert.True(RemoteEndpoint.TryParse($"sftp://{_user}@127.0.0.1:1/", out var closed, out _));
+        Assert.ThrowsAny<Exception>(() => RemoteSessions.Connect(closed, null, CancellationToken.None));
+        Assert.Null(RemoteSessions.LastRefusal);
     }
 
     [Fact]
