@@ -360,6 +360,9 @@ public sealed partial class MainWindow : Window
         _themes.Changed += ApplyTheme;
         _themes.Changed += t =>
         {
+            // Only the user's own choice is recorded: a fallback (a licence that no longer covers
+            // the theme) or following Windows' mode leaves the saved theme alone.
+            if (!_themes.Persisting) return;
             // A modern theme picked against Windows' mode while following it:
             // following stops, and the choice is kept.
             bool out_ = !_matchingSystem && t.Def.Id != _settings.Current.Theme
@@ -373,7 +376,7 @@ public sealed partial class MainWindow : Window
                 _active.ShowHint($"{t.Def.Name} stays, also after a restart (it no longer follows Windows' light / dark mode; Settings → Appearance)",
                     true, TimeSpan.FromSeconds(6));
             }
-            // The chosen theme is saved in every case.
+            // The chosen theme is saved.
             _settings.Current.Theme = t.Def.Id;
             _settings.SaveSoon();
         };

@@ -58,28 +58,17 @@ public sealed partial class MainWindow : Window
         _sidebar.Attach(() => _settings.Current);
         _sidebar.SectionsChanged += () => _settings.SaveSoon();
         _sidebar.RemoveSearchRequested += (loc) => ToolsController.RemoveSearch(this, loc);
-        _sidebar.Navigate += async (target, openNewTab) =>
-        {
-            // The pane is taken before the await, so a new tab and the navigation go to the same
-            // pane even if focus moves.
-            var pane = _active;
-            if (openNewTab) pane.AddTab();
-            await pane.NavigateAsync(target);
-        };
+        // The Recycle Bin, saved searches, NFS exports and saved servers with no live session open
+        // through the window's own member for places, like any folder.
+        _sidebar.Navigate += async (target, openNewTab) => await OpenPlaceAsync(target, openNewTab);
         // Drive roots and the Recycle Bin get the shell's own menu, with the pane actions added.
         _sidebar.ShellMenuRequested += (anchor, pos, path) =>
             _ = _ops.ShowPlaceMenuAsync(anchor, pos, path);
 
         _sidebar.KeyboardDone += () => FocusActiveList();
         _sidebar.RemoveBookmarkRequested += (loc) => ToolsController.RemoveBookmark(this, loc);
-        _sidebar.HasSavedPassword = (target) =>
-        {
-            // A target counts as having a saved password when an FTP bookmark has the same host,
-            // ignoring case.
-            if (!ConnectController.TryParseTarget(target, out string host, out int _, out _)) return false;
-            return _settings.Current.FtpBookmarks.Any(b => string.Equals(
-                ConnectController.HostOf(ConnectController.SchemeOf(b.Url)), host, StringComparison.OrdinalIgnoreCase));
-        };
+        // Saved passwords are kept by the connect controller, which also forgets them.
+        _sidebar.HasSavedPassword = (target) => Servers.HasSavedPassword(target);
         _sidebar.ConnectionAction += (target, action) => ToolsController.ConnectionActions(this, action, target);
         _sidebar.WidthChanged += (w) =>
         {
@@ -127,15 +116,15 @@ public sealed partial class MainWindow : Window
             double y = e.GetCurrentPoint(null).Position.Y;
             // Dragging upward grows the terminal. A press at y=600 on a 200 px terminal, moved to
             // y=550, gives 250 px.
-            _terminalHeight = startH + (startY - y);
-            ApplyPaneLayout();
+            SetTerminalHeight(startH + (startY - y));
         };
         // Settings are saved once per drag rather than on every move.
         _splitter.PointerReleased += (s, e) => { dragging = false; _settings.SaveSoon(); ((UIElement)s).ReleasePointerCaptures(); };
         RootGrid.Children.Add(_splitter);
         _terminalHost.Visibility = Visibility.Collapsed;
         Grid.SetRow(_terminalHost, 2);
-        _terminalHost.Height = _terminalHeight;
+        // The height saved with the last session.
+        _terminalHost.Height = _terminalHeight = _settings.Current.TerminalHeight;
         RootGrid.Children.Add(_terminalHost);
 
         Grid.SetRow(_fkeys, 3);

@@ -63,5 +63,6 @@ public sealed class FlatProvider : IZenithProvider
     public IReadOnlyList<(string Name, string Path)> GetBreadcrumbs(string path)
         => [(GetDisplayName(path), path)];
 
-    public string? GetLocalPath(string path) => RootOf(path);
+    /// <summary>The flat view's own path maps to its folder; its items carry real paths, answered as they are.</summary>
+    public string? GetLocalPath(string path) => CanHandle(path) ? RootOf(path) : path;
 }

@@ -161,7 +161,7 @@ public sealed class CommandPalette
         foreach (var th in aox.Themes.Themes)
         {
             var theme = th;
-            list.Add(new AppCommand("Theme: " + theme.Name, null, "View", () => { aox.Themes.Select(theme.Id, false); return Task.CompletedTask; }));
+            list.Add(new AppCommand("Theme: " + theme.Name, null, "View", () => { aox.Themes.Select(theme.Id); return Task.CompletedTask; }));
         }
 
         list.Add(new AppCommand("Git: changes, stage, commit, diff", "Ctrl+Shift+G / Ctrl+Alt+G", "Tools"));

@@ -5,7 +5,7 @@ namespace CaptainsDeck.App.Interop;
 /// <summary>The Recycle Bin's totals over all drives, as the shell reports them.</summary>
 public static class RecycleBin
 {
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct SHQUERYRBINFO
     {
         public int cbSize;

@@ -57,19 +57,6 @@ public sealed class ConnectController
         return (a.Contains('@') ? "sftp://" : "ftp://") + a;
     }
 
-    /// <summary>The server's name in an address, lower-cased; "" when it isn't one.</summary>
-    public static string HostOf(string address) =>
-        RemoteEndpoint.TryParse(address, out var ep, out _) ? ep.Host : "";
-
-    /// <summary>Host, port and user of a server address (a saved connection's or a typed one).</summary>
-    public static bool TryParseTarget(string target, out string host, out int port, out string user)
-    {
-        host = ""; port = 0; user = "";
-        if (!RemoteEndpoint.TryParse(SchemeOf(target), out var ep, out _)) return false;
-        (host, port, user) = (ep.Host, ep.Port, ep.User);
-        return true;
-    }
-
     /// <summary>A typed text that means a server: a saved connection's name, or a server address.
     /// Null for anything else (a local path, a search).</summary>
     public string? ResolveTypedAddress(string text)

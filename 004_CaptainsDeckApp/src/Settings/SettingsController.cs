@@ -294,7 +294,7 @@ public sealed class SettingsController
                     // in range: with 5 themes, (0 − 1 + 5) % 5 = 4.
                     int i = Math.Max(0, themes.ToList().FindIndex(t => t.Id == _window.Themes.Current.Def.Id));
                     string old = _window.Themes.Current.Def.Id;
-                    _window.Themes.Select(themes[(i + d + themes.Count) % themes.Count].Id, false);
+                    _window.Themes.Select(themes[(i + d + themes.Count) % themes.Count].Id);
                     // Only an actual change of theme rebuilds the window. Stepping past a single
                     // theme leaves the Id unchanged, so there is no reopen.
                     if (_window.Themes.Current.Def.Id != old) _h.Reopen();

@@ -280,9 +280,12 @@ public sealed class ThemeBrushes
             families = [ListFontOverride, .. families];
         foreach (var family in families)
         {
-            // Bundled faces win even when also installed. The name kept is the theme's spelling,
-            // which CharWidth compares case-sensitively.
-            if (Bundled.TryGetValue(family, out var r)) return Sized(d, family, new FontFamily(r));
+            // Bundled faces win even when also installed, but only when their file is in the build
+            // output's Assets/Fonts; otherwise the list goes on. The name kept is the theme's
+            // spelling, which CharWidth compares case-sensitively.
+            if (Bundled.TryGetValue(family, out var r) && System.IO.File.Exists(System.IO.Path.Combine(
+                    System.AppContext.BaseDirectory, r["ms-appx:///".Length..r.IndexOf('#')])))
+                return Sized(d, family, new FontFamily(r));
             if (AssumedSystemFonts.Contains(family, System.StringComparer.OrdinalIgnoreCase) || IsInstalled(family))
                 return Sized(d, family, new FontFamily(family));
         }

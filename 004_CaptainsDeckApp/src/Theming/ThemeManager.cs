@@ -34,6 +34,10 @@ public sealed class ThemeManager
 
     public IReadOnlyList<ThemeDefinition> Themes => _themes;
 
+    /// <summary>Whether the change <see cref="Changed"/> announces is the user's own choice, to be
+    /// recorded (<see cref="Select"/>'s persist); a fallback or a re-apply is not.</summary>
+    public bool Persisting { get; private set; }
+
     public bool IsBuiltIn(string id) => _builtIn.Contains(id);
 
     /// <summary>A file name made from a theme id: characters a file name can't hold become '_'.</summary>
@@ -57,14 +61,20 @@ public sealed class ThemeManager
             if (!allowed(Current.Def)) Apply(_themes[0]);
             return;
         }
-        Apply(def);
+        Apply(def, persist);
     }
 
-    /// <summary>Ctrl+Alt+T: the next theme in the list, wrapping round.</summary>
+    /// <summary>Ctrl+Alt+T: the next theme in the list that the gate allows, wrapping round.</summary>
     public void Next()
     {
         int i = _themes.FindIndex(t => t.Id == Current.Def.Id);
-        Select(_themes[(i + 1) % _themes.Count].Id);
+        for (int step = 1; step < _themes.Count; step++)
+        {
+            var next = _themes[(i + step) % _themes.Count];
+            if (IsAllowed is { } allowed && !allowed(next)) continue;
+            Select(next.Id);
+            return;
+        }
     }
 
     /// <summary>Rebuilds the brushes of the current theme, after a setting they read (text size,
@@ -77,7 +87,7 @@ public sealed class ThemeManager
         int i = _themes.FindIndex(t => t.Id == def.Id);
         if (i >= 0 && !IsBuiltIn(def.Id)) _themes[i] = def;
         else if (i < 0) _themes.Add(def);
-        Select(def.Id, false);
+        Select(def.Id);
     }
 
     /// <summary>Drops one of the user's themes from the list; the file is the caller's. Removing the
@@ -108,17 +118,23 @@ public sealed class ThemeManager
                 var def = ThemeDefinition.FromJson(File.ReadAllText(file));
                 // A file may not take over a built-in theme's id, nor repeat one already read.
                 if (IsBuiltIn(def.Id) || _themes.Any(t => t.Id == def.Id)) continue;
+                // Every colour is read once here, so one that isn't hex leaves the file out as a file
+                // that doesn't parse is, instead of throwing when the theme is drawn.
+                foreach (var colour in typeof(ThemeDefinition).GetProperties().Where(p => p.Name.EndsWith("Hex", StringComparison.Ordinal)))
+                    if (colour.GetValue(def) is string hex) ThemeDefinition.ParseHex(hex);
                 _themes.Add(def);
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException
+                                          or FormatException or OverflowException)
             {
                 AppLog.Info($"theme file {Path.GetFileName(file)} skipped: {e.Message}");
             }
         }
     }
 
-    private void Apply(ThemeDefinition def)
+    private void Apply(ThemeDefinition def, bool persist = false)
     {
+        Persisting = persist;
         Current = new ThemeBrushes(def);
         Changed?.Invoke(Current);
     }

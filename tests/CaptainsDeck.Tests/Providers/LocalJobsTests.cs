@@ -190,8 +190,9 @@ public sealed class LocalJobsTests : IDisposable
 
         Assert.Equal("flat", provider.Id);
         Assert.Equal(["a.txt", Path.Combine("sub", "b.txt"), Path.Combine("sub", "deeper", "c.txt")], items.Select(i => i.Name).Order());
-        Assert.All(items, i => Assert.True(File.Exists(i.FullPath)));
-        Assert.Equal(_dir, FlatProvider.RootOf(flat));
+        // Enter and drag open what GetLocalPath answers for a row: the file itself.
+        Assert.All(items, i => Assert.True(File.Exists(provider.GetLocalPath(i.FullPath))));
+        Assert.Equal(_dir, provider.GetLocalPath(flat));
     }
 
     [Fact]
