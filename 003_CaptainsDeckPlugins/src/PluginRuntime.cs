@@ -227,9 +227,6 @@ public sealed class PluginRuntime : IDisposable
                 (error.Get("message").AsString() + "\n" + (error.Get("stack").IsString() ? error.Get("stack").AsString() : "")).TrimEnd(),
             PromiseRejectedException p => "Unhandled rejection: " + p.RejectedValue,
             ExecutionCanceledException => "It took too long and was stopped",
-            MemoryLimitExceededException => "It used too much memory and was stopped",
-            RecursionDepthOverflowException => "Its calls nested too deeply and it was stopped",
-            StatementsCountOverflowException => "It ran too many statements and was stopped",
             OperationCanceledException => "Cancelled",
             _ => e.Message,
         };
