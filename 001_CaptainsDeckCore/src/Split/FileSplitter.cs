@@ -123,6 +123,7 @@ public static class FileSplitter
         long size = source.Length;
         var buffer = new byte[Buffer];
         int index = 0;
+        bool ended = false;
 
         // This is a do-while so an empty file still produces one empty `.001` and a manifest with
         // `parts 1`.
@@ -147,6 +148,7 @@ public static class FileSplitter
                 int n = source.Read(buffer, 0, (int)Math.Min(buffer.Length, want));
                 if (n <= 0)
                 {
+                    ended = true;
                     break; // the file reported a size it no longer holds; the manifest vouches for what's joinable
                 }
                 dest.Write(buffer, 0, n);
@@ -158,7 +160,7 @@ public static class FileSplitter
                 // A cancellation here leaves the current part half written.
                 ct.ThrowIfCancellationRequested();
             }
-        } while (source.Position < size);
+        } while (!ended && source.Position < size);
 
         // Lower-case hex matches what sha256sum prints.
         string digest = Convert.ToHexString(mainHash.GetHashAndReset()).ToLowerInvariant();

@@ -81,6 +81,11 @@ public class FilesTransferTests
         // A smaller split removes the leftover third part.
         Assert.Equal(2, FileSplitter.Split(file, 2000, parts).Count);
         Assert.False(File.Exists(written[2]));
+
+        // A file cut short while it is split ends the split instead of writing empty parts forever.
+        File.WriteAllBytes(file, new byte[15_000]);
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        Assert.Equal(2, FileSplitter.Split(file, 5000, parts, _ => File.WriteAllBytes(file, []), limit.Token).Count);
     }
 
     [Fact]
