@@ -102,9 +102,9 @@ public static partial class WhenClause
         var eq = Ext().Match(t);
         if (eq.Success)
         {
-            // This form skips the count and directory checks and compares FirstExtension as given,
-            // ignoring case.
-            return string.Equals(s.FirstExtension, eq.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
+            // This form skips the count and directory checks and compares FirstExtension without its
+            // leading dot, ignoring case.
+            return string.Equals(s.FirstExtension?.TrimStart('.'), eq.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
         }
 
         // Unknown identifier/expression — default false.
