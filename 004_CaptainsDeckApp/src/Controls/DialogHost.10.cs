@@ -226,7 +226,7 @@ public sealed partial class DialogHost
 
         public override string Describe() =>
             "Synchronize folders: " + _header.Text + " | " +
-            string.Join(" | ", _shown.Take(VisibleRows).Select((r, i) =>
+            string.Join(" | ", _shown.Skip(_top).Take(VisibleRows).Select((r, i) =>
                 (i + _top == _sel ? ">" : "") + (r.On ? "[x] " : "[ ] ") + (r.ToRight ? "→ " : "← ") + r.Rel));
 
         /// <summary>
