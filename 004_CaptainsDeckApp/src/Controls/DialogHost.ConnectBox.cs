@@ -440,9 +440,10 @@ public sealed partial class DialogHost
                         r.Choice.Items.Add(value);
                         i = r.Choice.Items.Count - 1;
                     }
-                    // An unmatched value falls back to the first item, or to no selection when the
-                    // combo is empty. For example, "" on a fixed Choice selects its first option.
-                    r.Choice.SelectedIndex = i >= 0 ? i : (r.Choice.Items.Count > 0 ? 0 : -1);
+                    // An unmatched value on a fixed Choice falls back to the first item, or to no
+                    // selection when the combo is empty; a free-form combo falls back to no selection.
+                    // For example, "" on a fixed Choice selects its first option.
+                    r.Choice.SelectedIndex = i >= 0 ? i : (r.Choice.Items.Count > 0 && r.Def.Options is not null ? 0 : -1);
                 }
             }
         }
