@@ -87,7 +87,7 @@ public sealed class GitController
             return;
         }
         // Diff and discard need exactly one change on a plain file; a folder never gets them.
-        var one = changes.Count == 1 && !item.IsDirectory ? changes[0] : null;
+        var one = changes.Count == 1 && !item.IsDirectory && changes[0].Path == rel ? changes[0] : null;
 
         var items = new List<PickerItem>();
         if (changes.Any(c => c.HasUnstaged))
