@@ -176,7 +176,8 @@ public static class ShellContextMenu
                 };
                 return cm.InvokeCommand(ref invoke) >= 0;
             }
-            catch (Exception ex) when (ex is COMException or ArgumentException)
+            catch (Exception ex) when (ex is COMException or ArgumentException or UnauthorizedAccessException
+                                       or System.IO.FileNotFoundException or System.IO.DirectoryNotFoundException)
             {
                 // Any other exception passes on into the returned task as a fault.
                 return false;   // no handler, bad path — the caller falls back

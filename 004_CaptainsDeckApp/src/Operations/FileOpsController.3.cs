@@ -154,7 +154,8 @@ public sealed partial class FileOpsController
             pick = await ShellContextMenu.ShowAsync(_hwnd, dir, targets, sx, sy, extras,
                 targets is null ? s_backgroundVerbs : s_itemVerbs);
         }
-        catch (Exception ex) when (ex is COMException or ArgumentException or FileNotFoundException)
+        catch (Exception ex) when (ex is COMException or ArgumentException or FileNotFoundException
+                                   or DirectoryNotFoundException or UnauthorizedAccessException)
         {
             AppLog.Info($"context menu failed: {ex.GetType().Name} 0x{ex.HResult:X8} {ex.Message}");
             await Error("The menu for this item isn't available.\n" + ex.Message);
@@ -317,7 +318,8 @@ public sealed partial class FileOpsController
                 isDrive ? path : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 [path], sx, sy, extras, new HashSet<string>());
         }
-        catch (Exception ex) when (ex is COMException or ArgumentException or FileNotFoundException)
+        catch (Exception ex) when (ex is COMException or ArgumentException or FileNotFoundException
+                                   or DirectoryNotFoundException or UnauthorizedAccessException)
         {
             AppLog.Info($"place menu failed: {ex.GetType().Name} 0x{ex.HResult:X8} {ex.Message}");
             return;
