@@ -177,11 +177,11 @@ public sealed partial class MainWindow : Window
             var key = path.TrimEnd('\\');
             sorts.Remove(key);
             sorts[key] = sort.Format();
-            // The oldest entries in enumeration order are dropped. For example, 1003 entries lose
-            // their first 3 keys. ToList copies the keys first, because removing while enumerating
-            // Keys would throw.
+            // The oldest entries in enumeration order other than the one just saved are dropped. For
+            // example, 1003 entries lose their first 3 other keys. ToList copies the keys first,
+            // because removing while enumerating Keys would throw.
             if (sorts.Count > 1000)
-                foreach (var stale in sorts.Keys.Take(sorts.Count - 1000).ToList())
+                foreach (var stale in sorts.Keys.Where(k => k != key).Take(sorts.Count - 1000).ToList())
                     sorts.Remove(stale);
             _settings.SaveSoon();
         };

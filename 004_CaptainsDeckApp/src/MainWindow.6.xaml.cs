@@ -217,8 +217,8 @@ public sealed partial class MainWindow
             {
                 // ToList takes the keys first, since removing from the dictionary while
                 // enumerating Keys throws. With 1003 entries, the first 3 keys in enumeration
-                // order are dropped, leaving 1000.
-                foreach (string item in folderSorts.Keys.Take(folderSorts.Count - 1000).ToList())
+                // order other than the one just saved are dropped, leaving 1000.
+                foreach (string item in folderSorts.Keys.Where(k => k != key).Take(folderSorts.Count - 1000).ToList())
                 {
                     folderSorts.Remove(item);
                 }
