@@ -94,10 +94,10 @@ public sealed class WorkspacesController(MainWindow window)
             return;
         var workspace = new Workspace(
             r.Input.Trim(),
-            [.. left.Tabs.Select(t => t.Path).Where(p => !p.Contains("://", StringComparison.Ordinal) || p.StartsWith("zip://", StringComparison.OrdinalIgnoreCase))],
-            [.. right.Tabs.Select(t => t.Path).Where(p => !p.Contains("://", StringComparison.Ordinal) || p.StartsWith("zip://", StringComparison.OrdinalIgnoreCase))],
-            left.ActiveTabIndex,
-            right.ActiveTabIndex,
+            [.. left.Tabs.Select(t => t.Path).Where(Kept)],
+            [.. right.Tabs.Select(t => t.Path).Where(Kept)],
+            Math.Max(0, left.Tabs.Take(left.ActiveTabIndex + 1).Count(t => Kept(t.Path)) - 1),
+            Math.Max(0, right.Tabs.Take(right.ActiveTabIndex + 1).Count(t => Kept(t.Path)) - 1),
             ReferenceEquals(W.ActivePane, right));
         var s = W.Settings.Current;
         // A name already in use, compared without regard to case, is overwritten. The newest save
@@ -114,9 +114,9 @@ public sealed class WorkspacesController(MainWindow window)
         var right = Reachable(w.RightTabs);
         // A pane whose saved tabs are all gone keeps its current tabs.
         if (left.Count > 0)
-            await W.InactivePaneFor(false).ReplaceTabsAsync(left, w.LeftActive);
+            await W.InactivePaneFor(false).ReplaceTabsAsync(left, ReachableIndex(w.LeftTabs, w.LeftActive));
         if (right.Count > 0)
-            await W.InactivePaneFor(true).ReplaceTabsAsync(right, w.RightActive);
+            await W.InactivePaneFor(true).ReplaceTabsAsync(right, ReachableIndex(w.RightTabs, w.RightActive));
         // RightPaneActive = true selects the pane that SaveAsync took as right.
         W.SetActivePane(W.InactivePaneFor(w.RightPaneActive));
         W.ActivePane.ShowHint($"Workspace \"{w.Name}\"");
@@ -125,4 +125,10 @@ public sealed class WorkspacesController(MainWindow window)
     /// <summary>The stored tabs that are still worth restoring: local folders that still exist and paths with a scheme (such as archives).</summary>
     internal static List<string> Reachable(List<string> paths) =>
         paths.Where(p => p.Contains("://", StringComparison.Ordinal) || Directory.Exists(p)).ToList();
+
+    private static int ReachableIndex(List<string> paths, int active) =>
+        Math.Max(0, Reachable([.. paths.Take(active + 1)]).Count - 1);
+
+    private static bool Kept(string p) =>
+        !p.Contains("://", StringComparison.Ordinal) || p.StartsWith("zip://", StringComparison.OrdinalIgnoreCase);
 }
