@@ -30,7 +30,7 @@ public sealed class SettingsService
         if (AppSettings.UpgradeDefaults(Current))
         {
             AppLog.Info("settings: new defaults applied (folder conflicts: ask; transfers at once: no limit)");
-            _store.Save(Current);
+            SaveNow();
         }
     }
 
