@@ -302,6 +302,7 @@ public sealed class TerminalView : UserControl
         }));
         // The previous shell is disposed before the new one is started.
         _pty?.Dispose();
+        _pty = null;
         var pty = new ConPty();
         pty.Output += OnOutput;
         // Only the current shell's exit is reported; an exit from a replaced one is ignored.
