@@ -109,7 +109,7 @@ public sealed class ThemeBrushes
         // Passing colours return the caller's own brush instance, with no allocation.
         if (Contrast(t, bg) >= ratio) return text;
         // A dark surface pushes text toward white, a light one toward black.
-        var pole = Luminance(bg) < 0.5 ? Microsoft.UI.Colors.White : Microsoft.UI.Colors.Black;
+        var pole = Contrast(Microsoft.UI.Colors.White, bg) >= Contrast(Microsoft.UI.Colors.Black, bg) ? Microsoft.UI.Colors.White : Microsoft.UI.Colors.Black;
         // Twenty 5% steps, returning the first that passes. The shift is the smallest at that
         // granularity, and step 20 is the pole itself.
         for (int i = 1; i <= 20; i++)
