@@ -29,8 +29,8 @@ public sealed class CommandPalette
     private const VirtualKey Oem4 = (VirtualKey)219;
     private const VirtualKey Oem6 = (VirtualKey)221;
 
-    private readonly MainWindow aox;
-    public CommandPalette(MainWindow window) { aox = window; }
+    private readonly MainWindow _window;
+    public CommandPalette(MainWindow window) { _window = window; }
 
     /// <summary>Every command, in one place, in the order the palette shows them in.</summary>
     public IReadOnlyList<AppCommand> Commands()
@@ -48,17 +48,17 @@ public sealed class CommandPalette
             new("Properties (Windows)",        "Alt+Enter",      "Files"),
             new("Rename",                      "F2 / Shift+F6",   "Files"),
             new("Batch rename (mask, find / replace, counter)", "Ctrl+Shift+R", "Files"),
-            new("Split file into parts (with SHA-256 manifest)…", null,   "Files", () => aox.Ops.SplitAsync()),
-            new("Combine parts (name.001, .002…)…",             null,   "Files", () => aox.Ops.CombineAsync()),
+            new("Split file into parts (with SHA-256 manifest)…", null,   "Files", () => _window.Ops.SplitAsync()),
+            new("Combine parts (name.001, .002…)…",             null,   "Files", () => _window.Ops.CombineAsync()),
             new("New folder",                  "F7 / Ctrl+Shift+N", "Files"),
-            new("New folder with selection…",  "Ctrl+Alt+N",     "Files",  () => aox.Ops.NewFolderWithSelectionAsync()),
-            new("Duplicate (a copy next to the original)", "Ctrl+Alt+E", "Files", () => aox.Ops.DuplicateAsync()),
-            new("Make shortcut (.lnk) here",                  null,      "Files", () => aox.Ops.MakeLinksAsync(false, false)),
-            new("Make shortcut (.lnk) in the other pane",      null,      "Files", () => aox.Ops.MakeLinksAsync(false, true)),
-            new("Make symbolic link here",                    null,      "Files", () => aox.Ops.MakeLinksAsync(true, false)),
-            new("Make symbolic link in the other pane",       null,      "Files", () => aox.Ops.MakeLinksAsync(true, true)),
-            new("Copy to other pane as… (one item, new name)","Shift+F5", "Files",  () => aox.Ops.TransferAsAsync(false)),
-            new("Move to other pane as… (one item, new name)", null,      "Files",  () => aox.Ops.TransferAsAsync(true)),
+            new("New folder with selection…",  "Ctrl+Alt+N",     "Files",  () => _window.Ops.NewFolderWithSelectionAsync()),
+            new("Duplicate (a copy next to the original)", "Ctrl+Alt+E", "Files", () => _window.Ops.DuplicateAsync()),
+            new("Make shortcut (.lnk) here",                  null,      "Files", () => _window.Ops.MakeLinksAsync(false, false)),
+            new("Make shortcut (.lnk) in the other pane",      null,      "Files", () => _window.Ops.MakeLinksAsync(false, true)),
+            new("Make symbolic link here",                    null,      "Files", () => _window.Ops.MakeLinksAsync(true, false)),
+            new("Make symbolic link in the other pane",       null,      "Files", () => _window.Ops.MakeLinksAsync(true, true)),
+            new("Copy to other pane as… (one item, new name)","Shift+F5", "Files",  () => _window.Ops.TransferAsAsync(false)),
+            new("Move to other pane as… (one item, new name)", null,      "Files",  () => _window.Ops.TransferAsAsync(true)),
             new("New file and edit",           "Shift+F4",       "Files"),
             new("View file",                   "F3",              "Files"),
             new("Edit file",                   "F4",              "Files"),
@@ -66,7 +66,7 @@ public sealed class CommandPalette
             new("Delete permanently",          "Shift+F8 / Shift+Del", "Files"),
             new("Add to the dropstack",        "Ctrl+Shift+K",    "Clipboard"),
             new("Dropstack: copy / move collected files here",      "Ctrl+Alt+K",    "Clipboard"),
-            new("Undo the last file operation (copy, move, rename, delete, new folder)", "Ctrl+Z", "Files", () => aox.Ops.UndoAsync()),
+            new("Undo the last file operation (copy, move, rename, delete, new folder)", "Ctrl+Z", "Files", () => _window.Ops.UndoAsync()),
             new("Copy to clipboard",           "Ctrl+C",          "Clipboard"),
             new("Cut to clipboard",            "Ctrl+X",          "Clipboard"),
             new("Paste",                       "Ctrl+V",          "Clipboard"),
@@ -76,18 +76,18 @@ public sealed class CommandPalette
             new("Find files (name, text inside, size, date, archives)…", "Alt+F7 / Ctrl+Shift+F", "Navigate"),
             new("Go to folder…",               "Ctrl+G / Ctrl+L", "Navigate"),
             new("Connect to server (SFTP, FTP, WebDAV, S3, Windows share)…", "Ctrl+K", "Navigate"),
-            new("Copy URL (web address of the file on the server)", null, "Navigate", () => { aox.Servers.CopyUrl(); return Task.CompletedTask; }),
-            new("Open URL in browser (file on the server)", null, "Navigate", () => { aox.Servers.OpenUrl(); return Task.CompletedTask; }),
+            new("Copy URL (web address of the file on the server)", null, "Navigate", () => { _window.Servers.CopyUrl(); return Task.CompletedTask; }),
+            new("Open URL in browser (file on the server)", null, "Navigate", () => { _window.Servers.OpenUrl(); return Task.CompletedTask; }),
             new("Bookmarks",                   "Ctrl+Shift+B", "Navigate"),
             new("Bookmark this folder (or remove)", "Ctrl+Shift+D", "Navigate"),
             new("Left pane: drive",            "Alt+F1",          "Navigate"),
             new("Right pane: drive",           "Alt+F2",          "Navigate"),
             new("Sidebar: move with ↑↓ / j k, Enter opens, Esc back", "Ctrl+Shift+S / Ctrl+Shift+H", "Navigate"),
             new("Parent folder",               "Backspace / Left / H", "Navigate"),
-            new("Home folder",                 null,              "Navigate", () => aox.ActivePane.NavigateAsync(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))),
-            new("Top folder of this drive",    null,              "Navigate", () => aox.GoToDriveRootAsync()),
-            new("Swap the panes",              "Ctrl+Alt+X",     "Navigate", () => aox.SwapPanesAsync()),
-            new("Same folder in the other pane", "Alt+=",        "Navigate", () => aox.SameFolderInOtherPaneAsync()),
+            new("Home folder",                 null,              "Navigate", () => _window.ActivePane.NavigateAsync(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))),
+            new("Top folder of this drive",    null,              "Navigate", () => _window.GoToDriveRootAsync()),
+            new("Swap the panes",              "Ctrl+Alt+X",     "Navigate", () => _window.SwapPanesAsync()),
+            new("Same folder in the other pane", "Alt+=",        "Navigate", () => _window.SameFolderInOtherPaneAsync()),
             new("Cursor down",                 "Down / J",        "Cursor",   hold: true),
             new("Cursor up",                   "Up / K",          "Cursor",   hold: true),
             new("Open: into the folder, or start the file", "Enter / Right / L", "Cursor", hold: true),
@@ -100,9 +100,9 @@ public sealed class CommandPalette
             new("Bottom of the visible list",  "Shift+L",         "Cursor", hold: true),
             new("Scroll one line down",        "Ctrl+E",          "Cursor", hold: true),
             new("Scroll one line up",          "Ctrl+Y",          "Cursor", hold: true),
-            new("Cursor line to the middle of the list", "Z Z",   "Cursor", () => { aox.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Center); return Task.CompletedTask; }, hold: true),
-            new("Cursor line to the top of the list",    "Z T",   "Cursor", () => { aox.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Top);    return Task.CompletedTask; }, hold: true),
-            new("Cursor line to the bottom of the list", "Z B",   "Cursor", () => { aox.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Bottom); return Task.CompletedTask; }, hold: true),
+            new("Cursor line to the middle of the list", "Z Z",   "Cursor", () => { _window.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Center); return Task.CompletedTask; }, hold: true),
+            new("Cursor line to the top of the list",    "Z T",   "Cursor", () => { _window.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Top);    return Task.CompletedTask; }, hold: true),
+            new("Cursor line to the bottom of the list", "Z B",   "Cursor", () => { _window.ActivePane.List.ScrollCursorTo(CaptainsDeck.App.Controls.ScrollAnchor.Bottom); return Task.CompletedTask; }, hold: true),
             new("Back",                        "Alt+Left",        "Navigate"),
             new("Forward",                     "Alt+Right",       "Navigate"),
             new("Switch pane",                 "Tab",             "Navigate"),
@@ -110,15 +110,15 @@ public sealed class CommandPalette
             new("Close tab",                   "Ctrl+W",          "Tabs"),
             new("Next tab",                    "Ctrl+Tab",        "Tabs"),
             new("Previous tab",                "Ctrl+Shift+Tab",  "Tabs", hold: true),
-            new("Filter this folder",          "/ / Ctrl+F",      "Select", () => { aox.ActivePane.ShowFilter(null); return Task.CompletedTask; }),
+            new("Filter this folder",          "/ / Ctrl+F",      "Select", () => { _window.ActivePane.ShowFilter(null); return Task.CompletedTask; }),
             new("Mark all",                    "Ctrl+A",         "Select"),
             new("Clear marks",                 "Ctrl+Shift+A",    "Select"),
             new("Invert marks",                "Ctrl+Alt+I / Num*", "Select"),
             new("Mark and move down",          "Space / Insert",  "Select", hold: true),
             new("Next match of the filter",    "N",               "Select", hold: true),
             new("Previous match of the filter", "Shift+N",        "Select", hold: true),
-            new("Select by pattern… (*.jpg;*.png)", "Ctrl+M / Num+", "Select", () => aox.Ops.SelectByPatternAsync(true)),
-            new("Deselect by pattern…",         "Ctrl+Shift+M / Num-", "Select", () => aox.Ops.SelectByPatternAsync(false)),
+            new("Select by pattern… (*.jpg;*.png)", "Ctrl+M / Num+", "Select", () => _window.Ops.SelectByPatternAsync(true)),
+            new("Deselect by pattern…",         "Ctrl+Shift+M / Num-", "Select", () => _window.Ops.SelectByPatternAsync(false)),
             new("Visual mode",                 "Shift+V",         "Select"),
             new("Larger text",                 "Ctrl+=",          "View"),
             new("Smaller text",                "Ctrl+-",          "View"),
@@ -127,19 +127,19 @@ public sealed class CommandPalette
             new("Sort by extension",           "Ctrl+F4",         "View"),
             new("Sort by date",                "Ctrl+F5",         "View"),
             new("Sort by size",                "Ctrl+F6",         "View"),
-            new("Sort by date created",                          null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Created); return Task.CompletedTask; }),
-            new("Sort by date last opened",                      null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Accessed);  return Task.CompletedTask; }),
-            new("Sort by kind (images, documents, music…)",       null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Kind);    return Task.CompletedTask; }),
-            new("Sort by attributes",                            null, "View", () => { aox.SortBy(Core.Sorting.SortColumn.Attributes); return Task.CompletedTask; }),
-            new("Sort ascending",                                null, "View", () => { aox.SortDirection(false); return Task.CompletedTask; }),
-            new("Sort descending",                               null, "View", () => { aox.SortDirection(true);  return Task.CompletedTask; }),
-            new("Group by: none",                null, "View", () => { aox.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.None); return Task.CompletedTask; }),
-            new("Group by kind (folders, images, documents…)", null, "View", () => { aox.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Kind); return Task.CompletedTask; }),
-            new("Group by date modified (today, yesterday…)",  null, "View", () => { aox.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Date); return Task.CompletedTask; }),
-            new("Group by size",                               null, "View", () => { aox.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Size); return Task.CompletedTask; }),
-            new("Use this view as the default (sort, hidden files)", null, "View", () => { aox.UseViewAsDefault(); return Task.CompletedTask; }),
-            new("Restore the default view for this folder",    null, "View", () => aox.RestoreDefaultViewAsync()),
-            new("Open in external terminal",                 "Ctrl+Shift+`", "Tools", () => { aox.OpenExternalTerminal(); return Task.CompletedTask; }),
+            new("Sort by date created",                          null, "View", () => { _window.SortBy(Core.Sorting.SortColumn.Created); return Task.CompletedTask; }),
+            new("Sort by date last opened",                      null, "View", () => { _window.SortBy(Core.Sorting.SortColumn.Accessed);  return Task.CompletedTask; }),
+            new("Sort by kind (images, documents, music…)",       null, "View", () => { _window.SortBy(Core.Sorting.SortColumn.Kind);    return Task.CompletedTask; }),
+            new("Sort by attributes",                            null, "View", () => { _window.SortBy(Core.Sorting.SortColumn.Attributes); return Task.CompletedTask; }),
+            new("Sort ascending",                                null, "View", () => { _window.SortDirection(false); return Task.CompletedTask; }),
+            new("Sort descending",                               null, "View", () => { _window.SortDirection(true);  return Task.CompletedTask; }),
+            new("Group by: none",                null, "View", () => { _window.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.None); return Task.CompletedTask; }),
+            new("Group by kind (folders, images, documents…)", null, "View", () => { _window.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Kind); return Task.CompletedTask; }),
+            new("Group by date modified (today, yesterday…)",  null, "View", () => { _window.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Date); return Task.CompletedTask; }),
+            new("Group by size",                               null, "View", () => { _window.GroupBy(CaptainsDeck.Core.Sorting.GroupBy.Size); return Task.CompletedTask; }),
+            new("Use this view as the default (sort, hidden files)", null, "View", () => { _window.UseViewAsDefault(); return Task.CompletedTask; }),
+            new("Restore the default view for this folder",    null, "View", () => _window.RestoreDefaultViewAsync()),
+            new("Open in external terminal",                 "Ctrl+Shift+`", "Tools", () => { _window.OpenExternalTerminal(); return Task.CompletedTask; }),
             new("Show / hide hidden files",    "Ctrl+.",          "View"),
             new("List view",                   "Ctrl+Alt+1",      "View"),
             new("Icon view (thumbnails)",      "Ctrl+Alt+2",      "View"),
@@ -150,22 +150,22 @@ public sealed class CommandPalette
             new("Show / hide preview panel",   "Ctrl+Q",          "View"),
             new("Show / hide terminal",        "`",               "View"),
             new("Terminal: put the keyboard into it", "Ctrl+`",   "View", hold: true),
-            new("Panes side by side / one above the other", null, "View", () => { aox.SetStackedPanes(!aox.Settings.Current.StackedPanes); return Task.CompletedTask; }),
-            new("Show / hide menu bar",                           null, "View", () => { aox.ToggleMenuBar(); return Task.CompletedTask; }),
+            new("Panes side by side / one above the other", null, "View", () => { _window.SetStackedPanes(!_window.Settings.Current.StackedPanes); return Task.CompletedTask; }),
+            new("Show / hide menu bar",                           null, "View", () => { _window.ToggleMenuBar(); return Task.CompletedTask; }),
             new("Menu (File, Edit, View…)",    "F9",              "App"),
             new("Next theme",                  "Ctrl+Alt+T",      "View"),
         };
 
         // One entry per installed theme, added after the fixed list, so themes come after the
         // built-in commands in the palette.
-        foreach (var th in aox.Themes.Themes)
+        foreach (var th in _window.Themes.Themes)
         {
             var theme = th;
-            list.Add(new AppCommand("Theme: " + theme.Name, null, "View", () => { aox.Themes.Select(theme.Id); return Task.CompletedTask; }));
+            list.Add(new AppCommand("Theme: " + theme.Name, null, "View", () => { _window.Themes.Select(theme.Id); return Task.CompletedTask; }));
         }
 
         list.Add(new AppCommand("Git: changes, stage, commit, diff", "Ctrl+Shift+G / Ctrl+Alt+G", "Tools"));
-        list.Add(new AppCommand("Git: stage / unstage / diff / discard the cursor item", null, "Tools", () => aox.GitPanel.CursorActionsAsync()));
+        list.Add(new AppCommand("Git: stage / unstage / diff / discard the cursor item", null, "Tools", () => _window.GitPanel.CursorActionsAsync()));
         list.Add(new AppCommand("Operation log (history of copies, moves, deletes…)", "Ctrl+Shift+L / Ctrl+Alt+L", "Tools"));
         list.Add(new AppCommand("Process viewer (end a process, go to its folder)", "Ctrl+Alt+Shift+P", "Tools"));
         list.Add(new AppCommand("Compare panes (mark differences)", "Shift+F2", "Tools"));
@@ -173,67 +173,67 @@ public sealed class CommandPalette
         list.Add(new AppCommand("Synchronize folders (left / right / both)", "Ctrl+Shift+Y", "Tools"));
         list.Add(new AppCommand("Synclets: run a saved synchronization", "Ctrl+Alt+Shift+Y", "Tools"));
         list.Add(new AppCommand("Calculate folder sizes", "Alt+Shift+Enter", "Tools"));
-        list.Add(new AppCommand("Disk usage: largest first, with each item's share", "Ctrl+Alt+D", "Tools", () => aox.Compare.DiskUsageAsync()));
-        list.Add(new AppCommand("Recycle Bin: put back or delete for good", null, "Tools", () => aox.RecycleBin.ShowAsync()));
-        list.Add(new AppCommand("Guided tour", null, "App", () => { aox.Tour.Start(); return Task.CompletedTask; }));
+        list.Add(new AppCommand("Disk usage: largest first, with each item's share", "Ctrl+Alt+D", "Tools", () => _window.Compare.DiskUsageAsync()));
+        list.Add(new AppCommand("Recycle Bin: put back or delete for good", null, "Tools", () => _window.RecycleBin.ShowAsync()));
+        list.Add(new AppCommand("Guided tour", null, "App", () => { _window.Tour.Start(); return Task.CompletedTask; }));
         list.Add(new AppCommand("Sync browsing on / off", "Ctrl+Alt+Y", "Navigate"));
         list.Add(new AppCommand("Flat view: all files below this folder", "Ctrl+Alt+F", "View"));
         list.Add(new AppCommand("Workspaces: save / open sets of tabs", "Ctrl+Alt+W", "Tabs"));
         // The title depends on the administrator state when the list is built. Custom keys are
         // looked up by title, so a key set for one wording does not carry over to the other.
-        list.Add(new AppCommand(aox.Ops.AdminModeActive ? "End administrator mode" : "Administrator mode… (administrator rights for a while)",
-                                null, "App", () => aox.Ops.StartAdminModeAsync()));
-        list.Add(new AppCommand("Administrator log: verify and show",  null, "App", () => aox.Ops.VerifyAdminLogAsync()));
-        list.Add(new AppCommand("External tools… (add your own programs)", null, "Tools", () => aox.Tools.ShowAsync()));
-        list.Add(new AppCommand("Keyboard shortcuts… (your own keys for any command)", null, "App", () => aox.Shortcuts.ShowAsync()));
-        list.Add(new AppCommand("Tips and tricks",                       null, "App", () => aox.Tips.ShowAllAsync()));
-        list.Add(new AppCommand("Theme editor… (your own colors, live)", null, "View", () => aox.ThemeEditor.ShowAsync()));
-        list.Add(new AppCommand("Diagnostic report (for support, personal details removed)…", null, "App", () => CaptainsDeck.App.Diagnostics.DiagnosticsReport.CreateAsync(aox)));
-        list.Add(new AppCommand("Privacy policy (web page)",             null, "App",  () => { aox.OpenWebPage(MainWindow.PrivacyUrl); return Task.CompletedTask; }));
+        list.Add(new AppCommand(_window.Ops.AdminModeActive ? "End administrator mode" : "Administrator mode… (administrator rights for a while)",
+                                null, "App", () => _window.Ops.StartAdminModeAsync()));
+        list.Add(new AppCommand("Administrator log: verify and show",  null, "App", () => _window.Ops.VerifyAdminLogAsync()));
+        list.Add(new AppCommand("External tools… (add your own programs)", null, "Tools", () => _window.Tools.ShowAsync()));
+        list.Add(new AppCommand("Keyboard shortcuts… (your own keys for any command)", null, "App", () => _window.Shortcuts.ShowAsync()));
+        list.Add(new AppCommand("Tips and tricks",                       null, "App", () => _window.Tips.ShowAllAsync()));
+        list.Add(new AppCommand("Theme editor… (your own colors, live)", null, "View", () => _window.ThemeEditor.ShowAsync()));
+        list.Add(new AppCommand("Diagnostic report (for support, personal details removed)…", null, "App", () => CaptainsDeck.App.Diagnostics.DiagnosticsReport.CreateAsync(_window)));
+        list.Add(new AppCommand("Privacy policy (web page)",             null, "App",  () => { _window.OpenWebPage(MainWindow.PrivacyUrl); return Task.CompletedTask; }));
         // One entry per saved external tool. The list is rebuilt on every call, so a newly added
         // tool appears the next time the palette opens.
-        foreach (var tool in aox.Settings.Current.ExternalTools)
+        foreach (var tool in _window.Settings.Current.ExternalTools)
         {
             var t = tool;
-            list.Add(new AppCommand("Tool: " + t.Name, null, "Tools", () => aox.Tools.RunAsync(t, null)));
+            list.Add(new AppCommand("Tool: " + t.Name, null, "Tools", () => _window.Tools.RunAsync(t, null)));
         }
         // These entries are listed only while the active pane is on an SFTP connection.
-        if (aox.ActiveSftp() != null)
+        if (_window.ActiveSftp() != null)
         {
-            list.Add(new AppCommand("SSH to this server in the terminal", null, "Tools", () => { aox.OpenSshInTerminal(); return Task.CompletedTask; }));
-            list.Add(new AppCommand("Set permissions (chmod)…", null, "Files", () => aox.Ops.SetRemotePermissionsAsync()));
+            list.Add(new AppCommand("SSH to this server in the terminal", null, "Tools", () => { _window.OpenSshInTerminal(); return Task.CompletedTask; }));
+            list.Add(new AppCommand("Set permissions (chmod)…", null, "Files", () => _window.Ops.SetRemotePermissionsAsync()));
         }
         // ActiveTab may be null, which makes the comparison null. The "== true" turns that case
         // into false. The prefix check is case-sensitive here, unlike the s3 check below.
-        if (aox.ActivePane.ActiveTab?.Path.StartsWith("search://", StringComparison.Ordinal) == true)
+        if (_window.ActivePane.ActiveTab?.Path.StartsWith("search://", StringComparison.Ordinal) == true)
         {
-            list.Add(new AppCommand("Save this search (sidebar → Searches)…", null, "Tools", () => aox.Find.SaveCurrentAsync()));
-            list.Add(new AppCommand("Search results to the other pane", "Ctrl+Enter", "Tools", () => aox.Find.SendResultsToOtherPaneAsync()));
+            list.Add(new AppCommand("Save this search (sidebar → Searches)…", null, "Tools", () => _window.Find.SaveCurrentAsync()));
+            list.Add(new AppCommand("Search results to the other pane", "Ctrl+Enter", "Tools", () => _window.Find.SendResultsToOtherPaneAsync()));
         }
-        foreach (var search in aox.Settings.Current.SavedSearches)
+        foreach (var search in _window.Settings.Current.SavedSearches)
         {
             var s = search;
-            list.Add(new AppCommand("Saved search: " + s.Name, null, "Tools", () => aox.Find.RunSavedAsync(s)));
+            list.Add(new AppCommand("Saved search: " + s.Name, null, "Tools", () => _window.Find.RunSavedAsync(s)));
         }
-        var path = aox.ActivePane.ActiveTab?.Path;
+        var path = _window.ActivePane.ActiveTab?.Path;
         if (path != null && (path.StartsWith("s3://", StringComparison.OrdinalIgnoreCase)
                           || path.StartsWith("s3+http://", StringComparison.OrdinalIgnoreCase)))
-            list.Add(new AppCommand("S3: share link for the cursor file (copied)…", null, "Tools", () => aox.Servers.ShareLinkAsync()));
-        if (aox.ActiveFtpHost() != null)
-            list.Add(new AppCommand("FTP: file-name encoding for this server…", null, "Tools", () => aox.Servers.ChooseFtpEncodingAsync()));
-        if (aox.Ops.AdminActive) list.Add(new AppCommand("End the administrator session", null, "App", () => aox.Ops.EndAdminAsync("Administrator session ended")));
-        list.Add(new AppCommand("Plugins: turn on / off, install, log", null, "App", () => aox.PluginsUi.ShowAsync()));
-        list.Add(new AppCommand("Plugins: install from the cursor item (.zip or folder)", null, "App", () => aox.PluginsUi.InstallAsync(null)));
+            list.Add(new AppCommand("S3: share link for the cursor file (copied)…", null, "Tools", () => _window.Servers.ShareLinkAsync()));
+        if (_window.ActiveFtpHost() != null)
+            list.Add(new AppCommand("FTP: file-name encoding for this server…", null, "Tools", () => _window.Servers.ChooseFtpEncodingAsync()));
+        if (_window.Ops.AdminActive) list.Add(new AppCommand("End the administrator session", null, "App", () => _window.Ops.EndAdminAsync("Administrator session ended")));
+        list.Add(new AppCommand("Plugins: turn on / off, install, log", null, "App", () => _window.PluginsUi.ShowAsync()));
+        list.Add(new AppCommand("Plugins: install from the cursor item (.zip or folder)", null, "App", () => _window.PluginsUi.InstallAsync(null)));
         // Plugin commands come after the built-in and saved entries. They are built as the list
         // enumerates them, at this call.
         list.AddRange(PluginCommands());
-        list.Add(new AppCommand("License… (trial, enter a key, get Pro)", null, "App", () => aox.License.ShowAsync()));
+        list.Add(new AppCommand("License… (trial, enter a key, get Pro)", null, "App", () => _window.License.ShowAsync()));
         // The buy entry is listed only when the license reports a purchase is possible.
-        if (aox.License.CanBuy)
-            list.Add(new AppCommand("Buy Captain's Deck Pro…", null, "App", () => { aox.License.OpenStore(); return Task.CompletedTask; }));
+        if (_window.License.CanBuy)
+            list.Add(new AppCommand("Buy Captain's Deck Pro…", null, "App", () => { _window.License.OpenStore(); return Task.CompletedTask; }));
         // Everything after this point stays at the very end of the palette, below any plugin
         // entries.
-        list.Add(new AppCommand("Settings",                "Ctrl+,",          "App", () => aox.ShowSettingsAsync(null)));
+        list.Add(new AppCommand("Settings",                "Ctrl+,",          "App", () => _window.ShowSettingsAsync(null)));
         list.Add(new AppCommand("Check for updates",        "Ctrl+Alt+U",      "App"));
         list.Add(new AppCommand("Performance overlay",      "Ctrl+Alt+P",      "App"));
         list.Add(new AppCommand("Quit",                   "F10",             "App"));
@@ -243,24 +243,24 @@ public sealed class CommandPalette
     /// <summary>Every command from a plugin — one entry per command, picker item and menu item.</summary>
     private IEnumerable<AppCommand> PluginCommands()
     {
-        foreach (var cmd in aox.Plugins.Manager.Commands())
+        foreach (var cmd in _window.Plugins.Manager.Commands())
         {
             var c = cmd;
             // A null category falls back to the plugin name. For a command "Pack" in a plugin
             // "Zip" with no category, the title is "Zip: Pack".
             yield return new AppCommand((c.Command.Category ?? c.Plugin.Name) + ": " + c.Command.Title,
-                                        null, "Plugin", () => aox.Plugins.RunCommandAsync(c));
+                                        null, "Plugin", () => _window.Plugins.RunCommandAsync(c));
         }
         // The targets are read once, when the list is built, and every menu item's action uses
         // that same set. Running an item later acts on the targets as they were when the palette
         // opened, not on the current cursor.
-        var targets = aox.PluginsUi.Targets();
-        foreach (var mi in aox.PluginsUi.MenuItems(targets))
+        var targets = _window.PluginsUi.Targets();
+        foreach (var mi in _window.PluginsUi.MenuItems(targets))
         {
             var m = mi;
             // Only prefix the plugin name when the item title doesn't already start with it.
             var title = m.Item.Title.StartsWith(m.Plugin.Name, StringComparison.OrdinalIgnoreCase) ? m.Item.Title : m.Plugin.Name + ": " + m.Item.Title;
-            yield return new AppCommand(title, null, "Plugin", () => aox.Plugins.RunMenuItemAsync(m, targets));
+            yield return new AppCommand(title, null, "Plugin", () => _window.Plugins.RunMenuItemAsync(m, targets));
         }
     }
 
@@ -270,14 +270,14 @@ public sealed class CommandPalette
         // Commands are built once per opening. Entries that depend on state, such as the server,
         // search or administrator ones, reflect the moment the palette opens.
         var commands = Commands();
-        var custom = aox.Shortcuts.Map();
+        var custom = _window.Shortcuts.Map();
         // Key labels come from the shortcut map, so custom keys show in place of the built-in
         // ones.
         var items = commands.Select(c => new PickerItem(c.Title, c.Group, c, KeysLabel(c, custom))).ToList();
         // An empty query shows every command in list order. Otherwise the ranking looks at label,
         // badge and detail joined together and keeps at most 200 results, so typing a key label
         // can find its command.
-        var result = await aox.Dialogs.PickAsync(new PickerSpec(title)
+        var result = await _window.Dialogs.PickAsync(new PickerSpec(title)
         {
             Items = items,
             Source = (text, _) => string.IsNullOrWhiteSpace(text)
@@ -368,7 +368,7 @@ public sealed class CommandPalette
         // action and without a readable first key does nothing.
         if (cmd.Run != null) await cmd.Run();
         else if (cmd.Keys != null && TryParse(cmd.Keys.Split(" / ")[0], out var key, out var mods))
-            aox.DispatchKey(key, mods, false);
+            _window.DispatchKey(key, mods, false);
     }
 
     /// <summary>"Ctrl+Shift+M" → key + modifiers. Used to run a key-only command by pressing it.</summary>
