@@ -58,8 +58,7 @@ public sealed class AdminAudit(string path, bool protect = true)
 					prev = _lastHash; // the new entry chains off the marker, not off the broken line
 				}
 
-				var text = Line(action, details);
-				Append(text, prev);
+				Append(Line(action, details), prev);
 			}
 			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 		}

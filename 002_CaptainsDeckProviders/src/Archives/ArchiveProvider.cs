@@ -6,7 +6,7 @@ using CaptainsDeck.Core.Vfs;
 namespace CaptainsDeck.Providers.Archives;
 
 /// <summary>
-/// A .zip / .rar / .7z as a browsable place (§1.10). Paths are <c>&lt;Scheme&gt;&lt;archive&gt;|&lt;inner/path&gt;</c> —
+/// A .zip / .rar / .7z as a browsable place. Paths are <c>&lt;Scheme&gt;&lt;archive&gt;|&lt;inner/path&gt;</c> —
 /// the index is built once from the central directory (no extraction), so listing a 2 GB zip is instant.
 /// Encrypted entries prompt for a password (<see cref="PasswordPrompt"/>) and retry; nested archives are extracted
 /// and recursed. Resolve/open wrap <see cref="Extract"/> in a progress dialog in the shell.

@@ -79,7 +79,7 @@ public sealed class ZipProvider : ArchiveProviderBase
 	internal static bool HasEncryptedEntries(string archive)
 	{
 		using var input = File.OpenRead(archive);
-		var vol = 67108864L; // largest central directory that is read
+		var maxDirectorySize = 67108864L; // largest central directory that is read
 		// The end record is 22 bytes and may be followed by a comment of up to 65535 bytes: 65557
 		// bytes at most. A file shorter than 22 bytes skips the scan and reports false.
 		var tail = (int)Math.Min(input.Length, 66000L); // longest comment, plus the record and a little margin
@@ -95,13 +95,13 @@ public sealed class ZipProvider : ArchiveProviderBase
 			{ end = i; break; }
 		if (end < 0) return false; // not a zip — let .Net name the problem
 		// At offset 16 is the central directory's start, and at offset 12 its size.
-		long record = BitConverter.ToUInt32(data, end + 16);
+		long directoryOffset = BitConverter.ToUInt32(data, end + 16);
 		long length = BitConverter.ToUInt32(data, end + 12);
 		// A start of 0xFFFFFFFF means the real offset is in the zip64 records.
-		if (record == 0xFFFFFFFF || length > vol || record + length > input.Length) return false;
+		if (directoryOffset == 0xFFFFFFFF || length > maxDirectorySize || directoryOffset + length > input.Length) return false;
 
 		var cd = new byte[length];
-		input.Seek(record, SeekOrigin.Begin);
+		input.Seek(directoryOffset, SeekOrigin.Begin);
 		input.ReadExactly(cd);
 		// Each central header is 46 fixed bytes, followed by a name, an extra field and a comment
 		// whose lengths sit at offsets 28, 30 and 32.

@@ -101,7 +101,7 @@ public sealed class LocalOperationBackend : IOperationBackend
         {
             if (ct.IsCancellationRequested)
             {
-                return 1; // cancel the copy
+                return ProgressCancel;
             }
             progress?.Invoke(transferred, total);
 
@@ -115,10 +115,10 @@ public sealed class LocalOperationBackend : IOperationBackend
             }
             catch (OperationCanceledException)
             {
-                return 1;
+                return ProgressCancel;
             }
             lastTransferred = transferred;
-            return 0;
+            return ProgressContinue;
         };
 
         // COPY_FILE_FAIL_IF_EXISTS: never clobber behind the back of the conflict policy.

@@ -143,14 +143,14 @@ public static class ConnectionForm
                 string s3key = s3profile.Length > 0 && s3profile != NoProfile ? "profile:" + s3profile : V(v, "accesskey");
                 if (s3key.Length == 0) { problem = "Give the access key ID (or pick an AWS profile)."; return null; }
                 string provider = V(v, "s3provider");
-                string host2, s3Scheme = "s3";
+                string s3Host, s3Scheme = "s3";
                 // A blank provider counts as Amazon S3, the first entry of S3Providers.
                 if (provider.Length == 0 || provider == S3Providers[0].Item1) // Amazon S3
                 {
                     string s3Region = V(v, "region").ToLowerInvariant();
                     // Blank and us-east-1 use the global host. "eu-west-1" gives
                     // "s3.eu-west-1.amazonaws.com".
-                    host2 = s3Region is "" or "us-east-1" ? "s3.amazonaws.com" : "s3." + s3Region + ".amazonaws.com";
+                    s3Host = s3Region is "" or "us-east-1" ? "s3.amazonaws.com" : "s3." + s3Region + ".amazonaws.com";
                 }
                 else // S3-compatible service.
                 {
@@ -158,11 +158,11 @@ public static class ConnectionForm
                     // "ACCOUNT-ID" is the placeholder in the R2 endpoint template in S3Providers;
                     // an endpoint that still holds it was not filled in.
                     if (ep.Length == 0 || ep.Contains("ACCOUNT-ID", StringComparison.Ordinal)) { problem = "Give the endpoint (the service shows it with your bucket or keys)."; return null; }
-                    host2 = HostPart(ep, out string epScheme);
+                    s3Host = HostPart(ep, out string epScheme);
                     // Only http changes the scheme; any other scheme stays plain "s3".
                     if (epScheme == "http") s3Scheme = "s3+http";
                 }
-                return $"{s3Scheme}://{Esc(s3key)}@{host2}{Folder(V(v, "path"))}";
+                return $"{s3Scheme}://{Esc(s3key)}@{s3Host}{Folder(V(v, "path"))}";
 
             case Smb:
                 // "\\server\share" as typed is kept; a stray "smb://" address is turned into the same shape.
@@ -236,12 +236,12 @@ public static class ConnectionForm
             return f;
         }
         if (a.StartsWith("ssh://", StringComparison.OrdinalIgnoreCase)) a = "sftp://" + a[6..];
-        if (!RemoteEndpoint.TryParse(a, out RemoteEndpoint? ep, out string rr))
+        if (!RemoteEndpoint.TryParse(a, out RemoteEndpoint? ep, out string remotePath))
         {
             return f;
         }
         // The root folder shows blank, as Folder in Build writes "" for "/".
-        string folder = rr == "/" ? "" : rr;
+        string folder = remotePath == "/" ? "" : remotePath;
         // The port as the form shows it: blank for the scheme's usual port.
         string PortText(int p) => p == RemoteEndpoint.DefaultPort(ep.Scheme) ? "" : p.ToString(CultureInfo.InvariantCulture);
         // Used where the port belongs inside a URL field rather than in its own port box.

@@ -64,13 +64,13 @@ internal sealed class FtpSession : IRemoteSession
             c.Config.InternetProtocolVersions = FtpIpVersion.ANY;
             c.Connect();
         }
-        // Set only after a successful connect, so a failed Connect leaves IsConnected false and C
+        // Set only after a successful connect, so a failed Connect leaves IsConnected false and Client
         // throwing.
         _client = c;
     }
 
     private FluentFTP.FtpClient? _client;
-    private FluentFTP.FtpClient C => _client ?? throw new InvalidOperationException("Not connected");
+    private FluentFTP.FtpClient Client => _client ?? throw new InvalidOperationException("Not connected");
 
     private TimeSpan? _listOffset;
     private bool _offsetTried;
@@ -81,14 +81,14 @@ internal sealed class FtpSession : IRemoteSession
         {
             // Reconnecting inside the lock keeps it from racing another operation.
             this.EnsureConnected();
-            return f(this.C);
+            return f(this.Client);
         }
     }
 
     /// <summary>Reconnects a client whose control connection was dropped, e.g. after a cancelled transfer.</summary>
     private void EnsureConnected()
     {
-        // Before the first successful Connect the client is null: nothing reconnects and C throws.
+        // Before the first successful Connect the client is null: nothing reconnects and Client throws.
         if (_client != null && !_client.IsConnected)
         {
             _client.Connect();
@@ -100,7 +100,7 @@ internal sealed class FtpSession : IRemoteSession
         lock (_gate)
         {
             this.EnsureConnected();
-            f(this.C);
+            f(this.Client);
         }
     }
 

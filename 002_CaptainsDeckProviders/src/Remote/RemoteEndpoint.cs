@@ -85,8 +85,7 @@ public sealed record RemoteEndpoint(string Scheme, string Host, int Port, string
         int colon = t.LastIndexOf(':');
         if (colon > 0 && !t.EndsWith(']'))   // a bracketed [ipv6] literal without a port keeps its colons
         {
-            bool bad = !int.TryParse(t[(colon + 1)..], out port) || port is <= 0 or > 65535;
-            if (bad) return false;
+            if (!int.TryParse(t[(colon + 1)..], out port) || port is <= 0 or > 65535) return false;
             t = t[..colon];
         }
         if (t.Length == 0 || user.Length == 0 && !UserOptional(scheme)) return false;

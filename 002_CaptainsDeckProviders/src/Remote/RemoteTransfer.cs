@@ -93,8 +93,8 @@ public static class RemoteTransfer
                     there[name] = there[twin] with { Name = name };
                     there.Remove(twin);
                 }
-                if (there.TryGetValue(name, out var e1) && !e1.IsDirectory) UploadAsked(s, f, target, e1, there.Keys.ToHashSet(System.StringComparer.Ordinal), report, ct, kept, ask, skipped, retry);
-                else if (e1 is null) UploadFile(s, f, target, report, ct, retry);
+                if (there.TryGetValue(name, out var existing) && !existing.IsDirectory) UploadAsked(s, f, target, existing, there.Keys.ToHashSet(System.StringComparer.Ordinal), report, ct, kept, ask, skipped, retry);
+                else if (existing is null) UploadFile(s, f, target, report, ct, retry);
                 else kept.Add(target);
             }
             else UploadTree(s, f, false, target, report, ct, replace, fresh, kept, ask, skipped, retry);

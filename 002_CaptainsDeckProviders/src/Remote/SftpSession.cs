@@ -220,13 +220,13 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
         return target with { Host = rest, Port = port <= 0 ? 22 : port, User = user };
     }
 
-    private SftpClient C => _client ?? throw new InvalidOperationException("Not connected");
+    private SftpClient Client => _client ?? throw new InvalidOperationException("Not connected");
 
     /// <summary>Serialize every SFTP operation on the one client, so callers on
     /// different threads and a concurrent <see cref="EnsureConnected"/> reconnect
     /// never race mid-call.</summary>
-    private T Locked<T>(Func<SftpClient, T> f) { lock (_gate) { EnsureConnected(); return f(C); } }
-    private void Locked(Action<SftpClient> f) { lock (_gate) { EnsureConnected(); f(C); } }
+    private T Locked<T>(Func<SftpClient, T> f) { lock (_gate) { EnsureConnected(); return f(Client); } }
+    private void Locked(Action<SftpClient> f) { lock (_gate) { EnsureConnected(); f(Client); } }
 
     private void EnsureConnected() {
         // Hops are never redialed here. Only the final client reconnects, over the tunnels that
@@ -325,7 +325,7 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
     // the step retried (once per directory per delete, confined to the path being deleted).
     public void DeleteDirectory(string remotePath) => Locked(c => {
         var fixedDirs = new HashSet<string>(StringComparer.Ordinal);
-        bool UnfixBelowRoot(string dir) {
+        bool TryFixBelowRoot(string dir) {
             var root = remotePath.TrimEnd('/');
             // The tree is bounded by a "root/" prefix, so a sibling such as "root2" never counts
             // as inside the root.
@@ -333,12 +333,12 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
             if (!fixedDirs.Add(dir)) return false;                 // already tried this directory once
             // 700 is in the same octal-digit form ChangePermissions expects, so it means rwx------
             // for the owner and not the decimal number 700.
-            try { c.ChangePermissions(dir, (short)700); return true; }
+            try { c.ChangePermissions(dir, 700); return true; }
             catch (SshException) { return false; }                 // read-only mount, not our dir, ...
         }
         T Shielded<T>(string dir, string what, Func<T> op) {
             try { return op(); }
-            catch (SftpPermissionDeniedException) when (UnfixBelowRoot(dir)) {
+            catch (SftpPermissionDeniedException) when (TryFixBelowRoot(dir)) {
                 try { return op(); }
                 catch (SftpPermissionDeniedException) { throw new IOException("Permission denied: " + what); }
             }
@@ -361,7 +361,7 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
     });
     public void Rename(string from, string to) => Locked(c => c.RenameFile(from, to));
 
-    public bool CanStreamTo(IRemoteSession target) => target is SftpSession && target != (object)this;
+    public bool CanStreamTo(IRemoteSession target) => target is SftpSession && target != this;
 
     public void StreamTo(string remotePath, IRemoteSession target, string targetPath, bool replace,
                          Action<long>? progress, CancellationToken ct) {
@@ -471,7 +471,7 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
         if (a.OwnerCanRead) mode |= 0x100; if (a.OwnerCanWrite) mode |= 0x80; if (a.OwnerCanExecute) mode |= 0x40;
         if (a.GroupCanRead) mode |= 0x20; if (a.GroupCanWrite) mode |= 0x10; if (a.GroupCanExecute) mode |= 0x8;
         if (a.OthersCanRead) mode |= 0x4; if (a.OthersCanWrite) mode |= 0x2; if (a.OthersCanExecute) mode |= 0x1;
-        return (int?)mode;
+        return mode;
     });
 
     /// <summary>

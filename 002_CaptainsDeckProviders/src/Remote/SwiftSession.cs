@@ -370,8 +370,8 @@ public sealed class SwiftSession : IRemoteSession
         using var src = r.Content.ReadAsStream(ct);
         using var fs = new GatedStream(File.Create(localFile), ct);
         var buf = new byte[256 * 1024];
-        long n; long got = 0;
-        while ((n = src.Read(buf)) > 0) { ct.ThrowIfCancellationRequested(); fs.Write(buf, 0, (int)n); progress?.Invoke(got += n); }
+        int n; long got = 0;
+        while ((n = src.Read(buf)) > 0) { ct.ThrowIfCancellationRequested(); fs.Write(buf, 0, n); progress?.Invoke(got += n); }
     }
 
     public void Upload(string localFile, string remotePath, Action<long>? progress, CancellationToken ct)
@@ -621,8 +621,8 @@ public sealed class SwiftSession : IRemoteSession
     private sealed class ProgressReadStream : Stream
     {
         public ProgressReadStream(Stream inner, Action<long>? progress, CancellationToken ct)
-        { _inner = inner; _p = progress; _ct = ct; }
-        private readonly Stream _inner; private readonly Action<long>? _p; private readonly CancellationToken _ct;
+        { _inner = inner; _progress = progress; _ct = ct; }
+        private readonly Stream _inner; private readonly Action<long>? _progress; private readonly CancellationToken _ct;
         private long _done;
         public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
         /// <summary>
@@ -632,9 +632,9 @@ public sealed class SwiftSession : IRemoteSession
         public override long Position { get => _done; set => throw new NotSupportedException(); }
         public override void Flush() { }
         public override int Read(byte[] buffer, int offset, int count)
-        { _ct.ThrowIfCancellationRequested(); var n = _inner.Read(buffer, offset, count); _done += n; _p?.Invoke(_done); return n; }
+        { _ct.ThrowIfCancellationRequested(); var n = _inner.Read(buffer, offset, count); _done += n; _progress?.Invoke(_done); return n; }
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        { _ct.ThrowIfCancellationRequested(); var n = await _inner.ReadAsync(buffer, cancellationToken); _done += n; _p?.Invoke(_done); return n; }
+        { _ct.ThrowIfCancellationRequested(); var n = await _inner.ReadAsync(buffer, cancellationToken); _done += n; _progress?.Invoke(_done); return n; }
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();

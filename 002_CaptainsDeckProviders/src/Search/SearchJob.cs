@@ -93,7 +93,7 @@ public sealed class SearchJob
         lock (_lock)
         {
             // At 100,000 hits the whole search is cancelled, and further hits are dropped.
-            if (_hits.Count >= 100_000) { _cts.Cancel(); return; }
+            if (_hits.Count >= SearchProvider.MaxResults) { _cts.Cancel(); return; }
             _hits.Add(hit);
         }
         // Watchers are woken a few times a second while results arrive, not once a file.
@@ -122,10 +122,10 @@ public sealed class SearchJob
 
     private sealed class Unwatch : IDisposable
     {
-        public Unwatch(SearchJob job, Action a) { _job = job; _a = a; }
+        public Unwatch(SearchJob job, Action onChange) { _job = job; _onChange = onChange; }
         private readonly SearchJob _job;
-        private readonly Action _a;
-        public void Dispose() { lock (_job._watchers) _job._watchers.Remove(_a); }
+        private readonly Action _onChange;
+        public void Dispose() { lock (_job._watchers) _job._watchers.Remove(_onChange); }
     }
 
     public void Cancel() => _cts.Cancel();

@@ -5,7 +5,7 @@ namespace CaptainsDeck.Providers.Remote;
 /// token exchanges). HttpClient is meant to be shared: one per call would leave a socket behind
 /// each time.
 /// </summary>
-internal static class Ht
+internal static class SharedHttp
 {
     public static HttpClient Default { get; } = Create();
 
