@@ -180,7 +180,7 @@ public sealed class PluginManager
             if (existing is { IsActive: true }) throw new PluginException("Turn the installed copy off before replacing it");
             // An inactive copy may still hold a failed runtime. It is released before its folder
             // is deleted.
-            if (Find(manifest.Id) is { } pr) { pr.Runtime?.Dispose(); pr.Runtime = null; }
+            if (existing is not null) { existing.Runtime?.Dispose(); existing.Runtime = null; }
             // The old folder is removed whole so that files dropped by the new version don't
             // linger.
             if (Directory.Exists(dest)) Directory.Delete(dest, recursive: true);
@@ -238,7 +238,7 @@ public sealed class PluginManager
 
     /// Menu entries contributed by running plugins for the current selection.
     public IReadOnlyList<MenuItem> MenuItemsFor(WhenClause.Selection selection) =>
-        _plugins.Where(p => p.IsActive && p.Manifest!.Has("contextMenu"))
+        _plugins.Where(p => p.IsActive && p.Manifest!.Has(Permission.ContextMenu))
             .SelectMany(p => (p.Manifest!.Contributes?.ContextMenus ?? [])
                 .Where(c => c.Id.Length > 0 && WhenClause.Matches(c.When, selection))
                 .Select(c => new MenuItem(p, c)))

@@ -32,7 +32,7 @@ public static partial class WhenClause
         // condition is always shown.
         if (string.IsNullOrWhiteSpace(when)) return true;
 
-        // Split OR first, then AND within each alternative. Grouping parens unsupported in v1.
+        // Split OR first, then AND within each alternative. Grouping parens are not supported.
         foreach (var alt in when.Split("||"))
         {
             var allOf = true;

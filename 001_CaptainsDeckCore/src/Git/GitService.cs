@@ -34,11 +34,11 @@ public static class GitService
     /// <summary>
     /// Runs git in <paramref name="root"/> and returns its exit code and output. A run past
     /// <paramref name="timeoutSec"/> is killed and reported as code -1. Only a
-    /// <paramref name="verbGui"/> run (push, pull) may bring up a credential window; other runs fail
+    /// <paramref name="allowCredentialPrompt"/> run (push, pull) may bring up a credential window; other runs fail
     /// rather than wait for an answer nobody sees.
     /// </summary>
     public static async Task<(int Code, string StdOut, string StdErr)> RunGitAsync(string root, string[] args,
-        int timeoutSec = 30, bool verbGui = false)
+        int timeoutSec = 30, bool allowCredentialPrompt = false)
     {
         if (GitExe is not { } exe) return (-1, "", "git isn't installed");
         var psi = new ProcessStartInfo(exe)
@@ -50,7 +50,7 @@ public static class GitService
         // Paths come back as UTF-8 text instead of octal escapes.
         foreach (var a in (string[])["-c", "core.quotepath=false", .. args]) psi.ArgumentList.Add(a);
         psi.Environment["GIT_TERMINAL_PROMPT"] = "0";
-        if (!verbGui) psi.Environment["GCM_INTERACTIVE"] = "never";
+        if (!allowCredentialPrompt) psi.Environment["GCM_INTERACTIVE"] = "never";
         using var p = Process.Start(psi) ?? throw new IOException("Couldn't start git");
         p.StandardInput.Close();
         var stdout = p.StandardOutput.ReadToEndAsync();

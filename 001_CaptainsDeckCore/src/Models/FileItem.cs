@@ -21,7 +21,7 @@ public sealed class FileItem
         // Providers that pass only the attribute (archives) still get hidden rows hidden.
         IsHidden = isHidden || (attributes & FileAttributes.Hidden) != 0;
         FoldedName = Fold(name);
-        Extension = isDirectory ? "" : GetExtensionPublic(name);
+        Extension = isDirectory ? "" : GetExtension(name);
         FoldedExtension = Fold(Extension);
     }
 
@@ -80,7 +80,7 @@ public sealed class FileItem
     public static string Fold(string text) => text.ToUpperInvariant();
 
     /// <summary>The extension of <paramref name="fileName"/> without the dot ("" for none).</summary>
-    public static string GetExtensionPublic(string fileName)
+    public static string GetExtension(string fileName)
     {
         var ext = Path.GetExtension(fileName);
         return ext.Length > 1 ? ext[1..] : "";

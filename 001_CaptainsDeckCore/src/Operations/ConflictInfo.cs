@@ -3,7 +3,7 @@ using System;
 namespace CaptainsDeck.Core.Operations;
 
 /// <summary>What a planner hands to <see cref="IOperationPrompt"/> when a real item already
-/// exists at the target — per CDOperations §2.4/§5.2.</summary>
+/// exists at the target.</summary>
 public sealed record ConflictInfo(
     string SourcePath,
     long SourceSize,

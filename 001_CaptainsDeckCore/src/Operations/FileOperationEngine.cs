@@ -274,7 +274,7 @@ public sealed partial class FileOperationEngine : IOperationRunner
 
 		Publish(OperationPhase.Scanning, sourceDir);
 
-		foreach (var entry in entries!)
+		foreach (var entry in entries)
 		{
 			ct.ThrowIfCancellationRequested();
 
@@ -405,7 +405,7 @@ public sealed partial class FileOperationEngine : IOperationRunner
 			_totalBytes = 0; // a delete counts items, not bytes
 			Publish(OperationPhase.Running);
 
-			var filesFirst = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			var survivorFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			foreach (var item in plan.Where(i => !i.IsDirectory))
 			{
 				ct.ThrowIfCancellationRequested();
@@ -414,7 +414,7 @@ public sealed partial class FileOperationEngine : IOperationRunner
 				if (TryRun(item.Source, result, ct, () => _fs.DeleteFile(item.Source)))
 					_doneFiles++;
 				else
-					filesFirst.Add(Path.GetDirectoryName(item.Source)!);
+					survivorFolders.Add(Path.GetDirectoryName(item.Source)!);
 			}
 
 			// Deepest first, then longer paths first at equal depth, so every child folder goes
@@ -425,7 +425,7 @@ public sealed partial class FileOperationEngine : IOperationRunner
 
 				// If any file under it survived, don't bother - Directory.Delete would throw _and_ we'd
 				// double-report. The file's own error is already on record.
-				var survivor = dir.IsLink ? null : filesFirst.FirstOrDefault(f => IsSameOrInside(f, dir.Source));
+				var survivor = dir.IsLink ? null : survivorFolders.FirstOrDefault(f => IsSameOrInside(f, dir.Source));
 				if (survivor is not null) continue;
 
 				// A directory with a residual it couldn't enumerate is unknown, not empty, and

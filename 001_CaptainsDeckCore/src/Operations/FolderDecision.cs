@@ -1,7 +1,7 @@
 namespace CaptainsDeck.Core.Operations;
 
 /// <summary>A planner's resolution of a folder whose path already exists at the target
-/// (CDOperations §2.4) — before the file-level phases begin.</summary>
+/// — before the file-level phases begin.</summary>
 /// <param name="ApplyToAll">For the rest of this run each further folder collision reuses
 /// <paramref name="Choice"/> unprompted — only honoured while the operation's
 /// <see cref="TransferOptions.Folders"/> is still <see cref="FolderConflictPolicy.Ask"/>.</param>

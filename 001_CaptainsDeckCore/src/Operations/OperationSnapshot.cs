@@ -2,8 +2,7 @@ using System;
 
 namespace CaptainsDeck.Core.Operations;
 
-/// <summary>The live progress of one copy/move operation, published via
-/// <see cref="IProgress{T}"/> per CDOperations §2.6 — immutable, so it is
+/// <summary>The live progress of one copy/move operation — immutable, so it is
 /// safe to marshal from the background pipeline thread to the UI thread unchanged.</summary>
 public sealed record OperationSnapshot(
     OperationPhase Phase,

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace CaptainsDeck.Core.Operations;
 
-/// <summary>How a transfer behaves when a destination already exists — per CDOperations §2.4/§5.2.</summary>
+/// <summary>How a transfer behaves when a destination already exists.</summary>
 public sealed record TransferOptions
 {
     /// <summary>Policy for a colliding *file*.</summary>
@@ -13,21 +13,20 @@ public sealed record TransferOptions
     public FolderConflictPolicy Folders { get; init; }
 
     /// <summary>Transient failures are retried this many times automatically before the
-    /// error is raised — per CDOperations §2.6.</summary>
+    /// error is raised.</summary>
     public int AutoRetries { get; init; } = 2;
 
     /// <summary>The backoff delay before <paramref name="attempt"/> (1-based), capped at
-    /// eight seconds, per CDOperations §2.6.</summary>
+    /// eight seconds.</summary>
     public Func<int, TimeSpan> RetryDelay { get; init; } = attempt
         => TimeSpan.FromSeconds(Math.Min(8, 1 << Math.Clamp(attempt - 1, 0, 3)));
 
-    /// <summary>Whether <paramref name="ex"/> is transient — worth an automatic retry, per
-    /// CDOperations §2.6.</summary>
+    /// <summary>Whether <paramref name="ex"/> is transient — worth an automatic retry.</summary>
     /// <remarks>Transient: a sharing/lock violation (the destination or source is briefly
     /// held by another process), a network path dropping out, and a destination
     /// disconnecting mid-write; permanent and never retried or re-prompted:
     /// <see cref="UnauthorizedAccessException"/>, a missing file/directory, and a path over
-    /// the system's length limit — per CDOperations §2.6.</remarks>
+    /// the system's length limit.</remarks>
     public static bool IsTransient(Exception ex)
     {
         // FileNotFound, DirectoryNotFound and PathTooLong derive from IOException, so they must be

@@ -51,7 +51,7 @@ public sealed class UndoLog(int capacity)
 
     private static void Revert(UndoStep step)
     {
-        string after = step.Path2 ?? "";
+        string after = step.NewPath ?? "";
         switch (step.Kind)
         {
             case UndoKind.Move:

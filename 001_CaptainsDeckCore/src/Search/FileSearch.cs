@@ -42,7 +42,7 @@ public static class FileSearch
         var parts = names.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // An empty list, or a bare '*' or '*.*' anywhere in it, accepts every name and the '!'
         // parts are not applied.
-        if (parts.Length == 0 || parts.Contains("*") || parts.Contains("*.*")) return N => true;
+        if (parts.Length == 0 || parts.Contains("*") || parts.Contains("*.*")) return _ => true;
         var include = parts.Where(p => !p.StartsWith('!')).ToList();
         // A lone '!' is dropped rather than excluding everything.
         var exclude = parts.Where(p => p.StartsWith('!')).Select(p => p[1..]).Where(p => p.Length > 0).ToList();

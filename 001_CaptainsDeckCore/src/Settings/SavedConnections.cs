@@ -10,23 +10,23 @@ public sealed record SavedConnection(string Name, string Address)
     public string Color { get; init; }
     /// <summary>Free text for the address book — "the 2015 frankenserver", "nuke and pave on Tuesdays".</summary>
     public string Note { get; init; }
-    /// <summary>Where this remote's local counterpart lives — synced browsing (§14/§M13). Blank = none.</summary>
+    /// <summary>Where this remote's local counterpart lives — synced browsing. Blank = none.</summary>
     public string LocalFolder { get; init; }
-    /// <summary>Optional API home for the API console, e.g. <c>https://host/api/v1</c> (§M12). Not for browsing remote files — that is SFTP, which needs no URL. Blank = none.</summary>
+    /// <summary>Optional API home for the API console, e.g. <c>https://host/api/v1</c>. Not for browsing remote files — that is SFTP, which needs no URL. Blank = none.</summary>
     public string BaseUrl { get; init; }
-    /// <summary>Optional identity file (§M7 step 5) — key path, or password for password authentication (§M14). Blank = none.</summary>
+    /// <summary>Optional identity file — key path, or password for password authentication. Blank = none.</summary>
     public string KeyFile { get; init; }
-    /// <summary>Optional jump host (§M16 step 2) — <c>host</c>, <c>user@host</c>, or an alias from <c>~/.ssh/config</c>. Blank = direct.</summary>
+    /// <summary>Optional jump host — <c>host</c>, <c>user@host</c>, or an alias from <c>~/.ssh/config</c>. Blank = direct.</summary>
     public string Jump { get; init; }
-    /// <summary>Optional identity file for the jump host (§M16 step 4). Blank = your normal keys.</summary>
+    /// <summary>Optional identity file for the jump host. Blank = your normal keys.</summary>
     public string JumpKey { get; init; }
 
-    /// <summary>Stripe-swatch colors for the address book (amendment-6 step 6). First is blank = unstriped; the rest are a muted traffic-light row.</summary>
+    /// <summary>Stripe-swatch colors for the address book. First is blank = unstriped; the rest are a muted traffic-light row.</summary>
     public static readonly (string Name, string Hex)[] Colors = { ("None", ""), ("Red", "E5484D"), ("Orange", "F2822B"), ("Yellow", "E2B100"), ("Green", "3E9B4F"), ("Blue", "3B82F6"), ("Purple", "8E4EC6"), ("Gray", "8B8D98") };
     /// <summary>The stripe's hex behind a named swatch; "" for "None"/unknown.</summary>
     public static string HexOf(string color) => Array.Find(Colors, c => c.Name.Equals(color ?? "", StringComparison.OrdinalIgnoreCase)).Hex ?? "";
 }
-/// <summary>A saved find — a bookmarked §9 search query, restored and re-runnable from the Command Center (Amendment 6, Step 6).</summary>
+/// <summary>A saved find — a bookmarked search query, restored and re-runnable from the Command Center.</summary>
 public sealed record SavedSearch
 {
     /// <summary>
@@ -61,7 +61,7 @@ public sealed record SavedSearch
     /// </summary>
     public int? ChangedWithinDays { get; init; }
 
-    /// <summary>Bookmark a live query — the palette's "star" (§20).</summary>
+    /// <summary>Bookmark a live query — the palette's "star".</summary>
     public static SavedSearch From(string name, Search.SearchOptions o) => new()
     {
         Name = name, Root = o.Root, Names = o.Names, Text = o.Text, MatchCase = o.MatchCase, Regex = o.Regex, IncludeHidden = o.IncludeHidden,
@@ -78,5 +78,5 @@ public sealed record SavedSearch
         ModifiedAfterUtc = ChangedWithinDays is int d ? DateTime.UtcNow.AddDays(-d) : null
     };
 }
-/// <summary>One saved pane layout — both panes' tab paths and each active tab (Amendment 6, Step 12).</summary>
+/// <summary>One saved pane layout — both panes' tab paths and each active tab.</summary>
 public sealed record Workspace(string Name, List<string> LeftTabs, List<string> RightTabs, int LeftActive, int RightActive, bool RightPaneActive);

@@ -88,8 +88,7 @@ public sealed class FileItemComparer(
         if (main != 0) return main;
         // The name tie break follows the direction only for Name, Kind and Attributes.
         ord = CompareNames(x, y);
-        SortColumn col = spec.Column;
-        if ((col is SortColumn.Name or SortColumn.Kind or SortColumn.Attributes) && spec.Descending)
+        if ((spec.Column is SortColumn.Name or SortColumn.Kind or SortColumn.Attributes) && spec.Descending)
             ord = -ord;
         return ord;
     }

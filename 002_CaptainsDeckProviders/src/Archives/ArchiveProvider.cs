@@ -275,7 +275,7 @@ public static class Archives
     /// <summary>The provider that browses this file, or null if it isn't an archive (or is a bad one).</summary>
     public static ArchiveProviderBase? ProviderFor(string localPath)
     {
-        var ext = FileItem.GetExtensionPublic(Path.GetFileName(localPath));
+        var ext = FileItem.GetExtension(Path.GetFileName(localPath));
         if (ZipProvider.ArchiveExtensions.Contains(ext))
             return LooksLikeZip(localPath) ? Zip : Sharp;
         return SharpArchiveProvider.ArchiveExtensions.Contains(ext) ? Sharp : null;

@@ -225,7 +225,7 @@ public sealed class GitController
             return await Refresh();
         }
         var (code, stdout, stderr) = await GitService.RunGitAsync(_root!,
-            push ? new[] { "push" } : new[] { "pull" }, timeoutSec: 600, verbGui: true);
+            push ? new[] { "push" } : new[] { "pull" }, timeoutSec: 600, allowCredentialPrompt: true);
         // Git writes progress and errors to stderr, so both streams are shown, stderr first.
         string combined = (stderr + "\n" + stdout).Trim();
         if (code != 0)

@@ -128,18 +128,18 @@ public sealed partial class FileOpsController
             $"undoing '{Path.GetFileName(Where(step).TrimEnd('\\'))}': {ex.Message}", CancellationToken.None,
             Attempt: _ => step.Kind switch
             {
-                // Path is where the item was before, Path2 where the operation put it: undo goes
-                // from Path2 back to Path.
-                UndoKind.Move => FileOperations.MoveAsync([(step.Path2!, step.Path)], CancellationToken.None),
+                // Path is where the item was before, NewPath where the operation put it: undo goes
+                // from NewPath back to Path.
+                UndoKind.Move => FileOperations.MoveAsync([(step.NewPath!, step.Path)], CancellationToken.None),
                 UndoKind.NewFolder => Task.Run<string?>(() =>
                 {
                     // A failure is reported as the folder not being empty, since whatever was
                     // put in it later is not part of this undo.
-                    return RecycleQuietly(step.Path2!) ? null
+                    return RecycleQuietly(step.NewPath!) ? null
                         : "it is not empty -- what else is in it was created since and is not undone";
                 }),
                 // A copy or a link: gone already counts as done; otherwise it goes to the Recycle Bin.
-                UndoKind.Copy => Task.Run<string?>(() => !FileOperations.ExistsAt(step.Path2!) || RecycleQuietly(step.Path2!)
+                UndoKind.Copy => Task.Run<string?>(() => !FileOperations.ExistsAt(step.NewPath!) || RecycleQuietly(step.NewPath!)
                     ? null : "is still where it was put"),
                 // Deleted items come back through the Recycle Bin below, never through a step.
                 _ => Task.FromResult<string?>("restore it in the Recycle Bin's Undelete view (it is tagged, so it is found)")
@@ -177,7 +177,7 @@ public sealed partial class FileOpsController
     }
 
     /// <summary>The path a step is about: where the operation put a copy or a new folder, else the item's own place.</summary>
-    private static string Where(UndoStep s) => s.Kind is UndoKind.Copy or UndoKind.NewFolder ? s.Path2 ?? "" : s.Path;
+    private static string Where(UndoStep s) => s.Kind is UndoKind.Copy or UndoKind.NewFolder ? s.NewPath ?? "" : s.Path;
     /// <summary>
     /// These are the characters Windows forbids in a file name.
     /// </summary>

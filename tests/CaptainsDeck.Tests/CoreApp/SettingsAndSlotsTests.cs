@@ -77,7 +77,7 @@ public class UndoLogTests
         UndoStep? failed = null;
         string? reason = await log.UndoAsync((step, ex) => { failed = step; return Task.FromResult<string?>("kept"); });
         Assert.Equal("kept", reason);
-        Assert.Equal(to, failed?.Path2);
+        Assert.Equal(to, failed?.NewPath);
         Assert.Equal("new owner", File.ReadAllText(from));
         Assert.Null(log.Last);
     }
