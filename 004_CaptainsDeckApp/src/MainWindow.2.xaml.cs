@@ -365,11 +365,11 @@ public sealed partial class MainWindow : Window
             if (!_themes.Persisting) return;
             // A modern theme picked against Windows' mode while following it:
             // following stops, and the choice is kept.
-            bool out_ = !_matchingSystem && t.Def.Id != _settings.Current.Theme
+            bool pickedModernWhileFollowing = !_matchingSystem && t.Def.Id != _settings.Current.Theme
                       && _settings.Current.FollowSystemTheme
                       && t.Def.Id is "modern" or "modern-light";
             // Picking the modern variant that matches Windows' current mode keeps following on.
-            if (out_ && t.Def.Id != SystemModernTheme())
+            if (pickedModernWhileFollowing && t.Def.Id != SystemModernTheme())
             {
                 _settings.Current.FollowSystemTheme = false;
                 AppLog.Info($"theme: {t.Def.Id} chosen against Windows' mode, no longer following it");

@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
 
         // drop tabs whose path has gone missing since last run (remote tabs always come back)
         var paths = saved.Where(p => IsServerPath(p) || p.StartsWith("::", StringComparison.Ordinal)
-            || p.StartsWith("synthetic://", StringComparison.OrdinalIgnoreCase)
+            || p.StartsWith(CaptainsDeck.Providers.Synthetic.SyntheticProvider.Scheme, StringComparison.OrdinalIgnoreCase)
             || Archives.ArchiveOf(p) is { } arc && File.Exists(arc)
             || !p.Contains("://", StringComparison.Ordinal) && Directory.Exists(p)).ToList();
         if (paths.Count == 0) paths.Add(fallback);
@@ -402,8 +402,8 @@ public sealed partial class MainWindow : Window
         var local = _active.ActiveTab?.Provider.GetLocalPath(_active.ActiveTab.Path);
         if (local == null) { _active.ShowHint("An external terminal opens in folders on this computer", false); return; }
         // A non-null result is a message, shown in a dialog.
-        var ownStart = CaptainsDeck.App.Operations.ExternalApps.Start(ExternalApps.TerminalCommand(_settings.Current.ExternalTerminal, local), local);
-        if (ownStart != null) _ = _dialogs.ShowAsync(new DialogSpec("External terminal", ownStart + "\n\nSettings → External Tools → Terminal chooses another one.")
+        var error = CaptainsDeck.App.Operations.ExternalApps.Start(ExternalApps.TerminalCommand(_settings.Current.ExternalTerminal, local), local);
+        if (error != null) _ = _dialogs.ShowAsync(new DialogSpec("External terminal", error + "\n\nSettings → External Tools → Terminal chooses another one.")
             { Buttons = new[] { "OK" }, Danger = true });
     }
 
@@ -525,11 +525,11 @@ public sealed partial class MainWindow : Window
     /// <summary>View ▸ Terminal zoom; 0 goes back to the default size.</summary>
     public void ZoomTerminal(int step)
     {
-        var current = _terminal?.DefaultFontSize ?? 14;
+        var defaultSize = _terminal?.DefaultFontSize ?? 14;
         var size = _settings.Current.TerminalFontSize;
         // A stored size of 0 means the terminal default, or 14 when no terminal exists. With that
         // default, +2 gives 16, and 39 + 2 clamps to 40.
-        var now = size > 0 ? size : current;
+        var now = size > 0 ? size : defaultSize;
         _settings.Current.TerminalFontSize = step == 0 ? 0 : Math.Clamp(now + step, 8, 40);
         _settings.SaveSoon();
         foreach (var term in AllTerminals)
@@ -561,12 +561,12 @@ public sealed partial class MainWindow : Window
     public async Task OpenPlaceAsync(string path, bool newTab)
     {
         // Compared exactly, case included.
-        if (path == "::{645FF040-5081-101B-9F08-00AA002F954E}") { await RecycleBin.ShowAsync(); return; }
+        if (path == SidebarView.RecycleBinPath) { await RecycleBin.ShowAsync(); return; }
         if (path.StartsWith("nfs://", StringComparison.OrdinalIgnoreCase)) { await Servers.OpenAddressAsync(path); return; }
-        if (path.StartsWith("savedsearch:", StringComparison.Ordinal))
+        if (path.StartsWith(SidebarView.SavedSearchPrefix, StringComparison.Ordinal))
         {
             // The name after the prefix must match exactly; no match does nothing.
-            var saved = _settings.Current.SavedSearches.FirstOrDefault(x => x.Name == path["savedsearch:".Length..]);
+            var saved = _settings.Current.SavedSearches.FirstOrDefault(x => x.Name == path[SidebarView.SavedSearchPrefix.Length..]);
             if (saved != null) await Find.RunSavedAsync(saved);
             return;
         }

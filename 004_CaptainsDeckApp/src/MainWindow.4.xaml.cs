@@ -403,7 +403,7 @@ public sealed partial class MainWindow : Window
         var tab = _active.ActiveTab;
         if (tab == null) return;
         // Toggling while in flat view goes back to the folder the view was built from.
-        if (tab.Path.StartsWith("flat://", StringComparison.OrdinalIgnoreCase))
+        if (tab.Path.StartsWith(Providers.Flat.FlatProvider.Scheme, StringComparison.OrdinalIgnoreCase))
         {
             await _active.NavigateAsync(Providers.Flat.FlatProvider.RootOf(tab.Path));
             return;
@@ -415,9 +415,9 @@ public sealed partial class MainWindow : Window
             return;
         }
         await _active.NavigateAsync(Providers.Flat.FlatProvider.PathFor(local));
-        // A count of 200000 is taken as the listing having hit its cap.
-        if (_active.Model is { Count: >= 200000 })
-            _active.ShowHint($"Showing the first {200000:#,0} files", false);
+        // A count of MaxItems is taken as the listing having hit its cap.
+        if (_active.Model is { Count: >= Providers.Flat.FlatProvider.MaxItems })
+            _active.ShowHint($"Showing the first {Providers.Flat.FlatProvider.MaxItems:#,0} files", false);
     }
 
     public void ToggleSyncBrowsing()

@@ -98,9 +98,9 @@ public sealed partial class MainWindow : Window
         SyncBrowse(pane);
         // The icon view is remembered per local folder, keyed without a trailing backslash, and
         // only outside the column and brief views.
-        if (_settings.Current.RememberFolderSort && pane.ActiveTab is { } fr &&
-            !fr.Path.Contains("://", StringComparison.Ordinal) && !pane.ColumnView && !pane.BriefView)
-            pane.SetIconView(_settings.Current.IconFolders.Contains(fr.Path.TrimEnd('\\')));
+        if (_settings.Current.RememberFolderSort && pane.ActiveTab is { } tab &&
+            !tab.Path.Contains("://", StringComparison.Ordinal) && !pane.ColumnView && !pane.BriefView)
+            pane.SetIconView(_settings.Current.IconFolders.Contains(tab.Path.TrimEnd('\\')));
         // Everything below applies to the active pane only.
         if (pane != _active) return;
         _sidebar.SetCurrentPath(pane.ActiveTab?.Path);
@@ -336,9 +336,9 @@ public sealed partial class MainWindow : Window
     private void OnTerminalCwd(string cwd)
     {
         if (!_settings.Current.TerminalSyncsPath || !Directory.Exists(cwd)) return;
-        var pathOfTab = _active.ActiveTab;
+        var activeTab = _active.ActiveTab;
         // A remote active tab is never navigated away from by the terminal.
-        if (pathOfTab != null && pathOfTab.Provider.GetLocalPath(pathOfTab.Path) == null) return;
+        if (activeTab != null && activeTab.Provider.GetLocalPath(activeTab.Path) == null) return;
         var current = _active.ActiveTab?.Provider.GetLocalPath(_active.ActiveTab.Path);
         // Skipping the same folder stops the pane and the terminal from echoing each other's
         // changes.

@@ -92,9 +92,9 @@ public sealed partial class MainWindow
                 return;
             }
             // Left parameter first; this pane is left when it's the active one.
-            bool active_is_left = ReferenceEquals(_active, _left);
-            left = active_is_left ? a.FullPath : b.FullPath;
-            right = active_is_left ? b.FullPath : a.FullPath;
+            bool activeIsLeft = ReferenceEquals(_active, _left);
+            left = activeIsLeft ? a.FullPath : b.FullPath;
+            right = activeIsLeft ? b.FullPath : a.FullPath;
         }
 
         // Paths containing "://" are remote and cannot be handed to a compare tool.
@@ -360,7 +360,7 @@ public sealed partial class MainWindow
         {
             // 112 is VirtualKey.F1, so k = 1 gives F1 and k = 12 gives F12 (123), sent with no
             // modifiers.
-            this.DispatchKey((Windows.System.VirtualKey)(112 + k - 1), new KeyMods(Ctrl: false, Shift: false, Alt: false), true);
+            this.DispatchKey(Windows.System.VirtualKey.F1 + (k - 1), new KeyMods(Ctrl: false, Shift: false, Alt: false), true);
         }
     }
 
@@ -426,8 +426,8 @@ public sealed partial class MainWindow
         // Only a user's switch between the two modern themes that goes against Windows' current
         // mode stops following the system. _matchingSystem keeps automatic matches from tripping
         // this, and the Theme comparison ignores re-applying the same theme.
-        bool followSystemTheme = !this._matchingSystem && t.Def.Id != this._settings.Current.Theme && this._settings.Current.FollowSystemTheme && t.Def.Id is "modern" or "modern-light";
-        if (followSystemTheme && t.Def.Id != SystemModernTheme())
+        bool pickedModernWhileFollowing = !this._matchingSystem && t.Def.Id != this._settings.Current.Theme && this._settings.Current.FollowSystemTheme && t.Def.Id is "modern" or "modern-light";
+        if (pickedModernWhileFollowing && t.Def.Id != SystemModernTheme())
         {
             this._settings.Current.FollowSystemTheme = false;
             AppLog.Info("theme: " + t.Def.Id + " chosen against Windows' mode, no longer following it");

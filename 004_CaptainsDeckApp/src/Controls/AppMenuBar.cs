@@ -134,7 +134,7 @@ public sealed class AppMenuBar : UserControl
             R("Column view", "Column view", () => pane.ColumnView),
             R("Multi-column view", "Multi-column view", () => pane.BriefView),
             R("Flat view (all files below)", "Flat view",
-                () => pane.ActiveTab?.Path.StartsWith("flat://", StringComparison.OrdinalIgnoreCase) ?? false),
+                () => pane.ActiveTab?.Path.StartsWith(CaptainsDeck.Providers.Flat.FlatProvider.Scheme, StringComparison.OrdinalIgnoreCase) ?? false),
             sep,
             Sub("Sort by",
             [

@@ -297,7 +297,7 @@ public sealed class BriefFileList : UserControl, IFileListView
             var marked = _model!.IsMarked(item);
             var onCursor = itemIndex == cursor;
             name.Text = item.IsParentEntry ? ".." : item.Name;
-            icon.Text = item.IsParentEntry ? "\uE74A" : item.IsDirectory ? "\uE8B7" : "\uE7C3";
+            icon.Text = item.IsParentEntry ? ColumnSpec.UpGlyph : item.IsDirectory ? ColumnSpec.FolderGlyph : ColumnSpec.FileGlyph;
 
             SolidColorBrush itemBrush = marked ? theme.Marked : theme.ForItem(item);
             // The active list shows a filled cursor bar. An inactive one shows only a 1 px outline

@@ -142,7 +142,7 @@ public sealed class ColumnFileList : UserControl, IFileListView
     public void ApplyTheme(ThemeBrushes theme)
     {
         _theme = theme;
-        _root.Background = theme.IsRetro ? theme.Border : theme.Border;   // gap lines
+        _root.Background = theme.Border;   // gap lines
         _main.ApplyTheme(theme);
         foreach (var l in _lefts) l.ApplyTheme(theme);
         _right.ApplyTheme(theme);
@@ -163,7 +163,7 @@ public sealed class ColumnFileList : UserControl, IFileListView
             if (!it.IsParentEntry)
                 return Path.IsPathFullyQualified(it.FullPath) && !it.FullPath.Contains("://", StringComparison.Ordinal)
                     ? Path.GetDirectoryName(it.FullPath) : null;
-        return _model.ItemsArray.FirstOrDefault(i => i.IsParentEntry) is null ? null : null;
+        return null;
     }
 
     private void OnChanged(ListChange c)
@@ -176,19 +176,19 @@ public sealed class ColumnFileList : UserControl, IFileListView
             // _lefts is sorted outer→inner; walk from innermost outward.
             for (int k = _lefts.Count - 1; k >= 0; k--)
             {
-                string? gp = cur is null ? null : Path.GetDirectoryName(cur);
-                if (!string.Equals(gp, _leftFors[k], StringComparison.OrdinalIgnoreCase))
+                string? parent = cur is null ? null : Path.GetDirectoryName(cur);
+                if (!string.Equals(parent, _leftFors[k], StringComparison.OrdinalIgnoreCase))
                 {
-                    _leftFors[k] = gp;
+                    _leftFors[k] = parent;
                     var list = _lefts[k];
-                    string? folder = gp, focus = gp is null ? null : cur;
+                    string? folder = parent, focus = parent is null ? null : cur;
                     _ = FillAsync(list, folder, focus, ++_seq);
                 }
-                else if (cur is not null && gp is not null)
+                else if (cur is not null && parent is not null)
                 {
                     _lefts[k].Highlight(cur);
                 }
-                cur = gp;
+                cur = parent;
             }
         }
 
@@ -287,8 +287,8 @@ public sealed class ColumnFileList : UserControl, IFileListView
     {
         private readonly ListView _list = new() { SelectionMode = ListViewSelectionMode.None };
         private FileItem[] _items = Array.Empty<FileItem>();
-        private int _hi = -1;
-        private ThemeBrushes? _t;
+        private int _highlighted = -1;
+        private ThemeBrushes? _theme;
         public event Action<FileItem>? Picked;
         public MiniList()
         {
@@ -300,7 +300,7 @@ public sealed class ColumnFileList : UserControl, IFileListView
             {
                 // Recycled containers and rows arriving before a theme is set are skipped. Handled
                 // stops the default rendering.
-                if (a.InRecycleQueue || _t is null) return;
+                if (a.InRecycleQueue || _theme is null) return;
                 // The template is an empty Grid. Fill builds its children once per container and
                 // then reuses them.
                 if (a.ItemContainer.ContentTemplateRoot is Grid g) Fill(g, (FileItem)a.Item, a.ItemIndex);
@@ -311,7 +311,7 @@ public sealed class ColumnFileList : UserControl, IFileListView
 
         public void ApplyTheme(ThemeBrushes t)
         {
-            _t = t;
+            _theme = t;
             _list.Background = t.Background;
             _list.RequestedTheme = t.BaseTheme;
             var style = new Microsoft.UI.Xaml.Style(typeof(ListViewItem));
@@ -329,25 +329,25 @@ public sealed class ColumnFileList : UserControl, IFileListView
         public void SetItems(FileItem[] items, string? focus)
         {
             _items = items;
-            // _hi stays -1 when focus is null or not in the list, so no row is highlighted.
-            _hi = focus is null ? -1 : Array.FindIndex(items, i => string.Equals(i.FullPath, focus, StringComparison.OrdinalIgnoreCase));
+            // _highlighted stays -1 when focus is null or not in the list, so no row is highlighted.
+            _highlighted = focus is null ? -1 : Array.FindIndex(items, i => string.Equals(i.FullPath, focus, StringComparison.OrdinalIgnoreCase));
             _list.ItemsSource = items;
-            if (_hi >= 0) _list.ScrollIntoView(items[_hi]);
+            if (_highlighted >= 0) _list.ScrollIntoView(items[_highlighted]);
         }
 
         public void Highlight(string path)
         {
-            _hi = Array.FindIndex(_items, i => string.Equals(i.FullPath, path, StringComparison.OrdinalIgnoreCase));
+            _highlighted = Array.FindIndex(_items, i => string.Equals(i.FullPath, path, StringComparison.OrdinalIgnoreCase));
             // Fill runs only when a container's content changes, so the source is detached and
-            // reattached to redraw every row with the new _hi.
+            // reattached to redraw every row with the new _highlighted.
             _list.ItemsSource = null;
             _list.ItemsSource = _items;
-            if (_hi >= 0) _list.ScrollIntoView(_items[_hi]);
+            if (_highlighted >= 0) _list.ScrollIntoView(_items[_highlighted]);
         }
 
         private void Fill(Grid g, FileItem item, int index)
         {
-            var t = _t!;
+            var t = _theme!;
             if (g.Children.Count == 0)
             {
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });
@@ -367,19 +367,19 @@ public sealed class ColumnFileList : UserControl, IFileListView
                 g.Children.Add(name);
             }
 
-            var icon2 = (TextBlock)g.Children[0];
-            var name2 = (TextBlock)g.Children[1];
-            bool hi = index == _hi;
-            icon2.Text = item.IsDirectory ? "\uE8B7" : "\uE7C3";
-            name2.Text = item.Name;
-            name2.FontFamily = t.Font;
-            name2.FontSize = t.FontSize;
-            var fg = hi ? t.CursorText : t.ForItem(item);
-            name2.Foreground = fg;
-            icon2.Foreground = fg;
-            g.Background = hi ? t.CursorBar : null;
+            var iconText = (TextBlock)g.Children[0];
+            var nameText = (TextBlock)g.Children[1];
+            bool highlighted = index == _highlighted;
+            iconText.Text = item.IsDirectory ? ColumnSpec.FolderGlyph : ColumnSpec.FileGlyph;
+            nameText.Text = item.Name;
+            nameText.FontFamily = t.Font;
+            nameText.FontSize = t.FontSize;
+            var fg = highlighted ? t.CursorText : t.ForItem(item);
+            nameText.Foreground = fg;
+            iconText.Foreground = fg;
+            g.Background = highlighted ? t.CursorBar : null;
             // Rows other than the highlighted one are slightly dimmed.
-            g.Opacity = hi ? 1.0 : 0.85;
+            g.Opacity = highlighted ? 1.0 : 0.85;
         }
     }
 }

@@ -152,9 +152,6 @@ public sealed record ColumnSpec(ColumnKind Kind, string Title, GridLength Width,
         var ch = t.CharWidth;
         GridLength Px(double chars) => new(Math.Ceiling(chars * ch + 10)); // char-cell column: N chars + 10px padding
         var star = new GridLength(1, GridUnitType.Star);
-        if (t.SplitNameAndExtensionFallback())
-        {
-        }
         if (t.Def.SplitNameAndExtension)
         {
             // Split name mode: Name, Ext, Size, Date and Time columns.

@@ -8,8 +8,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.ApplicationModel.Resources;
 using CaptainsDeck.Plugins;
-using Button = Microsoft.UI.Xaml.Controls.Button;
-using ContentDialog = Microsoft.UI.Xaml.Controls.ContentDialog;
 
 namespace CaptainsDeck.App.Controls
 {

@@ -811,26 +811,26 @@ public sealed class DeckList : UserControl, IFileListView
         }
     }
 
-    private void MarkCursorRowsDirty(int a, int b)
+    private void MarkCursorRowsDirty(int oldCursor, int newCursor)
     {
         if (_pool.Count == 0)
         {
             return;
         }
-        if (a >= 0)
+        if (oldCursor >= 0)
         {
             // The slot may hold a different item now, so it is only dirtied when it really shows
             // this index.
-            Row r = _pool[a % _pool.Count];
-            if (r.Index == a)
+            Row r = _pool[oldCursor % _pool.Count];
+            if (r.Index == oldCursor)
             {
                 r.Dirty = true;
             }
         }
-        if (b >= 0)
+        if (newCursor >= 0)
         {
-            Row r = _pool[b % _pool.Count];
-            if (r.Index == b)
+            Row r = _pool[newCursor % _pool.Count];
+            if (r.Index == newCursor)
             {
                 r.Dirty = true;
             }

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
-using G = Windows.UI.Color;
 
 namespace CaptainsDeck.App.Controls;
 
@@ -168,7 +167,7 @@ public sealed partial class DialogHost
                 CornerRadius = new CornerRadius(T.IsRetro ? 0 : 3) };
             if (sel)
             {
-                row.Background = T.IsRetro ? (Brush)new SolidColorBrush(C(0, 170, 170)) : T.CursorBar;
+                row.Background = T.IsRetro ? new SolidColorBrush(C(0, 170, 170)) : T.CursorBar;
                 if (!T.IsRetro && !Light)
                 {
                     left.Foreground = new SolidColorBrush(global::Microsoft.UI.Colors.White);

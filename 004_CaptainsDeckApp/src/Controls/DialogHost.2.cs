@@ -36,7 +36,7 @@ public sealed partial class DialogHost : Grid
         protected int Selected;
         protected readonly bool Danger;
         private readonly bool _letterKeys;
-        private TextBlock? TitleBlock;
+        private TextBlock? _titleBlock;
 
         /// <summary>The dialog as a one-line description for the verifier.</summary>
         public abstract string Describe();
@@ -50,7 +50,7 @@ public sealed partial class DialogHost : Grid
         {
             // The retro title is padded with a space each side so the box background clears the
             // frame line around the text.
-            if (TitleBlock != null) TitleBlock.Text = T.IsRetro ? " " + title + " " : title;
+            if (_titleBlock != null) _titleBlock.Text = T.IsRetro ? " " + title + " " : title;
         }
 
         protected readonly StackPanel Body = new() { Spacing = 8 };
@@ -76,7 +76,7 @@ public sealed partial class DialogHost : Grid
             var stack = new StackPanel { Spacing = t.IsRetro ? 6 : 14 };
             // Only the modern card has its title inside the stack; the retro title is set into the
             // frame further down.
-            if (!t.IsRetro) stack.Children.Add(TitleBlock = new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = Fg });
+            if (!t.IsRetro) stack.Children.Add(_titleBlock = new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = Fg });
             stack.Children.Add(Body);
             // The button row is left out entirely when there are no buttons, so it adds no
             // spacing.
@@ -86,17 +86,17 @@ public sealed partial class DialogHost : Grid
             if (t.IsRetro)
             {
                 // Two nested 1px borders with 2px between them draw the retro double frame.
-                var buttonBorder = new Border { BorderBrush = FrameBrush, BorderThickness = new Thickness(1), Padding = new Thickness(14, 16, 14, 10), Child = stack };
-                var doubleFrame = new Border { BorderBrush = FrameBrush, BorderThickness = new Thickness(1), Padding = new Thickness(2), Child = buttonBorder };
+                var innerFrame = new Border { BorderBrush = FrameBrush, BorderThickness = new Thickness(1), Padding = new Thickness(14, 16, 14, 10), Child = stack };
+                var outerFrame = new Border { BorderBrush = FrameBrush, BorderThickness = new Thickness(1), Padding = new Thickness(2), Child = innerFrame };
                 var grid = new Grid();
-                grid.Children.Add(doubleFrame);
+                grid.Children.Add(outerFrame);
                 grid.Children.Add(new Border
                 {
                     Background = BoxBrush,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(0, -Math.Round(t.RowHeight / 2d) + 1, 0, 0),
-                    Child = TitleBlock = new TextBlock { Text = " " + title + " ", Foreground = Fg, FontFamily = t.Font, FontSize = t.FontSize },
+                    Child = _titleBlock = new TextBlock { Text = " " + title + " ", Foreground = Fg, FontFamily = t.Font, FontSize = t.FontSize },
                 });
                 // The extra top padding leaves room for the title lifted above the frame.
                 _box.Padding = new Thickness(8, 12, 8, 8);

@@ -390,7 +390,7 @@ public sealed partial class DialogHost : Grid
                            bool allowBackground = false)
             : base(host, title,
                    allowBackground ? ["Pause", "Background", cancelLabel] : ["Pause", cancelLabel],
-                   allowBackground ? 1 : 1, false, t, 720, letterKeys: false)
+                   1, false, t, 720, letterKeys: false)
         {
             // This is a static event. Close is the only place the handler is removed.
             TransferControl.Changed += OnTransferChanged;

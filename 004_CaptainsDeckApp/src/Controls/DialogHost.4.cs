@@ -79,18 +79,18 @@ public sealed partial class DialogHost : Grid
                     Add(tb, 1, f.Browse is null ? 2 : 1);
                     if (f.Browse is { } browse)
                     {
-                        var srcGlyph = Text(T.IsRetro ? "[…]" : "…");
-                        srcGlyph.TextWrapping = TextWrapping.NoWrap;
-                        srcGlyph.HorizontalAlignment = HorizontalAlignment.Center;
+                        var browseGlyph = Text(T.IsRetro ? "[…]" : "…");
+                        browseGlyph.TextWrapping = TextWrapping.NoWrap;
+                        browseGlyph.HorizontalAlignment = HorizontalAlignment.Center;
                         var pick = new Border
                         {
-                            Child = srcGlyph,
+                            Child = browseGlyph,
                             Padding = T.IsRetro ? new Microsoft.UI.Xaml.Thickness(1, 0, 1, 0) : new Microsoft.UI.Xaml.Thickness(12, 5, 12, 6),
                             CornerRadius = new Microsoft.UI.Xaml.CornerRadius(T.IsRetro ? 0 : 4),
                             Background = T.IsRetro ? BoxBrush : IdleButton,
                             VerticalAlignment = VerticalAlignment.Center,
                         };
-                        if (!T.IsRetro && !Light) srcGlyph.Foreground = new SolidColorBrush(Colors.White);
+                        if (!T.IsRetro && !Light) browseGlyph.Foreground = new SolidColorBrush(Colors.White);
                         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(pick, f.Label + ": choose");
                         ToolTipService.SetToolTip(pick, "Choose…");
                         pick.Tapped += async (_, _) =>

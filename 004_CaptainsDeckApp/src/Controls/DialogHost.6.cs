@@ -83,8 +83,8 @@ public sealed partial class DialogHost : Grid
             {
                 // Top row and keypad digits map to the same 1 to 9, e.g. Number3 gives 3 and
                 // NumberPad7 gives 7. Any other key gives 0 and is ignored.
-                var digit = key >= VirtualKey.Number1 && key <= VirtualKey.Number9 ? (int)key - (int)VirtualKey.Number1 + 1
-                          : key >= VirtualKey.NumberPad1 && key <= VirtualKey.NumberPad9 ? (int)key - (int)VirtualKey.NumberPad1 + 1 : 0;
+                var digit = key >= VirtualKey.Number1 && key <= VirtualKey.Number9 ? key - VirtualKey.Number1 + 1
+                          : key >= VirtualKey.NumberPad1 && key <= VirtualKey.NumberPad9 ? key - VirtualKey.NumberPad1 + 1 : 0;
                 if (digit > 0)
                 {
                     var nth = _spec.NumberPick(digit);
@@ -441,7 +441,7 @@ public sealed partial class DialogHost : Grid
         private const double CheckWidth = 26;
         private const double NavWidth = 206;
         private readonly SettingsSpec _spec;
-        private readonly SettingsHandle _h;
+        private readonly SettingsHandle _handle;
         private readonly TextBlock _pageTitle, _help;
         private readonly Border _close;    // the box's close control
         private readonly TextBlock _closeText;
@@ -455,7 +455,7 @@ public sealed partial class DialogHost : Grid
         /// A single-page box has no navigation list and so no search.
         /// </summary>
         private bool Searching => !Single && _search.Text.Trim().Length > 0;
-        private bool _navFocus
+        private bool NavFocus
         {
             // The wish is kept, but it reads false while the box has one page.
             get => _navFocusWanted && !Single;

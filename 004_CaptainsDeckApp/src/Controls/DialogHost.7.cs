@@ -109,7 +109,7 @@ public sealed partial class DialogHost : Grid
         {
             ClearSearch(false);
             _page = index;
-            _navFocus = false;
+            NavFocus = false;
             ShowPage(false);
             // Only the first list with a narrowing box on the opened page takes the filter. With
             // no filter or no such box, the keyboard stays where ShowPage left it.
@@ -342,9 +342,9 @@ public sealed partial class DialogHost : Grid
                 // shows as current while its task is underway.
                 Func<Task> press = () => { Focus(index); stop.Index = bi; Paint(); return Press(stop, bi); };
                 border.Tapped += (_, e) => { e.Handled = true; _ = press(); };
-                // Hovering moves the selection only when _navFocus is clear and no narrowing box
+                // Hovering moves the selection only when NavFocus is clear and no narrowing box
                 // holds text, so the pointer never pulls the keyboard away from typed filter text.
-                border.PointerEntered += (_, _) => { if (!_navFocus && !FilterHasText()) { _stop = index; stop.Index = bi; Paint(); } };
+                border.PointerEntered += (_, _) => { if (!NavFocus && !FilterHasText()) { _stop = index; stop.Index = bi; Paint(); } };
                 // The dictionary never overwrites an earlier shortcut, because PickPageHot only
                 // returns letters not yet taken. A label with no free letter gets no shortcut.
                 if (ownHot >= 0) _hot[char.ToUpperInvariant(label[ownHot])] = () => { _ = press(); };
@@ -400,7 +400,7 @@ public sealed partial class DialogHost : Grid
                 // top.
                 box.TextChanged += (_, _) => { Query(stop); stop.Sel = 0; stop.Top = 0; RenderTable(stop); Paint(); };
                 // Clicking or tabbing into the box makes this list the current stop.
-                box.GotFocus += (_, _) => { if (_navFocus || _stop != index) { _navFocus = false; _stop = index; Paint(); } };
+                box.GotFocus += (_, _) => { if (NavFocus || _stop != index) { NavFocus = false; _stop = index; Paint(); } };
                 box.Loaded += (_, _) => SyncTextFocus();
                 stop.Filter = box;
                 panel.Children.Add(box);

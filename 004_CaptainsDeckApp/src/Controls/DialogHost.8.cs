@@ -109,10 +109,10 @@ public sealed partial class DialogHost : Grid
                 // C# shares one loop variable across all iterations of a for loop, so the handlers
                 // need this copy to keep their own slot. A view shows row Top + slot at the moment
                 // it is tapped, so scrolling changes which row the same view stands for.
-                var vr = i;
+                var slot = i;
                 chrome.Tapped += (_, e) =>
                 {
-                    var idx = s.Top + vr;
+                    var idx = s.Top + slot;
                     if (idx >= s.Rows.Count) return;
                     s.Sel = idx;
                     Focus(stopIndex);
@@ -126,7 +126,7 @@ public sealed partial class DialogHost : Grid
                 };
                 chrome.DoubleTapped += (_, _) =>
                 {
-                    var idx = s.Top + vr;
+                    var idx = s.Top + slot;
                     if (idx < s.Rows.Count && s.Table.Activate != null) Run(() => s.Table.Activate(s.Rows[idx]));
                 };
                 s.Views.Add(view);
@@ -181,7 +181,7 @@ public sealed partial class DialogHost : Grid
 
             // The highlight uses the accent only while this table is the current stop and the page
             // list does not have focus. Otherwise it is a soft tint.
-            var lit = !_navFocus && _stop < _stops.Count && ReferenceEquals(_stops[_stop], s);
+            var lit = !NavFocus && _stop < _stops.Count && ReferenceEquals(_stops[_stop], s);
             var accent = Accent;
             var onAccent = OnAccent;
             // When no row has a check the check column is 0 wide. The header gets the same width
@@ -302,7 +302,7 @@ public sealed partial class DialogHost : Grid
                 // While searching, no page is marked as current.
                 var current = i == _page && !Searching;
                 SolidColorBrush bg, fg;
-                if (current && _navFocus) { bg = accent; fg = onAccent; }
+                if (current && NavFocus) { bg = accent; fg = onAccent; }
                 else if (current) { bg = T.IsRetro ? new SolidColorBrush(Colors.Black) : Soft(Fg, 34); fg = T.IsRetro ? new SolidColorBrush(Colors.White) : Fg; }
                 else { bg = transparent; fg = Fg; }
                 row.Background = bg;
@@ -313,7 +313,7 @@ public sealed partial class DialogHost : Grid
 
             for (var i = 0; i < _stops.Count; i++)
             {
-                var lit = !_navFocus && i == _stop;
+                var lit = !NavFocus && i == _stop;
                 switch (_stops[i])
                 {
                     case RowStop r:
@@ -380,9 +380,9 @@ public sealed partial class DialogHost : Grid
         private string HelpText()
         {
             var footer = (Single ? "" : "Ctrl+Tab next page · ") + (_spec.ReadOnly ? "Esc close" : "Esc close · saved automatically");
-            if (Searching && (_navFocus || _stops.Count == 0)) return "↓ or Enter to what was found · Esc clears the search\n" + footer;
+            if (Searching && (NavFocus || _stops.Count == 0)) return "↓ or Enter to what was found · Esc clears the search\n" + footer;
             // While the page list has the beam the box explains how to use the list, not what row is under it.
-            if (_navFocus || _stops.Count == 0) return (Single ? "" : "Type to search all settings · ") + "↑↓ choose a page · Enter or → go to its settings\n" + footer;
+            if (NavFocus || _stops.Count == 0) return (Single ? "" : "Type to search all settings · ") + "↑↓ choose a page · Enter or → go to its settings\n" + footer;
             switch (_stops[_stop])
             {
                 case RowStop r:
@@ -410,7 +410,7 @@ public sealed partial class DialogHost : Grid
         /// focus is handed back to the host.
         private void SyncTextFocus()
         {
-            var keep = _navFocus
+            var keep = NavFocus
                 ? (Single ? null : _search)
                 : _stop < _stops.Count && _stops[_stop] is TableStop t ? t.Filter : null;
             var handedAway = false;
@@ -432,7 +432,7 @@ public sealed partial class DialogHost : Grid
 
         private void Focus(int stop)
         {
-            _navFocus = false;
+            NavFocus = false;
             // With no stops this becomes 0.
             _stop = Math.Clamp(stop, 0, Math.Max(0, _stops.Count - 1));
             Paint();
@@ -444,7 +444,7 @@ public sealed partial class DialogHost : Grid
         private void Reveal()
         {
             // Nothing is scrolled while the page list has focus.
-            if (_navFocus || _stop < 0 || _stop >= _stops.Count) return;
+            if (NavFocus || _stop < 0 || _stop >= _stops.Count) return;
             // The first stop scrolls the page to its very top, so anything above it shows too.
             if (_stop == 0) _scroll.ChangeView(null, 0, null, true);
             else _stops[_stop].Anchor.StartBringIntoView(new() { AnimationDesired = false, VerticalAlignmentRatio = double.NaN });

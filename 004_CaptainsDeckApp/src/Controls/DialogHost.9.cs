@@ -66,7 +66,7 @@ public sealed partial class DialogHost : Grid
         {
             var page = _spec.Pages[_page];
             string focus;
-            if (_navFocus)
+            if (NavFocus)
             {
                 focus = "pages";
             }
@@ -84,7 +84,7 @@ public sealed partial class DialogHost : Grid
                     _ => "?"
                 };
             }
-            var rows = _stops.Select((s, i) => (i == _stop && !_navFocus ? ">" : "") + s switch
+            var rows = _stops.Select((s, i) => (i == _stop && !NavFocus ? ">" : "") + s switch
             {
                 RowStop r => r.Item.Label + "=" + r.Item.Value(),
                 ButtonsStop b => "[" + string.Join("] [", b.Items.Select(x => x.Name)) + "]",
@@ -102,7 +102,7 @@ public sealed partial class DialogHost : Grid
         {
             // On the page headers, search text goes to the page search box. Elsewhere it goes to
             // the first table that has a filter.
-            if (_navFocus && !Single)
+            if (NavFocus && !Single)
             {
                 _search.Text = text;
                 return true;
@@ -120,15 +120,14 @@ public sealed partial class DialogHost : Grid
         // Which is a page name or its number.
         public bool ShowPage(string which)
         {
-            int target;
             // A number is 1-based, so "2" means index 1 and "0" is rejected. A name matches the
             // first page whose title starts with it, ignoring case.
-            target = int.TryParse(which, out int idx) ? idx - 1 : _spec.Pages.ToList().FindIndex(p => p.Title.StartsWith(which, StringComparison.OrdinalIgnoreCase));
+            int target = int.TryParse(which, out int idx) ? idx - 1 : _spec.Pages.ToList().FindIndex(p => p.Title.StartsWith(which, StringComparison.OrdinalIgnoreCase));
             if (target < 0 || target >= _spec.Pages.Count)
             {
                 return false;
             }
-            _navFocus = true;
+            NavFocus = true;
             GoToPage(target);
             return true;
         }
@@ -145,16 +144,16 @@ public sealed partial class DialogHost : Grid
             {
                 return;
             }
-            // The position is saved into _h so a reopened box can restore it. Search text is kept
+            // The position is saved into _handle so a reopened box can restore it. Search text is kept
             // only when reopening.
-            _h.Page = _page;
-            _h.Stop = _stop;
-            _h.NavFocus = _navFocus;
-            _h.Search = reopen ? _search.Text : "";
+            _handle.Page = _page;
+            _handle.Stop = _stop;
+            _handle.NavFocus = NavFocus;
+            _handle.Search = reopen ? _search.Text : "";
             // The callbacks are cleared so nothing calls back into a closed box.
-            _h.ReopenImpl = null;
-            _h.RefreshImpl = _h.RebuildImpl = null;
-            ((FrameworkElement)Host).SizeChanged -= OnHostSizeChanged;
+            _handle.ReopenImpl = null;
+            _handle.RefreshImpl = _handle.RebuildImpl = null;
+            Host.SizeChanged -= OnHostSizeChanged;
             Host.Pop(this);
             // A true result means the box should be reopened.
             Completion.TrySetResult(reopen);
@@ -171,7 +170,7 @@ public sealed partial class DialogHost : Grid
                 }
                 if (_stops.Count > 0)
                 {
-                    _navFocus = false;
+                    NavFocus = false;
                     // The stop index is clamped because committing the search can rebuild the
                     // stops with a different count.
                     _stop = Math.Clamp(_stop, 0, _stops.Count - 1);
@@ -189,14 +188,14 @@ public sealed partial class DialogHost : Grid
             if (mods.Ctrl && !mods.Alt && key is VK.PageUp or VK.PageDown) { GoToPage(_page + (key == VK.PageDown ? 1 : -1)); return true; }
             // Alt+1..9 select pages 0..8. A number past the last page falls through to the checks
             // below.
-            if (mods.Alt && !mods.Ctrl && key >= VK.Number1 && key <= VK.Number9 && ((int)key - (int)VK.Number1) < _spec.Pages.Count) { GoToPage((int)key - (int)VK.Number1); return true; }
+            if (mods.Alt && !mods.Ctrl && key >= VK.Number1 && key <= VK.Number9 && (key - VK.Number1) < _spec.Pages.Count) { GoToPage(key - VK.Number1); return true; }
             if (mods.Alt && !mods.Ctrl && key >= VK.A && key <= VK.Z)
             {
                 // Alt+letter is always consumed, even with no hotkey bound to it.
-                if (_hot.TryGetValue((char)('A' + (key - VK.A)), out var click)) { _navFocus = false; click(); }
+                if (_hot.TryGetValue((char)('A' + (key - VK.A)), out var click)) { NavFocus = false; click(); }
                 return true;
             }
-            var stop = !_navFocus && _stops.Count > 0 ? _stops[_stop] : null;
+            var stop = !NavFocus && _stops.Count > 0 ? _stops[_stop] : null;
             // ESC: first out of the search box, then out of the box.
             if (key == VK.Escape)
             {
@@ -207,21 +206,21 @@ public sealed partial class DialogHost : Grid
                     ft.Filter.Text = "";
                     return true;
                 }
-                if (Searching) { _navFocus = true; ClearSearch(true); return true; }
+                if (Searching) { NavFocus = true; ClearSearch(true); return true; }
                 Close(false);
                 return true;
             }
             // ^F from anywhere in the box: there is no other key that means "search".
             if (key == VK.F && mods.Ctrl && !mods.Alt && !mods.Shift && !Single)
             {
-                _navFocus = true;
+                NavFocus = true;
                 Paint();
                 _search.Focus(FocusState.Programmatic);
                 _search.SelectAll();
                 return true;
             }
             // F6 toggles between the headers and the list.
-            if (key == VK.F6) { _navFocus = !_navFocus || _stops.Count == 0; Paint(); Reveal(); return true; }
+            if (key == VK.F6) { NavFocus = !NavFocus || _stops.Count == 0; Paint(); Reveal(); return true; }
             if (stop is null)
             {
                 // While search text is present, Home, End, Space and Right belong to the search
@@ -244,7 +243,7 @@ public sealed partial class DialogHost : Grid
             if (key == VK.Tab)
             {
                 // Shift+Tab from the first stop goes back to the headers instead of wrapping.
-                if (mods.Shift && _stop == 0) { _navFocus = true; Paint(); }
+                if (mods.Shift && _stop == 0) { NavFocus = true; Paint(); }
                 else { MoveStop(mods.Shift ? -1 : 1); }
                 return true;
             }
@@ -275,7 +274,7 @@ public sealed partial class DialogHost : Grid
                             }
                             return true;
                         }
-                    case VK.Left: _navFocus = true; Paint(); return true;
+                    case VK.Left: NavFocus = true; Paint(); return true;
                     case VK.Enter or VK.Space: EditOrStep(r, 1); return true;
                 }
                 // All other keys on a row are consumed.
@@ -288,7 +287,7 @@ public sealed partial class DialogHost : Grid
                     case VK.Up: MoveStop(-1); return true;
                     case VK.Down: MoveStop(1); return true;
                     case VK.Left when b.Index > 0: b.Index--; Paint(); return true;
-                    case VK.Left: _navFocus = true; Paint(); return true;
+                    case VK.Left: NavFocus = true; Paint(); return true;
                     case VK.Right when b.Index < b.Items.Count - 1: b.Index++; Paint(); return true;
                     case VK.Home: b.Index = 0; Paint(); return true;
                     case VK.End: b.Index = b.Items.Count - 1; Paint(); return true;
@@ -344,7 +343,7 @@ public sealed partial class DialogHost : Grid
                     return true;
                 // Left moves back to the header row. Inside the search box it is just the caret.
                 case VK.Left when hasFilter: return false;
-                case VK.Left: _navFocus = true; Paint(); return true;
+                case VK.Left: NavFocus = true; Paint(); return true;
                 // In a filtered table, unhandled keys are reported as not handled. Without a
                 // filter they are consumed.
                 default: return !hasFilter;

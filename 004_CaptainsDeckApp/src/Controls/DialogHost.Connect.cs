@@ -1,7 +1,6 @@
 #nullable enable annotations
 #nullable disable warnings
 using Microsoft.Win32;
-using StorageFile = Windows.Storage.StorageFile;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -9,7 +8,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
 using CaptainsDeck.App.Input;
-using Stfp = CaptainsDeck.Providers.Remote.ConnectionForm;
+using ConnectionForm = CaptainsDeck.Providers.Remote.ConnectionForm;
 
 namespace CaptainsDeck.App.Controls;
 
@@ -99,7 +98,7 @@ public sealed partial class DialogHost
                 _ => Muted,
             };
             // Only an error whose text ProblemField maps to a field moves the focus.
-            if (kind == ConnectStatus.Error && Stfp.ProblemField(text) is { } key)
+            if (kind == ConnectStatus.Error && ConnectionForm.ProblemField(text) is { } key)
             {
                 // At low priority, so the focus lands after the current pass has settled.
                 Root.DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => FocusField(key));
@@ -229,7 +228,7 @@ public sealed partial class DialogHost
             {
                 // n runs 1-9, so row 0 (New connection) is never reachable this way; e.g. Alt+3
                 // picks the third saved entry.
-                var n = (int)key - (int)VirtualKey.Number1 + 1;
+                var n = key - VirtualKey.Number1 + 1;
                 if (n < _saved.Items.Count) _saved.SelectedIndex = n;
                 // The key is consumed even when that row does not exist.
                 return true;
@@ -259,7 +258,6 @@ public sealed partial class DialogHost
 
         public override string Describe()
         {
-            Values();
             // Section headers and hidden rows are left out. Passwords appear only as "(set)" or
             // empty, never as text.
             var fields = string.Join(" | ", _rows.Where(r => r.Def.Type != ConnectFieldType.Section && r.Root.Visibility == Visibility.Visible)

@@ -30,7 +30,7 @@ public sealed partial class DialogHost : Grid
             : base(host, spec.Title, [], 0, false, t, BoxWidth(host, t, spec.Pages.Count == 1))
         {
             _spec = spec;
-            _h = spec.Handle ?? new SettingsHandle();
+            _handle = spec.Handle ?? new SettingsHandle();
 
             _pageTitle = Text("", bold: true);
             if (!t.IsRetro) _pageTitle.FontSize = 16;
@@ -110,7 +110,7 @@ public sealed partial class DialogHost : Grid
                         CornerRadius = new CornerRadius(t.IsRetro ? 0 : 4),
                         Margin = new Thickness(0, i == 0 ? (t.IsRetro ? t.RowHeight / 2 : 8) : 0, 0, 0),
                     };
-                    row.Tapped += (_, e) => { e.Handled = true; _navFocus = true; GoToPage(page); };
+                    row.Tapped += (_, e) => { e.Handled = true; NavFocus = true; GoToPage(page); };
                     _navItems.Add((row, label, icon));
                     nav.Children.Add(row);
                 }
@@ -121,19 +121,19 @@ public sealed partial class DialogHost : Grid
             Body.Children.Add(layout);
 
             // Typing in the search box filters live; the results stand in for the page.
-            _search.TextChanged += (_, _) => { if (_search.Text != _searchShown) { _navFocus = true; ShowPage(false); } };
-            _search.GotFocus += (_, _) => { if (!_navFocus) { _navFocus = true; Paint(); } };
+            _search.TextChanged += (_, _) => { if (_search.Text != _searchShown) { NavFocus = true; ShowPage(false); } };
+            _search.GotFocus += (_, _) => { if (!NavFocus) { NavFocus = true; Paint(); } };
 
-            _h.RefreshImpl = Refresh;
-            _h.RebuildImpl = () => { _searchCache = null; ShowPage(true); };
-            _h.ReopenImpl = () => Close(true);
-            ((FrameworkElement)Host).SizeChanged += OnHostSizeChanged;
+            _handle.RefreshImpl = Refresh;
+            _handle.RebuildImpl = () => { _searchCache = null; ShowPage(true); };
+            _handle.ReopenImpl = () => Close(true);
+            Host.SizeChanged += OnHostSizeChanged;
 
             // Where the handle left off: the page, the stop, the focus and the search.
-            _page = Math.Clamp(_h.Page, 0, Math.Max(0, spec.Pages.Count - 1));
-            _stop = Math.Max(0, _h.Stop);
-            _navFocus = _h.NavFocus;
-            if (!Single && _h.Search.Length > 0) _search.Text = _h.Search;
+            _page = Math.Clamp(_handle.Page, 0, Math.Max(0, spec.Pages.Count - 1));
+            _stop = Math.Max(0, _handle.Stop);
+            NavFocus = _handle.NavFocus;
+            if (!Single && _handle.Search.Length > 0) _search.Text = _handle.Search;
             ShowPage(true);
         }
 
@@ -217,7 +217,7 @@ public sealed partial class DialogHost : Grid
 
             _stop = keepStop ? Math.Clamp(_stop, 0, Math.Max(0, _stops.Count - 1)) : 0;
             // A page without anything to stop on keeps the keyboard in the page list.
-            if (_stops.Count == 0) _navFocus = true;
+            if (_stops.Count == 0) NavFocus = true;
             if (!keepStop) _scroll.ChangeView(null, 0, null, true);
             Refresh();
             Reveal();

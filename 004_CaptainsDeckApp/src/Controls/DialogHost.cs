@@ -140,7 +140,7 @@ public sealed partial class DialogHost : Grid
     }
 
     /// <summary>Set a named field of the top search, form, connect or batch rename dialog. False if none is open.</summary>
-    public bool SetRenameField(string field, string value)
+    public bool SetDialogField(string field, string value)
     {
         // Search and batch rename boxes report true even when the field name matched nothing.
         if (_stack.Count > 0 && _stack[^1] is SearchBox sf) { sf.SetField(field, value); return true; }

@@ -86,7 +86,7 @@ public sealed class FunctionKeyBar : UserControl
         _grid.Children.Add(Extras);
         foreach (var tb in Extras.Children.OfType<Border>().Select(b => b.Child).OfType<TextBlock>())
         {
-            tb.Foreground = (Brush)(t.FKeyLabelForeground ?? t.FKey);
+            tb.Foreground = t.FKeyLabelForeground ?? t.FKey;
             tb.FontFamily = t.Font;
             tb.FontSize = t.IsRetro ? t.FontSize : 13;
         }

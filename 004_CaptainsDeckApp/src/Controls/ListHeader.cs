@@ -71,7 +71,7 @@ public sealed class ListHeader
     Root.PointerMoved += (_, e) =>
     {
       double x = e.GetCurrentPoint(Root).Position.X;
-      if (_dragL >= 0 && _t is not null)
+      if (_dragL >= 0 && _theme is not null)
       {
         DragTo(x - _dragStartX);
         return;
@@ -113,10 +113,10 @@ public sealed class ListHeader
       // the flag set.
       Root.DispatcherQueue.TryEnqueue(() => _suppressTap = false);
       // No theme means Build never ran, so there are no widths to persist.
-      if (_t is null) return;
+      if (_theme is null) return;
       var changed = Changed();
       AppLog.Info("column drag: " + string.Join(", ", changed.Select(c => $"{c.Item1}={c.Item2:0}")));
-      ColumnSpec.SetWidths(Scope, _t, changed);
+      ColumnSpec.SetWidths(Scope, _theme, changed);
       Highlight(-1);
       e.Handled = true;
     };
@@ -166,7 +166,7 @@ public sealed class ListHeader
   public void Build(ThemeBrushes t, IReadOnlyList<ColumnSpec> cols)
   {
     _cols = cols;
-    _t = t;
+    _theme = t;
     Root.Children.Clear();
     Root.ColumnDefinitions.Clear();
     _cells.Clear();
@@ -251,16 +251,16 @@ public sealed class ListHeader
   void Highlight(int edge)
   {
     // Repeated moves over the same edge change nothing.
-    if (edge == _hot || _t is null) return;
+    if (edge == _hot || _theme is null) return;
     if (_hot is >= 0 and var h && h < _dividers.Count && _dividers[h] is { } p)
     {
-      p.Fill = DividerBrush(_t, false);
+      p.Fill = DividerBrush(_theme, false);
       p.Width = 1;
     }
     _hot = edge;
     if (_hot is >= 0 and var e && e < _dividers.Count && _dividers[e] is { } n)
     {
-      n.Fill = DividerBrush(_t, true);
+      n.Fill = DividerBrush(_theme, true);
       n.Width = 2;
     }
   }
@@ -277,7 +277,7 @@ public sealed class ListHeader
 
   void OnRightTapped(object sender, RightTappedRoutedEventArgs e)
   {
-    if (_t is null) return;
+    if (_theme is null) return;
     var m = new MenuFlyout();
     // The column under the pointer first, so "move it" acts on it.
     double x = e.GetPosition(Root).X, edge = 0;
@@ -290,7 +290,7 @@ public sealed class ListHeader
     if (at is { } k && k is not (ColumnKind.Icon or ColumnKind.Git))
     {
       // The menu keeps the theme it was built with, even if Build runs again while it is open.
-      var t = _t;
+      var t = _theme;
       string name = _cols.First(c => c.Kind == k).Title;
       var left = new MenuFlyoutItem { Text = $"Move \"{name}\" left" };
       left.Click += (_, _) => ColumnSpec.Move(t, k, -1);
@@ -300,10 +300,10 @@ public sealed class ListHeader
       m.Items.Add(right);
       m.Items.Add(new MenuFlyoutSeparator());
     }
-    foreach (var c in ColumnSpec.Available(_t))
+    foreach (var c in ColumnSpec.Available(_theme))
       // Name and Extension get no toggle.
       if (c.Kind is not (ColumnKind.Name or ColumnKind.Extension)
-        && (c.Kind != ColumnKind.Extension || !_t.Def.SplitNameAndExtension))
+        && (c.Kind != ColumnKind.Extension || !_theme.Def.SplitNameAndExtension))
       {
         string name = c.Kind == ColumnKind.Icon ? "Icon"
           : c.Kind == ColumnKind.Attributes ? "Attributes" : c.Title;
@@ -314,9 +314,9 @@ public sealed class ListHeader
         m.Items.Add(item);
       }
     // Reset is offered only when this scope has stored widths to discard.
-    if (CanResize && ColumnSpec.HasCustomWidths(Scope, _t))
+    if (CanResize && ColumnSpec.HasCustomWidths(Scope, _theme))
     {
-      var t = _t;
+      var t = _theme;
       m.Items.Add(new MenuFlyoutSeparator());
       var reset = new MenuFlyoutItem { Text = "Reset column widths (this pane)" };
       reset.Click += (_, _) => ColumnSpec.ResetWidths(Scope, t);
@@ -361,7 +361,7 @@ public sealed class ListHeader
 
   void DragTo(double dx)
   {
-    var t = _t!;
+    var t = _theme!;
     int l = _dragL;
     int r = LastSizable();
     // No sizable column lies right of the edge, so there is nothing to trade with.
@@ -415,9 +415,9 @@ public sealed class ListHeader
     for (int i = 1; i <= 4; i++) DragTo(dx * i / 4);
     // Ends the drag directly, since no pointer release follows.
     _dragL = -1;
-    ColumnSpec.SetWidths(Scope, _t!, Changed());
+    ColumnSpec.SetWidths(Scope, _theme!, Changed());
     return "dragged";
   }
 
-  ThemeBrushes? _t;
+  ThemeBrushes? _theme;
 }

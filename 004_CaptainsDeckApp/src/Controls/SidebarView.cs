@@ -30,7 +30,7 @@ public sealed class SidebarView : Grid
     private readonly StackPanel _stack = new() { Padding = new Thickness(0, 6, 0, 10) };
     private readonly ScrollViewer _scroll = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     private readonly SplitterBar _grip = new(vertical: true) { Width = 5, HorizontalAlignment = HorizontalAlignment.Right, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
-    private ThemeBrushes? _t;
+    private ThemeBrushes? _theme;
     private Func<AppSettings>? _settings;
     private string? _currentPath;
     private readonly List<(Border row, string path)> _rows = [];
@@ -129,7 +129,7 @@ public sealed class SidebarView : Grid
 
     public void ApplyTheme(ThemeBrushes t)
     {
-        _t = t;
+        _theme = t;
         // Retro theme: a frame around the whole pane.
         Background = t.IsRetro ? t.Background : t.StatusBackground;
         var retro = t.IsRetro;
@@ -162,8 +162,8 @@ public sealed class SidebarView : Grid
     /// <summary>
     /// Headers appear as "#" plus their text and rows as their path, for example "#Drives | C:\".
     /// </summary>
-    public string Describe() => string.Join(" | ", _stack.Children.OfType<FrameworkElement>().Select(Describe1));
-    private static string Describe1(FrameworkElement e) => e switch { TextBlock t => "#" + t.Text, Border b => b.Tag as string ?? "", _ => "" };
+    public string Describe() => string.Join(" | ", _stack.Children.OfType<FrameworkElement>().Select(DescribeElement));
+    private static string DescribeElement(FrameworkElement e) => e switch { TextBlock t => "#" + t.Text, Border b => b.Tag as string ?? "", _ => "" };
     /// <summary>Raised with a saved search's name when it is removed from its context menu.</summary>
     public event Action<string>? RemoveSearchRequested;
     public event Action? SectionsChanged;
@@ -188,7 +188,7 @@ public sealed class SidebarView : Grid
     {
         // Nothing is built until both a theme and settings are present. Attach and ApplyTheme each
         // call this, so their order does not matter.
-        if (_t == null || _settings == null) return;
+        if (_theme == null || _settings == null) return;
         _stack.Children.Clear();
         _rows.Clear();
         // Rebuild drops every row. The keyboard cursor is put back at the same index, clamped to
@@ -266,7 +266,7 @@ public sealed class SidebarView : Grid
                                 var label = string.IsNullOrEmpty(d.Label) ? DefaultLabel(d.Type) : d.Label;
                                 // Retro puts the root first, as "C: Local Disk"; otherwise it
                                 // reads "Local Disk (C:)".
-                                root = _t?.IsRetro == true ? d.Name.TrimEnd('\\') + " " + label : label + " (" + d.Name.TrimEnd('\\') + ")";
+                                root = _theme?.IsRetro == true ? d.Name.TrimEnd('\\') + " " + label : label + " (" + d.Name.TrimEnd('\\') + ")";
                                 detail = Formatting.FormatSize(d.Free) + " free";
                                 // For example, 100 GiB free of 400 GiB gives used 0.75. A total of
                                 // zero leaves -1, which means no bar.
@@ -274,7 +274,7 @@ public sealed class SidebarView : Grid
                             }
                             else if (d.Type != DriveType.Unknown)
                             {
-                                root = _t?.IsRetro == true ? d.Name.TrimEnd('\\') + " " + DefaultLabel(d.Type) : DefaultLabel(d.Type) + " (" + d.Name.TrimEnd('\\') + ")";
+                                root = _theme?.IsRetro == true ? d.Name.TrimEnd('\\') + " " + DefaultLabel(d.Type) : DefaultLabel(d.Type) + " (" + d.Name.TrimEnd('\\') + ")";
                             }
                             // Each kind of drive has its own glyph.
                             var icon = d.Type switch { DriveType.Removable => "\uE88E", DriveType.Network => "\uE8CE", DriveType.CDRom => "\uE958", _ => "\uEDA2" };
@@ -391,7 +391,7 @@ public sealed class SidebarView : Grid
 
     private void Header(string text)
     {
-        var t = _t!;
+        var t = _theme!;
         _stack.Children.Add(new TextBlock
         {
             Text = t.IsRetro ? text.ToUpperInvariant() : text,
@@ -404,7 +404,7 @@ public sealed class SidebarView : Grid
     }
     private void SubHeader(string text)
     {
-        var t = _t!;
+        var t = _theme!;
         _stack.Children.Add(new TextBlock
         {
             Text = text, FontFamily = t.Font, FontSize = t.IsRetro ? t.FontSize : t.FontSize - 1.5,
@@ -416,7 +416,7 @@ public sealed class SidebarView : Grid
 
     private void AddRow(string glyph, string label, string path, string? detail, double used = -1, bool bookmark = false, bool connection = false, string? color = null, string? tip = null)
     {
-        var t = _t!;
+        var t = _theme!;
         var g = new Grid { ColumnSpacing = 8 };
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -438,17 +438,17 @@ public sealed class SidebarView : Grid
                 icon.FontSize = 9;
             }
         }
-        var label2 = new TextBlock { Text = label, FontFamily = t.Font, FontSize = t.FontSize, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Tag = "fg" };
-        Grid.SetColumn(label2, 1);
+        var labelText = new TextBlock { Text = label, FontFamily = t.Font, FontSize = t.FontSize, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Tag = "fg" };
+        Grid.SetColumn(labelText, 1);
         g.Children.Add(icon);
-        g.Children.Add(label2);
+        g.Children.Add(labelText);
 
         if (!string.IsNullOrEmpty(detail))
         {
             // The detail (free space, shortcut, size) sits muted at the right.
-            var det = new TextBlock { Text = detail, FontFamily = t.Font, FontSize = t.IsRetro ? t.FontSize : t.FontSize - 2, Opacity = 0.65, VerticalAlignment = VerticalAlignment.Center, Tag = "fg" };
-            Grid.SetColumn(det, 2);
-            g.Children.Add(det);
+            var detailText = new TextBlock { Text = detail, FontFamily = t.Font, FontSize = t.IsRetro ? t.FontSize : t.FontSize - 2, Opacity = 0.65, VerticalAlignment = VerticalAlignment.Center, Tag = "fg" };
+            Grid.SetColumn(detailText, 2);
+            g.Children.Add(detailText);
         }
 
         var inner = new StackPanel();
@@ -498,12 +498,12 @@ public sealed class SidebarView : Grid
         // Right-click a saved search to remove it.
         if (path.StartsWith(SavedSearchPrefix, StringComparison.Ordinal))
         {
-            var cmPath = new MenuFlyout();
-            var remPath = new MenuFlyoutItem { Text = "Remove saved search" };
+            var searchMenu = new MenuFlyout();
+            var removeSearch = new MenuFlyoutItem { Text = "Remove saved search" };
             // The name is the path with the prefix removed.
-            remPath.Click += (_, __) => RemoveSearchRequested?.Invoke(path[SavedSearchPrefix.Length..]);
-            cmPath.Items.Add(remPath);
-            row.ContextFlyout = cmPath;
+            removeSearch.Click += (_, __) => RemoveSearchRequested?.Invoke(path[SavedSearchPrefix.Length..]);
+            searchMenu.Items.Add(removeSearch);
+            row.ContextFlyout = searchMenu;
         }
         // Where several menus apply, the last assignment wins: bookmark over connection over saved
         // search.
@@ -516,19 +516,19 @@ public sealed class SidebarView : Grid
             cm.Opening += (_, __) =>
             {
                 cm.Items.Clear();
-                void item(string text, string action)
+                void AddItem(string text, string action)
                 {
                     var mi = new MenuFlyoutItem { Text = text };
                     mi.Click += (_, __) => { if (action == "connect") Navigate?.Invoke(path, false); else ConnectionAction?.Invoke(path, action); };
                     cm.Items.Add(mi);
                 }
-                item("Connect", "connect");
-                item("Connect in a new tab", "newtab");
+                AddItem("Connect", "connect");
+                AddItem("Connect in a new tab", "newtab");
                 cm.Items.Add(new MenuFlyoutSeparator());
-                item("Edit details… (group, color, note, local folder, URL)", "edit");
-                item("Rename…", "rename");
-                if (HasSavedPassword?.Invoke(path) == true) item("Forget saved password", "forget");
-                item("Remove", "remove");
+                AddItem("Edit details… (group, color, note, local folder, URL)", "edit");
+                AddItem("Rename…", "rename");
+                if (HasSavedPassword?.Invoke(path) == true) AddItem("Forget saved password", "forget");
+                AddItem("Remove", "remove");
             };
             row.ContextFlyout = cm;
         }
@@ -564,7 +564,7 @@ public sealed class SidebarView : Grid
 
     private void Paint(Border row, string path, bool hover)
     {
-        var t = _t;
+        var t = _theme;
         if (t == null) return;
         var cur = IsCurrent(path);
         // The current row carries the cursor bar; hover a lighter fill (Retro: the cursor bar too).
@@ -599,7 +599,7 @@ public sealed class SidebarView : Grid
     {
         var count = VisualTreeHelper.GetChildrenCount(root);
         if (count == 0 && root is Border { Child: { } only }) { yield return only; foreach (var d in Descendants(only)) yield return d; yield break; }
-        if (count == 0 && root is Panel plex) { foreach (UIElement x in plex.Children) { yield return x; foreach (var d in Descendants(x)) yield return d; } yield break; }
+        if (count == 0 && root is Panel panel) { foreach (UIElement x in panel.Children) { yield return x; foreach (var d in Descendants(x)) yield return d; } yield break; }
         for (var i = 0; i < count; i++)
         {
             var d = VisualTreeHelper.GetChild(root, i);
@@ -691,16 +691,16 @@ public sealed class SidebarView : Grid
     }
 
     /// <returns>true if it handled the key</returns>
-    public bool HandleKey(VirtualKey key, KeyMods m)
+    public bool HandleKey(VirtualKey key, KeyMods mods)
     {
         if (_kb < 0) return false;
         switch (key)
         {
             // The Ctrl guard covers both keys. Ctrl+Up falls through to the end, which leaves the
             // mode and passes the key on.
-            case VirtualKey.Up or VirtualKey.K when !m.Ctrl:
+            case VirtualKey.Up or VirtualKey.K when !mods.Ctrl:
                 SetKb(_kb - 1); return true;
-            case VirtualKey.Down or VirtualKey.J when !m.Ctrl:
+            case VirtualKey.Down or VirtualKey.J when !mods.Ctrl:
                 SetKb(_kb + 1); return true;
             case VirtualKey.Home: SetKb(0); return true;
             case VirtualKey.End: SetKb(_rows.Count - 1); return true;
@@ -710,15 +710,15 @@ public sealed class SidebarView : Grid
                 SetKb(_kb + 8); return true;
             // With Alt these keys are not taken here; they end the mode and fall through like
             // other Alt keys.
-            case VirtualKey.Enter or VirtualKey.Right or VirtualKey.L when !m.Alt:
+            case VirtualKey.Enter or VirtualKey.Right or VirtualKey.L when !mods.Alt:
                 // The path is read before EndKeyboard, which resets _kb.
                 var path = _rows[_kb].path;
                 EndKeyboard();
-                Navigate?.Invoke(path, m.Ctrl);   // Ctrl: in a new tab
+                Navigate?.Invoke(path, mods.Ctrl);   // Ctrl: in a new tab
                 return true;
             // Shift+F10 / the Application key — the context menu via the keyboard: the rows
             // that have one get it where their cursor rests.
-            case VirtualKey.F10 when m.Shift: case VirtualKey.Application:
+            case VirtualKey.F10 when mods.Shift: case VirtualKey.Application:
                 var r = _rows[_kb];
                 // The row's centre stands in for a pointer position. The key is consumed even when
                 // the row has no menu.
@@ -729,7 +729,7 @@ public sealed class SidebarView : Grid
                 EndKeyboard(); return true;
         }
         // Keys with Ctrl or Alt and function keys are not swallowed, so they still work.
-        if (m.Ctrl || m.Alt || key is >= VirtualKey.F1 and <= VirtualKey.F24) { EndKeyboard(); return false; }
+        if (mods.Ctrl || mods.Alt || key is >= VirtualKey.F1 and <= VirtualKey.F24) { EndKeyboard(); return false; }
         // Any other plain key is swallowed and the mode continues.
         return true;
     }

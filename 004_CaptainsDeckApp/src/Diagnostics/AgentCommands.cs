@@ -427,7 +427,7 @@ public sealed class AgentCommands
                         ? gitDeck.DescribeGit()
                         : "") + " | " + (_window.ActivePane.Git?.Describe() ?? "no repo");
             case "renamefield":
-                return _window.Dialogs.SetRenameField(arg1, arg2) ? "ok" : "no rename dialog";
+                return _window.Dialogs.SetDialogField(arg1, arg2) ? "ok" : "no rename dialog";
             case "activityclick":
                 _window.Ops.ShowFor();
                 return "ok";
