@@ -153,8 +153,8 @@ public sealed partial class MainWindow : Window
 
         // Background operations indicator
         RootGrid.Children.Add(_activity);
-        _activity.Clicked += token => _ops.ShowFor(token);
-        _activity.CancelRequested += token => _ops.CancelToken(token);
+        _activity.Clicked += token => _ops.ShowJob(token);
+        _activity.CancelRequested += token => _ops.CancelJob(token);
         // The diff and viewer cover the panes and terminal rows but leave the function-key bar
         // visible; dialogs and the CRT layers span all four rows.
         Grid.SetRowSpan(_diff, 3);

@@ -60,7 +60,7 @@ namespace CaptainsDeck.App.Diagnostics;
 ///   renamefield <a> <b>        set the rename dialog's fields
 ///   settings [page]            open settings, or one of its pages
 ///   keylabels                  check the palette's key labels
-///   shortcut add|record|remove|reset|resetall|owner <command> | <key>
+///   shortcut add|record|remove|reset|resetall|owner <key> | <command>
 ///   select <name>              cursor the row whose name matches exactly
 ///   admin                      describe the admin state and status items
 ///   admincopy <source>|<target>
@@ -276,13 +276,12 @@ public sealed class AgentCommands
             case "termstate":
                 return _window.DescribeTerminals();
             case "termsnap":
-                var termCapture = _window.CurrentTerminal is { } terminalView
+                return _window.CurrentTerminal is { } terminalView
                     ? await terminalView.CaptureAsync(
                         Path.Combine(_dir,
                             (string.IsNullOrEmpty(arg1) ? "terminal" : arg1) + ".png"),
                         _window.Content)
                     : "no terminal";
-                return termCapture;
             case "termheight":
                 // Invariant culture, so "1.5" parses the same whatever the system locale is.
                 _window.SetTerminalHeight(double.Parse(arg1, System.Globalization.CultureInfo.InvariantCulture));
@@ -333,25 +332,25 @@ public sealed class AgentCommands
             case "shortcut":
             {
                 var shortcutMap = _window.Shortcuts.Map();
-                // arg2 is "<command> | <key>". Text left of the first '|' is the command and the
-                // rest is the key. Without a '|', all of arg2 is the key and the command is empty.
+                // arg2 is "<key> | <command>". Text left of the first '|' is the key and the rest
+                // is the command. Without a '|', all of arg2 is the target and the key is empty.
                 var split = arg2.IndexOf('|');
-                var shortcutCommand = split < 0 ? "" : arg2[..split].Trim();
-                var shortcutKey = split < 0 ? arg2.Trim() : arg2[(split + 1)..].Trim();
+                var key = split < 0 ? "" : arg2[..split].Trim();
+                var target = split < 0 ? arg2.Trim() : arg2[(split + 1)..].Trim();
                 switch (arg1)
                 {
-                    case "add": shortcutMap.Add(shortcutKey, shortcutCommand); break;
-                    case "record": shortcutMap.Record(shortcutKey, shortcutCommand); break;
-                    case "remove": shortcutMap.Remove(shortcutKey, shortcutCommand); break;
-                    case "reset": shortcutMap.Reset(shortcutKey); break;
+                    case "add": shortcutMap.Add(target, key); break;
+                    case "record": shortcutMap.Record(target, key); break;
+                    case "remove": shortcutMap.Remove(target, key); break;
+                    case "reset": shortcutMap.Reset(target); break;
                     case "resetall": shortcutMap.ResetAll(); break;
                     // "owner" and unknown actions return before SaveSoon, so they never save
                     // settings.
-                    case "owner": return shortcutMap.OwnerOf(shortcutKey) ?? "(nothing)";
+                    case "owner": return shortcutMap.OwnerOf(target) ?? "(nothing)";
                     default: return "shortcut add|record|remove|reset|resetall|owner <key> | <command>";
                 }
                 _window.Settings.SaveSoon();
-                return arg1 == "resetall" ? "ok" : shortcutKey + ": " + string.Join(" · ", shortcutMap.KeysOf(shortcutKey));
+                return arg1 == "resetall" ? "ok" : target + ": " + string.Join(" · ", shortcutMap.KeysOf(target));
             }
             case "dlgtext":
                 return _window.Dialogs.SetInputText(
@@ -402,10 +401,10 @@ public sealed class AgentCommands
             {
                 // The selected files, PluginManager.MenuItemsFor output and the run
                 // of the matching item.
-                var pane = _window.ActivePane.Model;
+                var model = _window.ActivePane.Model;
                 // The parent entry is left out of the targets. With no pane model the selection is
                 // empty.
-                var selected = pane?.GetOperationTargets().Where(item => !item.IsParentEntry).ToList()
+                var selected = model?.GetOperationTargets().Where(item => !item.IsParentEntry).ToList()
                                ?? [];
                 // The title is the whole rest of the line, trimmed, and is matched ignoring case.
                 var title = string.Concat(arg1, " ", arg2).Trim();
@@ -420,8 +419,8 @@ public sealed class AgentCommands
                 return $"ran '{item.Item.Title}' of {item.Plugin.Name} on {selected.Count} item(s)";
             }
             case "a11y":
-                return _window.ActivePane.List is DeckList proof
-                    ? $"{proof.AccessibleName} | {proof.DescribeCursor()}" : "not a DeckList";
+                return _window.ActivePane.List is DeckList deck
+                    ? $"{deck.AccessibleName} | {deck.DescribeCursor()}" : "not a DeckList";
             case "git":
                 return (_window.ActivePane.List is DeckList gitDeck
                         ? gitDeck.DescribeGit()
@@ -429,7 +428,7 @@ public sealed class AgentCommands
             case "renamefield":
                 return _window.Dialogs.SetDialogField(arg1, arg2) ? "ok" : "no rename dialog";
             case "activityclick":
-                _window.Ops.ShowFor();
+                _window.Ops.ShowJob();
                 return "ok";
             case "activity":
                 return _window.Activity.Describe();
@@ -487,12 +486,12 @@ public sealed class AgentCommands
             case "jobs":
                 if (arg1 == "cancel" && int.TryParse(arg2, out var cancelId))
                 {
-                    _window.Ops.CancelToken(cancelId);
+                    _window.Ops.CancelJob(cancelId);
                     // Lets the cancellation show up in the job list before the list is described.
                     await Task.Delay(300);
                 }
                 if (arg1 == "show" && int.TryParse(arg2, out var showId))
-                    _window.Ops.ShowFor(showId);
+                    _window.Ops.ShowJob(showId);
                 return _window.Ops.DescribeJobs();
             case "preview":
                 return _window.Preview.Describe();
@@ -674,14 +673,14 @@ public sealed class AgentCommands
                 // "frame", and the color is always the second word. "activeborder 3 frame red"
                 // gives width 3, frame on, color red. A color without a frame needs some other
                 // first word, as in "activeborder 3 - red".
-                var partsA = arg2.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                var border = _window.Settings.Current;
-                border.ActiveBorderWidth = int.Parse(arg1);
-                border.ActiveBorderFrame = partsA.Length > 0 && partsA[0] == "frame";
+                var words = arg2.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var settings = _window.Settings.Current;
+                settings.ActiveBorderWidth = int.Parse(arg1);
+                settings.ActiveBorderFrame = words.Length > 0 && words[0] == "frame";
                 // With no second word the color becomes empty.
-                border.ActiveBorderColor = partsA.Length > 1 ? partsA[1] : "";
+                settings.ActiveBorderColor = words.Length > 1 ? words[1] : "";
                 _window.ApplyActiveBorder();
-                return $"border {border.ActiveBorderWidth} frame={border.ActiveBorderFrame} color={border.ActiveBorderColor}";
+                return $"border {settings.ActiveBorderWidth} frame={settings.ActiveBorderFrame} color={settings.ActiveBorderColor}";
             }
             case "columnmove":
                 if (!Enum.TryParse<ColumnKind>(arg1, true, out var cm)) return "unknown column";
@@ -714,7 +713,7 @@ public sealed class AgentCommands
             if (pane.List.Element is Microsoft.UI.Xaml.FrameworkElement el)
                 sb.AppendLine($"  list size {el.ActualWidth:0}x{el.ActualHeight:0}, realized containers: {CountRealized(el)}");
         }
-        var focused = _window.Content?.XamlRoot is { } proofRoot ? FocusManager.GetFocusedElement(proofRoot) : null;
+        var focused = _window.Content?.XamlRoot is { } xamlRoot ? FocusManager.GetFocusedElement(xamlRoot) : null;
         sb.AppendLine("focus=" + (focused is null ? "none" : focused.GetType().Name + (focused is FrameworkElement fe && fe.Name.Length > 0 ? "#" + fe.Name : "")));
         sb.AppendLine($"theme={_window.Themes.Current.Def.Id} font={_window.Themes.Current.FontName} {_window.Themes.Current.FontSize}px row={_window.Themes.Current.RowHeight}");
         sb.AppendLine(_window.Perf.Summary());
@@ -724,9 +723,9 @@ public sealed class AgentCommands
     private static int CountRealized(DependencyObject root)
     {
         // A ListView's items panel first, otherwise DeckList's own canvas.
-        var scroll = FindDescendant<ListView>(root);
+        var listView = FindDescendant<ListView>(root);
         // For a ListView, the realized containers are the children of its items panel.
-        if (scroll?.ItemsPanelRoot is not null) return scroll.ItemsPanelRoot.Children.Count;
+        if (listView?.ItemsPanelRoot is not null) return listView.ItemsPanelRoot.Children.Count;
         var container = FindDescendant<Canvas>(root);
         if (container is not null)
         {
@@ -765,11 +764,11 @@ public sealed class AgentCommands
         var bytes = pixels.ToArray();
         // The rendered pixels are premultiplied BGRA8; they are written as PNG
         // through the system encoder.
-        var file = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+        var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
         try
         {
             var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
-                Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, file);
+                Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
             encoder.SetPixelData(
                 Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                 Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
@@ -778,9 +777,9 @@ public sealed class AgentCommands
 
             // The encoded PNG is copied out of the in-memory stream whole and written to disk in
             // one call.
-            var png = new byte[file.Size];
-            file.Seek(0);
-            await file.ReadAsync(png.AsBuffer(), (uint)png.Length,
+            var png = new byte[stream.Size];
+            stream.Seek(0);
+            await stream.ReadAsync(png.AsBuffer(), (uint)png.Length,
                 Windows.Storage.Streams.InputStreamOptions.None);
 
             var path = Path.Combine(_dir, name + ".png");
@@ -789,7 +788,7 @@ public sealed class AgentCommands
         }
         finally
         {
-            file.Dispose();
+            stream.Dispose();
         }
     }
 

@@ -10,20 +10,20 @@ using Microsoft.UI.Xaml.Media;
 namespace CaptainsDeck.App.Diagnostics;
 
 /// <summary>
-/// The repeatable M0 check: drive the app through the same paths a captain does (open synthetic
+/// The repeatable performance check: drive the app through the same paths a captain does (open synthetic
 /// 100k-file folder, sort, scroll, arrow-key-repeat) and record frame timing, so a change has
 /// a number next to it instead of a guess. Writes one report per run.
 /// </summary>
 public sealed class BenchRunner(MainWindow window, AppOptions options)
 {
-  private static bool _running;
+  private static bool s_running;
   private readonly StringBuilder _report = new();
 
   public async Task RunAsync()
   {
     // Static, so a second runner instance also returns while any run is in progress.
-    if (_running) return;
-    _running = true;
+    if (s_running) return;
+    s_running = true;
     var perf = window.Perf;
     // Restored in finally, so the bench leaves the monitor as it found it.
     bool perfWas = perf.Enabled;
@@ -96,11 +96,10 @@ public sealed class BenchRunner(MainWindow window, AppOptions options)
         // Re-sort by several columns.
         tab.Model.SetCursor(tab.Model.Count / 2);
         await Frames(3);
-        SortSpec spec;
         // Type is listed twice so the second Toggle hits the column that is already active.
         foreach (var col in new[] { SortColumn.Name, SortColumn.Size, SortColumn.Modified, SortColumn.Kind, SortColumn.Kind })
         {
-          spec = tab.Model.Sort.Toggle(col); await TimedSort(tab.Model, spec);
+          await TimedSort(tab.Model, tab.Model.Sort.Toggle(col));
         }
         Line("");
       }
@@ -121,7 +120,7 @@ public sealed class BenchRunner(MainWindow window, AppOptions options)
     finally
     {
       perf.Enabled = perfWas;
-      _running = false;
+      s_running = false;
       // Runs even after a failure, so unattended runs still exit.
       if (options.ExitAfterBench) window.Close();
     }

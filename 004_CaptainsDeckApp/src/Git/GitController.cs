@@ -179,16 +179,16 @@ public sealed class GitController
 
     private async Task<GitRepoStatus?> Commit()
     {
-        var st = await Refresh();
-        if (st is null) return null;
-        int staged = st.Changes.Count(c => c.HasStaged);
+        var status = await Refresh();
+        if (status is null) return null;
+        int staged = status.Changes.Count(c => c.HasStaged);
         bool all = false;
         if (staged == 0)
         {
-            if (st.Changes.Count == 0)
+            if (status.Changes.Count == 0)
             {
                 await _w.Dialogs.ShowAsync(new DialogSpec("Commit", "Nothing to commit.") { Buttons = new[] { "OK" } });
-                return st;
+                return status;
             }
             var ask = await _w.Dialogs.ShowAsync(new DialogSpec("Commit",
                     "Nothing is staged. Stage all changes and commit them?")
@@ -197,7 +197,7 @@ public sealed class GitController
             all = true;
         }
         var msg = await _w.Dialogs.ShowAsync(new DialogSpec("Commit",
-                $"Commit {(all ? "all changes" : $"{staged} staged change{(staged == 1 ? "" : "s")}")} on {st.Branch}. Message:")
+                $"Commit {(all ? "all changes" : $"{staged} staged change{(staged == 1 ? "" : "s")}")} on {status.Branch}. Message:")
             { Input = "", Buttons = new[] { "Commit", "Cancel" }, CancelButton = 1, Width = 680 });
         // A blank message counts as Cancel.
         if (msg.Button != 0 || string.IsNullOrWhiteSpace(msg.Input)) return null;
@@ -205,8 +205,8 @@ public sealed class GitController
         {
             // Runs quietly first. Only on failure does it go through Git() to show the error, and
             // then no commit is made.
-            var (add, _, _) = await GitService.RunGitAsync(_root!, ["add", "-A"]);
-            if (add != 0) return await Git(["add", "-A"]);
+            var (addCode, _, _) = await GitService.RunGitAsync(_root!, ["add", "-A"]);
+            if (addCode != 0) return await Git(["add", "-A"]);
         }
         return await Git(["commit", "-q", "-m", msg.Input.Trim()]);
     }
@@ -214,9 +214,9 @@ public sealed class GitController
     private async Task<GitRepoStatus?> PullPush(bool push)
     {
         // No upstream configured → a friendly note instead of a raw git error.
-        var (exists, _, _) = await GitService.RunGitAsync(_root!,
+        var (upstreamCode, _, _) = await GitService.RunGitAsync(_root!,
             ["rev-parse", "--abbrev-ref", "--symbolic-full-name", "@{upstream}"]);
-        if (exists != 0)
+        if (upstreamCode != 0)
         {
             await _w.Dialogs.ShowAsync(new DialogSpec(push ? "Push" : "Pull",
                     push ? "This branch has no upstream branch on a server yet. Push it once in the terminal: git push -u origin <branch>"
@@ -261,10 +261,10 @@ public sealed class GitController
         else
             await File.WriteAllTextAsync(left, ""); // new or untracked: no HEAD version
 
-        string wt = Path.Combine(_root!, c.Path.TrimEnd('/').Replace('/', '\\'));
+        string workingFile = Path.Combine(_root!, c.Path.TrimEnd('/').Replace('/', '\\'));
         // The right side is the real working file. Only a deleted file gets an empty placeholder,
         // so the viewer always has two files.
-        string right = File.Exists(wt) ? wt : Path.Combine(dir, "(deleted) " + name);
+        string right = File.Exists(workingFile) ? workingFile : Path.Combine(dir, "(deleted) " + name);
         if (!File.Exists(right)) await File.WriteAllTextAsync(right, "");
 
         _w.Dialogs.CloseAll(); // the panel box above the viewer

@@ -158,9 +158,8 @@ public sealed class CommandPalette
 
         // One entry per installed theme, added after the fixed list, so themes come after the
         // built-in commands in the palette.
-        foreach (var th in _window.Themes.Themes)
+        foreach (var theme in _window.Themes.Themes)
         {
-            var theme = th;
             list.Add(new AppCommand("Theme: " + theme.Name, null, "View", () => { _window.Themes.Select(theme.Id); return Task.CompletedTask; }));
         }
 
@@ -194,8 +193,7 @@ public sealed class CommandPalette
         // tool appears the next time the palette opens.
         foreach (var tool in _window.Settings.Current.ExternalTools)
         {
-            var t = tool;
-            list.Add(new AppCommand("Tool: " + t.Name, null, "Tools", () => _window.Tools.RunAsync(t, null)));
+            list.Add(new AppCommand("Tool: " + tool.Name, null, "Tools", () => _window.Tools.RunAsync(tool, null)));
         }
         // These entries are listed only while the active pane is on an SFTP connection.
         if (_window.ActiveSftp() != null)
@@ -212,8 +210,7 @@ public sealed class CommandPalette
         }
         foreach (var search in _window.Settings.Current.SavedSearches)
         {
-            var s = search;
-            list.Add(new AppCommand("Saved search: " + s.Name, null, "Tools", () => _window.Find.RunSavedAsync(s)));
+            list.Add(new AppCommand("Saved search: " + search.Name, null, "Tools", () => _window.Find.RunSavedAsync(search)));
         }
         var path = _window.ActivePane.ActiveTab?.Path;
         if (path != null && (path.StartsWith("s3://", StringComparison.OrdinalIgnoreCase)
@@ -245,22 +242,20 @@ public sealed class CommandPalette
     {
         foreach (var cmd in _window.Plugins.Manager.Commands())
         {
-            var c = cmd;
             // A null category falls back to the plugin name. For a command "Pack" in a plugin
             // "Zip" with no category, the title is "Zip: Pack".
-            yield return new AppCommand((c.Command.Category ?? c.Plugin.Name) + ": " + c.Command.Title,
-                                        null, "Plugin", () => _window.Plugins.RunCommandAsync(c));
+            yield return new AppCommand((cmd.Command.Category ?? cmd.Plugin.Name) + ": " + cmd.Command.Title,
+                                        null, "Plugin", () => _window.Plugins.RunCommandAsync(cmd));
         }
         // The targets are read once, when the list is built, and every menu item's action uses
         // that same set. Running an item later acts on the targets as they were when the palette
         // opened, not on the current cursor.
         var targets = _window.PluginsUi.Targets();
-        foreach (var mi in _window.PluginsUi.MenuItems(targets))
+        foreach (var menuItem in _window.PluginsUi.MenuItems(targets))
         {
-            var m = mi;
             // Only prefix the plugin name when the item title doesn't already start with it.
-            var title = m.Item.Title.StartsWith(m.Plugin.Name, StringComparison.OrdinalIgnoreCase) ? m.Item.Title : m.Plugin.Name + ": " + m.Item.Title;
-            yield return new AppCommand(title, null, "Plugin", () => _window.Plugins.RunMenuItemAsync(m, targets));
+            var title = menuItem.Item.Title.StartsWith(menuItem.Plugin.Name, StringComparison.OrdinalIgnoreCase) ? menuItem.Item.Title : menuItem.Plugin.Name + ": " + menuItem.Item.Title;
+            yield return new AppCommand(title, null, "Plugin", () => _window.Plugins.RunMenuItemAsync(menuItem, targets));
         }
     }
 

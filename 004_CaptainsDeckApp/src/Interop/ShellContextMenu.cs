@@ -414,13 +414,13 @@ public static class ShellContextMenu
             // The shell gets ids 1 to 0x7FFF. Id 0 is left unused because TrackPopupMenuEx also
             // returns 0 when nothing is picked. A negative HRESULT means the menu could not be
             // populated.
-            int qh = cm.QueryContextMenu(hMenu, 0, FirstShellId, LastShellId, flags);
-            Step($"QueryContextMenu hr=0x{qh:X8}, items={GetMenuItemCount(hMenu)}");
-            if (qh < 0)
+            int hr = cm.QueryContextMenu(hMenu, 0, FirstShellId, LastShellId, flags);
+            Step($"QueryContextMenu hr=0x{hr:X8}, items={GetMenuItemCount(hMenu)}");
+            if (hr < 0)
             {
                 // Throws into the returned task; the finally below still releases the menu, COM
                 // objects and pidls.
-                Marshal.ThrowExceptionForHR(qh);
+                Marshal.ThrowExceptionForHR(hr);
             }
 
             // Our own items go in above the shell's. A separator is placed only where there is
@@ -496,13 +496,13 @@ public static class ShellContextMenu
 
             // Shell handlers count from the idCmdFirst they were given. With idCmdFirst 1, command
             // id 5 is offset 4.
-            string? picked_verb = GetVerb(cm, picked - FirstShellId);
-            Step("verb=" + (picked_verb ?? "?"));
+            string? pickedVerb = GetVerb(cm, picked - FirstShellId);
+            Step("verb=" + (pickedVerb ?? "?"));
             // GetVerb lowercases the verb, so handleVerbs must hold lowercase names to match. A
             // pick whose verb cannot be read is always run in place.
-            if (picked_verb != null && handleVerbs.Contains(picked_verb))
+            if (pickedVerb != null && handleVerbs.Contains(pickedVerb))
             {
-                return new MenuPick(-1, picked_verb, shift);
+                return new MenuPick(-1, pickedVerb, shift);
             }
 
             Invoke(cm, ownerHwnd, folder, picked - FirstShellId, screenX, screenY);

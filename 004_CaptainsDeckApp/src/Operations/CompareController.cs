@@ -54,14 +54,14 @@ public sealed partial class CompareController(MainWindow window)
         var onlyL = entries.Count(e => e.State == CompareState.OnlyLeft);
         var onlyR = entries.Count(e => e.State == CompareState.OnlyRight);
         var sameTime = entries.Count(e => e.State == CompareState.SizeDiffers);
-        var parts = $"Marked: {onlyL} only left, {onlyR} only right, {newerL} newer left, {newerR} newer right" +
+        var summary = $"Marked: {onlyL} only left, {onlyR} only right, {newerL} newer left, {newerR} newer right" +
             (sameTime > 0 ? $", {sameTime} same time / different size" : "");
         if (markL.Count + markR.Count == 0)
         {
-            parts = "Folders match (top level)";
+            summary = "Folders match (top level)";
         }
 
-        left.ShowHint(parts, important: true);
+        left.ShowHint(summary, important: true);
     }
 
     public async Task SynchronizeAsync()
@@ -185,14 +185,14 @@ public sealed partial class CompareController(MainWindow window)
     {
         // Button index 0–2 is the direction code saved in the synclet and read by Arrow. 3
         // cancels.
-        var dir = await window.Dialogs.ShowAsync(new DialogSpec("Save synclet", $"Left:   {left}\nRight:  {right}\nDirection:")
+        var direction = await window.Dialogs.ShowAsync(new DialogSpec("Save synclet", $"Left:   {left}\nRight:  {right}\nDirection:")
         {
             Buttons = ["Left → Right", "Right → Left", "Both ways", "Cancel"],
             DefaultButton = 2,
             CancelButton = 3,
             Width = 700,
         });
-        if (dir.Button == 3)
+        if (direction.Button == 3)
         {
             return;
         }
@@ -202,7 +202,7 @@ public sealed partial class CompareController(MainWindow window)
         // name.
         var name = await window.Dialogs.ShowAsync(new DialogSpec("Save synclet", "Name:")
         {
-            Input = $"{Path.GetFileName(left.TrimEnd('\\'))} {Arrow(dir.Button)} {Path.GetFileName(right.TrimEnd('\\'))}",
+            Input = $"{Path.GetFileName(left.TrimEnd('\\'))} {Arrow(direction.Button)} {Path.GetFileName(right.TrimEnd('\\'))}",
             Buttons = ["Save", "Cancel"],
             CancelButton = 1,
         });
@@ -215,7 +215,7 @@ public sealed partial class CompareController(MainWindow window)
         // A synclet with the same trimmed name, ignoring case, is replaced. The new one goes first
         // in the list.
         s.Synclets.RemoveAll(x => string.Equals(x.Name, name.Input.Trim(), StringComparison.OrdinalIgnoreCase));
-        s.Synclets.Insert(0, new Synclet(name.Input.Trim(), left, right, dir.Button));
+        s.Synclets.Insert(0, new Synclet(name.Input.Trim(), left, right, direction.Button));
         window.Settings.SaveSoon();
         window.ActivePane.ShowHint($"Synclet \"{name.Input.Trim()}\" saved (Ctrl+Alt+Shift+Y)", important: true);
     }
@@ -414,8 +414,7 @@ public sealed partial class CompareController(MainWindow window)
             return;
         }
 
-        string folder;
-        (_, folder) = Providers.Remote.RemoteEndpoint.SplitPath(tab.Path);
+        var (_, folder) = Providers.Remote.RemoteEndpoint.SplitPath(tab.Path);
         var progress = window.Dialogs.ShowProgress("Calculating folder sizes on the server", "Cancel", allowBackground: false);
         using var cts = new CancellationTokenSource();
         progress.CancelRequested += cts.Cancel;

@@ -452,7 +452,7 @@ public sealed class ConnectController
             pane.ShowHint("Web addresses are for files on a server");
             return null;
         }
-        var item = pane.Model?.CursorItem is { IsParentEntry: false } i ? i.FullPath : tab.Path;
+        var itemPath = pane.Model?.CursorItem is { IsParentEntry: false } i ? i.FullPath : tab.Path;
         var c = Saved.FirstOrDefault(s => RemoteEndpoint.TryParse(s.Address, out var sep, out _) && sep.Authority == ep.Authority && !string.IsNullOrEmpty(s.BaseUrl));
         if (c is null)
         {
@@ -460,7 +460,7 @@ public sealed class ConnectController
             return null;
         }
         RemoteEndpoint.TryParse(c.Address, out _, out var start);
-        var url = ConnectionUrl.Build(c.BaseUrl, start, RemoteEndpoint.SplitPath(item).Path);
+        var url = ConnectionUrl.Build(c.BaseUrl, start, RemoteEndpoint.SplitPath(itemPath).Path);
         if (url is null) pane.ShowHint("That item is outside the folder the web address is for", important: true);
         return url;
     }

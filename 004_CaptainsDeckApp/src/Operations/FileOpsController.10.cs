@@ -74,22 +74,22 @@ public sealed partial class FileOpsController
             }
             if (item.IsDirectory)
             {
-                FolderDecision fd;
+                FolderDecision folderDecision;
                 bool decided = false;
-                if (folderOnce is { } previousFolder) fd = previousFolder;
-                else if (FolderPolicyDecision() is { } folderRule) fd = folderRule;
+                if (folderOnce is { } previousFolder) folderDecision = previousFolder;
+                else if (FolderPolicyDecision() is { } folderRule) folderDecision = folderRule;
                 else
                 {
-                    fd = await AskFolderConflictAsync(item.Name, remote, n => names.Contains(n));
+                    folderDecision = await AskFolderConflictAsync(item.Name, remote, n => names.Contains(n));
                     decided = true;
                     // A typed name fits only one item, so a Rename applied to all becomes
                     // KeepBoth, and each later clash gets its own generated name.
-                    if (fd.ApplyToAll)
-                        folderOnce = fd.Choice == FolderChoice.Rename
-                            ? fd with { Choice = FolderChoice.KeepBoth, NewName = null }
-                            : fd;
+                    if (folderDecision.ApplyToAll)
+                        folderOnce = folderDecision.Choice == FolderChoice.Rename
+                            ? folderDecision with { Choice = FolderChoice.KeepBoth, NewName = null }
+                            : folderDecision;
                 }
-                switch (fd.Choice)
+                switch (folderDecision.Choice)
                 {
                     case FolderChoice.Cancel: return null;
                     // Counted as skipped by rule only when the answer came from an earlier
@@ -104,45 +104,45 @@ public sealed partial class FileOpsController
                     case FolderChoice.Rename:
                         // The typed name is used only if it is non-empty and free; otherwise a
                         // free name is generated.
-                        plan.Names[item] = fd.NewName is { Length: > 0 } nm && !names.Contains(nm)
+                        plan.Names[item] = folderDecision.NewName is { Length: > 0 } nm && !names.Contains(nm)
                             ? nm : FreeName(item.Name, true, n => names.Contains(n));
                         break;
                 }
                 plan.Items.Add(item);
                 continue;
             }
-            ConflictDecision dec;
-            bool d = false;
-            if (once is { } previousFile) dec = previousFile;
-            else if (FilePolicyDecision() is { } fileRule) dec = fileRule;
+            ConflictDecision fileDecision;
+            bool fileAsked = false;
+            if (once is { } previousFile) fileDecision = previousFile;
+            else if (FilePolicyDecision() is { } fileRule) fileDecision = fileRule;
             else
             {
                 // Without a listing entry the remote size is shown as 0 and the date as
                 // DateTime.MinValue.
-                dec = await AskFileConflictAsync(item.Name, remote, item.Size, item.ModifiedUtc,
+                fileDecision = await AskFileConflictAsync(item.Name, remote, item.Size, item.ModifiedUtc,
                     r?.Size ?? 0, r?.ModifiedUtc ?? DateTime.MinValue, n => names.Contains(n));
-                d = true;
-                if (dec.ApplyToAll)
-                    once = dec.Choice == ConflictChoice.Rename
-                        ? dec with { Choice = ConflictChoice.KeepBoth, NewName = null }
-                        : dec;
+                fileAsked = true;
+                if (fileDecision.ApplyToAll)
+                    once = fileDecision.Choice == ConflictChoice.Rename
+                        ? fileDecision with { Choice = ConflictChoice.KeepBoth, NewName = null }
+                        : fileDecision;
             }
-            switch (dec.Choice)
+            switch (fileDecision.Choice)
             {
                 case ConflictChoice.Overwrite: plan.Replace.Add(item); break;
                 case ConflictChoice.Skip:
-                    if (!d) plan.SkippedByRule++;
+                    if (!fileAsked) plan.SkippedByRule++;
                     continue;
                 case ConflictChoice.OverwriteIfNewer:
                     // Skips when the local copy is no newer than the server's. With no listing
                     // entry the remote date is unknown, so the file is replaced.
-                    if (r is not null && item.ModifiedUtc <= r.ModifiedUtc) { if (!d) plan.SkippedByRule++; continue; }
+                    if (r is not null && item.ModifiedUtc <= r.ModifiedUtc) { if (!fileAsked) plan.SkippedByRule++; continue; }
                     plan.Replace.Add(item);
                     break;
                 case ConflictChoice.KeepBoth:
                     plan.Names[item] = FreeName(item.Name, false, n => names.Contains(n)); break;
                 case ConflictChoice.Rename:
-                    plan.Names[item] = dec.NewName is { Length: > 0 } nm && !names.Contains(nm)
+                    plan.Names[item] = fileDecision.NewName is { Length: > 0 } nm && !names.Contains(nm)
                         ? nm : FreeName(item.Name, false, n => names.Contains(n));
                     break;
                 case ConflictChoice.Cancel:

@@ -169,13 +169,13 @@ public sealed partial class FileOpsController
         else
         {
             // count the selection (up to a deadline) for the dialog's size line
-            var plan0 = await CountAsync(sources, TimeSpan.FromMilliseconds(400));
+            var plan = await CountAsync(sources, TimeSpan.FromMilliseconds(400));
             // A count that misses the deadline leaves the size out of the message. The partial
             // totals are still handed to LiveTotals.
-            var info0 = plan0.Complete ? TotalsText(sources, plan0) : "";
-            var answer = await _dialogs.ShowAsync(new DialogSpec(verb, $"{verb} {Describe(sources)}{(info0.Length > 0 ? " (" + info0 + ")" : "")} to:")
+            var info = plan.Complete ? TotalsText(sources, plan) : "";
+            var answer = await _dialogs.ShowAsync(new DialogSpec(verb, $"{verb} {Describe(sources)}{(info.Length > 0 ? " (" + info + ")" : "")} to:")
             {
-                Live = LiveTotals(sources, plan0),
+                Live = LiveTotals(sources, plan),
                 Input = defaultTarget, Buttons = [verb, "Cancel"], CancelButton = 1
             });
             // An empty or blank answer is treated as Cancel.

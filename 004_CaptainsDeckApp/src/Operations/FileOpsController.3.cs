@@ -67,13 +67,13 @@ public sealed partial class FileOpsController
         // app's actions where a user looks first.
         var extras = new List<MenuExtra>
         {
-            new(1, targets is { Count: > 1 } ? "Copy paths" : "Copy path")
+            new(MenuCopyPath, targets is { Count: > 1 } ? "Copy paths" : "Copy path")
         };
         if (targets is not null)
         {
-            extras.Add(new MenuExtra(6, targets.Count > 1 ? "Copy names" : "Copy name"));
-            extras.Add(new MenuExtra(7, "Copy to other pane"));
-            extras.Add(new MenuExtra(8, "Move to other pane"));
+            extras.Add(new MenuExtra(MenuCopyName, targets.Count > 1 ? "Copy names" : "Copy name"));
+            extras.Add(new MenuExtra(MenuCopyOther, "Copy to other pane"));
+            extras.Add(new MenuExtra(MenuMoveOther, "Move to other pane"));
             if (targets.Count == 1)
             {
                 extras.Add(new MenuExtra(MenuCopyAs, "Copy to other pane as…"));
@@ -83,7 +83,7 @@ public sealed partial class FileOpsController
             extras.Add(new MenuExtra(MenuNewFolderWith, "New folder with selection…"));
             if (targets.Any(t => File.Exists(t) && Archives.IsArchive(t)))
             {
-                extras.Add(new MenuExtra(9, "Extract here"));
+                extras.Add(new MenuExtra(MenuExtractHere, "Extract here"));
             }
         }
         else
@@ -96,8 +96,8 @@ public sealed partial class FileOpsController
         var folderTarget = item is { IsDirectory: true } && targets!.Count == 1 ? item.FullPath : null;
         if (folderTarget is not null)
         {
-            extras.Add(new MenuExtra(2, "Open in new tab"));
-            extras.Add(new MenuExtra(3, "Open in other pane"));
+            extras.Add(new MenuExtra(MenuNewTab, "Open in new tab"));
+            extras.Add(new MenuExtra(MenuOtherPane, "Open in other pane"));
         }
 
         // Paste is offered on empty space or on a single folder, never on files.
@@ -105,13 +105,13 @@ public sealed partial class FileOpsController
         {
             if (ShellClipboard.HasFiles())
             {
-                extras.Add(new MenuExtra(4, targets is null ? "Paste" : "Paste into folder"));
+                extras.Add(new MenuExtra(MenuPaste, targets is null ? "Paste" : "Paste into folder"));
             }
         }
 
         if (item is not null && pane.Git is not null && targets is { Count: 1 })
         {
-            extras.Add(new MenuExtra(5, "Git…"));
+            extras.Add(new MenuExtra(MenuGit, "Git…"));
         }
 
         // Tools: Captain's Deck's own launcher, appended once below the app's entries and
@@ -187,20 +187,20 @@ public sealed partial class FileOpsController
         // shell verb below.
         switch (pick.ExtraId)
         {
-            case 1:
+            case MenuCopyPath:
                 ShellClipboard.SetText(_hwnd, string.Join("\r\n", names));
                 pane.ShowHint(names.Count == 1 ? "Copied path" : $"Copied {names.Count} paths");
                 return;
-            case 6:
+            case MenuCopyName:
                 // The trailing backslash is trimmed so a folder path still yields its name, for
                 // example "C:\Data\" gives "Data".
                 ShellClipboard.SetText(_hwnd, string.Join("\r\n", names.Select(s => Path.GetFileName(s.TrimEnd('\\')))));
                 pane.ShowHint(names.Count == 1 ? "Copied name" : $"Copied {names.Count} names");
                 return;
-            case 7:
+            case MenuCopyOther:
                 await WithSelection(names, () => CopyOrMoveAsync(move: false));
                 return;
-            case 8:
+            case MenuMoveOther:
                 await WithSelection(names, () => CopyOrMoveAsync(move: true));
                 return;
             case MenuCopyAs:
@@ -215,23 +215,23 @@ public sealed partial class FileOpsController
             case MenuNewFolderWith:
                 await WithSelection(names, NewFolderWithSelectionAsync);
                 return;
-            case 9:
+            case MenuExtractHere:
                 await WithSelection(names, ExtractHereAsync);
                 return;
             case MenuRefresh:
                 // The refresh keeps the cursor on the same name, or falls back to the same index.
                 await RefreshPane(pane, pane.Model?.CursorItem?.Name, pane.Model?.CursorIndex ?? 0);
                 return;
-            case 2:
+            case MenuNewTab:
                 await pane.NewTabAsync(folderTarget);
                 return;
-            case 3:
+            case MenuOtherPane:
                 await _window.InactivePane.NavigateAsync(folderTarget!);
                 return;
-            case 5:
+            case MenuGit:
                 await _window.GitPanel.CursorActionsAsync();
                 return;
-            case 4:
+            case MenuPaste:
                 if (targets is null)
                 {
                     await PasteAsync();
@@ -303,8 +303,8 @@ public sealed partial class FileOpsController
         var extras = isDrive
             ? new List<MenuExtra>
             {
-                new(2, "Open in new tab"),
-                new(3, "Open in other pane"),
+                new(MenuNewTab, "Open in new tab"),
+                new(MenuOtherPane, "Open in other pane"),
             }
             : new List<MenuExtra>();
 
@@ -328,10 +328,10 @@ public sealed partial class FileOpsController
         await ReactivateAsync();
         switch (pick.ExtraId)
         {
-            case 2:
+            case MenuNewTab:
                 await _window.ActivePane.NewTabAsync(path);
                 break;
-            case 3:
+            case MenuOtherPane:
                 await _window.InactivePane.NavigateAsync(path);
                 break;
         }

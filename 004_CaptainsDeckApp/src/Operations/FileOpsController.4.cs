@@ -17,7 +17,6 @@ using Windows.Foundation;
 using Windows.System;
 using Windows.Storage;
 using Windows.Storage.Pickers;
-using LocalProvider = CaptainsDeck.Providers.Local.LocalProvider;
 
 namespace CaptainsDeck.App.Operations;
 
@@ -130,7 +129,7 @@ public sealed partial class FileOpsController
     // ---- jobs: several file operations in flight, one box in front -------
 
     /// <summary>Bring a running job's progress back into view (from Jobs).</summary>
-    public void ShowFor(int id = 0)
+    public void ShowJob(int id = 0)
     {
         // Id 0 means the first background job that is actually running; queued ones are skipped.
         var job = id == 0 ? _jobs.FirstOrDefault(j => j.Background && !j.Queued) : _jobs.FirstOrDefault(j => j.Id == id);
@@ -140,7 +139,7 @@ public sealed partial class FileOpsController
     /// <summary>
     /// An unknown id does nothing.
     /// </summary>
-    public void CancelToken(int id) => _jobs.FirstOrDefault(j => j.Id == id)?.Cts.Cancel();
+    public void CancelJob(int id) => _jobs.FirstOrDefault(j => j.Id == id)?.Cts.Cancel();
     public int ActiveJobs => _jobs.Count;
 
     /// <summary>Ask every job to stop and wait up to five seconds for them to go.</summary>

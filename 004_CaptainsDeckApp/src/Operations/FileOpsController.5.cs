@@ -81,7 +81,7 @@ public sealed partial class FileOpsController
 
         // Folders count only when the box is ticked, and the returned count is what actually
         // changed.
-        int count = model.MarkMatching(new Func<FileItem, bool>(i => (includeFolders || !i.IsDirectory) && pattern.IsMatch(i.Name)), select);
+        int count = model.MarkMatching(i => (includeFolders || !i.IsDirectory) && pattern.IsMatch(i.Name), select);
 
         // The history keeps one entry per pattern ignoring case, newest first, at most 12. For
         // example, typing "*.JPG" replaces an older "*.jpg" at the front.

@@ -76,17 +76,17 @@ public sealed partial class FileOpsController
 
     private void Watch(string remotePath, string local)
     {
-        var fs = new FileInfo(local);
+        var info = new FileInfo(local);
         // The filter is the copy's own name, so other files in its folder raise no events.
-        var watcher = new FileSystemWatcher(fs.DirectoryName!, fs.Name)
+        var watcher = new FileSystemWatcher(info.DirectoryName!, info.Name)
         {
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
         // The copy's time and length right after download are the starting state.
         var w = new RemoteEditWatch(remotePath, local, watcher)
         {
-            LastWriteUtc = fs.LastWriteTimeUtc,
-            LastLength = fs.Length,
+            LastWriteUtc = info.LastWriteTimeUtc,
+            LastLength = info.Length,
         };
         watcher.Changed += (_, _) => Schedule(w);
         watcher.Created += (_, _) => Schedule(w);

@@ -126,7 +126,7 @@ public sealed partial class FileOpsController
         // applies, so an undo can't be cancelled midway.
         string? err = await Undo.UndoAsync((step, ex) => AskOperationErrorAsync(
             $"undoing '{Path.GetFileName(Where(step).TrimEnd('\\'))}': {ex.Message}", CancellationToken.None,
-            Attempt: _ => step.Kind switch
+            operation: _ => step.Kind switch
             {
                 // Path is where the item was before, NewPath where the operation put it: undo goes
                 // from NewPath back to Path.
@@ -216,9 +216,9 @@ public sealed partial class FileOpsController
             // A root path has no parent and yields "". The predicate treats a name as taken when
             // either a file or a folder has it in that folder.
             string dir = Path.GetDirectoryName(c.TargetPath) ?? "";
-            (long sb, DateTime sm) = Fresh(c.SourcePath, c.SourceSize, c.SourceModifiedUtc);
-            (long tb, DateTime tm) = Fresh(c.TargetPath, c.TargetSize, c.TargetModifiedUtc);
-            return owner.AskFileConflictAsync(Path.GetFileName(c.TargetPath), dir, sb, sm, tb, tm,
+            (long srcSize, DateTime srcUtc) = Fresh(c.SourcePath, c.SourceSize, c.SourceModifiedUtc);
+            (long dstSize, DateTime dstUtc) = Fresh(c.TargetPath, c.TargetSize, c.TargetModifiedUtc);
+            return owner.AskFileConflictAsync(Path.GetFileName(c.TargetPath), dir, srcSize, srcUtc, dstSize, dstUtc,
                 //  Evaluate the item predicate.
                 n => File.Exists(Path.Combine(dir, n)) || Directory.Exists(Path.Combine(dir, n)), localTarget: true);
         });
@@ -260,7 +260,7 @@ public sealed partial class FileOpsController
                     ? "\n\nWindows denied access. \"As administrator\" stops here and runs the operation again with administrator rights." : ""))
             {
                 Buttons = adminOffered
-                    ? ["As administrator", "Retry", "Skip", "Cancel"] : (string[])["Retry", "Skip", "Cancel"],
+                    ? ["As administrator", "Retry", "Skip", "Cancel"] : ["Retry", "Skip", "Cancel"],
                 DefaultButton = !adminOffered ? 1 : 0,
                 CancelButton = 2 + (adminOffered ? 1 : 0), CheckBox = "Skip all errors (Space)", Danger = true
             });

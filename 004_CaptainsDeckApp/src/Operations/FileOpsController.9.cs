@@ -15,14 +15,14 @@ public sealed partial class FileOpsController
     // A remote pane is packed by the server itself, so the local selection and the dialogs below
     // are never used for it.
     if (IsRemote(_window.ActivePane)) { await PackOnServerAsync(_window.ActivePane!); return; }
-    if (!TryGetSelection(out var pane, out var sources, out var emptyMessage)) return;
-    var dest = _window.InactivePane.ActiveTab?.Provider.GetLocalPath(_window.InactivePane.ActiveTab.Path) ?? emptyMessage;
+    if (!TryGetSelection(out var pane, out var sources, out var sourceDir)) return;
+    var dest = _window.InactivePane.ActiveTab?.Provider.GetLocalPath(_window.InactivePane.ActiveTab.Path) ?? sourceDir;
 
     // TrimEnd keeps a folder path with a trailing backslash from giving an empty name; several
-    // items take their name from emptyMessage instead.
+    // items take their name from sourceDir instead.
     var baseName = sources.Count == 1
       ? Path.GetFileNameWithoutExtension(sources[0].TrimEnd('\\'))
-      : Path.GetFileName(emptyMessage.TrimEnd('\\'));
+      : Path.GetFileName(sourceDir.TrimEnd('\\'));
     // A drive root such as "C:\" has no file name, so the fallback "archive" is used.
     if (string.IsNullOrEmpty(baseName)) baseName = "archive";
     var suggested = Path.Combine(dest, baseName + ".zip");

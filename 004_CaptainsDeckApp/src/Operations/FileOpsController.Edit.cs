@@ -363,7 +363,7 @@ public sealed partial class FileOpsController
             return;
         }
 
-        if (!TryGetSelection(out Controls.PaneView pane, out var names, out string? dir))
+        if (!TryGetSelection(out Controls.PaneView pane, out _, out string? dir))
         {
             return;
         }

@@ -147,11 +147,11 @@ public sealed partial class FileOpsController
     private void Toast(string message) => _window.ActivePane.ShowHint(message, important: true);
 
     /// <summary>
-    /// After <paramref name="what"/> failed: Retry runs <paramref name="Attempt"/> (with the attempt's
+    /// After <paramref name="what"/> failed: Retry runs <paramref name="operation"/> (with the attempt's
     /// number), Skip lets the rest go on, Stop ends it. Null when it is done after all or skipped;
     /// otherwise the last reason, which stops what asked.
     /// </summary>
-    private async Task<string?> AskOperationErrorAsync(string what, CancellationToken ct, Func<int, Task<string?>> Attempt)
+    private async Task<string?> AskOperationErrorAsync(string what, CancellationToken ct, Func<int, Task<string?>> operation)
     {
         var problem = "Something went wrong " + what + ".";
         for (var attempt = 1; ; attempt++)
@@ -163,7 +163,7 @@ public sealed partial class FileOpsController
             if (r.Button == 1) return null;
             if (r.Button != 0 || ct.IsCancellationRequested) return problem;
             string? reason;
-            try { reason = await Attempt(attempt); }
+            try { reason = await operation(attempt); }
             catch (Exception e) when (e is not OutOfMemoryException) { reason = e.Message; }
             if (reason is null) return null;
             problem = $"Still not done {what}:\n{reason}";

@@ -25,8 +25,8 @@ public sealed partial class FileOpsController
         var remoteDir = dst.ActiveTab.Path;
         var (_, remoteInner) = RemoteEndpoint.SplitPath(remoteDir);
         var what = items.Count == 1 ? $"'{items[0].Name}'" : $"{items.Count} items";
-        var env = RemoteProvider.SessionFor(items[0].FullPath);
-        var detail = env is IStreamCopy direct && direct.CanStreamTo(RemoteProvider.SessionFor(remoteDir))
+        var sourceSession = RemoteProvider.SessionFor(items[0].FullPath);
+        var detail = sourceSession is IStreamCopy direct && direct.CanStreamTo(RemoteProvider.SessionFor(remoteDir))
             ? (items.Any(i => i.IsDirectory)
                 ? "Files go straight from one server to the other; folders pass through a temporary folder on this PC."
                 : "The files go straight from one server to the other (nothing is stored on this PC).")
@@ -107,8 +107,8 @@ public sealed partial class FileOpsController
             }, total: true, flow, title: what);
             // A null result ends here, with nothing logged and nothing removed.
             if (ok is null) return;
-            var task = move ? "Move" : "Copy";
-            OperationLog.Record(task,
+            var logKind = move ? "Move" : "Copy";
+            OperationLog.Record(logKind,
                 $"{(move ? "Moved" : "Copied")} {OperationLog.Describe(items.Select(i => i.FullPath).ToList())} → {remoteDir}",
                 items.Select(i => i.FullPath), remoteDir, items.Count, 0,
                 leftOut.Sum(l => l.Value.Count) + kept.Sum(l => l.Value.Count));
@@ -248,8 +248,8 @@ public sealed partial class FileOpsController
             return [];
         }, total: true, title: what);
         if (ok is null) return;
-        var task = move ? "Move" : "Upload";
-        OperationLog.Record(task,
+        var logKind = move ? "Move" : "Upload";
+        OperationLog.Record(logKind,
             $"{(move ? "Moved" : "Uploaded")} {OperationLog.Describe(items.Select(i => i.FullPath).ToList())} → {remoteDir}",
             items.Select(i => i.FullPath), remoteDir, items.Count, 0, kept.Sum(l => l.Value.Count));
         src.Model?.ClearMarks();

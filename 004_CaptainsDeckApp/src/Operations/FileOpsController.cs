@@ -464,7 +464,7 @@ public sealed partial class FileOpsController
         // The token cancels once the budget runs out, and the source is disposed when the count
         // returns.
         using var cts = new CancellationTokenSource(budget);
-        return await CountAsync(sources, cts.Token, (Action<Totals>)null);
+        return await CountAsync(sources, cts.Token, null);
     }
 
     /// <summary>When the first count ran out of time, a line that keeps counting and updates itself.</summary>

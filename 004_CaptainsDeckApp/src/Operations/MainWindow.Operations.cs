@@ -52,7 +52,7 @@ public sealed class ProcessViewer
                 await EndAsync(victim);
                 continue;
             }
-            // Enter: open the program's folder in this pane with the program selected (SPEC 9.1).
+            // Enter: open the program's folder in this pane with the program selected.
             if (result.Action == PickerAction.Pick &&
                 result.Item?.Tag is Proc { Path: { } path })
                 await _window.Places.ShowFileAsync(path);
@@ -94,7 +94,7 @@ public sealed class ProcessViewer
         foreach (var p in Process.GetProcesses())
             using (p)
                 // Another process may exit or refuse access between GetProcesses and
-                // the property read: skip that one (SPEC 20.7).
+                // the property read: skip that one.
                 try { list.Add(new Proc(p.Id, p.ProcessName, p.WorkingSet64, ImagePath(p.Id))); }
                 catch (Exception ex) when (ex is InvalidOperationException
                                                or System.ComponentModel.Win32Exception) { }
@@ -127,7 +127,7 @@ public sealed class ProcessViewer
 
 /// <summary>
 /// Ctrl+P: every file below the active folder, by a few letters of its name, anywhere
-/// below. The index is built in the background and kept for a minute (SPEC 1.2).
+/// below. The index is built in the background and kept for a minute.
 /// </summary>
 public sealed class QuickOpen
 {
@@ -160,7 +160,7 @@ public sealed class QuickOpen
         // reads whatever has been indexed so far.
         idx.BuildAsync(cts.Token);
 
-        // Forget complete indexes built more than ten minutes ago (SPEC 11.2).
+        // Forget complete indexes built more than ten minutes ago.
         foreach (var stale in _cache.Where(kv => kv.Value.Index.IsComplete &&
                  DateTime.UtcNow - kv.Value.Index.BuiltAt > TimeSpan.FromMinutes(10)).Select(kv => kv.Key).ToList())
             _cache.Remove(stale);
@@ -180,7 +180,7 @@ public sealed class QuickOpen
         var idx = IndexFor(root, pane.Model?.ShowHidden ?? false);
         var settings = _window.Settings.Current;
 
-        // Bookmarks and recent folders are shown while nothing is typed (SPEC 9.5).
+        // Bookmarks and recent folders are shown while nothing is typed.
         var places = settings.Bookmarks
             .Select(b => new PickerItem(b.Name, b.Path, b.Path, "bookmark"))
             .Concat(settings.RecentFolders.Take(15)
@@ -222,7 +222,7 @@ public sealed class QuickOpen
 }
 
 /// <summary>
-/// "Put back" and "Delete forever" for the items Captain's Deck put in its Recycle Bin (SPEC 7).
+/// "Put back" and "Delete forever" for the items Captain's Deck put in its Recycle Bin.
 /// </summary>
 public sealed class RecycleBinController
 {
@@ -237,16 +237,16 @@ public sealed class RecycleBinController
 
     public async Task ShowAsync()
     {
-        // RecycleBinStore.List already returns newest first: keep that order (SPEC 7.2).
-        var captains = await Task.Run(() => RecycleBinStore.List(RecycleBinStore.UserFolders()));
+        // RecycleBinStore.List already returns newest first: keep that order.
+        var recycled = await Task.Run(() => RecycleBinStore.List(RecycleBinStore.UserFolders()));
         // An empty bin gets a message instead of an empty picker.
-        if (captains.Count == 0)
+        if (recycled.Count == 0)
         {
             await _window.Dialogs.ShowAsync(new DialogSpec("Recycle Bin", "The Recycle Bin is empty.")
                 { Buttons = new[] { "OK" } });
             return;
         }
-        var items = captains.Select(c => new PickerItem(c.Name, $"{Path.GetDirectoryName(c.OriginalPath)}  ·  {(c.IsDirectory ? "folder, " : "")}{CaptainsDeck.Core.Models.Formatting.FormatSize(c.Size)}  ·  {When(c.DeletedUtc)}", c, c.IsDirectory ? "folder" : null)).ToList();
+        var items = recycled.Select(c => new PickerItem(c.Name, $"{Path.GetDirectoryName(c.OriginalPath)}  ·  {(c.IsDirectory ? "folder, " : "")}{CaptainsDeck.Core.Models.Formatting.FormatSize(c.Size)}  ·  {When(c.DeletedUtc)}", c, c.IsDirectory ? "folder" : null)).ToList();
         var result = await _window.Dialogs.PickAsync(new PickerSpec("Recycle Bin") {
             Items = items,
             Placeholder = "Type to find a deleted item by its name",

@@ -173,8 +173,8 @@ public sealed class PlacesController
     }
     public async Task GoToAsync()
     {
-        var tab = _window.ActivePane;
-        var current = tab.ActiveTab?.Provider.GetLocalPath(tab.ActiveTab.Path) ?? "";
+        var pane = _window.ActivePane;
+        var current = pane.ActiveTab?.Provider.GetLocalPath(pane.ActiveTab.Path) ?? "";
         var bookmarks = _settings.Current.Bookmarks.ToList();
         // Remote addresses are kept out of Go to suggestions.
         var recent = _settings.Current.RecentFolders.Where(p => !p.Contains("://")).ToList();
@@ -318,7 +318,7 @@ public sealed class PlacesController
 
     public async Task GoAsync(string text)
     {
-        var tab = _window.ActivePane;
+        var pane = _window.ActivePane;
         var path = Expand(text);
         // A bare "C:" becomes the drive root.
         if (path.Length == 2 && path[1] == ':') path += "\\";
@@ -327,8 +327,8 @@ public sealed class PlacesController
         if (File.Exists(path))
         {
             var dir = Path.GetDirectoryName(path);
-            if (dir is not null && tab.ActiveTab is not null)
-            { await tab.ActiveTab.NavigateAsync(dir, Path.GetFileName(path)); return; }
+            if (dir is not null && pane.ActiveTab is not null)
+            { await pane.ActiveTab.NavigateAsync(dir, Path.GetFileName(path)); return; }
         }
         // An address of a *configured* server browses its open session, or connects.
         var remote = _window.Servers.ResolveTypedAddress(path);
@@ -338,14 +338,14 @@ public sealed class PlacesController
             // connects.
             if (RemoteEndpoint.TryParse(remote, out var ep, out var rest)
                 && RemoteSessions.Get(ep.Authority) is { IsConnected: true })
-            { await tab.NavigateAsync(ep.PathFor(rest)); return; }
+            { await pane.NavigateAsync(ep.PathFor(rest)); return; }
             await _window.Servers.OpenAddressAsync(remote);
             return;
         }
         // Scheme and "::" paths navigate without an existence check. The sticky hint shows the
         // text as typed, not the expanded form.
         if (Directory.Exists(path) || path.Contains("://") || path.StartsWith("::"))
-            await tab.NavigateAsync(path);
-        else tab.ShowHint("Not found: " + text, important: true);
+            await pane.NavigateAsync(path);
+        else pane.ShowHint("Not found: " + text, important: true);
     }
 }

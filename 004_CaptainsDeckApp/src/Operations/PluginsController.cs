@@ -166,10 +166,10 @@ public sealed class PluginsController
 	{
 		if (!_w.License.Require(ProFeature.Plugins)) return;
 		PaneView pane = _w.ActivePane;
-		FileItem? it = pane.Model?.CursorItem;
+		FileItem? cursorItem = pane.Model?.CursorItem;
 		// An explicit path wins over the cursor. The parent entry and paths with no local form
 		// give null.
-		string? chosen = path ?? (it is null || it.IsParentEntry ? null : pane.ActiveTab?.Provider.GetLocalPath(it.FullPath));
+		string? chosen = path ?? (cursorItem is null || cursorItem.IsParentEntry ? null : pane.ActiveTab?.Provider.GetLocalPath(cursorItem.FullPath));
 		// A folder must exist, but a .zip is recognised by its extension only.
 		if (chosen is null || (!Directory.Exists(chosen) && !chosen.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)))
 		{
@@ -192,11 +192,11 @@ public sealed class PluginsController
 			id = await Task.Run(() => Manager.Install(chosen));
 			if (wasOn)
 			{
-				PluginManifest? nm = Manager.Find(id)?.Manifest;
+				PluginManifest? manifest = Manager.Find(id)?.Manifest;
 				// The && chain means Approve runs only after the user confirms. It returns true so
 				// it can sit inside the condition.
-				if (nm is not null && (_w.Plugins.Unapproved(nm).Count == 0
-					|| (await ConfirmPermissionsAsync(nm) && Approve(nm))))
+				if (manifest is not null && (_w.Plugins.Unapproved(manifest).Count == 0
+					|| (await ConfirmPermissionsAsync(manifest) && Approve(manifest))))
 					await Manager.ActivateAsync(id);
 			}
 		}
@@ -325,17 +325,16 @@ public sealed class PreviewFetcher
 		lock (_cache) if (_cache.TryGetValue(key, out string? known) && File.Exists(known)) return known;
 		// The wait sits outside the try so a wait cancelled here never reaches the finally and
 		// never releases a slot it did not take.
-		await _one.WaitAsync(ct);
+		await _fetchGate.WaitAsync(ct);
 		try
 		{
 			ct.ThrowIfCancellationRequested();
 			// Checked again after the wait, because a fetch for the same key may have finished
 			// while this one was queued.
 			lock (_cache) if (_cache.TryGetValue(key, out string? known) && File.Exists(known)) return known;
-			string dir = _dir;
 			// Each fetch gets its own folder, so eviction deletes exactly that fetch's files by
 			// taking the parent of the stored path.
-			string folder = Path.Combine(dir, Guid.NewGuid().ToString("N")[..8]);
+			string folder = Path.Combine(_dir, Guid.NewGuid().ToString("N")[..8]);
 			Directory.CreateDirectory(folder);
 			string? result = await Task.Run(() =>
 			{
@@ -382,7 +381,7 @@ public sealed class PreviewFetcher
 			Diagnostics.AppLog.Info($"preview fetch {item.Name}: {ex.GetType().Name} {ex.Message}");
 			return null;
 		}
-		finally { _one.Release(); }
+		finally { _fetchGate.Release(); }
 	}
 	/// <summary>Largest archive entry extracted for a preview.</summary>
 	public const long MaxArchiveBytes = 50L << 20;
@@ -398,5 +397,5 @@ public sealed class PreviewFetcher
 	private readonly string _dir = Path.Combine(Path.GetTempPath(), "CaptainsDeck", "preview-" + Environment.ProcessId);
 	private readonly Dictionary<string, string> _cache = new(StringComparer.OrdinalIgnoreCase);
 	private readonly Queue<string> _order = new();
-	private readonly SemaphoreSlim _one = new(1, 1);
+	private readonly SemaphoreSlim _fetchGate = new(1, 1);
 }

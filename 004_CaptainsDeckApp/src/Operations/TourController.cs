@@ -19,13 +19,13 @@ public sealed class TourController
     /// </summary>
     private record Step(string Title, string Text, Func<FrameworkElement?> Target, TeachingTipPlacementMode Placement);
 
-    private readonly MainWindow W;
+    private readonly MainWindow _window;
     private TeachingTip? _tip;
     private bool _switching, _ending;
     private int _index;
     private List<Step> _steps = [];
 
-    public TourController(MainWindow window) { W = window; }
+    public TourController(MainWindow window) { _window = window; }
 
     /// <summary>
     /// The tour counts as open only while its current tip is showing.
@@ -41,7 +41,7 @@ public sealed class TourController
     public void Start()
     {
         // Other dialogs are closed first so the tour is the only thing on screen.
-        W.Dialogs.CloseAll();
+        _window.Dialogs.CloseAll();
         _steps =
         [
             new("Welcome to Captain's Deck",
@@ -51,17 +51,17 @@ public sealed class TourController
             new("Two panes",
                 "Tab switches between them. Enter opens, Backspace goes up a folder, typing jumps to a name. "
                 + "Insert or Space marks files.",
-                () => W.InactivePaneFor(false), TeachingTipPlacementMode.Right),
+                () => _window.InactivePaneFor(false), TeachingTipPlacementMode.Right),
             new("Copy and move go across",
                 "F5 copies and F6 moves the marked files from the active pane to the other one. F7 makes a folder, F8 deletes (to the Recycle Bin).",
-                () => W.InactivePaneFor(true), TeachingTipPlacementMode.Left),
+                () => _window.InactivePaneFor(true), TeachingTipPlacementMode.Left),
             new("Places and drives",
                 "Folders, drives, saved connections, bookmarks (Ctrl+Shift+D adds one, Ctrl+1…9 opens them) and the Recycle Bin. "
                 + "Right-click here to choose what shows; Ctrl+Alt+S hides the sidebar.",
-                () => W.Sidebar.Visibility == Visibility.Visible ? W.Sidebar : null, TeachingTipPlacementMode.Right),
+                () => _window.Sidebar.Visibility == Visibility.Visible ? _window.Sidebar : null, TeachingTipPlacementMode.Right),
             new("Function keys",
                 "The bottom bar lists what F1–F10 do; click them too. F9 opens the menu, F3 views a file, F4 edits it.",
-                () => W.FunctionKeys, TeachingTipPlacementMode.Top),
+                () => _window.FunctionKeys, TeachingTipPlacementMode.Top),
             new("Everything else",
                 "Ctrl+Shift+P finds any command by name, F1 lists all keys. Ctrl+K connects to servers (SFTP, FTP, WebDAV, S3, shares), "
                 + "Ctrl+` opens the terminal and Ctrl+comma the settings.\nThe tour is in the command list as \"Guided tour\".",
@@ -83,7 +83,7 @@ public sealed class TourController
             _switching = false;
             // Each step gets a fresh TeachingTip, and the old one is removed so the host holds
             // only one.
-            W.TourHost.Children.Remove(_tip);
+            _window.TourHost.Children.Remove(_tip);
         }
         var step = _steps[_index];
         var target = step.Target();
@@ -97,13 +97,13 @@ public sealed class TourController
             Target = target,
             PreferredPlacement = target is null ? TeachingTipPlacementMode.Center : step.Placement,
         };
-        tip.RequestedTheme = W.Themes.Current.BaseTheme;
+        tip.RequestedTheme = _window.Themes.Current.BaseTheme;
         tip.ActionButtonClick += (_, _) => Next();
         tip.CloseButtonClick += (_, _) => End();
         // Any other close of the current tip ends the tour. A late Closed from a replaced tip is
         // ignored because it no longer matches _tip.
         tip.Closed += (_, _) => { if (!_switching && ReferenceEquals(_tip, tip)) End(); };
-        W.TourHost.Children.Add(tip);
+        _window.TourHost.Children.Add(tip);
         _tip = tip;
         tip.IsOpen = true;
     }
@@ -141,9 +141,9 @@ public sealed class TourController
     {
         if (_tip is not null) _tip.IsOpen = false;
         // The tour is marked as shown however it ends, including with Escape on the first step.
-        W.Settings.Current.TourShown = true;
-        W.Settings.SaveSoon();
-        W.ActivePane.List.FocusList();
+        _window.Settings.Current.TourShown = true;
+        _window.Settings.SaveSoon();
+        _window.ActivePane.List.FocusList();
     }
 
     /// <summary>Key handling while the tour is open. Returns true to consume the key.</summary>

@@ -57,10 +57,9 @@ public static class FileMetadata
     {
         // Distinct keeps each property from being requested twice.
         var names = Map.Select(m => m.Prop).Concat(Extra).Distinct().ToList();
-        IDictionary<string, object> props;
         // Anything that is not an existing folder is opened as a file.
         StorageFolder? folder = Directory.Exists(path) ? await StorageFolder.GetFolderFromPathAsync(path) : null;
-        props = folder is not null
+        IDictionary<string, object> props = folder is not null
             ? await folder.Properties.RetrievePropertiesAsync(names)
             : await (await StorageFile.GetFileFromPathAsync(path)).Properties.RetrievePropertiesAsync(names);
         return Build(props).ToJsonString();
@@ -87,14 +86,14 @@ public static class FileMetadata
                 // Degrees, minutes and seconds are folded into degrees: [48, 30, 36] gives 48 +
                 // 0.5 + 0.01 = 48.51.
                 double val = dms[0] + (dms.Length > 1 ? dms[1] / 60 : 0) + (dms.Length > 2 ? dms[2] / 3600 : 0);
-                string space = props.TryGetValue("System.GPS." + name + "Ref", out var refv) && refv is string refStr
+                string reference = props.TryGetValue("System.GPS." + name + "Ref", out var refv) && refv is string refStr
                     ? refStr.Trim().ToUpperInvariant() : "";
                 // GPS.* keeps the unsigned value and its reference letter. The plain
                 // Latitude/Longitude key is signed and negative for S or W, so 48.51 with "S"
                 // gives -48.51.
                 m["GPS." + name] = Math.Round(val, 7);
-                if (space.Length > 0) m["GPS." + name + "Ref"] = space;
-                m[name] = Math.Round(space == western ? -val : val, 7);
+                if (reference.Length > 0) m["GPS." + name + "Ref"] = reference;
+                m[name] = Math.Round(reference == western ? -val : val, 7);
             }
         // Latitude, longitude, their references and duration were handled above. Other extras,
         // GPS.Altitude included, go out under their name without "System.", e.g.

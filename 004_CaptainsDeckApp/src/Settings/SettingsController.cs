@@ -12,9 +12,6 @@ using CaptainsDeck.Core.Sorting;
 using CaptainsDeck.Plugins;
 using CaptainsDeck.Providers.Local;
 using CaptainsDeck.Providers.Remote;
-using DPane = CaptainsDeck.App.Controls.PaneView;
-using DProgressBox = CaptainsDeck.App.Controls.DialogHost.ProgressBox;
-using INFO = System.IO;
 
 namespace CaptainsDeck.App.Settings;
 
@@ -31,7 +28,7 @@ public sealed class SettingsController
     /// <summary>
     /// The same handle is passed to every showing and every rebuild, and it holds the page to open.
     /// </summary>
-    private readonly SettingsHandle _h = new();
+    private readonly SettingsHandle _handle = new();
     private bool _open;   // a Settings invocation while one is shown only changes its page
 
     public SettingsController(MainWindow window) => _window = window;
@@ -71,13 +68,13 @@ public sealed class SettingsController
                 // nothing leaves the handle as it was.
                 int i = pages.FindIndex(p => p.Title.StartsWith(page, StringComparison.OrdinalIgnoreCase));
                 // The Keyboard Shortcuts page starts with Stop 1; every other page starts with 0.
-                if (i >= 0) { _h.Page = i; _h.NavFocus = false; _h.Stop = pages[i].Title == ShortcutsPage ? 1 : 0; }
+                if (i >= 0) { _handle.Page = i; _handle.NavFocus = false; _handle.Stop = pages[i].Title == ShortcutsPage ? 1 : 0; }
             }
             // A true result means the controls must be remade, for example after a theme or
             // terminal change. The pages are rebuilt so their captured values (theme list, "mine",
             // "inTheme") are read again. The same handle keeps the page and focus across each
             // rebuild.
-            while (await _window.Dialogs.ShowSettingsAsync(new SettingsSpec("Settings", pages, _h)))
+            while (await _window.Dialogs.ShowSettingsAsync(new SettingsSpec("Settings", pages, _handle)))
                 pages = Pages();          // something needs the controls remade (themes, terminal)
         }
         finally { _open = false; }
@@ -108,14 +105,14 @@ public sealed class SettingsController
                i => { S.Current.FolderPlacement = i; FileItemComparer.Folders = (FolderPlacement)i; _window.RefreshAllAsync(); }),
         Choice("Folder sizes", s_folderSizes,
                () => S.Current.FolderSizeMode,
-               i => { S.Current.FolderSizeMode = i; DPane.FolderSizes = (DPane.FolderSizeMode)i; },
+               i => { S.Current.FolderSizeMode = i; PaneView.FolderSizes = (PaneView.FolderSizeMode)i; },
                "On hover: the folder under the cursor after a short pause. Always: every folder in local "
              + "lists, in the background. Alt+Shift+Enter works in any mode."),
         Toggle("Remember the sort order, view (list / icons) and hidden files of each folder",
                () => S.Current.RememberFolderSort, v => S.Current.RememberFolderSort = v),
         Toggle("Enter on an archive opens it like a folder",
                () => S.Current.ArchivesAsFolders,
-               v => { S.Current.ArchivesAsFolders = v; DPane.ArchivesAsFolders = v; },
+               v => { S.Current.ArchivesAsFolders = v; PaneView.ArchivesAsFolders = v; },
                "Off: Enter opens the archive with its program."),
 
         new SettingsSection("Questions"),
@@ -132,7 +129,7 @@ public sealed class SettingsController
 
         new SettingsSection("Mouse and keyboard"),
         Toggle("A click in a pane makes it the active pane", () => S.Current.ClickActivatesPane,
-               v => { S.Current.ClickActivatesPane = v; DPane.ClickActivates = v; },
+               v => { S.Current.ClickActivatesPane = v; PaneView.ClickActivates = v; },
                "Off: only Tab changes the active pane. A click still moves the cursor in the pane you click."),
         Toggle("Right-click selects (like Total Commander)", () => S.Current.RightClickSelects,
                v => { S.Current.RightClickSelects = v; DeckList.RightClickSelects = v; },
@@ -199,7 +196,7 @@ public sealed class SettingsController
                "For folders like C:\\Windows or C:\\Program Files. Off: the elevated helper is never started."),
         new SettingsButtons(
             new SettingsButton(_window.Ops.AdminModeActive ? "End administrator mode" : "Administrator mode…",
-                               async () => { await _window.Ops.StartAdminModeAsync(); _h.Rebuild(); },
+                               async () => { await _window.Ops.StartAdminModeAsync(); _handle.Rebuild(); },
                                "Administrator rights for a while, so that every operation in protected folders "
                              + "goes through without asking each time."),
             new SettingsButton("Verify the administrator log", () => _window.Ops.VerifyAdminLogAsync(),
@@ -210,7 +207,7 @@ public sealed class SettingsController
         Toggle("Performance overlay (frames per second, memory, timings)", () => _window.OverlayOn,
                v => { if (_window.OverlayOn != v) _window.ToggleOverlay(); S.Current.PerfOverlay = v; },
                "Shortcut: Ctrl+Alt+P."),
-        Text("Settings file", () => S.FilePath, () => OpenFolderAsync(INFO.Path.GetDirectoryName(S.FilePath)!),
+        Text("Settings file", () => S.FilePath, () => OpenFolderAsync(Path.GetDirectoryName(S.FilePath)!),
                "Shows the folder in the active pane.", editLabel: "Show"),
         Text("About Captain's Deck", () => "version " + _window.Updates.CurrentVersion, AboutAsync, editLabel: "Show"),
     ];
@@ -297,25 +294,25 @@ public sealed class SettingsController
                     _window.Themes.Select(themes[(i + d + themes.Count) % themes.Count].Id);
                     // Only an actual change of theme rebuilds the window. Stepping past a single
                     // theme leaves the Id unchanged, so there is no reopen.
-                    if (_window.Themes.Current.Def.Id != old) _h.Reopen();
+                    if (_window.Themes.Current.Def.Id != old) _handle.Reopen();
                 },
                 Help: "Your own themes are JSON files in " + ThemeManager.ThemesDirectory + " (theme files from the Mac version work too).",
                 Options: () => [.. themes.Select(t => t.Name)]),
             new SettingsButtons(
-                new SettingsButton("Edit…", async () => { await _window.ThemeEditor.EditCurrentAsync(); _h.Reopen(); },
+                new SettingsButton("Edit…", async () => { await _window.ThemeEditor.EditCurrentAsync(); _handle.Reopen(); },
                     mine ? "Change this theme's colors, font size and row height; every change shows at once."
                         : "Built-in themes stay as they are: this makes a copy of the theme and opens it for editing."),
-                new SettingsButton("New…", async () => { await _window.ThemeEditor.NewFromCurrentAsync(); _h.Reopen(); },
+                new SettingsButton("New…", async () => { await _window.ThemeEditor.NewFromCurrentAsync(); _handle.Reopen(); },
                     "A new theme that starts as a copy of this one."),
-                new SettingsButton("Delete", async () => { if (await _window.ThemeEditor.DeleteCurrentAsync()) _h.Reopen(); },
+                new SettingsButton("Delete", async () => { if (await _window.ThemeEditor.DeleteCurrentAsync()) _handle.Reopen(); },
                     "Delete this theme (only themes of your own).", () => mine),
                 new SettingsButton("Themes folder", () => OpenFolderAsync(ThemeManager.ThemesDirectory),
                     "Shows the folder with your theme files in the active pane."),
-                new SettingsButton("Reload", () => { _window.Themes.ReloadUserThemes(); _h.Reopen(); return Task.CompletedTask; },
+                new SettingsButton("Reload", () => { _window.Themes.ReloadUserThemes(); _handle.Reopen(); return Task.CompletedTask; },
                     "Read the theme files again (after editing or adding one by hand).")),
             Toggle("Modern follows Windows' light or dark mode", () => S.Current.FollowSystemTheme,
                    v => { S.Current.FollowSystemTheme = v; string old = _window.Themes.Current.Def.Id; _window.MatchSystemTheme();
-                          if (_window.Themes.Current.Def.Id != old) _h.Reopen(); }),
+                          if (_window.Themes.Current.Def.Id != old) _handle.Reopen(); }),
 
             new SettingsSection("Window"),
             Choice("The two panes are", s_split, () => S.Current.StackedPanes ? 1 : 0, i => _window.SetStackedPanes(i == 1)),
@@ -372,7 +369,7 @@ public sealed class SettingsController
                 Options: () => TerminalSchemes.Names),
 
             new SettingsButtons(
-                new SettingsButton("Import from Windows Terminal…", async () => { await ImportTerminalSchemesAsync(); _h.Rebuild(); },
+                new SettingsButton("Import from Windows Terminal…", async () => { await ImportTerminalSchemesAsync(); _handle.Rebuild(); },
                     "Windows Terminal (Microsoft's terminal app) keeps color schemes you added or changed in its settings file; this copies them here, "
                   + "and they then show under Color scheme. Its stock schemes aren't in that file, so there is nothing to import unless you added some. "
                   + $"Imported so far: {S.Current.ImportedTerminalSchemes.Count}.")),
@@ -498,7 +495,7 @@ public sealed class SettingsController
     /// </summary>
     private SettingItem Limit(string label, Func<long> get, Action<long> set, string help)
         => new(label, () => get() <= 0 ? "none" : Formatting.FormatSize(get()) + "/s",
-               d => { var list = DProgressBox.Limits; int i = Array.IndexOf(list, get());
+               d => { var list = DialogHost.ProgressBox.Limits; int i = Array.IndexOf(list, get());
                       set(list[((i < 0 ? 0 : i) + d + list.Length) % list.Length]); S.SaveSoon(); }, Help: help);
 
     /// <summary>A start folder as shown: the fallback when none is set.</summary>
@@ -516,7 +513,7 @@ public sealed class SettingsController
         // Only refusals the system can give are caught and logged. The toggle then reads the
         // registry again, so it shows the value as it really is and not the one asked for.
         try { change(); }
-        catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or INFO.IOException)
+        catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or IOException)
         { AppLog.Info(what + ": " + e.Message); }
     }
 
@@ -531,8 +528,8 @@ public sealed class SettingsController
         {
             // A missing settings file is skipped. A file that can't be read or parsed is logged,
             // and the other files are still read.
-            try { if (INFO.File.Exists(path)) found.AddRange(WindowsTerminalSchemes.Parse(await INFO.File.ReadAllTextAsync(path))); }
-            catch (Exception e) when (e is INFO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            try { if (File.Exists(path)) found.AddRange(WindowsTerminalSchemes.Parse(await File.ReadAllTextAsync(path))); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
             { AppLog.Info("wt schemes: " + e.Message); }
         }
 
@@ -572,7 +569,7 @@ public sealed class SettingsController
         [
             new FormField("folder", "Folder") { Value = current, Browse = () => FilePickers.PickFolderAsync(_window) },
         ])
-        { Message = message, Validate = v => v["folder"].Length != 0 && !INFO.Directory.Exists(Environment.ExpandEnvironmentVariables(v["folder"])) ? "That folder doesn't exist." : null });
+        { Message = message, Validate = v => v["folder"].Length != 0 && !Directory.Exists(Environment.ExpandEnvironmentVariables(v["folder"])) ? "That folder doesn't exist." : null });
         // A null result means the form was cancelled.
         if (r is null) return;
         set(r["folder"]); S.SaveSoon();
@@ -635,7 +632,7 @@ public sealed class SettingsController
     {
         // The folder is created first so that navigation to a themes or plugins folder that
         // doesn't exist yet still works. This is a no-op when the folder is there.
-        INFO.Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(dir);
         // The dialogs are closed so that the pane showing the folder is visible.
         _window.Dialogs.CloseAll();
         await _window.ActivePane.NavigateAsync(dir);
@@ -651,10 +648,10 @@ public sealed class SettingsController
 
     private IReadOnlyList<SettingsElement> PluginsList()
     {
-        var pm = _window.Plugins.Manager;
+        var manager = _window.Plugins.Manager;
         // Discovery runs every time the page is built, so a plugin folder added while the window
         // was closed appears.
-        pm.Discover();   // a plugin folder dropped in while closed appears
+        manager.Discover();   // a plugin folder dropped in while closed appears
         var ui = _window.PluginsUi;
         return [
             new SettingsNote("Plugins add commands, menu items and locations. A plugin folder holds manifest.json "
@@ -676,7 +673,7 @@ public sealed class SettingsController
                         Help: "The plugin's folder goes to the Recycle Bin."),
                     new SettingsTableButton("Reload", _ => ui.ReloadAsync(), false,
                         Help: "Restart the plugins that are on (after editing their files)."),
-                    new SettingsTableButton("Open Folder", _ => OpenFolderAsync(pm.PluginsDir), false, Help: "Shows the plugins folder in the active pane."),
+                    new SettingsTableButton("Open Folder", _ => OpenFolderAsync(manager.PluginsDir), false, Help: "Shows the plugins folder in the active pane."),
                     new SettingsTableButton("Log", _ => ui.ShowLogAsync(), false, Help: "Messages and errors from plugins."),
                 ]},
             new SettingItem("Plugins may run shell commands", () => S.Current.PluginShellEnabled ? "On" : "Off", null, () => ui.ToggleShellAsync(),
@@ -825,7 +822,7 @@ public sealed class SettingsController
 
             new SettingsSection("Default apps"),
             Text("Editor (F4)", () => string.IsNullOrWhiteSpace(S.Current.Editor)
-                                      ? "automatic: " + INFO.Path.GetFileNameWithoutExtension(FileOpsController.ResolveEditor(""))
+                                      ? "automatic: " + Path.GetFileNameWithoutExtension(FileOpsController.ResolveEditor(""))
                                       : S.Current.Editor,
                  () => EditProgramAsync("Editor for F4", "Program name or full path. Leave empty for automatic (VS Code if installed, else Notepad).",
                      S.Current.Editor, v => S.Current.Editor = v)),
@@ -861,7 +858,7 @@ public sealed class SettingsController
         ("red", "F85149"), ("pink", "DB61A2"), ("purple", "A371F7"), ("teal", "39C5CF"), ("white", "E6E6E6"),
     ];
     /// <summary>
-    /// Each index is stored in the settings and cast to DPane.FolderSizeMode, so the order must
+    /// Each index is stored in the settings and cast to PaneView.FolderSizeMode, so the order must
     /// match that enum and the saved values.
     /// </summary>
     private static readonly string[] s_folderSizes = ["when asked (Alt+Shift+Enter)", "on hover", "always"];

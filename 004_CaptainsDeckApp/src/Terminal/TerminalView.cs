@@ -260,7 +260,7 @@ public sealed class TerminalView : UserControl
                 break;
 
             case "font":
-                AppLog.Info("terminal font " + (string?)args.TryGetWebMessageAsString());
+                AppLog.Info("terminal font " + args.TryGetWebMessageAsString());
                 break;
 
             case "zoom":
@@ -272,11 +272,11 @@ public sealed class TerminalView : UserControl
                 AtPrompt = true;
                 _seenPrompt = true;
                 // Text typed before the shell was ready goes in at its first prompt.
-                string? pend = _typeWhenReady;
+                string? queued = _typeWhenReady;
                 // The queued text counts as typing, so the flag is set back to true after the
                 // reset above and this prompt is not reported idle.
-                if (pend is not null && _pty is not null)
-                { _typeWhenReady = null; _typedSincePrompt = true; _pty.Write(pend); }
+                if (queued is not null && _pty is not null)
+                { _typeWhenReady = null; _typedSincePrompt = true; _pty.Write(queued); }
                 if (ParseCwd(m.GetProperty("d").GetString() ?? "") is { } cwd)
                 {
                     LastCwd = cwd;
@@ -316,16 +316,16 @@ public sealed class TerminalView : UserControl
         try
         {
             // When unset (or plain Windows PowerShell), use the default shell.
-            string? over = ShellOverride?.Invoke();
+            string? configured = ShellOverride?.Invoke();
             // A blank override or plain "powershell.exe" both mean the default shell. Any other
             // value is used trimmed.
-            string root = string.IsNullOrWhiteSpace(over) || over!.Trim().Equals("powershell.exe", StringComparison.OrdinalIgnoreCase)
+            string shellCommand = string.IsNullOrWhiteSpace(configured) || configured!.Trim().Equals("powershell.exe", StringComparison.OrdinalIgnoreCase)
                 ? ConPty.DefaultShell()
-                : over.Trim();
+                : configured.Trim();
             // Cleared before Start so a prompt report from the new shell is the only thing that
             // sets it again.
             AtPrompt = false;   // new shell: unknown until the first OSC 9;9 prompt
-            pty.Start(WithCwdReporting(root), WorkingDirectory, _cols, _rows);   // pwsh/cmd hook → OSC 9;9
+            pty.Start(WithCwdReporting(shellCommand), WorkingDirectory, _cols, _rows);   // pwsh/cmd hook → OSC 9;9
             // Assigned only after Start succeeds, so the exit filter and writes target the running
             // shell.
             _pty = pty;

@@ -248,10 +248,10 @@ public sealed class ThemeBrushes
     private static bool IsInstalled(string family)
     {
         // Loaded once per process. Fonts installed later go unseen until restart.
-        _installed ??= LoadInstalledFontNames();
+        s_installed ??= LoadInstalledFontNames();
         // Prefix match, so "Consolas" finds "Consolas (TrueType)". It would also accept a longer
         // family that merely starts with the same text.
-        return _installed.Any(n => n.StartsWith(family, System.StringComparison.OrdinalIgnoreCase));
+        return s_installed.Any(n => n.StartsWith(family, System.StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>The Windows font list: Fonts-registry value names are the installed faces ("Consolas
@@ -269,7 +269,7 @@ public sealed class ThemeBrushes
             catch (System.Security.SecurityException) { }
         return names;
     }
-    private static HashSet<string>? _installed;
+    private static HashSet<string>? s_installed;
 
     private static (string Name, FontFamily Font, double Size, double Row) ResolveFont(ThemeDefinition d)
     {
@@ -307,6 +307,6 @@ public sealed class ThemeBrushes
             _ when name.StartsWith("Px437", System.StringComparison.OrdinalIgnoreCase) => (16, 17),
             _ => (14, 18),
         };
-        return (name, f, (double)size, (double)row);
+        return (name, f, size, row);
     }
 }

@@ -56,8 +56,8 @@ public sealed partial class ThemeEditor
             });
             if (pick.Action == PickerAction.Delete && pick.Item?.Tag is ThemeDefinition gone)
             {
-                var okD = await win.Dialogs.ShowAsync(new DialogSpec("Delete theme", $"Delete the theme \"{gone.Name}\"?") { Buttons = ["Delete", "Cancel"], CancelButton = 1, Danger = true });
-                if (okD.Button == 0) { try { File.Delete(PathFor(gone)); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await Problem(ex.Message); } themes.Remove(gone.Id); deletedAny = true; }
+                var confirm = await win.Dialogs.ShowAsync(new DialogSpec("Delete theme", $"Delete the theme \"{gone.Name}\"?") { Buttons = ["Delete", "Cancel"], CancelButton = 1, Danger = true });
+                if (confirm.Button == 0) { try { File.Delete(PathFor(gone)); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await Problem(ex.Message); } themes.Remove(gone.Id); deletedAny = true; }
                 // The list is shown again after a delete, whether or not it was confirmed.
                 // deletedAny lets the empty-list case above tell "all deleted" from "none yet".
                 continue;                                // back to the list
@@ -149,11 +149,11 @@ public sealed partial class ThemeEditor
     private async Task<double?> Number(string what, double current, double min, double max)
     {
         var ask = new DialogSpec(what, $"{what} in pixels ({min:0}–{max:0}):") { Input = current.ToString("0.#", CultureInfo.InvariantCulture), Buttons = ["Apply", "Cancel"], CancelButton = 1 };
-        var g = await win.Dialogs.ShowAsync(ask);
-        if (g.Button != 0) return null;
+        var answer = await win.Dialogs.ShowAsync(ask);
+        if (answer.Button != 0) return null;
         // A comma is accepted as the decimal mark, so "12,5" gives 12.5. The bounds are inclusive,
         // and a bad or out-of-range value returns null just as Cancel does.
-        if (double.TryParse((g.Input ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v >= min && v <= max) return v;
+        if (double.TryParse((answer.Input ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v >= min && v <= max) return v;
         await Problem($"Give a number from {min:0} to {max:0}."); return null;
     }
 
