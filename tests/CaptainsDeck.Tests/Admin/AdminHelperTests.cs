@@ -124,7 +124,7 @@ public class AdminHelperTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CaptainsDeck.sln"))) root = Path.GetDirectoryName(root)!;
-        var app = Directory.GetFiles(Path.Combine(root, "004_CaptainsDeckApp", "bin"), "CaptainsDeck.App.dll", SearchOption.AllDirectories).Single();
+        var app = Directory.GetFiles(Path.Combine(root, "CaptainsDeck.App", "bin"), "CaptainsDeck.App.dll", SearchOption.AllDirectories).Single();
         using var tmp = new TempDir();
         var src = tmp.File("src/a.txt", "hello");
         var log = Path.Combine(tmp.Path, "audit.log");
