@@ -18,6 +18,9 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
     private readonly List<SshClient> _jumps = new();   // through-the-host chain, in connect order
     private readonly List<ForwardedPortLocal> _tunnels = new();
     private readonly object _gate = new();
+    // Sessions in the order they were made; a copy between two takes the older one's gate first.
+    private static long s_made;
+    private readonly long _order = Interlocked.Increment(ref s_made);
     public SftpSession(RemoteEndpoint endpoint, string password) {
         _password = password; Endpoint = endpoint;
     }
@@ -376,7 +379,9 @@ internal sealed class SftpSession : IRemoteSession, IRemotePermissions, IRemoteE
         try {
             ct.ThrowIfCancellationRequested();
             // Both sessions stay locked for the whole copy: this one while reading, and the target
-            // while writing.
+            // while writing. The older session's gate goes first, so copies in opposite directions
+            // between the same two sessions wait for each other instead of each holding one gate.
+            lock (_order < to._order ? _gate : to._gate)
             Locked(c => {
                 using var rawSource = c.OpenRead(remotePath);            // reads stop with ct too
                 using var src = new Core.IO.GatedStream(rawSource, ct);

@@ -102,6 +102,20 @@ public sealed class SftpJobTests : IDisposable
         session.DeleteFile(moved);
         session.DeleteDirectory(_remote + "/tree/sub");
         Assert.Equal(["made"], (await session.ListAsync(folder)).Select(e => e.Name));
+
+        // Straight from server to server, as when the transfer shares both connections: copies in
+        // opposite directions between the same two sessions at once both finish.
+        using var other = session.Fork()!;
+        other.Connect(CancellationToken.None);
+        File.WriteAllBytes(_remote + "/one", new byte[1 << 20]);
+        File.WriteAllText(_remote + "/two", "two");
+        for (var round = 0; round < 5; round++)
+            await Task.WhenAll(
+                Task.Run(() => ((IStreamCopy)session).StreamTo(_remote + "/one", other, _remote + "/one-copy", true, null, CancellationToken.None)),
+                Task.Run(() => ((IStreamCopy)other).StreamTo(_remote + "/two", session, _remote + "/two-copy", true, null, CancellationToken.None)))
+                .WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(1 << 20, new FileInfo(_remote + "/one-copy").Length);
+        Assert.Equal("two", File.ReadAllText(_remote + "/two-copy"));
     }
 
     [Fact]
