@@ -261,7 +261,7 @@ public sealed partial class FileOpsController
             {
                 Buttons = adminOffered
                     ? ["As administrator", "Retry", "Skip", "Cancel"] : ["Retry", "Skip", "Cancel"],
-                DefaultButton = !adminOffered ? 1 : 0,
+                DefaultButton = adminOffered ? 1 : 0,
                 CancelButton = 2 + (adminOffered ? 1 : 0), CheckBox = "Skip all errors (Space)", Danger = true
             });
             // Choosing administrator stops this run so it can run again elevated.
